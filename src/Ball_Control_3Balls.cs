@@ -1,0 +1,1546 @@
+using Billiards.Networking;
+using System.Collections;
+using UnityEngine;
+
+[System.Serializable]
+public class Ball_Control_3Balls : MonoBehaviour
+{
+
+    public static float[] ballmotion;
+    public static Vector3[] ballposition;
+    public static bool computershot;
+    public static bool prevmotion;
+    public static bool validshot;
+
+    public bool ballGrabbed;
+    public Transform cubo;
+    public float ballx;
+    public float bally;
+    public GameObject cuestick;
+    public float currentcueangle;
+    public float currentxpos;
+    public float deltax;
+    public float deltay;
+    public int firstball;
+    public Vector3 initpos;
+    public Vector3 lastposition;
+    public Quaternion lastrotation;
+    public int mynumber;
+    public Material[] nonreflective;
+
+    public string[] phrases;
+    public bool pushstick;
+    public GameObject shootingline;
+    public GameObject shootinglineEnd;
+    public GameObject spinball;
+    public GameObject stick;
+    public float stickvel;
+    private float angvelmult;
+    private string collisioninfo = "";
+    private bool hitBall0;
+    private bool hitBall2;
+    private int hitCount;
+    private int i;
+    private object[] lastDeltas = new object[0];
+    private int n;
+    private Vector3 p;
+    private bool paused;
+    private Vector3 shootpointer;
+    private Ball_Spin_3Balls spinScript;
+    public static Vector3[] worldposition;
+    private float tempanglex;
+    private float tempanglexy;
+    private float tempangley;
+    private float tempanglez;
+    private float templine;
+    private float touchdist;
+    private TrajectoriesControl traj;
+    private float velmult;
+    private const float MinCueShotPower = 2f;
+
+    public virtual string CollisionInfo()
+    {
+        var text = collisioninfo;
+        collisioninfo = "";
+        return text;
+    }
+
+    public virtual void CueStickControl()
+    {
+        CameraControl.cameraZoom = false;
+        Vector2 vector = new Vector2(deltax, deltay);
+        // Caps the drag vector at length 210 while keeping its direction. For example, deltax 300
+        // and deltay 0 give num 1.4286, so deltax becomes 210. Every power-based value below, such
+        // as stick pull-back, line length, colour and shot speed, relies on this 210 ceiling.
+        if (vector.magnitude > 210f)
+        {
+            vector = new Vector2(deltax, deltay);
+            var num = vector.magnitude / 210f;
+            deltax /= num;
+            deltay /= num;
+        }
+        // Atan2 gives the aim angle in radians, and 57.29578 converts it to degrees. The 90 degree
+        // offset lines the stick model up with the drag. For example, deltax 0 and deltay 100 give
+        // 0 degrees minus 90, so the yaw is -90.
+        cuestick.transform.eulerAngles = new Vector3(
+            cuestick.transform.eulerAngles.x,
+            Mathf.Atan2(deltax, deltay) * 57.29578f - 90f,
+            cuestick.transform.eulerAngles.z);
+        currentcueangle = cuestick.transform.eulerAngles.y;
+        vector = new Vector2(deltax, deltay);
+        var magnitude = vector.magnitude;
+        // The stick is pulled back by power / 50, so a full 210 drag gives 4.2 units. The
+        // expression below cancels the old x and sets x to exactly this value. Update later pushes
+        // the stick back to 0 from here.
+        var newStickLen = magnitude / 50f;
+        stick.transform.localPosition = new Vector3(stick.transform.localPosition.x + newStickLen - stick.transform.localPosition.x,
+            stick.transform.localPosition.y, stick.transform.localPosition.z);
+        // The guide line's length is power / 10, so it is at most 21. The end marker is placed at
+        // the negative of that scale, which keeps it at the tip of the line.
+        var lineLen = magnitude / 10f;
+        shootingline.transform.localScale = new Vector3(lineLen,
+            shootingline.transform.localScale.y, shootingline.transform.localScale.z);
+        var shootendPos = -shootingline.transform.localScale.x;
+        shootinglineEnd.transform.localPosition = new Vector3(shootendPos,
+            shootinglineEnd.transform.localPosition.y, shootinglineEnd.transform.localPosition.z);
+        var meshRenderer = (MeshRenderer)shootingline.GetComponent("MeshRenderer");
+        // The colour blends from green at zero power to red at the 210 cap. At 105 both red and
+        // green are 0.5. The same colour goes to the opponent so their view of the line matches.
+        var color = new Color(magnitude / 210f, 1f - magnitude / 210f, 0.1f, 0.3f);
+        meshRenderer.material.color = color;
+        ((MeshRenderer)shootinglineEnd.GetComponent("MeshRenderer")).material.color = color;
+        if (UISettings.selectionMode == 2 && GUIQuabetix.loggedin &&
+            UISettings.myturn == UINavigation.currentplayer)
+            Billiards3BallsPoseSync.SendRemoteColor(color.r, color.g, color.b, color.a);
+        // Trajectory hints are drawn only for player 1, and only in modes 0 and 1. In mode 1 they
+        // need a computer opponent. The drawn force is half the drag power.
+        if (UISettings.selectionMode <= 1 && UISettings.trajectories && UINavigation.currentplayer == 1)
+        {
+            if (UISettings.selectionMode == 1 && !UISettings.computer)
+                return;
+            GameTrajectories(transform.position, new Vector3(-deltax, 0f, -deltay).normalized,
+                magnitude * 0.5f);
+        }
+    }
+
+    public virtual void FixedUpdate()
+    {
+        // Clamps the ball to the table-surface height, so a physics bounce cannot lift it above
+        // the cloth. Update repeats this clamp every frame.
+        if (transform.position.y > 4.460135f)
+        {
+            const float num = 4.46013f;
+            transform.position = new Vector3(transform.position.x, num,
+                transform.position.z);
+        }
+    }
+
+    private static bool DedicatedServerBlocksLocalInput()
+    {
+        return BilliardsOnlineMode.IsDedicatedServer;
+    }
+
+    /// <summary>
+    /// The checks run from coarse to fine. A dedicated server never takes local input, and offline
+    /// modes are never blocked. Online, input needs local human control and the current turn. A
+    /// pure client also needs the pose sync to exist and to allow this player; on a dedicated
+    /// server the seat must be locked as well.
+    /// </summary>
+    private static bool OnlineBlocksCueInput()
+    {
+        if (DedicatedServerBlocksLocalInput())
+            return true;
+        if (UISettings.selectionMode != 2 || !GUIQuabetix.loggedin)
+            return false;
+        if (!BilliardsOnlineMode.HasLocalHumanControl)
+            return true;
+        if (UISettings.myturn != UINavigation.currentplayer)
+            return true;
+        if (Mirror.NetworkClient.active && !Mirror.NetworkServer.active)
+        {
+            var pose = Billiards3BallsPoseSync.Instance;
+            if (pose == null)
+                return true;
+            if (pose.ServerIsDedicated && !BilliardsOnlineMode.IsDedicatedSeatLocked)
+                return true;
+            if (!pose.LocalPlayerMayControl())
+                return true;
+        }
+        return false;
+    }
+
+    public virtual void OnMouseDrag()
+    {
+        if (OnlineBlocksCueInput())
+            return;
+
+        if (!PlayIntroSound.isMobile)
+            if (!UINavigation.directcamera)
+                if (stick.GetComponent<Renderer>().enabled)
+                    if (UISettings.selectionMode <= 1 ||
+                        UISettings.selectionMode == 2 && UISettings.myturn == UINavigation.currentplayer)
+                    {
+                        // On the computer's turn in mode 1 the human drag is ignored, so it cannot
+                        // fight the ComputerShot animation.
+                        if (UISettings.selectionMode == 1 && UISettings.computer &&
+                            UINavigation.currentplayer == 2)
+                            return;
+                        var vector = Camera.main.WorldToViewportPoint(shootpointer);
+                        var vector2 = Camera.main.ScreenToWorldPoint(new Vector3(Input.mousePosition.x,
+                            Input.mousePosition.y, vector.z));
+                        shootpointer = new Vector3(vector2.x, 4.46013f, vector2.z);
+                        // One world unit of drag equals 20 power. So the 210 cap is reached 10.5
+                        // units from the ball. The sign is reversed later, because the ball moves
+                        // away from the drag point.
+                        deltax = (shootpointer.x - transform.position.x) * 20f;
+                        deltay = (shootpointer.z - transform.position.z) * 20f;
+                        CueStickControl();
+                    }
+    }
+
+    /// <summary>
+    /// Hides the cue stick and both guide-line parts, and stops any pending push. It acts on the
+    /// first ball found with mynumber 0. Calling it when no stick or cue exists does nothing for
+    /// the missing objects.
+    /// </summary>
+    public static void ClearLocalCueAim()
+    {
+        Stick_Control.showme = false;
+        Stick_Control.hideme = false;
+        Stick_Control.hidemenow = true;
+        var stickCtl = FindObjectOfType<Stick_Control>();
+        if (stickCtl != null)
+        {
+            if (stickCtl.shootingline != null)
+                stickCtl.shootingline.gameObject.GetComponent<Renderer>().enabled = false;
+
+            if (stickCtl.shootinglineEnd != null)
+                stickCtl.shootinglineEnd.gameObject.GetComponent<Renderer>().enabled = false;
+
+            stickCtl.gameObject.GetComponent<Renderer>().enabled = false;
+        }
+
+        Ball_Control_3Balls localCue = null;
+        foreach (var ball in FindObjectsOfType<Ball_Control_3Balls>())
+            if (ball != null && ball.mynumber == 0)
+            {
+                localCue = ball;
+                break;
+            }
+
+        if (localCue != null)
+        {
+            localCue.pushstick = false;
+            localCue.stickvel = 0f;
+            if (localCue.shootingline != null)
+                localCue.shootingline.gameObject.GetComponent<Renderer>().enabled = false;
+
+            if (localCue.shootinglineEnd != null)
+                localCue.shootinglineEnd.gameObject.GetComponent<Renderer>().enabled = false;
+
+            if (localCue.stick != null)
+                localCue.stick.GetComponent<Renderer>().enabled = false;
+        }
+    }
+
+    /// <summary>Releases power when meter force is high enough. Returns false if shot cancelled (cue hidden).</summary>
+    private bool BeginCueShotIfPowerfulEnough()
+    {
+        if (OnlineBlocksCueInput())
+            return false;
+        var strokeForce = new Vector2(deltax, deltay).magnitude;
+        // A drag shorter than 0.1 world units (power 2) cancels the shot instead of firing. It
+        // returns false and leaves the turn unchanged.
+        if (strokeForce < MinCueShotPower)
+        {
+            pushstick = false;
+            stickvel = 0f;
+            if (shootingline != null)
+                shootingline.gameObject.GetComponent<Renderer>().enabled = false;
+
+            if (shootinglineEnd != null)
+                shootinglineEnd.gameObject.GetComponent<Renderer>().enabled = false;
+
+            ClearLocalCueAim();
+            return false;
+        }
+
+        // The strike sound's volume grows with stroke power / 50, scaled by the effects volume
+        // setting.
+        cuestick.GetComponent<AudioSource>().volume = UISettings.volumeFX * (strokeForce / 50f);
+        cuestick.GetComponent<AudioSource>().Play();
+        if (shootingline != null)
+            shootingline.gameObject.GetComponent<Renderer>().enabled = false;
+
+        if (shootinglineEnd != null)
+            shootinglineEnd.gameObject.GetComponent<Renderer>().enabled = false;
+
+        // The shot is not applied here. Update sees pushstick, animates the stick forward, and
+        // applies velocity and spin when the stick reaches the ball.
+        pushstick = true;
+        return true;
+    }
+
+    public virtual void OnMouseUp()
+    {
+        if (OnlineBlocksCueInput())
+            return;
+
+        if (!PlayIntroSound.isMobile)
+        {
+            if (stick.GetComponent<Renderer>().enabled)
+            {
+                if (UISettings.selectionMode == 1 && UISettings.computer &&
+                    UINavigation.currentplayer == 2)
+                    return;
+                if (UINavigation.directcamera)
+                    UINavigation.swapcam = true;
+                UINavigation.allowswap = false;
+                BeginCueShotIfPowerfulEnough();
+            }
+        }
+        else
+        {
+            if (CameraControl.whitegrabbed && mynumber == 0)
+            {
+                transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(0f, 0f, 0f);
+                transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(0f, 0f, 0f);
+                CameraControl.whitegrabbed = false;
+            }
+        }
+
+        CameraControl.cameraRotable = true;
+        CameraControl.cameraZoom = true;
+    }
+
+    /// <summary>
+    /// Returns a record like "mynumber*otherName#speed", or an empty string when no ball contact
+    /// above speed 1 happened since the last read. Reading clears the stored info.
+    /// </summary>
+    public virtual string OnRecord()
+    {
+        var text = CollisionInfo();
+        if (text != "")
+            return mynumber + "*" + text;
+        return text;
+    }
+
+    public virtual IEnumerator SendMsg(string msg)
+    {
+        var data = new WWWForm();
+        data.AddField("ajx_user", GUIQuabetix.userid);
+        data.AddField("ajx_name", GUIQuabetix.status + GUIQuabetix.username);
+        data.AddField("ajx_last", GUIQuabetix.lastID);
+        data.AddField("ajx_zone", 0);
+        data.AddField("rnd", 36843314);
+        data.AddField("ajx_line", msg);
+        data.AddField("ajx_lbiu", "000");
+        data.AddField("ajx_lclr", 0);
+        var www = new WWW(GUIQuabetix.servername + "aroom.php", data);
+        yield return www;
+        if (!string.IsNullOrEmpty(www.error)) print("SendMsg Error: " + www.error);
+    }
+
+    public virtual void SpeakString(string s)
+    {
+        AudioPhrases.toSpeak = s;
+    }
+
+    /// <summary>
+    /// Swaps the current player between 1 and 2 and announces it. The cue aim is cleared before
+    /// peers are notified, so no stale aim survives the turn change.
+    /// </summary>
+    public virtual void ChangePlayer(string initphrase)
+    {
+        if (UINavigation.currentplayer == 1)
+        {
+            UINavigation.currentplayer = 2;
+            SpeakString("Your turn Player 2");
+        }
+        else
+        {
+            UINavigation.currentplayer = 1;
+            SpeakString("Your turn Player 1");
+        }
+
+        ClearLocalCueAim();
+        if (UISettings.selectionMode == 2 && GUIQuabetix.loggedin)
+            Billiards3BallsPoseSync.NotifyTurnChangedFromLocal();
+    }
+
+    public virtual void LateUpdate()
+    {
+        if (!UINavigation.isreplaying && !UINavigation.isplaybackonline)
+        {
+            if (UINavigation.savepositions)
+            {
+                UINavigation.savingcount++;
+                UINavigation.savedposition[mynumber] = transform.position;
+                UINavigation.savedrotation[mynumber] = transform.rotation;
+            }
+
+            // A ball that fell below y = -3 has left the table. It is put back at its start
+            // position with motion cleared.
+            if (transform.position.y < -3f)
+            {
+                transform.position = UINavigation.initposition[mynumber];
+                transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(0f, 0f, 0f);
+                transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(0f, 0f, 0f);
+            }
+
+            // A combined motion measure: (linear speed + angular speed) * 0.666. For example,
+            // speed 3 with spin 0 gives 1.998.
+            ballmotion[mynumber] =
+                (transform.GetComponent<Rigidbody>().linearVelocity.magnitude +
+                 transform.GetComponent<Rigidbody>().angularVelocity.magnitude) * 0.666f;
+            // A ball resting on the table (above 4.3) with motion under 1 is stopped outright, so
+            // slow creep and spin do not stretch out the end of the shot.
+            if (transform.position.y > 4.3f && ballmotion[mynumber] < 1f)
+            {
+                transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(0f, 0f, 0f);
+                transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(0f, 0f, 0f);
+            }
+        }
+
+        // During online playback each ball reports 10, so it always counts as moving while
+        // playback runs.
+        if (UINavigation.isplaybackonline)
+            ballmotion[mynumber] = 10f;
+
+        if (!UINavigation.isreplaying)
+        {
+            // The end of a shot is detected on the frame when allstopped first turns true.
+            // prevmotion still holds the previous frame's state, because ball 0 updates it only
+            // below, after this check. Only ball 0 runs the turn logic, so it runs once per shot.
+            if (mynumber == 0 && UINavigation.shotstarted && Ball_Spin_3Balls.allstopped && !prevmotion)
+            {
+                computershot = false;
+                UINavigation.shotstarted = false;
+                if (Ball_Spin_3Balls.allstopped && !prevmotion && mynumber == 0 && UINavigation.shotcount > 5)
+                    UINavigation.checklicense = true;
+                if (UISettings.selectionMode == 1 || UISettings.selectionMode == 2 &&
+                    UISettings.myturn == UINavigation.currentplayer)
+                {
+                    // No scoring contact happened this shot. The shooter's turn count goes up,
+                    // play passes to the other player, and the current run resets to 0.
+                    if (!UINavigation.validshot)
+                    {
+                        if (UINavigation.currentplayer == 1)
+                            UINavigation.turns1++;
+                        else
+                            UINavigation.turns2++;
+
+                        if (UISettings.selectionMode >= 1)
+                        {
+                            ChangePlayer("");
+                            if (UISettings.selectionMode == 2 && GUIQuabetix.loggedin)
+                            {
+                                Billiards3BallsPoseSync.SendChangeRemotePlayer("");
+                                Billiards3BallsPoseSync.SendRemoteScore(UINavigation.turns1,
+                                    UINavigation.turns2, UINavigation.score1, UINavigation.score2,
+                                    UINavigation.rounds1, UINavigation.rounds2);
+                            }
+                        }
+
+                        UINavigation.sequence = 0;
+                    }
+                    else
+                    {
+                        // The shooter who just scored is named winner once either score reaches
+                        // the target.
+                        if (UINavigation.score1 >= UISettings.targetcount ||
+                            UINavigation.score2 >= UISettings.targetcount)
+                        {
+                            if (UINavigation.currentplayer == 1)
+                                UINavigation.winner = UISettings.player1;
+                            else
+                                UINavigation.winner = UISettings.player2;
+
+                            if (UINavigation.winner == UISettings.player1)
+                                SpeakString("Player1 is the winner");
+                            else
+                                SpeakString("Player2 is the winner");
+
+                            UINavigation.finished = true;
+                            if (UISettings.selectionMode == 2 && GUIQuabetix.loggedin)
+                                Billiards3BallsPoseSync.SendRemoteFinishGame(UINavigation.winner);
+                        }
+                    }
+                }
+
+                // Resets the static flag after every finished shot, whichever branch ran.
+                validshot = false;
+            }
+
+            if (mynumber == 0)
+                prevmotion = Ball_Spin_3Balls.allstopped;
+        }
+    }
+
+    public virtual void OnCollisionEnter(Collision collision)
+    {
+        // Online, only the side whose turn it is scores, plays sounds and broadcasts hits. This
+        // stops both peers from counting the same collision. Cushion handling below runs
+        // regardless.
+        if (UISettings.selectionMode != 2 || UISettings.myturn == UINavigation.currentplayer)
+        {
+            if (collision.gameObject.name.IndexOf("Ball") > -1 && !UINavigation.isreplaying && !UINavigation.isplaybackonline)
+            {
+                if (collision.relativeVelocity.magnitude > 1f)
+                    collisioninfo = collision.gameObject.name + "#" + collision.relativeVelocity.magnitude;
+
+                var volume = collision.relativeVelocity.magnitude / 50f;
+                GetComponent<AudioSource>().volume = UISettings.volumeFX * volume;
+                GetComponent<AudioSource>().Play();
+                if (UISettings.selectionMode == 2 && GUIQuabetix.loggedin)
+                    Billiards3BallsPoseSync.SendPlayHit(volume);
+                // Player 1 shoots ball 0 and player 2 shoots ball 1, so only the shooter's own
+                // collisions count.
+                if (mynumber == UINavigation.currentplayer - 1)
+                    UINavigation.hits++;
+
+                if (mynumber == UINavigation.currentplayer - 1 && UINavigation.hits == 1)
+                    firstball = int.Parse(collision.gameObject.name.Substring(5));
+
+                if (mynumber == UINavigation.currentplayer - 1 && UINavigation.hits > 1 && !UINavigation.validshot)
+                {
+                    // A carom scores when a later hit touches a ball other than the first one
+                    // struck. The validshot check above makes sure it scores at most once per
+                    // shot.
+                    var flag = firstball != int.Parse(collision.gameObject.name.Substring(5));
+                    if (flag)
+                    {
+                        UINavigation.validshot = true;
+                        if (UINavigation.currentplayer == 1)
+                        {
+                            UINavigation.score1++;
+                            UINavigation.sequence++;
+                            // The sequence is the current run of scoring shots. rounds1 and
+                            // rounds2 keep each player's best run.
+                            if (UINavigation.sequence > UINavigation.rounds1)
+                                UINavigation.rounds1 = UINavigation.sequence;
+                        }
+                        else
+                        {
+                            UINavigation.score2++;
+                            UINavigation.sequence++;
+                            if (UINavigation.sequence > UINavigation.rounds2)
+                                UINavigation.rounds2 = UINavigation.sequence;
+                        }
+
+                        // The integer overload of Random.Range excludes its upper bound, so this
+                        // picks an index from 1 to 15.
+                        SpeakString(phrases[Mathf.RoundToInt(Random.Range(1, 16))]);
+                        if (UISettings.selectionMode == 2 && GUIQuabetix.loggedin)
+                        {
+                            Billiards3BallsPoseSync.SendRemotePhrase();
+                            Billiards3BallsPoseSync.SendRemoteScore(UINavigation.turns1,
+                                UINavigation.turns2, UINavigation.score1, UINavigation.score2,
+                                UINavigation.rounds1, UINavigation.rounds2);
+                        }
+                    }
+                }
+            }
+        
+        }
+        // Touching a cushion ends a ball drag and turns the collider solid again.
+        if (collision.gameObject.name.IndexOf("Banda") > -1)
+        {
+            ballGrabbed = false;
+            transform.GetComponent<Collider>().isTrigger = false;
+        }
+    }
+
+    public virtual void OnMouseDown()
+    {
+        if (OnlineBlocksCueInput())
+            return;
+
+        if (!PlayIntroSound.isMobile && !spinScript.bigSpinBall.activeSelf &&
+            Input.GetMouseButtonDown(0) && Ball_Spin_3Balls.allstopped)
+            prepareShoot();
+    }
+
+    public virtual void OnMouseOver()
+    {
+        if (!PlayIntroSound.isMobile && Input.GetMouseButtonDown(1) && Ball_Spin_3Balls.allstopped &&
+            UISettings.selectionMode == 0)
+        {
+            ballGrabbed = true;
+            CameraControl.cameraRotable = false;
+            CameraControl.cameraZoom = false;
+            // While a ball is being dragged its collider is a trigger, so it passes through other
+            // balls instead of pushing them.
+            transform.GetComponent<Collider>().isTrigger = true;
+        }
+    }
+
+    public virtual void prepareShoot()
+    {
+        CameraControl.cameraRotable = false;
+        CameraControl.cameraZoom = false;
+        // Aiming starts only when every ball has stopped, the spin picker is closed, no message is
+        // showing, and the ball belongs to the player whose turn it is.
+        if (Ball_Spin_3Balls.allstopped && !spinScript.bigSpinBall.activeSelf && !UINavigation.messagenabler)
+            if (mynumber == UINavigation.currentplayer - 1)
+                if (UISettings.selectionMode <= 1 ||
+                    UISettings.selectionMode == 2 && UISettings.myturn == UINavigation.currentplayer &&
+                    mynumber == UINavigation.currentplayer - 1)
+                {
+                    if (UISettings.selectionMode == 1 && UISettings.computer &&
+                        UINavigation.currentplayer == 2)
+                    {
+                        CameraControl.cameraRotable = true;
+                        CameraControl.cameraZoom = true;
+                        return;
+                    }
+
+                    Stick_Control.showme = true;
+                    cuestick.transform.position = transform.position;
+                    ballx = Screen.width * ballposition[mynumber].x;
+                    bally = Screen.height * ballposition[mynumber].y;
+                    shootingline.gameObject.GetComponent<Renderer>().enabled = true;
+                    shootinglineEnd.gameObject.GetComponent<Renderer>().enabled = true;
+                    UINavigation.allowswap = true;
+                    shootpointer = transform.position;
+                }
+    }
+
+    public virtual void rerack()
+    {
+        // Adds up to ±0.03 of jitter on x and z, plus a random rotation, so restarts are not
+        // exactly identical.
+        var vector = new Vector3(Random.Range(-0.03f, 0.03f), 0f, Random.Range(-0.03f, 0.03f));
+        transform.position = initpos + vector;
+        transform.rotation = Random.rotation;
+        transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(0f, 0f, 0f);
+        transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(0f, 0f, 0f);
+    }
+
+    public virtual void Start()
+    {
+        spinScript = (Ball_Spin_3Balls)spinball.GetComponent("Ball_Spin_3Balls");
+        GetComponent<Rigidbody>();
+        CameraControl.whitegrabbed = false;
+        if (!UISettings.reflective)
+            GetComponent<Renderer>().materials = nonreflective;
+
+        // These shared static arrays are created again by each ball's Start. Values written before
+        // the last ball starts are lost.
+        ballmotion = new float[3];
+        ballposition = new Vector3[3];
+        computershot = false;
+        currentcueangle = 180f;
+        var num = Screen.width / 2;
+        currentxpos = num;
+        // 5 matches none of the balls 0 to 2.
+        firstball = 5;
+        UINavigation.sequence = 0;
+        paused = false;
+        phrases = new[]
+        {
+            "Splendid shot!",
+            "Wonderful shot!",
+            "Outstanding shot!",
+            "Very Good shot!",
+            "Excellent shot!",
+            "Beautiful shot!",
+            "Marvelous shot!",
+            "Big shot!",
+            "Huge shot!",
+            "Sweet shot!",
+            "Lovely shot!",
+            "Super shot!",
+            "Cool shot!",
+            "Awesome shot!",
+            "Great shot!",
+            "Fantastic shot!"
+        };
+        prevmotion = true;
+        pushstick = false;
+        stickvel = 0f;
+        var gameObject = GameObject.Find("Trajectories");
+        traj = (TrajectoriesControl)gameObject.GetComponent("TrajectoriesControl");
+        worldposition = new Vector3[3];
+        var shootline = UISettings.shootline;
+        shootingline.transform.localScale = new Vector3(shootline,
+            shootingline.transform.localScale.y, shootingline.transform.localScale.z);
+        var shootline2 = UISettings.shootline;
+        shootingline.transform.localScale = new Vector3(shootingline.transform.localScale.x,
+            shootline2, shootingline.transform.localScale.z);
+        var shootline3 = UISettings.shootline;
+        shootingline.transform.localScale = new Vector3(shootingline.transform.localScale.x,
+            shootingline.transform.localScale.y, shootline3);
+        var shootline4 = UISettings.shootline;
+        shootinglineEnd.transform.localScale = new Vector3(shootline4,
+            shootinglineEnd.transform.localScale.y, shootinglineEnd.transform.localScale.z);
+        var shootline5 = UISettings.shootline;
+        shootinglineEnd.transform.localScale = new Vector3(shootinglineEnd.transform.localScale.x,
+            shootline5, shootinglineEnd.transform.localScale.z);
+        var shootline6 = UISettings.shootline;
+        shootinglineEnd.transform.localScale = new Vector3(
+            shootinglineEnd.transform.localScale.x, shootinglineEnd.transform.localScale.y, shootline6);
+        // "RESTART" re-racks from the scene positions. Any other state restores the saved
+        // positions and rotations with motion cleared.
+        if (UINavigation.gamestate == "RESTART")
+        {
+            ballGrabbed = false;
+            initpos = transform.position;
+            UINavigation.initposition[mynumber] = transform.position;
+            rerack();
+            // Only ball 0 announces the turn, so the line is spoken once, not once per ball.
+            if (mynumber == 0 && UISettings.selectionMode > 0 &&
+                !BilliardsOnlineMode.IsOnlineClientAwaitingSeat)
+                if (UINavigation.currentplayer == 1)
+                    SpeakString("Your turn Player 1");
+                else
+                    SpeakString("Your turn Player 2");
+        }
+        else
+        {
+            transform.position = UINavigation.savedposition[mynumber];
+            transform.rotation = UINavigation.savedrotation[mynumber];
+            transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(0f, 0f, 0f);
+            transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(0f, 0f, 0f);
+            if (mynumber == 0)
+                initpos = transform.position;
+        }
+    }
+
+    public virtual void Update()
+    {
+        if (DedicatedServerBlocksLocalInput())
+            return;
+
+        // Raises Unity's low default angular-velocity cap so applied spin is not clipped.
+        GetComponent<Rigidbody>().maxAngularVelocity = 1000f;
+        if (transform.position.y > 4.460135f)
+        {
+            const float num = 4.46013f;
+            transform.position = new Vector3(transform.position.x, num,
+                transform.position.z);
+        }
+
+        if (pushstick && Ball_Spin_3Balls.allstopped && !spinScript.bigSpinBall.activeSelf)
+        {
+            // The stick speeds up by 0.2 each frame. From the full 4.2 pull-back, moves of 0.2,
+            // 0.4, 0.6, 0.8, 1.0 and 1.2 reach exactly 0. The next frame passes below 0 and fires
+            // the shot.
+            stickvel += 0.2f;
+            stick.transform.localPosition = new Vector3(
+                stick.transform.localPosition.x - stickvel,
+                stick.transform.localPosition.y, stick.transform.localPosition.z);
+            if (stick.transform.localPosition.x < 0f)
+            {
+                var num2 = 0;
+                stick.transform.localPosition = new Vector3(
+                    num2, stick.transform.localPosition.y, stick.transform.localPosition.z);
+                pushstick = false;
+                stickvel = 0f;
+                var vector = new Vector2(deltax, deltay);
+                // The spin strength scales with shot power: 210 gives 2.1.
+                angvelmult = vector.magnitude / 100f;
+                if (!Ball_Spin_3Balls.Masse)
+                {
+                    tempanglez = spinball.transform.localEulerAngles.y;
+                    // Euler angles run from 0 to 360. Values above 180 are mapped into -180 to 180
+                    // so left and right spin keep their signs.
+                    if (tempanglez > 180f)
+                        tempanglez -= 360f;
+
+                    var num3 = tempanglez * angvelmult;
+                    transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
+                        transform.GetComponent<Rigidbody>().angularVelocity.x, num3,
+                        transform.GetComponent<Rigidbody>().angularVelocity.z);
+                    if (tempanglez != 0f)
+                        Cushion_hit.spinspeed = 0.6f;
+                    else
+                        Cushion_hit.spinspeed = 0f;
+
+                    tempanglexy = spinball.transform.localEulerAngles.x;
+                    if (tempanglexy > 180f)
+                        tempanglexy -= 360f;
+
+                    // The top or back spin tilt is rotated into the shot direction, so it spins
+                    // about the axis perpendicular to the shot.
+                    tempanglex = -tempanglexy *
+                                 Mathf.Cos(Mathf.Atan2(deltax, deltay));
+                    tempangley = tempanglexy * Mathf.Sin(Mathf.Atan2(deltax, deltay));
+                    var num4 = tempanglex * angvelmult;
+                    transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
+                        num4, transform.GetComponent<Rigidbody>().angularVelocity.y,
+                        transform.GetComponent<Rigidbody>().angularVelocity.z);
+                    var num5 = tempangley * angvelmult;
+                    transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
+                        transform.GetComponent<Rigidbody>().angularVelocity.x,
+                        transform.GetComponent<Rigidbody>().angularVelocity.y, num5);
+                    vector = new Vector2(tempanglexy, tempanglez);
+                    // More spin offset means less speed. With no spin, 100 / 270 is about 0.37,
+                    // and a 210 drag gives a speed of about 77.8.
+                    velmult = (100f - vector.magnitude) / 270f;
+                }
+                else
+                {
+                    tempanglez = spinball.transform.localEulerAngles.y;
+                    if (tempanglez > 180f)
+                        tempanglez -= 360f;
+
+                    tempanglexy = spinball.transform.localEulerAngles.x;
+                    if (tempanglexy > 180f)
+                        tempanglexy -= 360f;
+
+                    // In massé mode both spin axes are turned into horizontal spin, and speed is
+                    // cut to (100 - offset) / 1000. With no offset that is 0.1.
+                    tempanglex = -tempanglexy * Mathf.Cos(
+                        Mathf.Atan2(deltax, deltay)) - tempanglez * Mathf.Cos(
+                        Mathf.Atan2(deltay, deltax));
+                    tempangley = tempanglexy * Mathf.Sin(Mathf.Atan2(deltax, deltay)) -
+                                 tempanglez * Mathf.Sin(Mathf.Atan2(deltay, deltax));
+                    var num6 = tempanglex * angvelmult;
+                    transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
+                        num6, transform.GetComponent<Rigidbody>().angularVelocity.y,
+                        transform.GetComponent<Rigidbody>().angularVelocity.z);
+                    var num7 = tempangley * angvelmult;
+                    transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
+                        transform.GetComponent<Rigidbody>().angularVelocity.x,
+                        transform.GetComponent<Rigidbody>().angularVelocity.y, num7);
+                    vector = new Vector2(tempanglexy, tempanglez);
+                    velmult = (100f - vector.magnitude) / 1000f;
+                }
+
+                // The ball travels opposite the drag, so the drag deltas are negated.
+                var num8 = -1f * deltax * velmult;
+                transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(num8,
+                    transform.GetComponent<Rigidbody>().linearVelocity.y,
+                    transform.GetComponent<Rigidbody>().linearVelocity.z);
+                var num9 = -1f * deltay * velmult;
+                transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(
+                    transform.GetComponent<Rigidbody>().linearVelocity.x,
+                    transform.GetComponent<Rigidbody>().linearVelocity.y, num9);
+                // All per-shot scoring state is reset at the strike. The collision handler then
+                // counts hits for this shot only.
+                Stick_Control.hideme = true;
+                UINavigation.validshot = false;
+                validshot = false;
+                UINavigation.tempscore = 0;
+                UINavigation.hits = 0;
+                UINavigation.shotstarted = true;
+                if (mynumber == 0)
+                    UINavigation.gamestate = "STARTED";
+
+                // The spin selector and massé flag are reset, so the next shot starts without
+                // spin.
+                spinball.transform.localEulerAngles = new Vector3(0f, 0f, 0f);
+                Ball_Spin_3Balls.Masse = false;
+                paused = false;
+                lastposition = transform.position;
+                lastrotation = transform.rotation;
+                UINavigation.shotcount++;
+                UINavigation.maxshots = UINavigation.shotcount;
+            }
+        }
+
+        if (!PlayIntroSound.isMobile)
+            if (Input.GetMouseButton(1))
+                if (ballGrabbed)
+                {
+                    var vector2 = Camera.main.WorldToViewportPoint(transform.position);
+                    p = Camera.main.ScreenToWorldPoint(new Vector3(Input.mousePosition.x,
+                        Input.mousePosition.y, vector2.z));
+                    Collider[] array;
+                    var flag2 = false;
+                    var x = p.x;
+                    transform.position = new Vector3(x, transform.position.y,
+                        transform.position.z);
+                    const float y = 4.46013f;
+                    transform.position = new Vector3(transform.position.x, y,
+                        transform.position.z);
+                    var z = p.z;
+                    transform.position = new Vector3(transform.position.x,
+                        transform.position.y, z);
+                    if (transform.position.z > 6f)
+                    {
+                        const float z2 = 6f;
+                        transform.position = new Vector3(transform.position.x,
+                            transform.position.y, z2);
+                    }
+
+                    if (transform.position.z < -5.98f)
+                    {
+                        const float z3 = -5.98f;
+                        transform.position = new Vector3(transform.position.x,
+                            transform.position.y, z3);
+                    }
+
+                    if (transform.position.x > 12.5f)
+                    {
+                        const float x2 = 12.5f;
+                        transform.position = new Vector3(x2, transform.position.y,
+                            transform.position.z);
+                    }
+
+                    if (transform.position.x < -12.5f)
+                    {
+                        const float x3 = -12.5f;
+                        transform.position = new Vector3(x3, transform.position.y,
+                            transform.position.z);
+                    }
+
+                    array = Physics.OverlapSphere(transform.position, 0.5f);
+                    // Runs while the dragged ball overlaps something beyond the expected
+                    // colliders. It steps the ball 0.01 toward the centre, first on x and then on
+                    // z. Inside the central 1 by 1 square it jumps 2 units to -x and stops
+                    // looping.
+                    while (!flag2 && (
+                               array.Length > 2 || array.Length == 2 && array[0].name.IndexOf(
+                                   "Ball " + mynumber) == -1 && array[1].name != transform.name))
+                    {
+                        if (transform.position.x > 0.5f)
+                            transform.position = new Vector3(transform.position.x - 0.01f,
+                                transform.position.y, transform.position.z);
+
+                        if (transform.position.x < -0.5f)
+                            transform.position = new Vector3(transform.position.x + 0.01f,
+                                transform.position.y, transform.position.z);
+
+                        if (transform.position.x <= 0.5f && transform.position.x >= -0.5f)
+                        {
+                            if (transform.position.z > 0.5f)
+                                transform.position = new Vector3(transform.position.x,
+                                    transform.position.y, transform.position.z - 0.01f);
+
+                            if (transform.position.z < -0.5f)
+                                transform.position = new Vector3(transform.position.x,
+                                    transform.position.y, transform.position.z + 0.01f);
+
+                            if (transform.position.z <= 0.5f && transform.position.z >= -0.5f)
+                            {
+                                transform.position = new Vector3(transform.position.x - 2f,
+                                    transform.position.y, transform.position.z);
+                                flag2 = true;
+                            }
+                        }
+
+                        array = Physics.OverlapSphere(transform.position, 0.5f);
+                    }
+                }
+
+        if (!Input.GetMouseButton(1) && ballGrabbed)
+        {
+            ballGrabbed = false;
+            transform.GetComponent<Collider>().isTrigger = false;
+        }
+
+        // While aiming, the ball's pose is saved so the "b" key can restore it.
+        if (shootingline.gameObject.GetComponent<Renderer>().enabled)
+        {
+            lastposition = transform.position;
+            lastrotation = transform.rotation;
+        }
+
+        if (Input.GetKeyDown("k"))
+            rerack();
+
+        if (Input.GetKeyDown("l") && mynumber == 0 && !UINavigation.showchat ||
+            Input.touchCount == 2 && Input.GetTouch(1).tapCount == 2 && mynumber == 0 &&
+            stick.GetComponent<Renderer>().enabled)
+        {
+            // The guide-line width cycles from 0.1 to 0.5 to 1 and back to 0.1.
+            // UISettings.shootline is written only at the end, so exactly one branch matches. Any
+            // other value leaves templine at its previous value.
+            if (UISettings.shootline == 0.1f)
+            {
+                shootingline.transform.localScale = new Vector3(0.5f,
+                    shootingline.transform.localScale.y, shootingline.transform.localScale.z);
+                shootingline.transform.localScale = new Vector3(shootingline.transform.localScale.x,
+                    0.5f, shootingline.transform.localScale.z);
+                shootingline.transform.localScale = new Vector3(shootingline.transform.localScale.x,
+                    shootingline.transform.localScale.y, 0.5f);
+                shootinglineEnd.transform.localScale = new Vector3(0.5f,
+                    shootinglineEnd.transform.localScale.y,
+                    shootinglineEnd.transform.localScale.z);
+                shootinglineEnd.transform.localScale = new Vector3(
+                    shootinglineEnd.transform.localScale.x, 0.5f,
+                    shootinglineEnd.transform.localScale.z);
+                shootinglineEnd.transform.localScale = new Vector3(
+                    shootinglineEnd.transform.localScale.x, shootinglineEnd.transform.localScale.y,
+                    0.5f);
+                templine = 0.5f;
+            }
+
+            if (UISettings.shootline == 0.5f)
+            {
+                shootingline.transform.localScale = new Vector3(1f,
+                    shootingline.transform.localScale.y, shootingline.transform.localScale.z);
+                shootingline.transform.localScale = new Vector3(shootingline.transform.localScale.x,
+                    1f, shootingline.transform.localScale.z);
+                shootingline.transform.localScale = new Vector3(shootingline.transform.localScale.x,
+                    shootingline.transform.localScale.y, 1f);
+                shootinglineEnd.transform.localScale = new Vector3(1f,
+                    shootinglineEnd.transform.localScale.y,
+                    shootinglineEnd.transform.localScale.z);
+                shootinglineEnd.transform.localScale = new Vector3(
+                    shootinglineEnd.transform.localScale.x, 1f,
+                    shootinglineEnd.transform.localScale.z);
+                shootinglineEnd.transform.localScale = new Vector3(
+                    shootinglineEnd.transform.localScale.x, shootinglineEnd.transform.localScale.y,
+                    1f);
+                templine = 1f;
+            }
+
+            if (UISettings.shootline == 1f)
+            {
+                shootingline.transform.localScale = new Vector3(0.1f,
+                    shootingline.transform.localScale.y, shootingline.transform.localScale.z);
+                shootingline.transform.localScale = new Vector3(shootingline.transform.localScale.x,
+                    0.1f, shootingline.transform.localScale.z);
+                shootingline.transform.localScale = new Vector3(shootingline.transform.localScale.x,
+                    shootingline.transform.localScale.y, 0.1f);
+                shootinglineEnd.transform.localScale = new Vector3(0.1f,
+                    shootinglineEnd.transform.localScale.y,
+                    shootinglineEnd.transform.localScale.z);
+                shootinglineEnd.transform.localScale = new Vector3(
+                    shootinglineEnd.transform.localScale.x, 0.1f,
+                    shootinglineEnd.transform.localScale.z);
+                shootinglineEnd.transform.localScale = new Vector3(
+                    shootinglineEnd.transform.localScale.x, shootinglineEnd.transform.localScale.y,
+                    0.1f);
+                templine = 0.1f;
+            }
+
+            UISettings.shootline = templine;
+        }
+
+        if (Input.GetKeyDown("space"))
+            if (transform.position.y > 4.3f)
+                if (UISettings.selectionMode == 0)
+                {
+                    transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(0f, 0f, 0f);
+                    transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(0f, 0f, 0f);
+                }
+
+        if (Input.GetKeyDown("escape") && mynumber == 0)
+            if (stick.GetComponent<Renderer>().enabled)
+            {
+                Stick_Control.hidemenow = true;
+                shootingline.gameObject.GetComponent<Renderer>().enabled = false;
+                shootinglineEnd.gameObject.GetComponent<Renderer>().enabled = false;
+                if (UINavigation.directcamera)
+                    UINavigation.swapcam = true;
+                UINavigation.allowswap = false;
+            }
+
+        // Undo is offered only in mode 0, after more than one shot.
+        if (Input.GetKeyDown("b"))
+            if (UISettings.selectionMode == 0)
+                if (UINavigation.shotcount > 1)
+                {
+                    transform.position = lastposition;
+                    transform.rotation = lastrotation;
+                    transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(0f, 0f, 0f);
+                    transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(0f, 0f, 0f);
+                }
+
+        // Only ball 1 starts the computer's shot. computershot stays true until the shot ends, so
+        // the coroutine is not started again every frame.
+        if (UISettings.selectionMode == 1 && UISettings.computer && UINavigation.currentplayer == 2 &&
+            !computershot && mynumber == 1 && !UINavigation.messagenabler)
+            StartCoroutine(ComputerShot());
+
+        worldposition[mynumber] = transform.position;
+        if (PlayIntroSound.isMobile)
+        {
+            if (Input.GetMouseButtonUp(0))
+                if (!spinScript.bigSpinBall.activeSelf && Ball_Spin_3Balls.allstopped)
+                    if (UISettings.selectionMode == 0 || UISettings.selectionMode == 1 &&
+                        !UISettings.computer || UISettings.selectionMode == 1 &&
+                        UISettings.computer && UISettings.myturn == UINavigation.currentplayer ||
+                        UISettings.selectionMode == 2 &&
+                        UISettings.myturn == UINavigation.currentplayer)
+                        if (shootingline.gameObject.GetComponent<Renderer>().enabled)
+                            if (mynumber == UINavigation.currentplayer - 1)
+                            {
+                                if (UISettings.selectionMode == 1 && UISettings.computer &&
+                                    UINavigation.currentplayer == 2)
+                                    return;
+                                BeginCueShotIfPowerfulEnough();
+                                CameraControl.cameraRotable = true;
+                                CameraControl.cameraZoom = true;
+                            }
+
+
+            if (Input.GetMouseButtonDown(0))
+                if (CameraControl.cameraRotable)
+                    if (mynumber == UINavigation.currentplayer - 1)
+                    {
+                        // A touch counts as grabbing the cue ball only within 2.5 world units of
+                        // it, measured on a plane through the ball.
+                        touchdist = touchDistance(Input.GetTouch(0).position, transform.position);
+                        if (Input.touchCount == 1)
+                            if (!spinScript.bigSpinBall.activeSelf)
+                                if (Ball_Spin_3Balls.allstopped)
+                                    if (mynumber == UINavigation.currentplayer - 1)
+                                        if (!UINavigation.finished)
+                                            if (touchdist < 2.5f)
+                                                if (!UINavigation.messagenabler)
+                                                    if (UISettings.selectionMode <= 1 ||
+                                                        UISettings.selectionMode == 2 &&
+                                                        UISettings.myturn ==
+                                                        UINavigation.currentplayer &&
+                                                        mynumber == UINavigation.currentplayer - 1)
+                                                    {
+                                                        CameraControl.cameraRotable = false;
+                                                        CameraControl.cameraZoom = false;
+                                                        Stick_Control.showme = true;
+                                                        cuestick.transform.position =
+                                                            transform.position;
+                                                        shootingline.gameObject
+                                                            .GetComponent<Renderer>().enabled =
+                                                            true;
+                                                        shootinglineEnd.gameObject
+                                                            .GetComponent<Renderer>().enabled =
+                                                            true;
+                                                        UINavigation.allowswap = true;
+                                                        shootpointer = transform.position;
+                                                    }
+                    }
+
+
+            if (Input.touchCount > 0)
+                if (shootingline.gameObject.GetComponent<Renderer>().enabled)
+                    if (mynumber == UINavigation.currentplayer - 1)
+                        if (UISettings.selectionMode == 0 || UISettings.selectionMode == 1 &&
+                            !UISettings.computer || UISettings.selectionMode == 1 &&
+                            UISettings.computer && UISettings.myturn == UINavigation.currentplayer
+                            || UISettings.selectionMode == 2 &&
+                            UISettings.myturn == UINavigation.currentplayer)
+                        {
+                            var vector3 = Camera.main.WorldToViewportPoint(shootpointer);
+                            p = Camera.main.ScreenToWorldPoint(new Vector3(
+                                Input.GetTouch(0).position.x, Input.GetTouch(0).position.y,
+                                vector3.z));
+                            shootpointer = new Vector3(p.x, 4.46013f, p.z);
+                            deltax = (shootpointer.x - transform.position.x) * 20f;
+                            deltay = (shootpointer.z - transform.position.z) * 20f;
+                            CueStickControl();
+                        }
+        }
+    }
+
+    public virtual Vector3 touchPosition(Vector3 touchPos, Vector3 objectPos)
+    {
+        // The plane passes through the ball, with its normal pointing toward the camera's position
+        // from the origin. If the ray misses, zero is returned, and the distance then becomes the
+        // ball's distance from the origin.
+        var ray = Camera.main.ScreenPointToRay(touchPos);
+        var plane = new Plane(
+            Camera.main.gameObject.transform.position /
+            Camera.main.gameObject.transform.position.magnitude, objectPos);
+        var num = 0f;
+        var zero = Vector3.zero;
+        if (plane.Raycast(ray, out num)) zero = ray.GetPoint(num);
+
+        return zero;
+    }
+
+    public virtual float touchDistance(Vector3 touchPos, Vector3 objectPos)
+    {
+        var vector = touchPosition(touchPos, objectPos);
+        return (objectPos - vector).magnitude;
+    }
+
+    public virtual IEnumerator ComputerShot()
+    {
+        Vector3 vector;
+        vector = default;
+        yield return null;
+        computershot = true;
+        // The computer aims around whichever of ball 0 or ball 2 is nearer to its own ball.
+        if (Vector3.Distance(worldposition[1], worldposition[0]) <
+            Vector3.Distance(worldposition[1], worldposition[2]))
+            vector = worldposition[0];
+        else
+            vector = worldposition[2];
+
+        i = 25;
+        var vector2 = Vector3.zero;
+        var vector3 = Vector3.zero;
+        var vector4 = Vector3.zero;
+        // Searches fans of directions, widening the range by 25 each pass up to 210. Setting i to
+        // 2000 on success ends the loop after the += 25.
+        while (i < 210)
+        {
+            deltax = worldposition[mynumber].x - vector.x;
+            deltay = worldposition[mynumber].z - vector.z;
+            vector2 = new Vector3(deltax, 0f, deltay);
+            var normalized =
+                Vector3.Cross(vector2, new Vector3(0f, 1f, 0f)).normalized;
+            // The unit perpendicular added to or subtracted from the aim vector bounds the fan at
+            // an angle of about atan(1 / distance) to each side. Both edges are scaled to length
+            // i.
+            vector3 = (vector2 + normalized).normalized * i;
+            vector4 = (vector2 - normalized).normalized * i;
+            var array = new float[100];
+            var array2 = new float[100];
+            var array3 = new int[100];
+            for (n = 0; n < 100; n++)
+            {
+                deltax = vector2.x;
+                deltay = vector2.z;
+                hitBall0 = false;
+                hitBall2 = false;
+                hitCount = 0;
+                // Each of 100 candidate directions is simulated with force 0.4 × power. That is
+                // less than the 0.5 used for the on-screen hint.
+                DrawTrajectories(GetComponent<Transform>().position,
+                   new Vector3(-deltax, 0f, -deltay).normalized,
+                    new Vector2(deltax, deltay).magnitude * 0.4f);
+                if (hitBall0 && hitBall2)
+                {
+                    array[n] = deltax;
+                    array2[n] = deltay;
+                    array3[n] = hitCount;
+                }
+                else
+                {
+                    // A candidate that misses either object ball gets cost 100, so it can never be
+                    // chosen.
+                    array3[n] = 100;
+                }
+
+                vector2 = Vector3.Slerp(vector3, vector4, n * 0.01f);
+            }
+
+            var num = 100;
+            for (n = 0; n < 100; n++)
+                if (array3[n] < num)
+                    num = array3[n];
+
+            // Counts runs of consecutive candidates that share the lowest hit count, if that count
+            // is under 20. A gap leaves 0, so the count restarts after it.
+            var array4 = new int[100];
+            for (n = 0; n < 100; n++)
+                if (array3[n] == num && array3[n] < 20)
+                {
+                    if (n == 0)
+                        array4[n] = 1;
+                    else
+                        array4[n] = array4[n - 1] + 1;
+                }
+                
+
+            var num2 = 0;
+            for (n = 0; n < 100; n++)
+                if (array4[n] > num2)
+                    num2 = array4[n];
+
+            var num3 = Random.Range(25, 75);
+            if (num2 > 0)
+            {
+                // Takes the middle of the longest run. Integer division halves the length. For
+                // example, a run of 5 ending at n = 40 gives index 38.
+                for (n = 0; n < 100; n++)
+                    if (array4[n] == num2)
+                        num3 =
+                            (int)(n - Mathf.Round(num2 / 2));
+
+                deltax = array[num3];
+                deltay = array2[num3];
+                i = 2000;
+            }
+
+            i += 25;
+        }
+
+        
+        var tempdeltax = deltax;
+        var tempdeltay = deltay;
+        Stick_Control.showme = true;
+        cuestick.transform.position = transform.position;
+        ballx = Screen.width * ballposition[mynumber].x;
+        bally = Screen.height * ballposition[mynumber].y;
+        shootingline.gameObject.GetComponent<Renderer>().enabled = true;
+        shootinglineEnd.gameObject.GetComponent<Renderer>().enabled = true;
+        UINavigation.allowswap = true;
+        shootpointer = transform.position;
+        // Animates the aim over 50 frames, from 1% of the chosen vector up to 98%. The shot then
+        // fires through the same power check as a human shot.
+        deltax = tempdeltax * 0.01f;
+        deltay = tempdeltay * 0.01f;
+        vector4 = new Vector3(deltax, 0f, deltay);
+        vector2 = vector4;
+        vector3 = new Vector3(tempdeltax, 0f, tempdeltay);
+        for (n = 0; n < 50; n++)
+        {
+            deltax = vector2.x;
+            deltay = vector2.z;
+            CueStickControl();
+            vector2 = Vector3.Slerp(vector4, vector3, n * 0.02f);
+            yield return null;
+        }
+
+        yield return new WaitForSeconds(0.2f);
+        spinball.transform.localEulerAngles = new Vector3(0f, 0f, 0f);
+        Ball_Spin_3Balls.Masse = false;
+        if (UINavigation.directcamera)
+            UINavigation.swapcam = true;
+        UINavigation.allowswap = false;
+        BeginCueShotIfPowerfulEnough();
+    }
+
+    /// <summary>
+    /// Simulates the shot for the computer's search. It recurses through cushion bounces and ball
+    /// deflections until the remaining force is spent. It counts contacts in hitCount and sets
+    /// hitBall0 and hitBall2. Ball 1 is skipped because it is the shooter.
+    /// </summary>
+    public virtual void DrawTrajectories(Vector3 ball1pos, Vector3 dir1, float force1)
+    {
+        var raycastHit = default(RaycastHit);
+        var raycastHit2 = default(RaycastHit);
+        var raycastHit3 = default(RaycastHit);
+        // Two side rays offset by ±0.5 cover the ball's width, alongside the centre ray. The
+        // centre ray reaches 0.5 further.
+        var vector = Vector3.Cross(dir1, new Vector3(0f, 1f, 0f)).normalized * 0.5f;
+        var flag = false;
+        var flag2 = false;
+        var flag3 = false;
+        if (force1 > 0f)
+        {
+            flag = Physics.Raycast(ball1pos, dir1, out raycastHit, force1 + 0.5f);
+            flag2 = Physics.Raycast(ball1pos + vector, dir1, out raycastHit2, force1);
+            flag3 = Physics.Raycast(ball1pos - vector, dir1, out raycastHit3, force1);
+        }
+
+        var a = default(Vector3);
+        string text;
+        if ((flag || flag2) | flag3)
+        {
+            text = "";
+            if (flag && !flag2 && !flag3)
+            {
+                a = raycastHit.transform.position;
+                text = raycastHit.transform.name;
+            }
+
+            // When both side rays hit, the nearer one decides. A lone side ray takes precedence
+            // over the centre ray.
+            if (flag2 && !flag3)
+            {
+                a = raycastHit2.transform.position;
+                text = raycastHit2.transform.name;
+            }
+
+            if (!flag2 && flag3)
+            {
+                a = raycastHit3.transform.position;
+                text = raycastHit3.transform.name;
+            }
+
+            if (flag2 && flag3)
+            {
+                if (raycastHit2.distance < raycastHit3.distance)
+                {
+                    a = raycastHit2.transform.position;
+                    text = raycastHit2.transform.name;
+                }
+                else
+                {
+                    a = raycastHit3.transform.position;
+                    text = raycastHit3.transform.name;
+                }
+            }
+
+            if (text.Contains("Ball") && text != "Ball 1")
+            {
+                hitCount++;
+                if (text == "Ball 0")
+                {
+                    hitBall0 = true;
+                }
+                if (text == "Ball 2")
+                {
+                    hitBall2 = true;
+                }
+                var num = a.x - ball1pos.x;
+                var num2 = a.z - ball1pos.z;
+                // Avoids dividing by zero in the slope when the direction is exactly along z.
+                if (dir1.x == 0f) dir1.x = 0.00000000001f;
+
+                var num3 = dir1.z / dir1.x;
+                // Solves where the moving centre comes within 1 (two radii of 0.5) of the struck
+                // ball, along the line of the given slope. Both roots are computed. The
+                // discriminant check below keeps only real contacts.
+                var num4 = (2f * num + 2f * num2 * num3 +
+                            Mathf.Sqrt((2f * num + 2f * num2 * num3) * (2f * num + 2f * num2 * num3) -
+                                       4f * (1f + num3 * num3) * (num * num + num2 * num2 - 1f))) /
+                           (2f + 2f * num3 * num3);
+                var num5 = (2f * num + 2f * num2 * num3 -
+                            Mathf.Sqrt((2f * num + 2f * num2 * num3) * (2f * num + 2f * num2 * num3) -
+                                       4f * (1f + num3 * num3) * (num * num + num2 * num2 - 1f))) /
+                           (2f + 2f * num3 * num3);
+                if ((2f * num + 2f * num2 * num3) * (2f * num + 2f * num2 * num3) >
+                    4f * (1f + num3 * num3) * (num * num + num2 * num2 - 1f))
+                {
+                    var num6 = num3 * num4;
+                    var num7 = num3 * num5;
+                    var vector2 = new Vector3(num4, 0f, num6).magnitude <
+                                  new Vector3(num5 + 0.1f, 0f, num7 + 0.1f).magnitude
+                        ? new Vector3(num4, 0f, num6)
+                        : new Vector3(num5 + 0.1f, 0f, num7 + 0.1f);
+                    var vector3 = ball1pos + vector2;
+                    var vector4 = a - vector3;
+                    var num8 = Mathf.Atan2(dir1.x, dir1.z);
+                    var num9 = Mathf.Atan2(vector4.x, vector4.z);
+                    var num10 = num8 - num9;
+                    var num11 = force1 - vector2.magnitude;
+                    // The struck ball's deflection continues at right angles to the line of
+                    // centres. Its force is the remaining force × |sin| of the cut angle.
+                    DrawTrajectories(vector3,
+                        (Vector3.Cross(vector4, new Vector3(0f, 1f, 0f)).normalized *
+                         -Mathf.Sin(num10)).normalized, Mathf.Abs(num11 * Mathf.Sin(num10)));
+                    return;
+                }
+                
+            }
+            else
+            {
+                // The x cushions sit at ±12.5, matching the placement clamp. The bounce flips the
+                // x direction and keeps z.
+                if (text == "Banda2" || text == "Banda4")
+                {
+                    hitCount = hitCount + 1;
+                    if (text == "Banda2")
+                        a.x = -12.5f;
+                    else
+                        a.x = 12.5f;
+                    a.y = ball1pos.y;
+                    if (dir1.x == 0) dir1.x = 0.00000000001f;
+                    var num12 = dir1.z / dir1.x;
+                    a.z = ball1pos.z + (a.x - ball1pos.x) * num12;
+                    var dir2 = new Vector3(-dir1.x, 0f, dir1.z);
+                    var num13 = force1 - Vector3.Distance(a, ball1pos);
+                    DrawTrajectories(a, dir2, num13);
+                }
+
+                // The z cushions sit at ±6. The bounce flips the z direction and keeps x.
+                if (text == "Banda1" || text == "Banda3")
+                {
+                    hitCount = hitCount + 1;
+                    if (text == "Banda1")
+                        a.z = -6f;
+                    else
+                        a.z = 6f;
+                    a.y = ball1pos.y;
+                    if (dir1.z == 0) dir1.z = 0.00000000001f;
+                    var num14 = dir1.x / dir1.z;
+                    a.x = ball1pos.x + (a.z - ball1pos.z) * num14;
+                    var dir3 = new Vector3(dir1.x, 0f, -dir1.z);
+                    var num15 = force1 - Vector3.Distance(a, ball1pos);
+                    DrawTrajectories(a, dir3, num15);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Draws the aiming hint. Red segments show the cue ball's path, white shows the split after a
+    /// ball contact, and green shows a free run. Cushion hits recurse with the remaining force.
+    /// </summary>
+    public virtual void GameTrajectories(Vector3 ball1pos, Vector3 dir1, float force1)
+    {
+        Vector3 vector;
+        Vector3 vector2;
+        vector = default;
+        vector2 = default;
+        if (force1 > 0f && Ball_Spin_3Balls.allstopped)
+        {
+            RaycastHit[] array = null;
+            // A sphere of the ball's radius 0.5 is swept, so contacts are found at the ball's
+            // edge. The cue ball and the table slab are ignored.
+            array = Physics.SphereCastAll(ball1pos, 0.5f, dir1, force1 + 0.5f);
+            if (array.Length != 0)
+            {
+                var text = "";
+                var num = 1000f;
+                for (n = 0; n < array.Length; n++)
+                    if (array[n].distance < num && array[n].transform.name != "Ball 0" &&
+                        array[n].transform.name != "Losa")
+                    {
+                        vector = array[n].transform.position;
+                        text = array[n].transform.name;
+                        // Mirrors the centre through the contact point: 2 × point − centre. For
+                        // example, a centre at x 2 with contact at 1.5 gives 1, which is where the
+                        // cue ball's centre sits at impact.
+                        vector2 = vector - 2f * (vector - array[n].point);
+                        num = array[n].distance;
+                    }
+
+                float num2;
+                // 1000 means nothing usable was hit, so a straight green ray is drawn.
+                if (num == 1000f) traj.DrawTsRay(ball1pos, dir1 * force1, Color.green);
+
+                if (text.Contains("Ball") && text != "Ball 0")
+                {
+                    hitCount++;
+                    var vector3 = vector - vector2;
+                    var num3 = Mathf.Atan2(dir1.x, dir1.z);
+                    var num4 = Mathf.Atan2(vector3.x, vector3.z);
+                    var num5 = num3 - num4;
+                    var num6 = force1 - (vector2 - ball1pos).magnitude;
+                    // The object ball moves along the line of centres with cos of the cut angle,
+                    // and the cue ball moves tangentially with sin.
+                    traj.DrawTsRay(vector, vector3 * num6 * Mathf.Cos(num5), Color.white);
+                    var normalized =
+                        Vector3.Cross(vector3, new Vector3(0f, 1f, 0f)).normalized;
+                    traj.DrawTsRay(vector2, normalized * num6 * -Mathf.Sin(num5), Color.white);
+                    traj.DrawTsRay(ball1pos, vector2 - ball1pos, Color.red);
+                }
+                else
+                {
+                    if (text == "Banda2" || text == "Banda4")
+                    {
+                        hitCount++;
+                        // The hint uses 12.49 and 5.99, just inside the cushions at 12.5 and 6.
+                        if (text == "Banda2")
+                            vector.x = -12.49f;
+                        else
+                            vector.x = 12.49f;
+
+                        vector.y = ball1pos.y;
+                        if (dir1.x == 0f) dir1.x = 0.00000000001f;
+
+                        num2 = dir1.z / dir1.x;
+                        vector.z = ball1pos.z + (vector.x - ball1pos.x) * num2;
+                        var dir2 = new Vector3(-dir1.x, 0f, dir1.z);
+                        var num7 = force1 - Vector3.Distance(vector, ball1pos);
+                        traj.DrawTsRay(ball1pos, vector - ball1pos, Color.red);
+                        GameTrajectories(vector, dir2, num7);
+                    }
+
+                    if (text == "Banda1" || text == "Banda3")
+                    {
+                        hitCount = hitCount + 1;
+                        if (text == "Banda1")
+                            vector.z = -5.99f;
+                        else
+                            vector.z = 5.99f;
+
+                        vector.y = ball1pos.y;
+                        if (dir1.z == 0f) dir1.z = 0.00000000001f;
+
+                        num2 = dir1.x / dir1.z;
+                        vector.x = ball1pos.x + (vector.z - ball1pos.z) * num2;
+                        var dir3 = new Vector3(dir1.x, 0f, -dir1.z);
+                        var num8 = force1 - Vector3.Distance(vector, ball1pos);
+                        traj.DrawTsRay(ball1pos, vector - ball1pos, Color.red);
+                        GameTrajectories(vector, dir3, num8);
+                    }
+                }
+            }
+            else
+            {
+                traj.DrawTsRay(ball1pos, dir1 * force1, Color.green);
+            }
+        }
+    }
+}
