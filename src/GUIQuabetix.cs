@@ -123,7 +123,7 @@ public class GUIQuabetix : MonoBehaviour
         var host = "203.0.113.10"; // fallback when the file cannot be read
         ushort port = 7777;
 
-        using (var req = UnityWebRequest.Get("https://www.billiards-host.example/Billiards/mirrorserver.txt"))
+        using (var req = UnityWebRequest.Get(servername + "../Billiards/mirrorserver.txt"))
         {
             req.timeout = 5;
             yield return req.SendWebRequest();
@@ -156,7 +156,7 @@ public class GUIQuabetix : MonoBehaviour
         if (!string.IsNullOrEmpty(myPubIP))
             yield break;
 
-        WWW myPubIPWWW = new WWW("https://www.billiards-host.example/BilliardsRoom/MyIP.php");
+        WWW myPubIPWWW = new WWW(servername + "MyIP.php");
         yield return myPubIPWWW;
         if (!string.IsNullOrEmpty(myPubIPWWW.error)) {
             errorstring = LanguageManager.GetText("Error") + ": " + myPubIPWWW.error + " " + LanguageManager.GetText("GUIQuabetixCheckNetwork");
@@ -607,7 +607,7 @@ public class GUIQuabetix : MonoBehaviour
                     StartCoroutine(Gotoplay(1));
                 }
 
-                if (invited == name && (msgProtocol == protocol) && message2.Length > 1 && (message2[1] == Games[UISettings.selectionGame]) && (message.IndexOf("invitation to " + username) > -1)) {
+                if (invited == name && (msgProtocol == protocol) && message2.Length > 1 && (message2[1] == UISettings.selectionGame.ToString()) && (message.IndexOf("invitation to " + username) > -1)) {
                     errorstring = LanguageManager.GetText("SimultaneousInvitations");
                     invitedby = "";
                     StartCoroutine(FadeMessage());
@@ -658,7 +658,7 @@ public class GUIQuabetix : MonoBehaviour
                 }
 
                 // wrong game !
-                if (invited == name && (msgProtocol == protocol) && message2.Length > 1 && (message2[1] != Games[UISettings.selectionGame]) && (message.IndexOf("invitation to " + username) > -1)) {
+                if (invited == name && (msgProtocol == protocol) && message2.Length > 1 && (message2[1] != UISettings.selectionGame.ToString()) && (message.IndexOf("invitation to " + username) > -1)) {
                     errorstring = invited + " sent you an invitation to play a different game. Please try again.";
                     StartCoroutine(SendMsg(protocol + " Invitation denied from " + username + " to " + name));
                     invited = "";

@@ -21,29 +21,19 @@ namespace Billiards.Networking
         [ClientRpc(includeOwner = false)]
         void RpcHideYou()
         {
-            StartCoroutine(HideYouCoroutine());
+            UserCode_RpcHideYou();
         }
 
         [ClientRpc(includeOwner = false)]
         void RpcHideYouNow()
         {
-            _bound = false;
-            if (_cue != null)
-                _cue.gameObject.SetActive(false);
-            if (_balls != null)
-            {
-                for (int i = 0; i < _balls.Length; i++)
-                {
-                    if (_balls[i] != null)
-                        _balls[i].transform.gameObject.SetActive(false);
-                }
-            }
+            UserCode_RpcHideYouNow();
         }
 
         [ClientRpc(includeOwner = false)]
         void RpcShowYou()
         {
-            StartCoroutine(ShowYouCoroutine());
+            UserCode_RpcShowYou();
         }
 
         public static void SendRemotePocketed(int pocketedballnumber)
@@ -61,7 +51,7 @@ namespace Billiards.Networking
         [Command(requiresAuthority = false)]
         void CmdRemotePocketed(int n, NetworkConnectionToClient sender = null)
         {
-            RpcRemotePocketed(n);
+            UserCode_CmdRemotePocketed__Int32__NetworkConnectionToClient(n, sender);
         }
 
         [TargetRpc]
@@ -73,7 +63,7 @@ namespace Billiards.Networking
         [ClientRpc(includeOwner = false)]
         void RpcRemotePocketed(int n)
         {
-            ApplyRemotePocketed(n);
+            UserCode_RpcRemotePocketed__Int32(n);
         }
 
         static void ApplyRemotePocketed(int pocketedballnumber)
@@ -101,7 +91,7 @@ namespace Billiards.Networking
         [Command(requiresAuthority = false)]
         void CmdRemoteRespotwhite(NetworkConnectionToClient sender = null)
         {
-            RpcRemoteRespotwhite();
+            UserCode_CmdRemoteRespotwhite__NetworkConnectionToClient(sender);
         }
 
         [TargetRpc]
@@ -113,7 +103,7 @@ namespace Billiards.Networking
         [ClientRpc(includeOwner = false)]
         void RpcRemoteRespotwhite()
         {
-            ApplyRemoteRespotwhite();
+            UserCode_RpcRemoteRespotwhite();
         }
 
         static void ApplyRemoteRespotwhite()
@@ -153,7 +143,7 @@ namespace Billiards.Networking
         [Command(requiresAuthority = false)]
         void CmdRemoteWhiteGrab(NetworkConnectionToClient sender = null)
         {
-            RpcRemoteWhiteGrab();
+            UserCode_CmdRemoteWhiteGrab__NetworkConnectionToClient(sender);
         }
 
         [TargetRpc]
@@ -165,7 +155,7 @@ namespace Billiards.Networking
         [ClientRpc(includeOwner = false)]
         void RpcRemoteWhiteGrab()
         {
-            ApplyRemoteWhiteGrab();
+            UserCode_RpcRemoteWhiteGrab();
         }
 
         static void ApplyRemoteWhiteGrab()
@@ -224,14 +214,6 @@ namespace Billiards.Networking
             }
             Debug.LogWarning("[BilliardsNetSnooker] SendRestartGame: no network — local LoadLevel");
             Application.LoadLevel(Application.loadedLevelName);
-        }
-
-        [Command(requiresAuthority = false)]
-        void CmdRestartGame(int loserSeat, NetworkConnectionToClient sender = null)
-        {
-            string scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
-            Debug.Log("[BilliardsNetSnooker] CmdRestartGame loserSeat=" + loserSeat + " scene=" + scene);
-            NetworkManager.singleton.ServerChangeScene(scene);
         }
 
         void BindSceneObjects()
@@ -414,31 +396,6 @@ namespace Billiards.Networking
         }
 
         // ------------------------------------------------------------------
-        // Broadcast
-        // ------------------------------------------------------------------
-        [ClientRpc(channel = Channels.Unreliable)]
-        void RpcApplyPoses(Vector3[] positions, Quaternion[] rotations,
-            Vector3 cuePos, Quaternion cueRot, bool cueActive)
-        {
-            ApplyAll(positions, rotations, cuePos, cueRot, cueActive);
-        }
-
-        [TargetRpc(channel = Channels.Unreliable)]
-        void TargetApplyPoses(NetworkConnectionToClient conn,
-            Vector3[] positions, Quaternion[] rotations,
-            Vector3 cuePos, Quaternion cueRot, bool cueActive)
-        {
-            ApplyAll(positions, rotations, cuePos, cueRot, cueActive);
-        }
-
-        [Command(requiresAuthority = false, channel = Channels.Unreliable)]
-        void CmdApplyPoses(Vector3[] positions, Quaternion[] rotations,
-            Vector3 cuePos, Quaternion cueRot, bool cueActive, NetworkConnectionToClient sender = null)
-        {
-            ApplyAll(positions, rotations, cuePos, cueRot, cueActive);
-        }
-
-        // ------------------------------------------------------------------
         // Local apply — body position/velocity only; kinematic is NEVER written here.
         // ------------------------------------------------------------------
         void ApplyAll(Vector3[] positions, Quaternion[] rotations,
@@ -494,28 +451,6 @@ namespace Billiards.Networking
             else if (NetworkClient.active)
                 Instance.CmdChangeRemotePlayer(
                     initphrase, p, turns1, turns2, redballs, changecolor, null);
-        }
-
-        [Command(requiresAuthority = false)]
-        void CmdChangeRemotePlayer(string initphrase, int newPlayer, int turns1, int turns2,
-            bool redballs, bool changecolor, NetworkConnectionToClient sender = null)
-        {
-            RpcChangeRemotePlayer(initphrase, newPlayer, turns1, turns2, redballs, changecolor);
-        }
-
-        [TargetRpc]
-        void TargetChangeRemotePlayer(NetworkConnectionToClient conn,
-            string initphrase, int newPlayer, int turns1, int turns2,
-            bool redballs, bool changecolor)
-        {
-            ApplyChangeRemotePlayer(initphrase, newPlayer, turns1, turns2, redballs, changecolor);
-        }
-
-        [ClientRpc(includeOwner = false)]
-        void RpcChangeRemotePlayer(string initphrase, int newPlayer,
-            int turns1, int turns2, bool redballs, bool changecolor)
-        {
-            ApplyChangeRemotePlayer(initphrase, newPlayer, turns1, turns2, redballs, changecolor);
         }
 
         static void ApplyChangeRemotePlayer(string initphrase, int newPlayer,

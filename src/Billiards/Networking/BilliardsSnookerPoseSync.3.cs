@@ -12,27 +12,6 @@ namespace Billiards.Networking
         private Rigidbody[]        _ballBodies = new Rigidbody[22];
         [SyncVar(hook = nameof(OnSyncedCurrentPlayerChanged))]
         private int _syncedCurrentPlayer = 1;
-        [Command(requiresAuthority = false)]
-        private void CmdChangeRemotePlayerLite(string initphrase, int newPlayer, int turns1,
-            int turns2,
-            bool redballs, bool changecolor, NetworkConnectionToClient sender = null)
-        {
-            RpcChangeRemotePlayerLite(initphrase, newPlayer, turns1, turns2, redballs, changecolor);
-        }
-
-        [TargetRpc]
-        private void TargetChangeRemotePlayerLite(NetworkConnectionToClient conn, string initphrase, int newPlayer,
-            int turns1, int turns2, bool redballs, bool changecolor)
-        {
-           ApplyChangeRemotePlayerLite(initphrase, newPlayer, turns1, turns2, redballs, changecolor);
-        }
-
-        [ClientRpc(includeOwner = false)]
-        private void RpcChangeRemotePlayerLite(string initphrase, int newPlayer, int turns1, int turns2,
-            bool redballs, bool changecolor)
-        {
-            ApplyChangeRemotePlayerLite(initphrase, newPlayer, turns1, turns2, redballs, changecolor);
-        }
 
         private static void ApplyChangeRemotePlayerLite(string initphrase, int newPlayer, int turns1, int turns2,
             bool redballs, bool changecolor)
@@ -66,25 +45,6 @@ namespace Billiards.Networking
                 Instance.CmdRemoteamIpocketed(pocketedballnumber);
         }
 
-        [Command(requiresAuthority = false)]
-        private void CmdRemoteamIpocketed(int n, NetworkConnectionToClient sender = null)
-        {
-            ApplyRemoteamIpocketed(n);
-            RpcRemoteamIpocketed(n);
-        }
-
-        [TargetRpc]
-        private void TargetRemoteamIpocketed(NetworkConnectionToClient conn, int n)
-        {
-            ApplyRemoteamIpocketed(n);
-        }
-
-        [ClientRpc(includeOwner = false)]
-        private void RpcRemoteamIpocketed(int n)
-        {
-            ApplyRemoteamIpocketed(n);
-        }
-
         private static void ApplyRemoteamIpocketed(int pocketedballnumber)
         {
             Ball_Control_Snooker[] balls = FindObjectsOfType<Ball_Control_Snooker>();
@@ -110,25 +70,6 @@ namespace Billiards.Networking
                 Instance.CmdRemoteFlags(allreds, tlastred);
         }
 
-        [Command(requiresAuthority = false)]
-        private void CmdRemoteFlags(bool a, bool b, NetworkConnectionToClient sender = null)
-        {
-            ApplyRemoteFlags(a, b);
-            RpcRemoteFlags(a, b);
-        }
-
-        [TargetRpc]
-        private void TargetRemoteFlags(NetworkConnectionToClient conn, bool a, bool b)
-        {
-            ApplyRemoteFlags(a, b);
-        }
-
-        [ClientRpc(includeOwner = false)]
-        private void RpcRemoteFlags(bool a, bool b)
-        {
-            ApplyRemoteFlags(a, b);
-        }
-
         private static void ApplyRemoteFlags(bool allreds, bool tlastred)
         {
             Ball_Spin_Snooker.allredsin = allreds;
@@ -146,25 +87,6 @@ namespace Billiards.Networking
                 Instance.RpcRemoteFlags2(redballs, changecolor);
             else if (NetworkClient.active)
                 Instance.CmdRemoteFlags2(redballs, changecolor);
-        }
-
-        [Command(requiresAuthority = false)]
-        private void CmdRemoteFlags2(bool a, bool b, NetworkConnectionToClient sender = null)
-        {
-            ApplyRemoteFlags2(a, b);
-            RpcRemoteFlags2(a, b);
-        }
-
-        [TargetRpc]
-        private void TargetRemoteFlags2(NetworkConnectionToClient conn, bool a, bool b)
-        {
-            ApplyRemoteFlags2(a, b);
-        }
-
-        [ClientRpc(includeOwner = false)]
-        private void RpcRemoteFlags2(bool a, bool b)
-        {
-            ApplyRemoteFlags2(a, b);
         }
 
         private static void ApplyRemoteFlags2(bool redballs, bool changecolor)
@@ -186,25 +108,6 @@ namespace Billiards.Networking
                 Instance.CmdRemoteFaultQuestion(val);
         }
 
-        [Command(requiresAuthority = false)]
-        private void CmdRemoteFaultQuestion(int val, NetworkConnectionToClient sender = null)
-        {
-            RpcRemoteFaultQuestion(val);
-            ApplyRemoteFaultQuestion(val);
-        }
-
-        [TargetRpc]
-        private void TargetRemoteFaultQuestion(NetworkConnectionToClient conn, int val)
-        {
-            ApplyRemoteFaultQuestion(val);
-        }
-
-        [ClientRpc(includeOwner = false)]
-        private void RpcRemoteFaultQuestion(int val)
-        {
-            ApplyRemoteFaultQuestion(val);
-        }
-
         private static void ApplyRemoteFaultQuestion(int val)
         {
             Ball_Control_Snooker.faultquestion = val == 1;
@@ -221,25 +124,6 @@ namespace Billiards.Networking
                 Instance.RpcRemoteSpeak(phrase);
             else if (NetworkClient.active)
                 Instance.CmdRemoteSpeak(phrase);
-        }
-
-        [Command(requiresAuthority = false)]
-        private void CmdRemoteSpeak(string phrase, NetworkConnectionToClient sender = null)
-        {
-            ApplyRemoteSpeak(phrase);
-            RpcRemoteSpeak(phrase);
-        }
-
-        [TargetRpc]
-        private void TargetRemoteSpeak(NetworkConnectionToClient conn, string phrase)
-        {
-            ApplyRemoteSpeak(phrase);
-        }
-
-        [ClientRpc(includeOwner = false)]
-        private void RpcRemoteSpeak(string phrase)
-        {
-            ApplyRemoteSpeak(phrase);
         }
 
         private static void ApplyRemoteSpeak(string phrase)
@@ -259,27 +143,6 @@ namespace Billiards.Networking
                 Instance.RpcRemoteReposBall(ballNumber);
             else if (NetworkClient.active)
                 Instance.CmdRemoteReposBall(ballNumber);
-        }
-
-        [Command(requiresAuthority = false)]
-        private void CmdRemoteReposBall(int ballNumber, NetworkConnectionToClient sender = null)
-        {
-            RpcRemoteReposBall(ballNumber);
-            Ball_Control_Snooker b = FindBallByNumber(ballNumber);
-            if (b != null) b.ReposBall();
-        }
-
-        [TargetRpc]
-        private void TargetRemoteReposBall(NetworkConnectionToClient conn, int ballNumber)
-        {
-            Ball_Control_Snooker b = FindBallByNumber(ballNumber);
-            if (b != null) b.ReposBall();
-        }
-
-        [ClientRpc(includeOwner = false)]
-        private void RpcRemoteReposBall(int ballNumber)
-        {
-            ApplyRemoteReposBall(ballNumber);
         }
 
         private static void ApplyRemoteReposBall(int ballNumber)
@@ -318,25 +181,6 @@ namespace Billiards.Networking
                 Instance.CmdRemoteKitchenstart();
         }
 
-        [Command(requiresAuthority = false)]
-        private void CmdRemoteKitchenstart(NetworkConnectionToClient sender = null)
-        {
-            ApplyRemoteKitchenstart();
-            RpcRemoteKitchenstart();
-        }
-
-        [TargetRpc]
-        private void TargetRemoteKitchenstart(NetworkConnectionToClient conn)
-        {
-            ApplyRemoteKitchenstart();
-        }
-
-        [ClientRpc(includeOwner = false)]
-        private void RpcRemoteKitchenstart()
-        {
-            ApplyRemoteKitchenstart();
-        }
-
         private static void ApplyRemoteKitchenstart()
         {
             Ball_Control_Snooker cue = FindCueBall();
@@ -354,25 +198,6 @@ namespace Billiards.Networking
                 Instance.RpcRemoteTie();
             else if (NetworkClient.active)
                 Instance.CmdRemoteTie();
-        }
-
-        [Command(requiresAuthority = false)]
-        private void CmdRemoteTie(NetworkConnectionToClient sender = null)
-        {
-            ApplyRemoteTie();
-            RpcRemoteTie();
-        }
-
-        [TargetRpc]
-        private void TargetRemoteTie(NetworkConnectionToClient conn)
-        {
-            ApplyRemoteTie();
-        }
-
-        [ClientRpc(includeOwner = false)]
-        private void RpcRemoteTie()
-        {
-            ApplyRemoteTie();
         }
 
         private static void ApplyRemoteTie()
@@ -410,19 +235,6 @@ namespace Billiards.Networking
                 Instance.RpcRemoteAllBack();
             else if (NetworkClient.active)
                 Instance.CmdRemoteAllBack();
-        }
-
-        [Command(requiresAuthority = false)]
-        private void CmdRemoteAllBack()
-        {
-            ApplyRemoteAllBack();
-            RpcRemoteAllBack();
-        }
-
-        [ClientRpc(includeOwner = false)]
-        private void RpcRemoteAllBack()
-        {
-            ApplyRemoteAllBack();
         }
 
         private static void ApplyRemoteAllBack()

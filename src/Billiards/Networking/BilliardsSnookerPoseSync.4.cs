@@ -6,7 +6,7 @@ namespace Billiards.Networking
     public partial class BilliardsSnookerPoseSync : NetworkBehaviour
     {
         [TargetRpc]
-        protected void TargetAssignSeat(NetworkConnectionToClient conn, int seat)
+        public void TargetAssignSeat(NetworkConnectionToClient conn, int seat)
         {
             // Read the lock state before ApplyAsSeat changes it, so only the first seat assignment
             // is treated as the start of the game.

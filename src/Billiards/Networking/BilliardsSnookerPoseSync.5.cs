@@ -17,7 +17,7 @@ namespace Billiards.Networking
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_TargetAssignSeat__NetworkConnectionToClient__Int32(null, reader.ReadVarInt());
+                ((BilliardsSnookerPoseSync)(object)obj).TargetAssignSeat(null, reader.ReadVarInt());
             }
         }
 

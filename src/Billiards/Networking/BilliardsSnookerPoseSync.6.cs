@@ -1,4 +1,3 @@
-using Billiards.Network;
 using Mirror;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -50,7 +49,7 @@ namespace Billiards.Networking
             Debug.Log($"[BilliardsNetSnooker] CmdRestartGame dedicated match={restartMatch} — SceneMessage x{restartNotified}, turn→P{_syncedCurrentPlayer} (loser breaks, server kept)");
         }
 
-        [ClientRpc(includeOwner = false)]
+        [ClientRpc(channel = Channels.Unreliable)]
         private void RpcApplyPoses(Vector3[] positions, Quaternion[] rotations, Vector3 cuePos, Quaternion cueRot, bool cueActive)
         {
             if (isServer || LocalPlayerSimulates())
@@ -58,7 +57,7 @@ namespace Billiards.Networking
             ApplyAll(positions, rotations, cuePos, cueRot, cueActive);
         }
 
-        [TargetRpc]
+        [TargetRpc(channel = Channels.Unreliable)]
         private void TargetApplyPoses(NetworkConnectionToClient conn, Vector3[] positions, Quaternion[] rotations, Vector3 cuePos, Quaternion cueRot, bool cueActive)
         {
             if (LocalPlayerSimulates())
@@ -66,7 +65,7 @@ namespace Billiards.Networking
             ApplyAll(positions, rotations, cuePos, cueRot, cueActive);
         }
 
-        [Command(requiresAuthority = false)]
+        [Command(requiresAuthority = false, channel = Channels.Unreliable)]
         private void CmdApplyPoses(Vector3[] positions, Quaternion[] rotations, Vector3 cuePos, Quaternion cueRot,
             bool cueActive, NetworkConnectionToClient sender = null)
         {

@@ -10,8 +10,9 @@ namespace Billiards.Networking
         public const int BallCount = 22;
         private static readonly string[] BallNames = new[]
         {
-            "Ball0", "Ball1", "Ball2", "Ball3", "Ball4", "Ball5", "Ball6", "Ball7",
-            "Ball8", "Ball9", "Ball10", "Ball11", "Ball12", "Ball13", "Ball14", "Ball15", "m_ball"
+            "Ball 0", "Ball 1", "Ball 2", "Ball 3", "Ball 4", "Ball 5", "Ball 6", "Ball 7",
+            "Ball 8", "Ball 9", "Ball 10", "Ball 11", "Ball 12", "Ball 13", "Ball 14", "Ball 15",
+            "Ball 16", "Ball 17", "Ball 18", "Ball 19", "Ball 20", "Ball 21"
         };
 
         private const string CueName = "CueStick";
@@ -56,8 +57,8 @@ namespace Billiards.Networking
                 Instance = this;
 
             BindSceneObjects();
-            Network_serverIsDedicated = dedicated;
-            Network_syncedCurrentPlayer = dedicated ? 1 : Mathf.Clamp(UINavigation.currentplayer, 1, 2);
+            _serverIsDedicated = dedicated;
+            _syncedCurrentPlayer = dedicated ? 1 : Mathf.Clamp(UINavigation.currentplayer, 1, 2);
 
             if (BilliardsOnlineMode.IsDedicatedServer)
                 BilliardsOnlineMode.ApplyAsDedicatedServer();
@@ -95,20 +96,10 @@ namespace Billiards.Networking
                 SpeakOpeningTurn();
         }
 
-        [TargetRpc]
-        public void TargetAssignSeat(NetworkConnectionToClient conn, int seat)
-        {
-            BilliardsOnlineMode.AssignedSeat = Mathf.Clamp(seat, 1, 2);
-            BilliardsOnlineMode.IsOnlineMultiplayer = true;
-            Debug.Log($"[BilliardsNet] Server assigned seat P{BilliardsOnlineMode.AssignedSeat}");
-            SpeakOpeningTurn();
-            ApplySimulationAuthority();
-        }
-
         [Command(requiresAuthority = false)]
         private void CmdRequestSeat(NetworkConnectionToClient sender = null)
         {
-            BilliardsNetworkManager.AssignSeat(sender);
+            UserCode_CmdRequestSeat__NetworkConnectionToClient(sender);
         }
 
         public override void OnStopClient()
@@ -129,7 +120,7 @@ namespace Billiards.Networking
         public void ServerSetCurrentPlayer(int player)
         {
             player = Mathf.Clamp(player, 1, 2);
-            Network_syncedCurrentPlayer = player;
+            _syncedCurrentPlayer = player;
 
             if (!BilliardsOnlineMode.IsDedicatedServer)
                 UINavigation.currentplayer = player;
@@ -151,9 +142,9 @@ namespace Billiards.Networking
         [Command(requiresAuthority = false)]
         private void CmdRequestTurnChange(int player, NetworkConnectionToClient sender = null)
         {
-            if (!DedicatedSenderIsThisMatch(sender)) return;
+            if (!TurnChangeSenderInMatch(sender)) return;
 
-            ServerSetCurrentPlayer(player);
+            UserCode_CmdRequestTurnChange__Int32(player);
         }
 
         private void OnSyncedCurrentPlayerChanged(int oldValue, int newValue)
@@ -236,20 +227,8 @@ namespace Billiards.Networking
         private void CmdRemoteScore(int turns1, int turns2, int score1, int score2, int rounds1, int rounds2,
             NetworkConnectionToClient sender = null)
         {
-            if (!DedicatedSenderIsThisMatch(sender)) return;
-
-            if (!BilliardsOnlineMode.IsDedicatedServer && !NetworkClient.active)
-                ApplyRemoteScore(turns1, turns2, score1, score2, rounds1, rounds2);
-
-            if (BilliardsOnlineMode.IsDedicatedServer)
-            {
-                var others = DedicatedOthers(sender);
-                if (others.Count == 0)
-                    Debug.LogWarning(
-                        $"[BilliardsNetSnooker] RemoteScore: no peer in match {MatchIndex} from conn {sender?.connectionId ?? -1}");
-                foreach (NetworkConnectionToClient peer in others)
-                    TargetRemoteScore(peer, turns1, turns2, score1, score2, rounds1, rounds2);
-            }
+            UserCode_CmdRemoteScore__Int32__Int32__Int32__Int32__Int32__Int32__NetworkConnectionToClient(
+                turns1, turns2, score1, score2, rounds1, rounds2, sender);
         }
 
         [TargetRpc]
@@ -261,7 +240,7 @@ namespace Billiards.Networking
         [ClientRpc(includeOwner = false)]
         private void RpcRemoteScore(int turns1, int turns2, int score1, int score2, int rounds1, int rounds2)
         {
-            ApplyRemoteScore(turns1, turns2, score1, score2, rounds1, rounds2);
+            UserCode_RpcRemoteScore__Int32__Int32__Int32__Int32__Int32__Int32(turns1, turns2, score1, score2, rounds1, rounds2);
         }
 
         private static void ApplyRemoteScore(int turns1, int turns2, int score1, int score2, int rounds1, int rounds2)
@@ -292,14 +271,7 @@ namespace Billiards.Networking
         [Command(requiresAuthority = false)]
         private void CmdRemoteFinishGame(string winner, NetworkConnectionToClient sender = null)
         {
-            if (!DedicatedSenderIsThisMatch(sender)) return;
-
-            if (!BilliardsOnlineMode.IsDedicatedServer && !NetworkClient.active)
-                ApplyRemoteFinishGame(winner);
-
-            if (BilliardsOnlineMode.IsDedicatedServer)
-                foreach (NetworkConnectionToClient peer in DedicatedOthers(sender))
-                    TargetRemoteFinishGame(peer, winner);
+            UserCode_CmdRemoteFinishGame__String__NetworkConnectionToClient(winner, sender);
         }
 
         [TargetRpc]
@@ -311,7 +283,7 @@ namespace Billiards.Networking
         [ClientRpc(includeOwner = false)]
         private void RpcRemoteFinishGame(string winner)
         {
-            ApplyRemoteFinishGame(winner);
+            UserCode_RpcRemoteFinishGame__String(winner);
         }
 
         private static void ApplyRemoteFinishGame(string winner)
@@ -341,14 +313,7 @@ namespace Billiards.Networking
         [Command(requiresAuthority = false)]
         private void CmdCloseBox(NetworkConnectionToClient sender = null)
         {
-            if (!DedicatedSenderIsThisMatch(sender)) return;
-
-            if (!BilliardsOnlineMode.IsDedicatedServer)
-                ApplyCloseBox();
-
-            if (BilliardsOnlineMode.IsDedicatedServer)
-                foreach (NetworkConnectionToClient peer in DedicatedOthers(sender))
-                    TargetCloseBox(peer);
+            UserCode_CmdCloseBox__NetworkConnectionToClient(sender);
         }
 
         [TargetRpc]
@@ -360,7 +325,7 @@ namespace Billiards.Networking
         [ClientRpc(includeOwner = false)]
         private void RpcCloseBox()
         {
-            ApplyCloseBox();
+            UserCode_RpcCloseBox();
         }
 
         private static void ApplyCloseBox()
@@ -389,14 +354,7 @@ namespace Billiards.Networking
         [Command(requiresAuthority = false)]
         private void CmdStopGame(NetworkConnectionToClient sender = null)
         {
-            if (!DedicatedSenderIsThisMatch(sender)) return;
-
-            if (!BilliardsOnlineMode.IsDedicatedServer)
-                ApplyStopGame();
-
-            if (BilliardsOnlineMode.IsDedicatedServer)
-                foreach (NetworkConnectionToClient peer in DedicatedOthers(sender))
-                    TargetStopGame(peer);
+            UserCode_CmdStopGame__NetworkConnectionToClient(sender);
         }
 
         [TargetRpc]
@@ -408,7 +366,7 @@ namespace Billiards.Networking
         [ClientRpc(includeOwner = false)]
         private void RpcStopGame()
         {
-            ApplyStopGame();
+            UserCode_RpcStopGame();
         }
 
         private static void ApplyStopGame()
@@ -443,7 +401,7 @@ namespace Billiards.Networking
         [ClientRpc(includeOwner = false)]
         private void RpcPlayHit(float volumen)
         {
-            ApplyPlayHit(volumen);
+            UserCode_RpcPlayHit__Single(volumen);
         }
 
         private static void ApplyPlayHit(float volumen)
@@ -489,7 +447,7 @@ namespace Billiards.Networking
         [ClientRpc(includeOwner = false)]
         private void RpcRemotePhrase()
         {
-            ApplyRemotePhrase();
+            UserCode_RpcRemotePhrase();
         }
 
         private static void ApplyRemotePhrase()
@@ -523,7 +481,7 @@ namespace Billiards.Networking
         [ClientRpc(includeOwner = false)]
         private void RpcRemoteColor(float rr, float gg, float bb, float aa)
         {
-            ApplyRemoteColor(rr, gg, bb, aa);
+            UserCode_RpcRemoteColor__Single__Single__Single__Single(rr, gg, bb, aa);
         }
 
         private static void ApplyRemoteColor(float rr, float gg, float bb, float aa)

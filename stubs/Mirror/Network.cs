@@ -1,0 +1,579 @@
+// Stand-in for Mirror's connections, NetworkServer and NetworkClient. Server and clients live in this one process
+// and messages travel in memory: Send delivers at once, the receiving side's handler runs before Send returns.
+// A server's connections are the host's own client (id 0), a client of this process that joined it with
+// StartClient, or a stand-in client that the host's part adds with NetworkServer.ConnectLocalClient (the
+// messages sent to it are kept in its Received list). A client of this process connects to the server of this
+// process listening on its transport's port, else to RemoteServer if the host's part listens there, else fails.
+// Spawned objects are the same objects on both sides: Spawn calls OnStartServer, and OnStartClient once the
+// client of this process is ready. The host-facing members are described in /work/notes/MIRROR_HOST.md.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace Mirror
+{
+    public abstract class NetworkConnection
+    {
+        public readonly int connectionId;
+        public bool isReady;
+        public bool isAuthenticated = true;
+        public NetworkIdentity identity { get; internal set; }
+
+        protected NetworkConnection(int networkConnectionId) { connectionId = networkConnectionId; }
+
+        public void Send<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage { Deliver(message); }
+        internal abstract void Deliver(NetworkMessage message);
+        public abstract void Disconnect();
+        public override string ToString() { return $"connection({connectionId})"; }
+    }
+
+    public class NetworkConnectionToClient : NetworkConnection
+    {
+        // true when the client is the one of this process (host or StartClient); false for a stand-in client
+        internal readonly bool inProcess;
+
+        // Host-facing view of a stand-in client (ConnectLocalClient).
+        public bool ClientConnected { get; internal set; } = true;
+        public readonly List<NetworkMessage> Received = new List<NetworkMessage>();
+        public Action<NetworkMessage> OnReceived;
+
+        public NetworkConnectionToClient(int networkConnectionId) : this(networkConnectionId, false) { }
+        internal NetworkConnectionToClient(int networkConnectionId, bool inProcess) : base(networkConnectionId) { this.inProcess = inProcess; }
+
+        internal override void Deliver(NetworkMessage message)
+        {
+            if (!ClientConnected) return;
+            if (inProcess) { NetworkClient.Receive(message); return; }
+            Received.Add(message);
+            OnReceived?.Invoke(message);
+        }
+
+        public override void Disconnect()
+        {
+            if (!ClientConnected) return;
+            ClientConnected = false;
+            NetworkServer.Disconnected(this);
+            if (inProcess) NetworkClient.Dropped();
+        }
+
+        public void ClientSend<T>(T message) where T : struct, NetworkMessage
+        {
+            if (ClientConnected && !inProcess) NetworkServer.Receive(this, message);
+        }
+
+        // What a client does once connected with autoCreatePlayer: ready, then ask for its player.
+        public void ClientAddPlayer()
+        {
+            ClientSend(new ReadyMessage());
+            ClientSend(new AddPlayerMessage());
+        }
+
+        public void ClientDisconnect()
+        {
+            if (!ClientConnected || inProcess) return;
+            ClientConnected = false;
+            NetworkServer.Disconnected(this);
+        }
+    }
+
+    public class NetworkConnectionToServer : NetworkConnection
+    {
+        public NetworkConnectionToServer() : base(0) { }
+
+        internal override void Deliver(NetworkMessage message)
+        {
+            if (!NetworkClient.isConnected) return;
+            if (NetworkClient.serverSide != null) NetworkServer.Receive(NetworkClient.serverSide, message);
+            else RemoteServer.Receive(message);
+        }
+
+        public override void Disconnect() { NetworkClient.Disconnect(); }
+    }
+
+    public static class NetworkServer
+    {
+        public static bool active { get; private set; }
+        public static bool activeHost => localConnection != null;
+        public static bool isLoadingScene;
+        public static int maxConnections;
+        public static ushort listenPort { get; private set; }
+        public static NetworkConnectionToClient localConnection { get; private set; }
+        public static readonly Dictionary<int, NetworkConnectionToClient> connections = new Dictionary<int, NetworkConnectionToClient>();
+        public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
+        public static Action<NetworkConnectionToClient> OnConnectedEvent;
+        public static Action<NetworkConnectionToClient> OnDisconnectedEvent;
+
+        static readonly Dictionary<Type, Action<NetworkConnectionToClient, NetworkMessage>> handlers = new Dictionary<Type, Action<NetworkConnectionToClient, NetworkMessage>>();
+        static int nextConnectionId = 1;
+
+        public static void Listen(int maxConns)
+        {
+            maxConnections = maxConns;
+            listenPort = Transport.active is PortTransport p ? p.Port : (ushort)0;
+            active = true;
+        }
+
+        public static void RegisterHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
+        {
+            if (handlers.ContainsKey(typeof(T)))
+                Debug.LogWarning($"NetworkServer.RegisterHandler replacing handler for {typeof(T).FullName}. If replacement is intentional, use ReplaceHandler instead to avoid this warning.");
+            ReplaceHandler(handler, requireAuthentication);
+        }
+
+        public static void ReplaceHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
+        {
+            handlers[typeof(T)] = (conn, msg) => handler(conn, (T)msg);
+        }
+
+        public static bool UnregisterHandler<T>() where T : struct, NetworkMessage { return handlers.Remove(typeof(T)); }
+
+        internal static void Receive(NetworkConnectionToClient conn, NetworkMessage message)
+        {
+            if (!active || !connections.ContainsKey(conn.connectionId)) return;
+            if (handlers.TryGetValue(message.GetType(), out var handler)) handler(conn, message);
+            else Debug.LogWarning($"Unknown message {message.GetType().FullName} for connection: {conn}. This can happen if no handler was registered for this message.");
+        }
+
+        // A client reaches the listening server: refused (not added, disconnected) when maxConnections are in use.
+        internal static NetworkConnectionToClient Accept(bool inProcess)
+        {
+            var conn = new NetworkConnectionToClient(nextConnectionId++, inProcess);
+            if (connections.Count >= maxConnections)
+            {
+                Debug.LogWarning($"Server full, kicked client {conn.connectionId}");
+                conn.ClientConnected = false;
+                return conn;
+            }
+            connections[conn.connectionId] = conn;
+            OnConnectedEvent?.Invoke(conn);
+            return conn;
+        }
+
+        internal static void ConnectHostClient()
+        {
+            localConnection = new NetworkConnectionToClient(0, true);
+            connections[0] = localConnection;
+        }
+
+        internal static void RemoveLocalConnection()
+        {
+            if (localConnection == null) return;
+            localConnection.ClientConnected = false;
+            connections.Remove(0);
+            localConnection = null;
+        }
+
+        // Stand-in only: a client of another process joins this server; null when no server listens.
+        public static NetworkConnectionToClient ConnectLocalClient()
+        {
+            return active ? Accept(false) : null;
+        }
+
+        // The callback runs while the connection is still in connections; it is removed afterwards.
+        internal static void Disconnected(NetworkConnectionToClient conn)
+        {
+            if (!connections.ContainsKey(conn.connectionId)) return;
+            conn.isReady = false;
+            if (OnDisconnectedEvent != null) OnDisconnectedEvent(conn);
+            else DestroyPlayerForConnection(conn);
+            connections.Remove(conn.connectionId);
+            if (conn == localConnection) localConnection = null;
+        }
+
+        public static void SendToAll<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
+        {
+            foreach (var conn in connections.Values.ToList()) conn.Send(message, channelId);
+        }
+
+        public static void SetClientReady(NetworkConnection conn)
+        {
+            conn.isReady = true;
+            if (conn is NetworkConnectionToClient c && c.inProcess)
+                foreach (var identity in spawned.Values.ToList()) identity.StartClient();
+        }
+
+        public static void SetClientNotReady(NetworkConnection conn)
+        {
+            conn.isReady = false;
+            conn.Send(new NotReadyMessage());
+        }
+
+        public static void SetAllClientsNotReady()
+        {
+            foreach (var conn in connections.Values.ToList()) SetClientNotReady(conn);
+        }
+
+        static bool InProcessClientReady => NetworkClient.serverSide != null && NetworkClient.serverSide.isReady;
+
+        public static void Spawn(GameObject obj, NetworkConnection ownerConnection = null)
+        {
+            if (!active)
+            {
+                Debug.LogError($"SpawnObject for {obj}, NetworkServer is not active. Cannot spawn objects without an active server.");
+                return;
+            }
+            var identity = obj.GetComponent<NetworkIdentity>() ?? obj.AddComponent<NetworkIdentity>();
+            if (identity.netId != 0 && spawned.ContainsKey(identity.netId)) return;
+            identity.netId = NetworkIdentity.NextNetId();
+            identity.isServer = true;
+            identity.connectionToClient = ownerConnection as NetworkConnectionToClient;
+            spawned[identity.netId] = identity;
+            identity.StartServer();
+            if (InProcessClientReady && spawned.ContainsKey(identity.netId)) identity.StartClient();
+        }
+
+        public static bool AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
+        {
+            var identity = player.GetComponent<NetworkIdentity>();
+            if (identity == null)
+            {
+                Debug.LogWarning($"AddPlayer: playerGameObject has no NetworkIdentity. Please add a NetworkIdentity to {player}");
+                return false;
+            }
+            if (conn.identity != null)
+            {
+                Debug.Log("AddPlayer: player object already exists");
+                return false;
+            }
+            conn.identity = identity;
+            identity.connectionToClient = conn;
+            if (conn.inProcess)
+            {
+                identity.isLocalPlayer = true;
+                NetworkClient.localPlayer = identity;
+                if (NetworkClient.connection != null) NetworkClient.connection.identity = identity;
+            }
+            SetClientReady(conn);
+            Spawn(player, conn);
+            return true;
+        }
+
+        public static void DestroyPlayerForConnection(NetworkConnectionToClient conn)
+        {
+            if (conn.identity != null) Destroy(conn.identity.gameObject);
+            conn.identity = null;
+        }
+
+        public static void Destroy(GameObject obj)
+        {
+            if (!active)
+            {
+                Debug.LogWarning("NetworkServer.Destroy() called without an active server.");
+                return;
+            }
+            if (obj == null) return;
+            var identity = obj.GetComponent<NetworkIdentity>();
+            if (identity != null) Unspawn(identity);
+            UnityEngine.Object.Destroy(obj);
+        }
+
+        // Also run by NetworkIdentity.OnDestroy when a spawned object goes away with its scene.
+        internal static void Unspawn(NetworkIdentity identity)
+        {
+            if (identity.destroyCalled) return;
+            identity.destroyCalled = true;
+            identity.StopClient();
+            if (identity.isServer) identity.StopServer();
+            spawned.Remove(identity.netId);
+            NetworkClient.spawned.Remove(identity.netId);
+            if (identity.connectionToClient != null && identity.connectionToClient.identity == identity) identity.connectionToClient.identity = null;
+            if (NetworkClient.localPlayer == identity) NetworkClient.localPlayer = null;
+            if (NetworkClient.connection != null && NetworkClient.connection.identity == identity) NetworkClient.connection.identity = null;
+        }
+
+        // Connections are dropped without OnServerDisconnect; spawned objects are destroyed.
+        public static void Shutdown()
+        {
+            foreach (var conn in connections.Values.ToList())
+            {
+                conn.ClientConnected = false;
+                if (conn.inProcess && conn != localConnection) NetworkClient.Dropped();
+            }
+            connections.Clear();
+            localConnection = null;
+            foreach (var identity in spawned.Values.ToList())
+            {
+                Unspawn(identity);
+                if (identity != null) UnityEngine.Object.Destroy(identity.gameObject);
+            }
+            spawned.Clear();
+            handlers.Clear();
+            OnConnectedEvent = null;
+            OnDisconnectedEvent = null;
+            active = false;
+            isLoadingScene = false;
+            listenPort = 0;
+        }
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void ResetStatics()
+        {
+            connections.Clear();
+            spawned.Clear();
+            handlers.Clear();
+            localConnection = null;
+            OnConnectedEvent = null;
+            OnDisconnectedEvent = null;
+            active = false;
+            isLoadingScene = false;
+            listenPort = 0;
+        }
+    }
+
+    public static class NetworkClient
+    {
+        public static NetworkConnectionToServer connection { get; private set; }
+        public static bool active { get; private set; }
+        public static bool isConnected { get; private set; }
+        public static bool activeHost => connection != null && serverSide != null && serverSide == NetworkServer.localConnection;
+        public static bool ready { get; internal set; }
+        public static bool isLoadingScene;
+        public static string serverAddress { get; private set; } = "";
+        public static NetworkIdentity localPlayer { get; internal set; }
+        public static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
+        // objects spawned for this client by RemoteServer (a server of this process keeps its own in NetworkServer.spawned)
+        public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
+        public static Action OnConnectedEvent;
+        public static Action OnDisconnectedEvent;
+
+        // the server's side of this client's connection when the server is in this process
+        internal static NetworkConnectionToClient serverSide;
+        static bool disconnectReported;
+        static readonly Dictionary<Type, Action<NetworkMessage>> handlers = new Dictionary<Type, Action<NetworkMessage>>();
+
+        public static void RegisterHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
+        {
+            if (handlers.ContainsKey(typeof(T)))
+                Debug.LogWarning($"NetworkClient.RegisterHandler replacing handler for {typeof(T).FullName}. If replacement is intentional, use ReplaceHandler instead to avoid this warning.");
+            ReplaceHandler(handler, requireAuthentication);
+        }
+
+        public static void ReplaceHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
+        {
+            handlers[typeof(T)] = msg => handler((T)msg);
+        }
+
+        public static bool UnregisterHandler<T>() where T : struct, NetworkMessage { return handlers.Remove(typeof(T)); }
+
+        internal static void Receive(NetworkMessage message)
+        {
+            if (!isConnected) return;
+            if (handlers.TryGetValue(message.GetType(), out var handler)) handler(message);
+            else Debug.LogWarning($"Unknown message {message.GetType().FullName}. This can happen if no handler was registered for this message.");
+        }
+
+        public static void RegisterPrefab(GameObject prefab)
+        {
+            if (prefab == null)
+            {
+                Debug.LogError("Could not register prefab because it was null");
+                return;
+            }
+            prefabs[prefab.name] = prefab;
+        }
+
+        // Starts connecting; FinishConnect, run after OnStartClient, reports the outcome.
+        public static void Connect(string address)
+        {
+            serverAddress = address;
+            connection = new NetworkConnectionToServer();
+            active = true;
+            isConnected = false;
+            disconnectReported = false;
+        }
+
+        internal static void FinishConnect()
+        {
+            ushort port = Transport.active is PortTransport p ? p.Port : (ushort)0;
+            if (NetworkServer.active && NetworkServer.listenPort == port)
+            {
+                serverSide = NetworkServer.Accept(true);
+                if (!serverSide.ClientConnected) { serverSide = null; Dropped(); return; }
+            }
+            else if (!RemoteServer.listening || RemoteServer.port != port)
+            {
+                Debug.LogWarning($"Client could not connect to {serverAddress}:{port}: no server listens there.");
+                Dropped();
+                return;
+            }
+            isConnected = true;
+            OnConnectedEvent?.Invoke();
+        }
+
+        public static void ConnectHost()
+        {
+            Connect("localhost");
+            NetworkServer.ConnectHostClient();
+            serverSide = NetworkServer.localConnection;
+        }
+
+        internal static void FinishConnectHost()
+        {
+            NetworkServer.OnConnectedEvent?.Invoke(serverSide);
+            isConnected = true;
+            OnConnectedEvent?.Invoke();
+        }
+
+        public static bool Ready()
+        {
+            if (ready)
+            {
+                Debug.LogError("NetworkClient is already ready. It shouldn't be called twice.");
+                return false;
+            }
+            if (connection == null)
+            {
+                Debug.LogError("Ready() called with invalid connection object: conn=null");
+                return false;
+            }
+            ready = true;
+            connection.isReady = true;
+            connection.Send(new ReadyMessage());
+            return true;
+        }
+
+        public static bool AddPlayer()
+        {
+            if (!ready)
+            {
+                Debug.LogError("AddPlayer() requires a ready NetworkClient.");
+                return false;
+            }
+            if (connection.identity != null)
+            {
+                Debug.LogError("NetworkClient.AddPlayer: a PlayerController was already added. Did you call AddPlayer twice?");
+                return false;
+            }
+            connection.Send(new AddPlayerMessage());
+            return true;
+        }
+
+        public static void Disconnect()
+        {
+            if (!active) return;
+            if (isConnected && serverSide != null)
+            {
+                var s = serverSide;
+                if (s == NetworkServer.localConnection) NetworkServer.RemoveLocalConnection();
+                else { s.ClientConnected = false; NetworkServer.Disconnected(s); }
+            }
+            Dropped();
+        }
+
+        // The connection ended (or never came up): OnDisconnectedEvent runs once per connection.
+        internal static void Dropped()
+        {
+            isConnected = false;
+            ready = false;
+            if (disconnectReported || !active) return;
+            disconnectReported = true;
+            OnDisconnectedEvent?.Invoke();
+        }
+
+        public static void Shutdown()
+        {
+            foreach (var identity in NetworkServer.spawned.Values.ToList()) identity.StopClient();
+            foreach (var identity in spawned.Values.ToList())
+            {
+                identity.destroyCalled = true;
+                identity.StopClient();
+                if (identity != null) UnityEngine.Object.Destroy(identity.gameObject);
+            }
+            ResetStatics();
+        }
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void ResetStatics()
+        {
+            spawned.Clear();
+            handlers.Clear();
+            connection = null;
+            serverSide = null;
+            localPlayer = null;
+            active = false;
+            isConnected = false;
+            ready = false;
+            isLoadingScene = false;
+            OnConnectedEvent = null;
+            OnDisconnectedEvent = null;
+        }
+    }
+
+    // Stand-in only: the server of another process, played by the host's part, for the client of this process
+    // to join when no server of this process listens on its port. It keeps what the client sends, sends it
+    // messages, spawns objects on it (as a server's spawn message would) and can drop it.
+    public static class RemoteServer
+    {
+        public static bool listening { get; private set; }
+        public static ushort port { get; private set; }
+        public static bool clientConnected => NetworkClient.isConnected && NetworkClient.serverSide == null;
+        public static readonly List<NetworkMessage> Received = new List<NetworkMessage>();
+        public static Action<NetworkMessage> OnReceived;
+
+        public static void Listen(ushort listenPort)
+        {
+            port = listenPort;
+            listening = true;
+        }
+
+        public static void Stop()
+        {
+            DisconnectClient();
+            listening = false;
+            Received.Clear();
+            OnReceived = null;
+        }
+
+        internal static void Receive(NetworkMessage message)
+        {
+            Received.Add(message);
+            OnReceived?.Invoke(message);
+        }
+
+        public static void Send<T>(T message) where T : struct, NetworkMessage
+        {
+            if (clientConnected) NetworkClient.Receive(message);
+        }
+
+        public static void DisconnectClient()
+        {
+            if (clientConnected) NetworkClient.Dropped();
+        }
+
+        // Spawns a prefab registered on the client (NetworkClient.RegisterPrefab or NetworkManager.spawnPrefabs),
+        // by name; beforeStart sets what the server's spawn state would carry, then OnStartClient runs.
+        public static GameObject Spawn(string prefabName, Action<GameObject> beforeStart = null)
+        {
+            if (!clientConnected) return null;
+            if (!NetworkClient.prefabs.TryGetValue(prefabName, out var prefab))
+            {
+                Debug.LogError($"Failed to spawn server object, did you forget to add it to the NetworkManager? assetId={prefabName}");
+                return null;
+            }
+            var go = UnityEngine.Object.Instantiate(prefab);
+            var identity = go.GetComponent<NetworkIdentity>() ?? go.AddComponent<NetworkIdentity>();
+            identity.netId = NetworkIdentity.NextNetId();
+            NetworkClient.spawned[identity.netId] = identity;
+            beforeStart?.Invoke(go);
+            identity.StartClient();
+            return go;
+        }
+
+        public static void Destroy(GameObject obj)
+        {
+            if (obj == null) return;
+            var identity = obj.GetComponent<NetworkIdentity>();
+            if (identity != null) NetworkServer.Unspawn(identity);
+            UnityEngine.Object.Destroy(obj);
+        }
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void ResetStatics()
+        {
+            listening = false;
+            Received.Clear();
+            OnReceived = null;
+        }
+    }
+}
