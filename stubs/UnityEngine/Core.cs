@@ -243,6 +243,7 @@ namespace UnityEngine
         public Component GetComponentInParent(Type type) { return owner.GetComponentInParent(type); }
         public T[] GetComponentsInParent<T>() { return owner.GetComponentsInParent<T>(); }
         public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) { owner.SendMessage(methodName, value, options); }
+        public void SendMessage(string methodName, SendMessageOptions options) { owner.SendMessage(methodName, null, options); }
         public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) { owner.BroadcastMessage(methodName, value, options); }
     }
 

@@ -264,6 +264,7 @@ namespace UnityEngine
             var m = FindMethod(target.GetType(), name);
             if (m == null) return false;
             var ps = m.GetParameters();
+            if (ps.Length == 1 && arg != null && !ps[0].ParameterType.IsInstanceOfType(arg)) { Debug.LogError("Failed to call function " + name + " of class " + target.GetType().Name + ": wrong argument type"); return true; }
             object[] args = ps.Length == 0 ? null : new[] { arg != null || !ps[0].ParameterType.IsValueType ? arg : Activator.CreateInstance(ps[0].ParameterType) };
             var r = Invoke(m, target, args);
             if (r is IEnumerator e && target is MonoBehaviour mb && !mb.destroyed && mb.gameObject.activeInHierarchy) Coroutines.Start(mb, e);
