@@ -38,7 +38,6 @@ namespace Mirror
     {
         public string sceneName;
         public SceneOperation sceneOperation;
-        public bool customHandling;
     }
 
     public struct ReadyMessage : NetworkMessage { }
@@ -50,11 +49,11 @@ namespace Mirror
     public class NetworkReader
     {
         readonly byte[] buffer;
-        public int Position;
+        int Position;
 
         public NetworkReader(byte[] bytes) { buffer = bytes ?? new byte[0]; }
 
-        public int Remaining => buffer.Length - Position;
+        int Remaining => buffer.Length - Position;
 
         byte ReadByte()
         {

@@ -17,7 +17,6 @@ namespace Mirror
     {
         public readonly int connectionId;
         public bool isReady;
-        public bool isAuthenticated = true;
         public NetworkIdentity identity { get; internal set; }
 
         protected NetworkConnection(int networkConnectionId) { connectionId = networkConnectionId; }
@@ -38,7 +37,6 @@ namespace Mirror
         public readonly List<NetworkMessage> Received = new List<NetworkMessage>();
         public Action<NetworkMessage> OnReceived;
 
-        public NetworkConnectionToClient(int networkConnectionId) : this(networkConnectionId, false) { }
         internal NetworkConnectionToClient(int networkConnectionId, bool inProcess) : base(networkConnectionId) { this.inProcess = inProcess; }
 
         internal override void Deliver(NetworkMessage message)
@@ -94,8 +92,6 @@ namespace Mirror
     public static class NetworkServer
     {
         public static bool active { get; private set; }
-        public static bool activeHost => localConnection != null;
-        public static bool isLoadingScene;
         public static int maxConnections;
         public static ushort listenPort { get; private set; }
         public static NetworkConnectionToClient localConnection { get; private set; }
@@ -114,14 +110,14 @@ namespace Mirror
             active = true;
         }
 
-        public static void RegisterHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
+        public static void RegisterHandler<T>(Action<NetworkConnectionToClient, T> handler) where T : struct, NetworkMessage
         {
             if (handlers.ContainsKey(typeof(T)))
                 Debug.LogWarning($"NetworkServer.RegisterHandler replacing handler for {typeof(T).FullName}. If replacement is intentional, use ReplaceHandler instead to avoid this warning.");
-            ReplaceHandler(handler, requireAuthentication);
+            ReplaceHandler(handler);
         }
 
-        public static void ReplaceHandler<T>(Action<NetworkConnectionToClient, T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
+        public static void ReplaceHandler<T>(Action<NetworkConnectionToClient, T> handler) where T : struct, NetworkMessage
         {
             handlers[typeof(T)] = (conn, msg) => handler(conn, (T)msg);
         }
@@ -181,9 +177,9 @@ namespace Mirror
             if (conn == localConnection) localConnection = null;
         }
 
-        public static void SendToAll<T>(T message, int channelId = Channels.Reliable) where T : struct, NetworkMessage
+        public static void SendToAll<T>(T message) where T : struct, NetworkMessage
         {
-            foreach (var conn in connections.Values.ToList()) conn.Send(message, channelId);
+            foreach (var conn in connections.Values.ToList()) conn.Send(message);
         }
 
         public static void SetClientReady(NetworkConnection conn)
@@ -240,7 +236,6 @@ namespace Mirror
             identity.connectionToClient = conn;
             if (conn.inProcess)
             {
-                identity.isLocalPlayer = true;
                 NetworkClient.localPlayer = identity;
                 if (NetworkClient.connection != null) NetworkClient.connection.identity = identity;
             }
@@ -302,7 +297,6 @@ namespace Mirror
             OnConnectedEvent = null;
             OnDisconnectedEvent = null;
             active = false;
-            isLoadingScene = false;
             listenPort = 0;
         }
 
@@ -316,7 +310,6 @@ namespace Mirror
             OnConnectedEvent = null;
             OnDisconnectedEvent = null;
             active = false;
-            isLoadingScene = false;
             listenPort = 0;
         }
     }
@@ -328,7 +321,6 @@ namespace Mirror
         public static bool isConnected { get; private set; }
         public static bool activeHost => connection != null && serverSide != null && serverSide == NetworkServer.localConnection;
         public static bool ready { get; internal set; }
-        public static bool isLoadingScene;
         public static string serverAddress { get; private set; } = "";
         public static NetworkIdentity localPlayer { get; internal set; }
         public static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
@@ -342,19 +334,10 @@ namespace Mirror
         static bool disconnectReported;
         static readonly Dictionary<Type, Action<NetworkMessage>> handlers = new Dictionary<Type, Action<NetworkMessage>>();
 
-        public static void RegisterHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
-        {
-            if (handlers.ContainsKey(typeof(T)))
-                Debug.LogWarning($"NetworkClient.RegisterHandler replacing handler for {typeof(T).FullName}. If replacement is intentional, use ReplaceHandler instead to avoid this warning.");
-            ReplaceHandler(handler, requireAuthentication);
-        }
-
-        public static void ReplaceHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage
+        public static void ReplaceHandler<T>(Action<T> handler) where T : struct, NetworkMessage
         {
             handlers[typeof(T)] = msg => handler((T)msg);
         }
-
-        public static bool UnregisterHandler<T>() where T : struct, NetworkMessage { return handlers.Remove(typeof(T)); }
 
         internal static void Receive(NetworkMessage message)
         {
@@ -494,7 +477,6 @@ namespace Mirror
             active = false;
             isConnected = false;
             ready = false;
-            isLoadingScene = false;
             OnConnectedEvent = null;
             OnDisconnectedEvent = null;
         }

@@ -13,7 +13,6 @@ namespace Mirror
     public class NetworkManager : MonoBehaviour
     {
         public static NetworkManager singleton { get; internal set; }
-        public static string networkSceneName = "";
 
         public Transport transport;
         public string networkAddress = "localhost";
@@ -114,7 +113,6 @@ namespace Mirror
             if (!NetworkServer.active) return;
             OnStopServer();
             NetworkServer.Shutdown();
-            networkSceneName = "";
             serverLoadingScene = null;
         }
 
@@ -138,8 +136,6 @@ namespace Mirror
                 return;
             }
             NetworkServer.SetAllClientsNotReady();
-            networkSceneName = newSceneName;
-            NetworkServer.isLoadingScene = true;
             serverLoadingScene = newSceneName;
             SceneManager.LoadScene(newSceneName);
             NetworkServer.SendToAll(new SceneMessage { sceneName = newSceneName });
@@ -149,7 +145,6 @@ namespace Mirror
         {
             // The server of this process loads the scene itself; only a client of another server loads it here.
             if (NetworkServer.active || msg.sceneOperation != SceneOperation.Normal) return;
-            NetworkClient.isLoadingScene = true;
             clientLoadingScene = msg.sceneName;
             SceneManager.LoadScene(msg.sceneName);
         }
@@ -160,14 +155,12 @@ namespace Mirror
             if (serverLoadingScene != null && scene.name == serverLoadingScene)
             {
                 serverLoadingScene = null;
-                NetworkServer.isLoadingScene = false;
                 if (NetworkServer.active) OnServerSceneChanged(scene.name);
                 if (NetworkClient.isConnected) OnClientSceneChanged();
             }
             else if (clientLoadingScene != null && scene.name == clientLoadingScene)
             {
                 clientLoadingScene = null;
-                NetworkClient.isLoadingScene = false;
                 if (NetworkClient.isConnected) OnClientSceneChanged();
             }
         }
@@ -240,7 +233,6 @@ namespace Mirror
         static void ResetStatics()
         {
             singleton = null;
-            networkSceneName = "";
             Transport.active = null;
         }
     }
@@ -253,7 +245,6 @@ namespace Mirror
         public uint netId { get; internal set; }
         public bool isServer { get; internal set; }
         public bool isClient { get; internal set; }
-        public bool isLocalPlayer { get; internal set; }
         public NetworkConnectionToClient connectionToClient { get; internal set; }
         internal bool destroyCalled;
 
@@ -291,11 +282,8 @@ namespace Mirror
     public abstract class NetworkBehaviour : MonoBehaviour
     {
         public NetworkIdentity netIdentity => GetComponent<NetworkIdentity>();
-        public uint netId => netIdentity != null ? netIdentity.netId : 0;
         public bool isServer => netIdentity != null && netIdentity.isServer;
         public bool isClient => netIdentity != null && netIdentity.isClient;
-        public bool isLocalPlayer => netIdentity != null && netIdentity.isLocalPlayer;
-        public NetworkConnectionToClient connectionToClient => netIdentity != null ? netIdentity.connectionToClient : null;
 
         public virtual void OnStartServer() { }
         public virtual void OnStopServer() { }
