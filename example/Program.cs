@@ -1,0 +1,210 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Example
+{
+	// The start: `dotnet run --project example -- [--prefs FILE] [--frames N]`. It plays the engine's
+	// part around the game's scripts: loads "Splash" and runs frames until the intro loads the game
+	// (or N frames), then reads engine events from standard input, one a line, and after each prints
+	// the game's state:
+	//   down BALL|NAME|X Y   pointer pressed on a ball / an object / at a screen point (OnMouseDown)
+	//   drag BALL|NAME|X Y   pointer moved there while pressed (OnMouseDrag on the pressed object)
+	//   up                   pointer released (OnMouseUp on the pressed object)
+	//   key K | keydown K | keyup K   a key pressed and released / held / released (KeyCode name, or "l", "escape", "up"...)
+	//   hit A B [SPEED]      balls A and B collide (OnCollisionEnter on both)
+	//   pot BALL N           the ball falls into pocket N (OnTriggerEnter on DetectorN, the ball moved below the cloth)
+	//   rest                 the table comes to rest (every Rigidbody stopped)
+	//   click Type.Method [ARG]  a control of the scene changed or clicked: its handler on the scene's Type
+	//   frames N             N frames
+	//   quit                 the application quits (OnApplicationQuit)
+	// Each event but "frames" is followed by one frame.
+	public static class Program
+	{
+		static GameObject pressed;
+		static string phrase = "";
+		static AudioClip heard;
+		static int logShown;
+
+		public static void Main(string[] args)
+		{
+			int frames = 0;
+			for (int i = 0; i < args.Length - 1; i++)
+			{
+				if (args[i] == "--prefs") {PlayerPrefs.FilePath = args[i + 1];}
+				if (args[i] == "--frames") {frames = int.Parse(args[i + 1]);}
+			}
+			Start(frames);
+			Console.WriteLine(State());
+			string line;
+			while ((line = Console.ReadLine()) != null)
+			{
+				if (line.Trim() != "" && !line.StartsWith("#")) {Console.WriteLine(Event(line));}
+			}
+			Quit();
+		}
+
+		// Installs the scenes and loads "Splash"; runs `frames` frames, or with 0 until the intro has
+		// loaded another scene and that scene has started.
+		public static void Start(int frames)
+		{
+			pressed = null;
+			phrase = "";
+			heard = null;
+			Scenes.Install();
+			Input.mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0);
+			EngineHost.LoadFirstScene("Splash");
+			if (frames > 0) {Step(frames); return;}
+			for (int i = 0; i < 2000 && SceneManager.GetActiveScene().name == "Splash"; i++) {Step(1);}
+			Step(2);
+		}
+
+		public static string Event(string line)
+		{
+			string[] w = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			try {Play(w);}
+			catch (Exception e) {return "cannot play \"" + line + "\": " + e.Message;}
+			return State();
+		}
+
+		static void Play(string[] w)
+		{
+			switch (w[0])
+			{
+				case "frames": Step(int.Parse(w[1])); return;
+				case "down":
+					Input.mousePosition = Point(w, out pressed);
+					Input.SetMouseButton(0, true);
+					if (pressed != null) {pressed.SendMessage("OnMouseDown", SendMessageOptions.DontRequireReceiver);}
+					break;
+				case "drag":
+					GameObject over;
+					Input.mousePosition = Point(w, out over);
+					if (pressed != null) {pressed.SendMessage("OnMouseDrag", SendMessageOptions.DontRequireReceiver);}
+					break;
+				case "up":
+					Input.SetMouseButton(0, false);
+					if (pressed != null) {pressed.SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);}
+					pressed = null;
+					break;
+				case "key": Input.SetKey(Key(w[1]), true); Step(1); Input.SetKey(Key(w[1]), false); break;
+				case "keydown": Input.SetKey(Key(w[1]), true); break;
+				case "keyup": Input.SetKey(Key(w[1]), false); break;
+				case "hit":
+					GameObject a = Find(w[1]), b = Find(w[2]);
+					float speed = w.Length > 3 ? float.Parse(w[3]) : 10f;
+					a.SendMessage("OnCollisionEnter", new Collision(b.GetComponent<Collider>(), (a.transform.position - b.transform.position).normalized * speed));
+					b.SendMessage("OnCollisionEnter", new Collision(a.GetComponent<Collider>(), (b.transform.position - a.transform.position).normalized * speed));
+					break;
+				case "pot":
+					GameObject ball = Find(w[1]), detector = GameObject.Find("Detector" + w[2]);
+					ball.transform.position = detector.transform.position;
+					detector.SendMessage("OnTriggerEnter", ball.GetComponent<Collider>());
+					break;
+				case "rest":
+					foreach (Rigidbody r in UnityEngine.Object.FindObjectsOfType<Rigidbody>())
+					{
+						r.linearVelocity = Vector3.zero;
+						r.angularVelocity = Vector3.zero;
+					}
+					break;
+				case "click": Click(w[1], w.Skip(2).ToArray()); break;
+				case "quit": Quit(); break;
+				default: throw new ArgumentException("unknown event");
+			}
+			Step(1);
+		}
+
+		// A ball's number, else an object's name.
+		static GameObject Find(string name)
+		{
+			int n;
+			return GameObject.Find(int.TryParse(name, out n) ? "Ball " + n : name);
+		}
+
+		// The screen point of "X Y", or of the named object (returned in target).
+		static Vector3 Point(string[] w, out GameObject target)
+		{
+			float x, y;
+			if (w.Length > 2 && float.TryParse(w[1], out x) && float.TryParse(w[2], out y))
+			{
+				target = null;
+				RaycastHit hit;
+				if (Camera.main != null && Physics.Raycast(Camera.main.ScreenPointToRay(new Vector3(x, y, 0)), out hit)) {target = hit.transform.gameObject;}
+				return new Vector3(x, y, 0);
+			}
+			target = Find(w[1]);
+			return Camera.main.WorldToScreenPoint(target.transform.position);
+		}
+
+		static KeyCode Key(string k)
+		{
+			switch (k)
+			{
+				case "up": return KeyCode.UpArrow;
+				case "down": return KeyCode.DownArrow;
+				case "left": return KeyCode.LeftArrow;
+				case "right": return KeyCode.RightArrow;
+			}
+			return (KeyCode)Enum.Parse(typeof(KeyCode), k, true);
+		}
+
+		// Calls Type.Method on the scene's component of that type, as a control's wired event would;
+		// a bool parameter with no argument is true (a toggle turned on).
+		static void Click(string handler, string[] args)
+		{
+			int dot = handler.LastIndexOf('.');
+			Type type = AppDomain.CurrentDomain.GetAssemblies().Select(x => x.GetType(handler.Substring(0, dot))).First(x => x != null);
+			MonoBehaviour target = (MonoBehaviour)UnityEngine.Object.FindObjectOfType(type);
+			MethodInfo m = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+				.First(x => x.Name == handler.Substring(dot + 1) && x.GetParameters().Length == (args.Length > 0 ? args.Length : x.GetParameters().Length));
+			ParameterInfo[] p = m.GetParameters();
+			object[] values = new object[p.Length];
+			for (int i = 0; i < p.Length; i++)
+			{values[i] = i < args.Length ? Convert.ChangeType(args[i], p[i].ParameterType, System.Globalization.CultureInfo.InvariantCulture) : (p[i].ParameterType == typeof(bool) ? (object)true : null);}
+			object result = m.Invoke(target, values);
+			if (result is IEnumerator) {target.StartCoroutine((IEnumerator)result);}
+		}
+
+		// The engine quitting: OnApplicationQuit on every object, then the prefs written.
+		public static void Quit()
+		{
+			Application.Quit();
+			PlayerPrefs.Save();
+		}
+
+		// Frames, noting the phrase the scripts ask the narrator for and the clip it plays.
+		public static void Step(int n)
+		{
+			for (int i = 0; i < n; i++)
+			{
+				Hear();
+				EngineHost.Frame();
+				Hear();
+			}
+		}
+
+		static void Hear()
+		{
+			if (!string.IsNullOrEmpty(AudioPhrases.toSpeak)) {phrase = AudioPhrases.toSpeak;}
+			AudioPhrases narrator = UnityEngine.Object.FindObjectOfType<AudioPhrases>();
+			AudioClip clip = narrator != null ? narrator.GetComponent<AudioSource>().clip : null;
+			if (clip != null && clip != heard) {heard = clip; phrase = clip.name;}
+		}
+
+		public static string State()
+		{
+			string s = "scene=" + SceneManager.GetActiveScene().name + " player=" + UINavigation.currentplayer
+				+ " score=" + UINavigation.score1 + "-" + UINavigation.score2 + " turns=" + UINavigation.turns1 + "-" + UINavigation.turns2
+				+ " rounds=" + UINavigation.rounds1 + "-" + UINavigation.rounds2 + " shots=" + UINavigation.shotcount
+				+ " state=" + UINavigation.gamestate + " phrase=\"" + phrase + "\" winner=\"" + UINavigation.winner + "\"";
+			if (logShown > EngineHost.Log.Count) {logShown = 0;}
+			for (; logShown < EngineHost.Log.Count; logShown++) {s += "\n  log: " + EngineHost.Log[logShown];}
+			return s;
+		}
+	}
+}
