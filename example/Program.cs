@@ -8,7 +8,7 @@ using UnityEngine.SceneManagement;
 
 namespace Example
 {
-	// The start: `dotnet run --project example -- [--prefs FILE] [--frames N]`. It plays the engine's
+	// The start: `dotnet run --project example -- [--prefs FILE] [--frames N] [--server-url URL]`. It plays the engine's
 	// part around the game's scripts: loads "Splash" and runs frames until the intro loads the game
 	// (or N frames), then reads engine events from standard input, one a line, and after each prints
 	// the game's state:
@@ -37,6 +37,7 @@ namespace Example
 			{
 				if (args[i] == "--prefs") {PlayerPrefs.FilePath = args[i + 1];}
 				if (args[i] == "--frames") {frames = int.Parse(args[i + 1]);}
+				if (args[i] == "--server-url") {GUIQuabetix.servername = args[i + 1];}
 			}
 			Start(frames);
 			Console.WriteLine(State());

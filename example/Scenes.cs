@@ -32,7 +32,7 @@ namespace Example
 				case "Game_Straight": Table(scene, typeof(Ball_Control_Straight), typeof(Ball_Spin_Straight), Rack(16, -7.35f, 6.25f, new[] { 1 }, new[] { 2, 3 }, new[] { 4, 5, 6 }, new[] { 7, 8, 9, 10 }, new[] { 11, 12, 13, 14, 15 })); break;
 				case "Game_Snooker": Table(scene, typeof(Ball_Control_Snooker), typeof(Ball_Spin_Snooker), Snooker()); break;
 				case "Game_3Balls": Table(scene, typeof(Ball_Control_3Balls), typeof(Ball_Spin_3Balls), new[] { new Vector3(-6.25f, Y, -1.5f), new Vector3(-6.25f, Y, 0), new Vector3(6.25f, Y, 0) }); break;
-				case "Settings": Menu(typeof(UISettings), typeof(PanelSlider)); break;
+				case "Settings": Menu(typeof(UISettings), typeof(PanelSlider), typeof(GUIQuabetix)); break;
 				case "Instructions": Menu(typeof(UIIntructions)); break;
 				case "About": Menu(typeof(UIAbout)); break;
 			}
@@ -50,6 +50,14 @@ namespace Example
 			phrases.englishAudios = new AudioClip[phrases.myPhrases.Length];
 			for (int i = 0; i < phrases.myPhrases.Length; i++)
 			{phrases.englishAudios[i] = new AudioClip { name = phrases.myPhrases[i] };}
+			// The other languages' blank clips, named "Language: phrase".
+			foreach (string lang in LanguageManager.langNames)
+			{
+				if (lang == "English") {continue;}
+				AudioClip[] clips = new AudioClip[phrases.myPhrases.Length];
+				for (int i = 0; i < clips.Length; i++) {clips[i] = new AudioClip { name = lang + ": " + phrases.myPhrases[i] };}
+				typeof(AudioPhrases).GetField(lang.ToLower() + "Audios").SetValue(phrases, clips);
+			}
 			Make("ServerBootstrap", Vector3.zero, typeof(BilliardsSplashServerBootstrap));
 		}
 

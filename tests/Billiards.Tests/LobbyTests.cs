@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading;
+using Billiards.Networking;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Billiards.Tests
+{
+	// J15/J16: the game's GUIQuabetix (player A, the trial account) against the lobby server stand-in; the second
+	// player, Bob, is another game's lobby client, driven as the posts that game sends.
+	public class LobbyTests : World
+	{
+		readonly LobbyServer.Server server = new LobbyServer.Server();
+		readonly string room;
+		bool serverUp;
+		static readonly HttpClient http = new HttpClient();
+		string bobLast = "0";
+		readonly List<string> bobSeen = new List<string>();
+
+		public LobbyTests()
+		{
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			server.Start(port);
+			serverUp = true;
+			room = "http://127.0.0.1:" + port + "/BilliardsRoom/";
+			GUIQuabetix.servername = room;
+			GUIQuabetix.username = "";
+			GUIQuabetix.userid = "";
+			GUIQuabetix.lastID = "0";
+			GUIQuabetix.loggedin = false;
+			GUIQuabetix.errorstring = "";
+			GUIQuabetix.status = "";
+			GUIQuabetix.opponent = "";
+			UISettings.selectionMode = 2;
+			UISettings.selectionGame = 0;
+			UINavigation.gamestate = "RESTART";
+			BilliardsLanMatch.ClearPending();
+			BilliardsLanMatch.ClearMatchJoin();
+			EngineHost.LoadFirstScene("Settings");
+			EngineHost.RunFrames(2);
+		}
+
+		public override void Dispose()
+		{
+			GUIQuabetix.loggedin = false;
+			base.Dispose();
+			if (serverUp) {server.Stop();}
+		}
+
+		static UISettings Screen() { return UnityEngine.Object.FindObjectOfType<UISettings>(); }
+
+		// Runs frames (web replies arrive in real time) until the condition holds.
+		static void Until(Func<bool> done, string what)
+		{
+			for (int i = 0; i < 4000; i++)
+			{
+				if (done()) {return;}
+				EngineHost.Frame();
+				Thread.Sleep(1);
+			}
+			Assert.True(done(), "timed out waiting for " + what);
+		}
+
+		// Bob's game: one poll of the room (with a chat line when given), as GUIQuabetix.Beam/SendMsg post it.
+		// Returns the users present; the lines addressed to him are kept in bobSeen.
+		string Bob(string line = null)
+		{
+			var form = new Dictionary<string, string> { { "ajx_user", "00099" }, { "ajx_name", "available#Bob" }, { "ajx_last", bobLast }, { "ajx_zone", "0" }, { "rnd", "36843314" } };
+			if (line != null) {form["ajx_line"] = line; form["ajx_lbiu"] = "000"; form["ajx_lclr"] = "0";}
+			string reply = http.PostAsync(room + "aroom.php", new FormUrlEncodedContent(form)).Result.Content.ReadAsStringAsync().Result;
+			string[] parts = reply.Split('^');
+			bobLast = parts[0];
+			foreach (string m in parts[1].Split('|'))
+			{
+				if (m.IndexOf(" to Bob") > -1) {bobSeen.Add(m.Substring(m.LastIndexOf('*') + 1));}
+			}
+			return parts[2];
+		}
+
+		void LogIn()
+		{
+			Screen().OnClickButtonLogin();
+			Until(() => GUIQuabetix.loggedin && GUIQuabetix.friendslist.Length > 0, "login");
+		}
+
+		void BobJoins()
+		{
+			Bob();
+			Until(() => Array.IndexOf(GUIQuabetix.friendslist, "Bob") > -1, "Bob in the friends list");
+		}
+
+		string BobGets(string text)
+		{
+			string found = null;
+			Until(() => { Bob(); found = bobSeen.Find(m => m.IndexOf(text) > -1); return found != null; }, text);
+			return found;
+		}
+
+		[Fact]
+		public void TrialPlayerLogsInSeesTheRoomAndLogsOut()
+		{
+			LogIn();
+			string me = GUIQuabetix.username;
+			Assert.StartsWith("Trial", me);
+			Assert.Equal("me", GUIQuabetix.statuslist[Array.IndexOf(GUIQuabetix.friendslist, me)]);
+			Assert.Equal("127.0.0.1", BilliardsLanMatch.DedicatedServerHost);
+			BobJoins();
+			Assert.Equal("available", GUIQuabetix.statuslist[Array.IndexOf(GUIQuabetix.friendslist, "Bob")]);
+			Assert.Contains("#" + me + "*", Bob());
+
+			Screen().OnClickButtonLogout();
+			Until(() => !GUIQuabetix.loggedin, "logout");
+			Assert.DoesNotContain("#" + me + "*", Bob());
+		}
+
+		// Bob invites A to Straight; A accepts, Bob's game answers "Server ready", A's game scene loads as its client.
+		void AcceptBobsInvitation()
+		{
+			LogIn();
+			BobJoins();
+			string me = GUIQuabetix.username;
+			Bob("004 3 5 invitation to " + me + " withpublicip 198.51.100.7 andlocalip 10.1.1.2 andsubnet 255.255.255.0 natstatus N");
+			Until(() => GUIQuabetix.invitedby == "Bob", "the invitation");
+			Assert.Contains("Bob", GUIQuabetix.msgstring);
+			Screen().OnClickButtonYes();
+			Assert.EndsWith(" matchid Bob" + me, BobGets("004 Invitation accepted from " + me + " to Bob withpublicip 127.0.0.1 andlocalip "));
+			Bob("127.0.0.1 Server ready from Bob to " + me + " matchid Bob" + me);
+			Until(() => SceneManager.GetActiveScene().name == "Game_Straight", "the game scene");
+		}
+
+		[Fact]
+		public void AcceptedInvitationLoadsTheMatchAsClientOfTheInviter()
+		{
+			AcceptBobsInvitation();
+			Assert.Equal(2, UISettings.myturn);
+			Assert.Equal(5, UISettings.targetcount);
+			Assert.Contains("[BilliardsNet] Auto LAN StartClient → 127.0.0.1", EngineHost.Log);
+		}
+
+		// J16: in a match against Bob with no Mirror session (the relay's own case), Bob's game relays his
+		// selections, a chat line and the end of the game through the room.
+		[Fact]
+		public void GameRoomRelaysSelectionsChatAndStopGame()
+		{
+			LogIn();
+			BobJoins();
+			string me = GUIQuabetix.username;
+			GUIQuabetix.opponent = "Bob";
+			GUIQuabetix.status = "playing#";
+			UISettings.selectionGame = 3;
+			UISettings.myturn = 2;
+			SceneManager.LoadScene("Game_Straight");
+			Until(() => SceneManager.GetActiveScene().name == "Game_Straight", "the game scene");
+			Bob("Ball selection from Bob to " + me + " Number 5");
+			Until(() => Ball_Spin_Straight.selectedball == 5, "the ball selection");
+			Bob("Pocket selection from Bob to " + me + " Number 2");
+			Until(() => Ball_Spin_Straight.selectedpocket == 2, "the pocket selection");
+			Bob("Send Message from Bob to " + me + " :good luck");
+			Until(() => UINavigation.chatLog.Contains("\nBob     : good luck"), "the chat line");
+			Bob("Stop Game from Bob to " + me);
+			Until(() => !GUIQuabetix.loggedin, "the end of the match");
+			Assert.Contains("Game terminated by Bob", UINavigation.chatLog);
+			Assert.Equal(0, UISettings.selectionMode);
+			Assert.DoesNotContain("#" + me + "*", Bob());
+		}
+
+		[Fact]
+		public void DeniedInvitationIsReportedToTheInviter()
+		{
+			LogIn();
+			BobJoins();
+			string me = GUIQuabetix.username;
+			UISettings.selectionGame = 1;
+			GUIQuabetix.selectfriend = Array.IndexOf(GUIQuabetix.friendslist, "Bob");
+			Screen().OnClickButtonInvite();
+			Assert.Equal("Bob", GUIQuabetix.invited);
+			BobGets("004 1 ");
+			Bob("004 Invitation denied from Bob to " + me);
+			Until(() => GUIQuabetix.invited == "", "the refusal");
+			Assert.Equal("Bob " + LanguageManager.GetText("DidNotAccept"), GUIQuabetix.errorstring);
+		}
+
+		// Both invite each other to the same game at once: A is told so, and does not refuse it as another game.
+		[Fact]
+		public void CrossedInvitationsForTheSameGameAreNotRefused()
+		{
+			LogIn();
+			BobJoins();
+			string me = GUIQuabetix.username;
+			UISettings.selectionGame = 4;
+			GUIQuabetix.selectfriend = Array.IndexOf(GUIQuabetix.friendslist, "Bob");
+			Screen().OnClickButtonInvite();
+			Bob("004 4 0 invitation to " + me + " withpublicip 198.51.100.7 andlocalip 10.1.1.2 andsubnet 255.255.255.0 natstatus N");
+			Until(() => GUIQuabetix.errorstring == LanguageManager.GetText("SimultaneousInvitations"), "the crossed invitations");
+			Assert.Equal("Bob", GUIQuabetix.invited);
+		}
+
+		[Fact]
+		public void InvitationCancelledByTheInviterClosesTheDialog()
+		{
+			LogIn();
+			BobJoins();
+			string me = GUIQuabetix.username;
+			Bob("004 0 0 invitation to " + me + " withpublicip 198.51.100.7 andlocalip 10.1.1.2 andsubnet 255.255.255.0 natstatus N");
+			Until(() => GUIQuabetix.invitedby == "Bob", "the invitation");
+			Bob("004 Invitation cancelled from Bob to " + me);
+			Until(() => GUIQuabetix.invitedby == "", "the cancellation");
+			Assert.Equal(LanguageManager.GetText("InvitationCancelled") + " Bob", GUIQuabetix.errorstring);
+		}
+
+		[Fact]
+		public void InvitationFromAnotherVersionIsAnsweredAndShown()
+		{
+			LogIn();
+			BobJoins();
+			string me = GUIQuabetix.username;
+			Bob("003 0 0 invitation to " + me + " withpublicip 198.51.100.7 andlocalip 10.1.1.2 andsubnet 255.255.255.0 natstatus N");
+			BobGets("004 Different protocols from " + me + " to Bob");
+			Assert.Equal("Bob " + LanguageManager.GetText("SentInvitationDiffVersion"), GUIQuabetix.errorstring);
+			Assert.Equal("", GUIQuabetix.invitedby);
+		}
+
+		[Fact]
+		public void StoppedServerShowsTheErrorAndLogsOut()
+		{
+			LogIn();
+			server.Stop();
+			serverUp = false;
+			Until(() => !GUIQuabetix.loggedin, "the lost server");
+			Assert.StartsWith(LanguageManager.GetText("Error") + ": ", GUIQuabetix.errorstring);
+			EngineHost.Frame();
+			Assert.Equal(GUIQuabetix.errorstring, Screen().errorMessageText[0].text);
+		}
+	}
+}
