@@ -32,6 +32,7 @@ namespace Example
 
 		public static void Main(string[] args)
 		{
+			if (args.Length > 0 && args[0] == "--server") {Environment.Exit(Server.Run(args));}
 			int frames = 0;
 			for (int i = 0; i < args.Length - 1; i++)
 			{

@@ -529,12 +529,12 @@ namespace Billiards.Networking
             // Waits up to 2 s of real time for this connection's MatchJoinMessage; AddPlayer can
             // arrive before it. On timeout the join is treated as empty: no matchId, no game, so
             // the open-table path with the 9-ball fallback applies.
-            while (conn != null && !PendingJoins.ContainsKey(conn.connectionId) && waited < 2.0f)
+            while (NetworkServer.connections.ContainsKey(connId) && !PendingJoins.ContainsKey(conn.connectionId) && waited < 2.0f)
             {
                 waited += Time.unscaledDeltaTime;
                 yield return null;
             }
-            if (conn == null)
+            if (!NetworkServer.connections.ContainsKey(connId))
             {
                 AddPlayerInProgress.Remove(connId);
                 yield break;
@@ -624,7 +624,7 @@ namespace Billiards.Networking
             // nothing is loading.
             while (elapsed < 60.0f)
             {
-                if (conn == null)
+                if (!NetworkServer.connections.ContainsKey(connId))
                 {
                     AddPlayerInProgress.Remove(connId);
                     yield break;
@@ -643,7 +643,7 @@ namespace Billiards.Networking
                 elapsed += Time.unscaledDeltaTime;
                 yield return null;
             }
-            if (conn == null)
+            if (!NetworkServer.connections.ContainsKey(connId))
             {
                 AddPlayerInProgress.Remove(connId);
                 yield break;
@@ -893,7 +893,7 @@ namespace Billiards.Networking
             // without a seat.
             for (int i = 0; i < maxFrames; i++)
             {
-                if (conn == null) yield break;
+                if (!NetworkServer.connections.ContainsKey(conn.connectionId)) yield break;
                 var rep = ReplicationForTable(matchIndex);
                 if (rep != null && rep.TryAssignDedicatedSeat(conn, matchIndex, seat))
                 {
