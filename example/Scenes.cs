@@ -32,7 +32,7 @@ namespace Example
 				case "Game_Straight": Table(scene, typeof(Ball_Control_Straight), typeof(Ball_Spin_Straight), Rack(16, -7.35f, 6.25f, new[] { 1 }, new[] { 2, 3 }, new[] { 4, 5, 6 }, new[] { 7, 8, 9, 10 }, new[] { 11, 12, 13, 14, 15 })); break;
 				case "Game_Snooker": Table(scene, typeof(Ball_Control_Snooker), typeof(Ball_Spin_Snooker), Snooker()); break;
 				case "Game_3Balls": Table(scene, typeof(Ball_Control_3Balls), typeof(Ball_Spin_3Balls), new[] { new Vector3(-6.25f, Y, -1.5f), new Vector3(-6.25f, Y, 0), new Vector3(6.25f, Y, 0) }); break;
-				case "Settings": Menu(typeof(UISettings), typeof(PanelSlider), typeof(GUIQuabetix)); break;
+				case "Settings": Menu(typeof(UISettings), typeof(PanelSlider), typeof(GUIQuabetix)); Showroom(); break;
 				case "Instructions": Menu(typeof(UIIntructions)); break;
 				case "About": Menu(typeof(UIAbout)); break;
 			}
@@ -59,6 +59,44 @@ namespace Example
 				typeof(AudioPhrases).GetField(lang.ToLower() + "Audios").SetValue(phrases, clips);
 			}
 			Make("ServerBootstrap", Vector3.zero, typeof(BilliardsSplashServerBootstrap));
+
+			// The camera's fly-through about the logo, then its rest facing the game logo while the
+			// logo's cubes and the games' pieces (kinematic until then) fall.
+			Dictionary<string, object> refs = new Dictionary<string, object>();
+			refs["_target"] = Make("Target", Vector3.zero).transform;
+			refs["quabetixLogo"] = Make("QuabetixLogo", new Vector3(0, 1.5f, 0)).transform;
+			refs["gameLogo"] = Make("GameLogo", new Vector3(0, 0.5f, 0)).transform;
+			refs["quabetix"] = Make("Quabetix", new Vector3(0, 1.5f, 0)).transform;
+			refs["wall"] = Make("Wall", new Vector3(0, 0, 1)).transform;
+			foreach (string n in new[] { "cubes", "games" })
+			{
+				GameObject group = Make(n, new Vector3(0, n == "cubes" ? 1.5f : 0.5f, 0));
+				for (int i = 0; i < 3; i++) {Child(group, n + i, typeof(Rigidbody)).GetComponent<Rigidbody>().isKinematic = true;}
+				refs[n] = group.transform;
+			}
+			GameObject cam = Make("Main Camera", new Vector3(0, 1.48f, -1), typeof(Camera));
+			cam.tag = "MainCamera";
+			Wire(cam.AddComponent<RandomCamera>(), refs);
+		}
+
+		// The showroom behind the settings: the table turning on its stand, restyled by Rotate with the
+		// chosen table (5) and cloth (10) materials, its mirrored copy, the turning sign and the light.
+		static void Showroom()
+		{
+			GameObject table = Make("Showroom", Vector3.zero);
+			Dictionary<string, object> refs = new Dictionary<string, object>();
+			foreach (string n in new[] { "Mesa", "Taco", "Tela" }) {refs[n] = Child(table, n, typeof(MeshRenderer)).transform;}
+			Transform[] bandas = new Transform[6];
+			for (int i = 0; i < 6; i++) {bandas[i] = Child(table, "Banda" + (i + 1), typeof(MeshRenderer)).transform;}
+			Material[] mesas = new Material[5], telas = new Material[10];
+			for (int i = 0; i < 10; i++) {telas[i] = new Material { name = "Tela" + i }; if (i < 5) {mesas[i] = new Material { name = "Mesa" + i };}}
+			refs["Bandas"] = bandas;
+			refs["Mesas"] = mesas;
+			refs["Telas"] = telas;
+			Wire(table.AddComponent<Rotate>(), refs);
+			Make("ShowroomMirror", Vector3.zero).AddComponent<TableMirror>().original = table.transform;
+			Make("Sign", new Vector3(0, 10, 0), typeof(Rotatey));
+			Make("Light", new Vector3(0, 20, 0)).AddComponent<BounceLight>().smoke = Make("Smoke", new Vector3(0, 15, 0));
 		}
 
 		// Every phrase the scripts speak, as AudioPhrases' inspector list.
@@ -71,12 +109,15 @@ namespace Example
 			return p.ToArray();
 		}
 
-		// A menu screen: the navigation bar and the screen's own script, each with its controls.
+		// A menu screen: the navigation bar and the screen's own script, each with its controls, on a
+		// canvas that refreshes its fonts; the instructions' scroll bar keeps its handle size.
 		static void Menu(params Type[] screen)
 		{
-			GameObject canvas = Make("Canvas", Vector3.zero);
+			GameObject canvas = Make("Canvas", Vector3.zero, typeof(Canvas), typeof(UIFontRefresh));
 			Ui(canvas.AddComponent<UINavigation>());
 			foreach (Type t in screen) {Ui(canvas.AddComponent(t));}
+			UIIntructions text = canvas.GetComponent<UIIntructions>();
+			if (text != null) {text.scrollBar.AddComponent<FixedScrollbar>();}
 		}
 
 		// Rack spots: the cue ball in the kitchen, then rows of balls from the foot spot toward the
@@ -140,6 +181,8 @@ namespace Example
 				{
 					GameObject detector = Make("Detector" + i, Pockets[i - 1], typeof(SphereCollider), typeof(AudioSource));
 					detector.GetComponent<SphereCollider>().isTrigger = true;
+					// Reaching up to the balls' height, where the computer player's aim rays look for the pocket.
+					detector.GetComponent<SphereCollider>().radius = 1f;
 					detector.AddComponent<Pocket_Detector>().mynumber = i;
 				}
 			}
@@ -161,8 +204,11 @@ namespace Example
 				refs["triangle"] = triangle;
 			}
 
-			for (int n = 0; n < rack.Length; n++)
+			// Snooker settles each potted ball in its own LateUpdate before the cue ball ends the
+			// shot, so there the cue ball's script comes last: the balls are made from the top.
+			for (int k = 0; k < rack.Length; k++)
 			{
+				int n = control == typeof(Ball_Control_Snooker) ? rack.Length - 1 - k : k;
 				GameObject ball = Make("Ball " + n, rack[n], typeof(SphereCollider), typeof(Rigidbody), typeof(AudioSource), typeof(MeshFilter), typeof(MeshRenderer));
 				ball.GetComponent<SphereCollider>().radius = 0.5f;
 				ball.GetComponent<MeshFilter>().sharedMesh = new Mesh();
@@ -196,7 +242,11 @@ namespace Example
 			refs["BallColor"] = new Material();
 			refs["nonreflective"] = new[] { new Material() };
 			if (spin == typeof(Ball_Spin_Snooker))
-			{scripts.Add(Child(spinBall, "SpinDot", typeof(MeshRenderer)).AddComponent<Spin_Dot_Snooker>());}
+			{
+				// The dot tints its own material (the balls' BallColor is the massé tint).
+				GameObject spinDot = Child(spinBall, "SpinDot", typeof(MeshRenderer));
+				spinDot.AddComponent<Spin_Dot_Snooker>().BallColor = spinDot.GetComponent<Renderer>().material;
+			}
 
 			// Trajectories draws copies of the segment prefab (a line between two ends), kept under the table.
 			GameObject segment = Make("Trajectory", new Vector3(0, -100, 0));
@@ -206,7 +256,7 @@ namespace Example
 			t.line = Child(segment, "Line", typeof(MeshRenderer));
 			Make("Trajectories", Vector3.zero).AddComponent<TrajectoriesControl>().trajPrefab = segment;
 
-			GameObject canvas = Make("Canvas", Vector3.zero);
+			GameObject canvas = Make("Canvas", Vector3.zero, typeof(Canvas), typeof(UIFontRefresh));
 			Ui(canvas.AddComponent<UINavigation>());
 			Ui(canvas.AddComponent<UIGameHud>());
 			Ui(canvas.AddComponent<UIGameDialog>());

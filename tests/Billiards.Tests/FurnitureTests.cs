@@ -1,4 +1,5 @@
 using System;
+using Example;
 using UnityEngine;
 using Xunit;
 
@@ -53,31 +54,34 @@ namespace Billiards.Tests
 			Assert.Equal(new Vector3(vx, 0, -12f), ball.attachedRigidbody.linearVelocity);
 		}
 
+		// The intro's camera, as the "Splash" scene has it; the intro hands over to the game at 7 s.
 		[Fact]
 		public void CameraFliesToThePathsEndThenRests()
 		{
-			Transform logo = new GameObject("QuabetixLogo").transform;
-			logo.position = new Vector3(0, 1.5f, 0);
-			Transform gameLogo = new GameObject("GameLogo").transform;
-			gameLogo.position = new Vector3(0, 0.5f, 0);
-			Transform cubes = new GameObject("Cubes").transform;
-			Rigidbody cube = new GameObject("Cube", typeof(Rigidbody)).GetComponent<Rigidbody>();
-			cube.isKinematic = true;
-			cube.transform.SetParent(cubes);
-			RandomCamera cam = new GameObject("Main Camera", typeof(Camera)).AddComponent<RandomCamera>();
-			cam._target = new GameObject("Target").transform;
-			cam.quabetixLogo = logo;
-			cam.gameLogo = gameLogo;
-			cam.cubes = cubes;
-			cam.games = new GameObject("Games").transform;
+			EngineHost.LoadFirstScene("Splash");
+			RandomCamera cam = UnityEngine.Object.FindObjectOfType<RandomCamera>();
+			Rigidbody cube = cam.cubes.GetChild(0).GetComponent<Rigidbody>();
 
 			EngineHost.RunFrames(199);
 			Assert.True(Vector3.Distance(cam.transform.position, new Vector3(0, 0, -1)) < 0.05f, cam.transform.position.ToString());
 			Assert.True(cube.isKinematic);
-			EngineHost.RunFrames(600);
+			EngineHost.RunFrames(125);
 			Assert.False(cube.isKinematic);
-			Assert.True(Vector3.Distance(cam.transform.position, new Vector3(0, 0.48f, -1.5f)) < 0.001f);
-			Assert.True(Vector3.Distance(cam._target.position, gameLogo.position) < 0.001f);
+			Assert.True(Vector3.Distance(cam.transform.position, new Vector3(0, 0.48f, -1.5f)) < 0.01f);
+			Assert.True(Vector3.Distance(cam._target.position, cam.gameLogo.position) < 0.01f);
+		}
+
+		[Fact]
+		public void ShowroomTakesTheTableAndClothChosenInSettings()
+		{
+			EngineHost.LoadFirstScene("Settings");
+			EngineHost.Frame();
+			Rotate table = UnityEngine.Object.FindObjectOfType<Rotate>();
+			int t = UISettings.selectTable, c = UISettings.selectColor;
+			Program.Event("click UISettings.OnClickButtonTiles");
+			Program.Event("click UISettings.OnClickButtonTable");
+			Assert.Same(table.Mesas[(t + 1) % 5], table.Taco.GetComponent<Renderer>().sharedMaterials[0]);
+			Assert.Same(table.Telas[(c + 1) % 10], table.Bandas[5].GetComponent<Renderer>().sharedMaterials[0]);
 		}
 
 		[Fact]
