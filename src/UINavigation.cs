@@ -710,6 +710,7 @@ public class UINavigation : MonoBehaviour
 		PlayerPrefs.SetFloat("CustomColorB", UISettings.customColor.b);
 		PlayerPrefs.SetInt("Language", UISettings.defaultLanguage);
 		PlayerPrefs.SetString("LangVersions", UISettings.langsVersions);
+		PlayerPrefs.SetInt("TotalSessions", Analytiks.totalsessions);
 		PlayerPrefs.Save();
 		if (quitting) Application.Quit();
 	}

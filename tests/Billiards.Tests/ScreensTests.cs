@@ -1,0 +1,194 @@
+using System.Collections;
+using Example;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Billiards.Tests
+{
+	// J11-J14: the settings, navigation and in-game screens, the narrator; issue 3: LanguageManager's texts.
+	public class ScreensTests : World
+	{
+		public override void Dispose()
+		{
+			UISettings.defaultLanguage = 0;
+			GUIQuabetix.loggedin = false;
+			Run(LanguageManager.LoadLanguage(0));
+			base.Dispose();
+		}
+
+		static void Run(IEnumerator e) { while (e.MoveNext()) {} }
+
+		static T Find<T>() where T : Object { return Object.FindObjectOfType<T>(); }
+
+		static string Scene() { return SceneManager.GetActiveScene().name; }
+
+		// Starts with these saved prefs and a fresh game (mode 1: a match between two humans).
+		static void Begin(int game)
+		{
+			PlayerPrefs.SetInt("Game", game);
+			PlayerPrefs.SetInt("Mode", 1);
+			PlayerPrefs.SetInt("ComputerPlayer", 0);
+			UINavigation.gamestate = "RESTART";
+			UINavigation.currentplayer = 1;
+			UINavigation.score1 = UINavigation.score2 = UINavigation.turns1 = UINavigation.turns2 = UINavigation.rounds1 = UINavigation.rounds2 = 0;
+			Program.Start(0);
+		}
+
+		// A toggle group's choice: the others off, this one on, then the handler the group wires.
+		static void Pick(GameObject[] toggles, int i, string handler)
+		{
+			foreach (GameObject t in toggles) {t.GetComponent<Toggle>().isOn = false;}
+			toggles[i].GetComponent<Toggle>().isOn = true;
+			Program.Event("click " + handler + " 0");
+		}
+
+		// A shot: the cue ball placed if in hand, aimed, struck, then these events and the table at rest.
+		static void Shot(params string[] events)
+		{
+			if (CameraControl.whitegrabbed) {Program.Event("down 0");}
+			foreach (string e in new[] { "down 0", "drag 5", "up", "frames 10" }) {Program.Event(e);}
+			foreach (string e in events) {Program.Event(e);}
+			Program.Event("rest");
+			Program.Event("frames 40");
+		}
+
+		[Fact]
+		public void SettingsChangedAndSavedOnQuitAreReadBackByTheNextStart()
+		{
+			EngineHost.LoadFirstScene("Settings");
+			Program.Step(2);
+			UISettings s = Find<UISettings>();
+			Pick(s.buttonGame, 4, "UISettings.OnClickButtonDifficulty");
+			Pick(s.buttonMode, 1, "UISettings.OnClickButtonMode");
+			s.optionComputerOpponent.GetComponent<Toggle>().isOn = false;
+			Program.Event("click UISettings.OnClickOptionComputerOpponent");
+			s.inputPlayer2.text = "Bea";
+			s.slideSoundsVolume.GetComponent<Slider>().value = 0.25f;
+			Program.Event("click UISettings.OnChangeValueSlideSoundsVolume");
+			s.slideNarratorVolume.GetComponent<Slider>().value = 0.4f;
+			Program.Event("click UISettings.OnClickButtonTiles");
+			Pick(new[] { s.buttonEnglish, s.buttonFrench, s.buttonGerman }, 2, "UISettings.OnClickButtonLanguage");
+			Program.Step(4);
+			Assert.Equal(2, LanguageManager.loadedLang);
+			Program.Event("key left");
+			Program.Step(30);
+			Assert.Equal(1000f, Find<PanelSlider>().panelRectTransform.anchoredPosition.x);
+			Assert.Equal(LanguageManager.GetText("SettingsStyle"), s.sliderTitle.text);
+			Analytiks.totalsessions = 4;
+			Program.Quit();
+
+			EngineHost.Reset();
+			Analytiks.totalsessions = 0;
+			Program.Start(0);
+			Assert.Equal("Game_Snooker", Scene());
+			Assert.Equal(5, Analytiks.totalsessions);
+			Assert.Equal(new object[] { 1, false, "Bea", 0.25f, 0.4f, 1, 2 },
+				new object[] { UISettings.selectionMode, UISettings.computer, UISettings.player2, UISettings.volumeFX, UISettings.volumeNT, UISettings.selectTable, UISettings.defaultLanguage });
+		}
+
+		[Fact]
+		public void LeavingAGameWaitsForTheSavedPositionsAndTheGameComesBackAsLeft()
+		{
+			Begin(0);
+			Shot();
+			Assert.NotEqual("RESTART", UINavigation.gamestate);
+			Vector3 moved = new Vector3(2, Scenes.Y, 3);
+			GameObject.Find("Ball 3").transform.position = moved;
+			Program.Event("click UINavigation.OnClickButtonSettings");
+			Assert.Equal("Game_9Ball", Scene());
+			Program.Step(4);
+			Assert.Equal("Settings", Scene());
+			Assert.Equal(moved, UINavigation.savedposition[3]);
+
+			Program.Event("click UINavigation.OnClickButtonGame");
+			Program.Step(2);
+			Assert.Equal("Game_9Ball", Scene());
+			Assert.Equal(moved, GameObject.Find("Ball 3").transform.position);
+		}
+
+		[Fact]
+		public void HudShowsTheScoreOfAPottedBall()
+		{
+			Begin(0);
+			UIGameHud hud = Find<UIGameHud>();
+			Assert.Equal("0", hud.textScore1.text);
+			Shot("hit 0 1", "pot 1 3");
+			Assert.Equal(1, UINavigation.score1);
+			Assert.Equal("1", hud.textScore1.text);
+			Assert.Equal(UISettings.player1, hud.textName1.text);
+			Assert.Equal(Color.white, hud.textName1.color);
+			Assert.Equal(LanguageManager.GetText("Rounds"), hud.textRoundsTitle2.text);
+		}
+
+		[Fact]
+		public void WonGameCountsTheRoundAndYesRestartsWithTheLoserBreaking()
+		{
+			Begin(0);
+			UINavigation.winner = UISettings.player1;
+			UINavigation.finished = true;
+			Program.Step(1);
+			UIGameDialog dialog = Find<UIGameDialog>();
+			Assert.True(dialog.panelDialog.activeSelf);
+			Assert.Equal(UISettings.player1 + " " + LanguageManager.GetText("IsTheWinner") + LanguageManager.GetText("WantToContinue"), dialog.textMessage.text);
+			GameObject ball = GameObject.Find("Ball 0");
+			Program.Event("click UIGameDialog.OnClickButtonYes");
+			Program.Step(2);
+			Assert.True(ball == null);
+			Assert.Equal("Game_9Ball", Scene());
+			Assert.Equal(new object[] { 1, 0, 2, "", false }, new object[] { UINavigation.rounds1, UINavigation.rounds2, UINavigation.currentplayer, UINavigation.winner, UINavigation.messagenabler });
+		}
+
+		[Fact]
+		public void NarratorSpeaksThePhraseInTheChosenLanguageAtItsVolume()
+		{
+			Begin(0);
+			UISettings.defaultLanguage = 1;
+			UISettings.volumeNT = 0.3f;
+			AudioPhrases.toSpeak = "Great shot!";
+			Program.Step(1);
+			AudioSource voice = Find<AudioPhrases>().GetComponent<AudioSource>();
+			Assert.Equal("French: Great shot!", voice.clip.name);
+			Assert.Equal(0.3f, voice.volume);
+		}
+
+		[Fact]
+		public void DoubleClickInvitesNobodyWhileLoggedOutOrAnInvitationIsPending()
+		{
+			UISettings.selectionMode = 2;
+			EngineHost.LoadFirstScene("Settings");
+			Program.Step(2);
+			GUIQuabetix.friendslist = new[] { "Bob" };
+			GUIQuabetix.statuslist = new[] { "available" };
+			GUIQuabetix.loggedin = true;
+			Program.Step(1);
+			MyIndex bob = UISettings.friendsButtons[0].GetComponent<MyIndex>();
+			GUIQuabetix.invitedby = "Carol";
+			Find<UISettings>().OnDoubleClickOnlinePlayer(bob);
+			GUIQuabetix.invitedby = "";
+			GUIQuabetix.loggedin = false;
+			Find<UISettings>().OnDoubleClickOnlinePlayer(bob);
+			Assert.Equal("", GUIQuabetix.invited);
+		}
+
+		[Fact]
+		public void TextsAreLookedUpFallBackToTheKeyAndFollowTheLanguage()
+		{
+			Assert.Equal("Connecting, please wait...", LanguageManager.GetText("ConnectingPleaseWait"));
+			Assert.Equal("NoSuchText", LanguageManager.GetText("NoSuchText"));
+			EngineHost.LoadFirstScene("Instructions");
+			Program.Step(1);
+			string text = Find<UIIntructions>().textInstructions.text;
+			Assert.StartsWith(LanguageManager.GetText("Instructions1") + "\n\n" + LanguageManager.GetText("Instructions2") + "\n\n", text);
+			Assert.EndsWith("\n\n" + LanguageManager.GetText("Instructions7"), text);
+
+			Run(LanguageManager.LoadLanguage(10));
+			Assert.Equal(10, LanguageManager.loadedLang);
+			Assert.Equal("Connecting, please wait...", LanguageManager.GetText("ConnectingPleaseWait"));
+			Text label = Find<UIIntructions>().textInstructions;
+			HelperUI.TextControl(label, "x");
+			Assert.Equal(TextAnchor.MiddleRight, label.alignment);
+		}
+	}
+}
