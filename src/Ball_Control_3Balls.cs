@@ -1153,8 +1153,8 @@ public class Ball_Control_3Balls : MonoBehaviour
     {
         Vector3 vector;
         vector = default;
-        yield return null;
         computershot = true;
+        yield return null;
         // The computer aims around whichever of ball 0 or ball 2 is nearer to its own ball.
         if (Vector3.Distance(worldposition[1], worldposition[0]) <
             Vector3.Distance(worldposition[1], worldposition[2]))

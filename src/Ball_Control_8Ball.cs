@@ -1973,7 +1973,7 @@ public virtual IEnumerator WaitForAcceptance()
 				}
 			}
 
-			if(lowerdeltax == 0 && lowerdeltax == 0 ){
+			if(lowerdeltax == 0 && lowerdeltay == 0 ){
 			 	deltax = deltax * .25f;
 				deltay = deltay * .25f;
 			}

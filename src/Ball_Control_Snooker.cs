@@ -560,8 +560,8 @@ public class Ball_Control_Snooker : MonoBehaviour {
 						UINavigation.checklicense=true;
 					}
 					// If the white was pocketed or is held in hand, points potted this shot are
-					// taken back.
-					if(Ball_Spin_Snooker.goodshot){
+					// taken back, unless a foul above already took them back.
+					if(Ball_Spin_Snooker.goodshot && UINavigation.validshot){
 						if(CameraControl.whitegrabbed || pocketed[0]){
 							if(UINavigation.currentplayer==1){
 								UINavigation.score1-=UINavigation.tempscore;
@@ -719,7 +719,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 							this.transform.GetComponent<Rigidbody>().linearVelocity=new Vector3(0.0f,0.0f,0.0f);
 							this.transform.GetComponent<Rigidbody>().angularVelocity=new Vector3(0.0f,0.0f,0.0f);
 							Ball_Spin_Snooker.allballsin=false;
-							pocketed[16]=false;
+							pocketed[21]=false;
 							if(UISettings.selectionMode==2) {BilliardsSnookerPoseSync.SendRemoteTie();}
 						}
 					}
@@ -1778,9 +1778,8 @@ public class Ball_Control_Snooker : MonoBehaviour {
 				}
 			}
 		}
-		// The second test repeats lowerdeltax. With no pottable shot found, it uses a
-		// quarter-strength version of the last scanned aim.
-		if(lowerdeltax==0 && lowerdeltax==0){
+		// With no pottable shot found, it uses a quarter-strength version of the last scanned aim.
+		if(lowerdeltax==0 && lowerdeltay==0){
 			deltax=deltax*0.25f;
 			deltay=deltay*0.25f;
 		}else{

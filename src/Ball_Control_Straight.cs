@@ -1766,7 +1766,7 @@ public class Ball_Control_Straight : MonoBehaviour
 				}
 				m++;
 			}  // end for targetball
-			if (lowerdeltax == 0.0f && lowerdeltax == 0.0f)
+			if (lowerdeltax == 0.0f && lowerdeltay == 0.0f)
 			{
 				deltax *= 0.25f;
 				deltay *= 0.25f;
@@ -1788,17 +1788,17 @@ public class Ball_Control_Straight : MonoBehaviour
 			}
 			else
 			{
-				balltopocket = (int)UnityEngine.Random.Range(1, 15);
+				balltopocket = (int)UnityEngine.Random.Range(1, 16);
 				while (pocketed[balltopocket])
 				{
-					balltopocket = (int)UnityEngine.Random.Range(1, 15);
+					balltopocket = (int)UnityEngine.Random.Range(1, 16);
 					yield return null;
 				}
 			}
 		}
 		if (lowerpocket < 1 || lowerpocket > 6)
 		{
-			lowerpocket = (int)UnityEngine.Random.Range(1, 6);
+			lowerpocket = (int)UnityEngine.Random.Range(1, 7);
 		}
 		// LateUpdate on the matching ball turns this into a SelectMe once everything has stopped,
 		// as it does for a remote player's call.

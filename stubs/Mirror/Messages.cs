@@ -1,6 +1,7 @@
 // Stand-in for Mirror's attributes, messages, channels and NetworkReader (see Network.cs for how messages travel).
 // There is no weaver: [Command]/[ClientRpc]/[TargetRpc]/[Server]/[Client] are plain attributes whose methods run
-// as direct calls on the object they are called on, and [SyncVar] fields are plain fields (hooks are not called).
+// as direct calls on the object they are called on, and [SyncVar] fields are plain fields (their hooks run only when
+// RemoteServer.SetSyncVar updates one on a client).
 using System;
 using System.Text;
 

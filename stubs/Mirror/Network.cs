@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 namespace Mirror
@@ -484,7 +485,7 @@ namespace Mirror
 
     // Stand-in only: the server of another process, played by the host's part, for the client of this process
     // to join when no server of this process listens on its port. It keeps what the client sends, sends it
-    // messages, spawns objects on it (as a server's spawn message would) and can drop it.
+    // messages, spawns objects on it (as a server's spawn message would), updates their SyncVars and can drop it.
     public static class RemoteServer
     {
         public static bool listening { get; private set; }
@@ -540,6 +541,24 @@ namespace Mirror
             beforeStart?.Invoke(go);
             identity.StartClient();
             return go;
+        }
+
+        // A SyncVar change reaching the client (the server's state update): sets the [SyncVar] field of a behaviour of
+        // obj and, if the value changed, calls its hook(old, new) as Mirror does on a client.
+        public static void SetSyncVar(GameObject obj, string field, object value)
+        {
+            foreach (var behaviour in obj.GetComponents<NetworkBehaviour>())
+            {
+                var f = behaviour.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                var attr = f?.GetCustomAttribute<SyncVarAttribute>();
+                if (attr == null) continue;
+                object old = f.GetValue(behaviour);
+                f.SetValue(behaviour, value);
+                if (!string.IsNullOrEmpty(attr.hook) && !Equals(old, value))
+                    behaviour.GetType().GetMethod(attr.hook, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(behaviour, new[] { old, value });
+                return;
+            }
+            Debug.LogError($"No SyncVar {field} on {obj}");
         }
 
         public static void Destroy(GameObject obj)

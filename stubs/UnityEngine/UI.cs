@@ -64,8 +64,8 @@ namespace UnityEngine.UI
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool resizeTextForBestFit { get; set; }
-        // No renderer lays the text out, so the generator stays empty.
-        public TextGenerator cachedTextGenerator { get { return generator; } }
+        // No renderer: the text is laid out on one line, each character half the font size wide.
+        public TextGenerator cachedTextGenerator { get { generator.Layout(text, fontSize); return generator; } }
         public float pixelsPerUnit { get { Canvas c = GetComponentInParent<Canvas>(); return c != null ? c.scaleFactor : 1f; } }
     }
 
@@ -155,5 +155,14 @@ namespace UnityEngine
         public IList<UILineInfo> lines { get; } = new List<UILineInfo>();
         public int characterCount { get { return characters.Count; } }
         public int lineCount { get { return lines.Count; } }
+
+        internal void Layout(string text, int size)
+        {
+            characters.Clear();
+            lines.Clear();
+            if (string.IsNullOrEmpty(text)) return;
+            for (int i = 0; i < text.Length; i++) characters.Add(new UICharInfo { cursorPos = new Vector2(i * size / 2f, 0f), charWidth = size / 2f });
+            lines.Add(new UILineInfo { startCharIdx = 0, height = size, topY = 0f });
+        }
     }
 }

@@ -1,0 +1,121 @@
+using Example;
+using UnityEngine;
+using Xunit;
+
+namespace Billiards.Tests
+{
+	// J3 8-ball and J4 9-ball rules, J8 the stroke, J9 the computer opponent, played through the example's input lines.
+	public class PoolTests : World
+	{
+		// The saved game and mode, as a fresh program start has its tallies; Game 0 is 9-ball, 1 is 8-ball.
+		static void Begin(int game, bool computer)
+		{
+			PlayerPrefs.SetInt("Game", game);
+			PlayerPrefs.SetInt("Mode", 1);
+			PlayerPrefs.SetInt("ComputerPlayer", computer ? 1 : 0);
+			UINavigation.gamestate = "RESTART";
+			UINavigation.currentplayer = 1;
+			UINavigation.score1 = UINavigation.score2 = UINavigation.turns1 = UINavigation.turns2 = UINavigation.rounds1 = UINavigation.rounds2 = 0;
+			Program.Start(0);
+		}
+
+		// The player on turn shoots: the cue ball put down when in hand, pressed, drawn back, released;
+		// after the stroke what the table does (hits and pots), then the table at rest.
+		static string Shot(params string[] table)
+		{
+			if (CameraControl.whitegrabbed) {Program.Event("down 0");}
+			Program.Event("down 0");
+			Program.Event("drag 5");
+			Program.Event("up");
+			Program.Event("frames 10");
+			foreach (string e in table) {Program.Event(e);}
+			Program.Event("rest");
+			return Program.Event("frames 40");
+		}
+
+		static Transform Ball(int n) { return GameObject.Find("Ball " + n).transform; }
+
+		[Fact]
+		public void EightBallPotTakesGroupAndKeepsTurnMissPassesFoulGivesBallInHand()
+		{
+			Begin(1, false);
+			Assert.Contains("player=1 score=5-0", Shot("hit 0 1", "pot 1 3"));
+			Assert.Equal("Solid", Ball_Spin_8Ball.groupballs1);
+			Assert.True(Object.FindObjectOfType<UIGameHud>().underlineName2.gameObject.activeSelf);
+			Assert.Contains("player=2 score=5-0 turns=1-0 rounds=0-0 shots=3 state=STARTED phrase=\"Your turn Player 2\"", Shot("hit 0 2"));
+			Assert.False(CameraControl.whitegrabbed);
+			// Player 2 has the stripes: a solid first is a foul.
+			Assert.Contains("player=1 score=5-0 turns=1-1", Shot("hit 0 3", "pot 3 1"));
+			Assert.Contains("phrase=\"Fault. Relocate the ball. Your turn Player 1\"", Program.State());
+			Assert.True(CameraControl.whitegrabbed);
+		}
+
+		[Theory]
+		[InlineData(2, "Player1 is the winner", "Player 1")]
+		[InlineData(5, "Player2 is the winner", "Player 2")]
+		public void EightBallWinsInTheCalledPocketOnly(int pocket, string phrase, string winner)
+		{
+			Begin(1, false);
+			Shot("hit 0 1", "pot 1 1");
+			Shot("hit 0 2", "pot 2 1", "pot 3 2", "pot 4 3", "pot 5 4", "pot 6 5", "pot 7 6");
+			Assert.Contains("phrase=\"Please select the pocket first\"", Program.Event("down 0"));
+			Program.Event("down Selector2");
+			Program.Event("up");
+			Program.Event("frames 60");
+			Assert.Equal(2, Ball_Spin_8Ball.selectedpocket);
+			string end = Shot("hit 0 8", "pot 8 " + pocket);
+			Assert.Contains("phrase=\"" + phrase + "\" winner=\"" + winner + "\"", end);
+			Assert.Contains("state=RESTART", end);
+		}
+
+		[Fact]
+		public void NineBallLowestPotKeepsTurnMissPassesFoulRespotsTheNine()
+		{
+			Begin(0, false);
+			Assert.Contains("player=1 score=1-0", Shot("hit 0 1", "pot 1 3"));
+			Assert.Contains("player=2 score=1-0 turns=1-0", Shot("hit 0 2"));
+			// The 2 is the lowest: the 3 first is a foul, and the 9 it sinks comes back.
+			Assert.Contains("player=1 score=1-0 turns=1-1", Shot("hit 0 3", "pot 9 4"));
+			Assert.Contains("phrase=\"Fault. Relocate the ball. Your turn Player 1\"", Program.State());
+			Assert.True(CameraControl.whitegrabbed);
+			Assert.False(Ball_Control_9Ball.pocketed[9]);
+			// Back on its rack spot, or stepped toward the centre line until clear of the rack's jittered balls.
+			Vector3 spot = UINavigation.initposition[9], at = Ball(9).position;
+			Assert.True(at.y == spot.y && Mathf.Abs(at.z - spot.z) < 0.1f && at.x <= spot.x && at.x > spot.x - 3f, spot + " " + at);
+		}
+
+		[Fact]
+		public void NineBallOnALegalShotWinsAndTheLoserBreaks()
+		{
+			Begin(0, false);
+			Assert.Contains("player=2 score=10-0 turns=0-0 rounds=1-0 shots=2 state=RESTART phrase=\"Player1 is the winner\" winner=\"Player 1\"", Shot("hit 0 1", "pot 1 2", "pot 9 3"));
+		}
+
+		// Player 1 leaves the cue ball and the lowest ball in line with the side pocket, the rest
+		// sunk but the game ball; the computer plans its pot and strikes along that line.
+		[Theory]
+		[InlineData(1, 8)]
+		[InlineData(0, 9)]
+		public void ComputerPlansItsPotAndStrikes(int game, int keep)
+		{
+			Begin(game, true);
+			for (int i = 2; i < 16 && GameObject.Find("Ball " + i) != null; i++)
+			{Ball(i).position = i == keep ? new Vector3(10, Scenes.Y, -5) : new Vector3(i - 12, 3.5f, -7.4f);}
+			Program.Step(2);
+			Program.Event("down 0");
+			Program.Event("down 0");
+			Program.Event("drag 5");
+			Program.Event("up");
+			Program.Event("frames 10");
+			Program.Event("hit 0 1");
+			Ball(0).position = new Vector3(0, Scenes.Y, -5.5f);
+			Ball(1).position = new Vector3(0, Scenes.Y, 3);
+			Program.Event("rest");
+			for (int i = 0; i < 400 && UINavigation.shotcount < 3; i++) {Program.Step(1);}
+			Assert.Equal(3, UINavigation.shotcount);
+			Assert.Equal(2, UINavigation.currentplayer);
+			Vector3 v = Ball(0).GetComponent<Rigidbody>().linearVelocity;
+			Assert.True(Vector3.Angle(v, Vector3.forward) < 2f, v.ToString());
+		}
+	}
+}
