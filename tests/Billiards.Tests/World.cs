@@ -36,10 +36,10 @@ namespace Billiards.Tests
 			if (first) {firstValues = new Dictionary<FieldInfo, object>();}
 			foreach (Type t in typeof(UINavigation).Assembly.GetTypes())
 			{
-				if (t.IsGenericTypeDefinition) {continue;}
+				if (t.IsGenericTypeDefinition || t.Name.Contains("<")) {continue;}
 				foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
-					if (f.IsLiteral || f.Name.Contains("<")) {continue;}
+					if (f.IsLiteral) {continue;}
 					if (first) {firstValues[f] = f.GetValue(null) is Array a ? a.Clone() : f.GetValue(null);}
 					object v = firstValues[f];
 					if (f.IsInitOnly) {if (v is IDictionary d && d.Count == 0) {d.Clear();} else if (v is ICollection c && c.Count == 0) {v.GetType().GetMethod("Clear")?.Invoke(v, null);}}
