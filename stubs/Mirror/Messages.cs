@@ -33,7 +33,7 @@ namespace Mirror
 
     public interface NetworkMessage { }
 
-    public enum SceneOperation : byte { Normal, LoadAdditive, UnloadAdditive }
+    public enum SceneOperation : byte { Normal }
 
     public struct SceneMessage : NetworkMessage
     {

@@ -5,7 +5,7 @@
 // messages sent to it are kept in its Received list). A client of this process connects to the server of this
 // process listening on its transport's port, else to RemoteServer if the host's part listens there, else fails.
 // Spawned objects are the same objects on both sides: Spawn calls OnStartServer, and OnStartClient once the
-// client of this process is ready. The host-facing members are described in /work/notes/MIRROR_HOST.md.
+// client of this process is ready.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -36,7 +36,6 @@ namespace Mirror
         // Host-facing view of a stand-in client (ConnectLocalClient).
         public bool ClientConnected { get; internal set; } = true;
         public readonly List<NetworkMessage> Received = new List<NetworkMessage>();
-        public Action<NetworkMessage> OnReceived;
 
         internal NetworkConnectionToClient(int networkConnectionId, bool inProcess) : base(networkConnectionId) { this.inProcess = inProcess; }
 
@@ -45,7 +44,6 @@ namespace Mirror
             if (!ClientConnected) return;
             if (inProcess) { NetworkClient.Receive(message); return; }
             Received.Add(message);
-            OnReceived?.Invoke(message);
         }
 
         public override void Disconnect()
@@ -492,7 +490,6 @@ namespace Mirror
         public static ushort port { get; private set; }
         public static bool clientConnected => NetworkClient.isConnected && NetworkClient.serverSide == null;
         public static readonly List<NetworkMessage> Received = new List<NetworkMessage>();
-        public static Action<NetworkMessage> OnReceived;
 
         public static void Listen(ushort listenPort)
         {
@@ -505,13 +502,11 @@ namespace Mirror
             DisconnectClient();
             listening = false;
             Received.Clear();
-            OnReceived = null;
         }
 
         internal static void Receive(NetworkMessage message)
         {
             Received.Add(message);
-            OnReceived?.Invoke(message);
         }
 
         public static void Send<T>(T message) where T : struct, NetworkMessage
@@ -561,20 +556,11 @@ namespace Mirror
             Debug.LogError($"No SyncVar {field} on {obj}");
         }
 
-        public static void Destroy(GameObject obj)
-        {
-            if (obj == null) return;
-            var identity = obj.GetComponent<NetworkIdentity>();
-            if (identity != null) NetworkServer.Unspawn(identity);
-            UnityEngine.Object.Destroy(obj);
-        }
-
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetStatics()
         {
             listening = false;
             Received.Clear();
-            OnReceived = null;
         }
     }
 }

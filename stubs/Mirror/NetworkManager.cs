@@ -47,7 +47,7 @@ namespace Mirror
             NetworkServer.Listen(maxConnections);
             NetworkServer.OnConnectedEvent = OnServerConnect;
             NetworkServer.OnDisconnectedEvent = OnServerDisconnect;
-            NetworkServer.ReplaceHandler<ReadyMessage>((conn, msg) => OnServerReady(conn));
+            NetworkServer.ReplaceHandler<ReadyMessage>((conn, msg) => NetworkServer.SetClientReady(conn));
             NetworkServer.ReplaceHandler<AddPlayerMessage>(OnServerAddPlayerInternal);
             OnStartServer();
         }
@@ -103,7 +103,6 @@ namespace Mirror
 
         public void StopHost()
         {
-            OnStopHost();
             StopClient();
             StopServer();
         }
@@ -144,7 +143,7 @@ namespace Mirror
         void OnClientSceneInternal(SceneMessage msg)
         {
             // The server of this process loads the scene itself; only a client of another server loads it here.
-            if (NetworkServer.active || msg.sceneOperation != SceneOperation.Normal) return;
+            if (NetworkServer.active) return;
             clientLoadingScene = msg.sceneName;
             SceneManager.LoadScene(msg.sceneName);
         }
@@ -188,7 +187,6 @@ namespace Mirror
         public virtual void OnStartServer() { }
         public virtual void OnStopServer() { }
         public virtual void OnStartHost() { }
-        public virtual void OnStopHost() { }
         public virtual void OnStartClient() { }
         public virtual void OnStopClient() { }
         public virtual void OnServerConnect(NetworkConnectionToClient conn) { }
@@ -196,11 +194,6 @@ namespace Mirror
         public virtual void OnServerDisconnect(NetworkConnectionToClient conn)
         {
             NetworkServer.DestroyPlayerForConnection(conn);
-        }
-
-        public virtual void OnServerReady(NetworkConnectionToClient conn)
-        {
-            NetworkServer.SetClientReady(conn);
         }
 
         public virtual void OnServerAddPlayer(NetworkConnectionToClient conn)
@@ -283,7 +276,6 @@ namespace Mirror
     {
         public NetworkIdentity netIdentity => GetComponent<NetworkIdentity>();
         public bool isServer => netIdentity != null && netIdentity.isServer;
-        public bool isClient => netIdentity != null && netIdentity.isClient;
 
         public virtual void OnStartServer() { }
         public virtual void OnStopServer() { }
