@@ -42,6 +42,7 @@ public class Ball_Spin_3Balls : MonoBehaviour {
 		var spinY = 0f;
 	
 		if (allstopped) {
+				spinballposition = Camera.main.WorldToViewportPoint(transform.position);
 				spinX = Input.mousePosition.x - Screen.width * spinballposition.x;
 				spinY = Input.mousePosition.y - Screen.height * spinballposition.y;
 			Vector2 newVector = new Vector2 (spinX, spinY);

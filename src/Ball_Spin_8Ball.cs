@@ -186,6 +186,7 @@ public class Ball_Spin_8Ball : MonoBehaviour {
 		float spinY=0;
 
 		if (allstopped) {
+			spinballposition = Camera.main.WorldToViewportPoint(transform.position);
 			// spinballposition holds the spin ball's centre as a fraction of the screen, which is
 			// why it is multiplied by the width and height.
 			spinX = (Input.mousePosition.x - ((float)Screen.width * spinballposition.x));

@@ -90,6 +90,7 @@ allstopped = false;
 {
   if (allstopped)
  {
+   spinballposition = Camera.main.WorldToViewportPoint(transform.position);
    // Offset of the mouse from the spin ball's on-screen centre, with spinballposition taken as a
    // fraction of screen width and height.
    int iX = ( int ) ( Input.mousePosition.x - Screen.width * spinballposition.x );

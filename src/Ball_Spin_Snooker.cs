@@ -113,6 +113,7 @@ public class Ball_Spin_Snooker : MonoBehaviour
 	
 	public virtual void OnMouseDrag (){
 		if (Ball_Spin_Snooker.allstopped){
+			Ball_Spin_Snooker.spinballposition = Camera.main.WorldToViewportPoint(transform.position);
 			// Offset in pixels of the pointer from the spin ball's on-screen centre.
 			// spinballposition is a fraction of the screen: with width 1000 and x 0.9 the centre
 			// is at 900, so a pointer at 960 gives x = 60.

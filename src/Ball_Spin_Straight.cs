@@ -207,6 +207,7 @@ public class Ball_Spin_Straight : MonoBehaviour
         float ty = 0f;
         if (allstopped == true)
         {
+            spinballposition = Camera.main.WorldToViewportPoint(transform.position);
             // spinballposition is a screen fraction, so the offset is in pixels from the spin
             // ball's centre on screen.
             tx = (Input.mousePosition.x - (Screen.width * spinballposition.x));

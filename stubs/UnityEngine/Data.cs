@@ -144,10 +144,9 @@ namespace UnityEngine
         readonly HttpCall call;
         public WWW(string url) { call = new HttpCall(HttpMethod.Get, url, null, 0); }
         public WWW(string url, WWWForm form) { call = new HttpCall(HttpMethod.Post, url, form.Content(), 0); }
-        public bool isDone { get { return call.Done; } }
         public string error { get { return call.Done ? call.Error : null; } }
         public string text { get { return call.Done ? call.Text ?? "" : ""; } }
-        public override bool keepWaiting { get { return !isDone; } }
+        public override bool keepWaiting { get { return !call.Done; } }
     }
 
     // One HTTP exchange on a shared HttpClient; the outcome is read once the task has ended.

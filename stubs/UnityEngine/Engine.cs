@@ -74,8 +74,7 @@ namespace UnityEngine
                 if (o is GameObject g && !g.destroyed && g.transform.parent == null) Lifecycle.DestroyNow(g);
             foreach (var o in Object.live.ToArray()) o.destroyed = true;
             Object.live.Clear();
-            Lifecycle.pendingDestroys.Clear(); Lifecycle.delayedDestroys.Clear(); Lifecycle.deferred.Clear(); Lifecycle.deferDepth = 0;
-            Physics.ResetState();
+            Lifecycle.pendingDestroys.Clear(); Lifecycle.deferred.Clear(); Lifecycle.deferDepth = 0;
             Coroutines.all.Clear();
             SceneManager.ResetState();
             Time.ResetState();
@@ -90,7 +89,6 @@ namespace UnityEngine
     internal static class Lifecycle
     {
         internal static readonly List<Object> pendingDestroys = new List<Object>();
-        internal static readonly List<KeyValuePair<float, Object>> delayedDestroys = new List<KeyValuePair<float, Object>>();
         internal static readonly List<MonoBehaviour> deferred = new List<MonoBehaviour>();
         internal static int deferDepth;
         static readonly Dictionary<KeyValuePair<Type, string>, MethodInfo> methodCache = new Dictionary<KeyValuePair<Type, string>, MethodInfo>();
@@ -122,11 +120,11 @@ namespace UnityEngine
             return false;
         }
 
-        internal static void CollectChildren(GameObject go, Type type, bool includeInactive, List<Component> result)
+        internal static void CollectChildren<T>(GameObject go, bool includeInactive, List<T> result)
         {
             if (!includeInactive && !go.activeInHierarchy) return;
-            result.AddRange(go.GetComponents(type));
-            foreach (var c in go.transform.children.ToArray()) CollectChildren(c.gameObject, type, includeInactive, result);
+            result.AddRange(go.GetComponents<T>());
+            foreach (var c in go.transform.children.ToArray()) CollectChildren(c.gameObject, includeInactive, result);
         }
 
         internal static Component Attach(GameObject go, Type type)
@@ -156,8 +154,7 @@ namespace UnityEngine
             }
             if (type.GetCustomAttribute<DisallowMultipleComponent>(true) != null && go.GetComponent(type) != null) return null;
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var rt in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (rt != null && go.GetComponent(rt) == null) Add(go, rt);
+                if (go.GetComponent(rc.m_Type0) == null) Add(go, rc.m_Type0);
             deferDepth++;
             Component c;
             try { c = Attach(go, type); } finally { deferDepth--; }
@@ -206,8 +203,6 @@ namespace UnityEngine
 
         internal static void EndOfFrameDestroys()
         {
-            for (int i = delayedDestroys.Count - 1; i >= 0; i--)
-                if (delayedDestroys[i].Key <= Time.time) { var o = delayedDestroys[i].Value; delayedDestroys.RemoveAt(i); Object.Destroy(o); }
             var list = pendingDestroys.ToArray(); pendingDestroys.Clear();
             foreach (var o in list) if (!o.destroyed) DestroyNow(o);
         }
@@ -337,7 +332,7 @@ namespace UnityEngine
 
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name) { tag = src.tag, layer = src.layer };
+            var go = new GameObject(src.name) { tag = src.tag };
             if (!src.activeSelf) go.SetActive(false);
             map[src] = go;
             Transform st = src.transform;
@@ -369,18 +364,11 @@ namespace UnityEngine
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var c = new Coroutine { owner = owner, root = routine, methodName = MethodNameOf(routine) };
+            var c = new Coroutine { owner = owner, root = routine };
             c.stack.Push(routine);
             all.Add(c);
             Step(c);
             return c;
-        }
-
-        static string MethodNameOf(IEnumerator e)
-        {
-            string n = e.GetType().Name;
-            int a = n.IndexOf('<'), b = n.IndexOf('>');
-            return a >= 0 && b > a ? n.Substring(a + 1, b - a - 1) : n;
         }
 
         internal static void Stop(MonoBehaviour owner, Func<Coroutine, bool> which)
@@ -443,15 +431,11 @@ namespace UnityEngine
         internal static bool inFixedStep;
         public static float timeScale = 1f;
         public static float fixedDeltaTime = 0.02f;
-        public static int frameCount { get; private set; }
+        internal static int frameCount;
         public static float time { get { return (float)t; } }
         public static float deltaTime { get { return inFixedStep ? fixedDeltaTime : dt; } }
         public static float unscaledTime { get { return (float)ut; } }
         public static float unscaledDeltaTime { get { return EngineHost.FrameStep; } }
-        public static float fixedTime { get { return (float)t; } }
-        public static float realtimeSinceStartup { get { return (float)ut; } }
-        public static float timeSinceLevelLoad { get { return (float)t - levelLoadTime; } }
-        internal static float levelLoadTime;
 
         internal static void Advance()
         {
@@ -459,18 +443,13 @@ namespace UnityEngine
             dt = EngineHost.FrameStep * timeScale;
             t += (double)EngineHost.FrameStep * timeScale; ut += EngineHost.FrameStep;
         }
-        internal static void ResetState() { t = ut = 0; dt = levelLoadTime = 0f; frameCount = 0; timeScale = 1f; fixedDeltaTime = 0.02f; inFixedStep = false; }
+        internal static void ResetState() { t = ut = 0; dt = 0f; frameCount = 0; timeScale = 1f; fixedDeltaTime = 0.02f; inFixedStep = false; }
     }
 
-    public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
     public struct Touch
     {
-        public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
         public int tapCount { get; set; }
-        public TouchPhase phase { get; set; }
     }
 
     public static class Input
@@ -480,8 +459,6 @@ namespace UnityEngine
         public static Touch[] touches { get; set; } = new Touch[0];
         public static int touchCount { get { return touches.Length; } }
         public static Touch GetTouch(int index) { return touches[index]; }
-        public static bool anyKey { get { return held.Count > 0; } }
-        public static bool anyKeyDown { get { return down.Count > 0; } }
 
         public static void SetKey(KeyCode key, bool isHeld)
         {
@@ -492,7 +469,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) { return held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return up.Contains(key); }
         public static bool GetKey(string name) { return held.Contains(KeyNamed(name)); }
         public static bool GetKeyDown(string name) { return down.Contains(KeyNamed(name)); }
         public static bool GetKeyUp(string name) { return up.Contains(KeyNamed(name)); }
@@ -504,7 +480,6 @@ namespace UnityEngine
         {
             string n = name.ToLowerInvariant();
             if (n.Length == 1 && n[0] >= 'a' && n[0] <= 'z') return KeyCode.A + (n[0] - 'a');
-            if (n.Length == 1 && n[0] >= '0' && n[0] <= '9') return KeyCode.Alpha0 + (n[0] - '0');
             switch (n)
             {
                 case "up": return KeyCode.UpArrow;
@@ -513,19 +488,6 @@ namespace UnityEngine
                 case "right": return KeyCode.RightArrow;
                 case "escape": return KeyCode.Escape;
                 case "space": return KeyCode.Space;
-                case "return": return KeyCode.Return;
-                case "enter": return KeyCode.KeypadEnter;
-                case "backspace": return KeyCode.Backspace;
-                case "tab": return KeyCode.Tab;
-                case "delete": return KeyCode.Delete;
-                case "left shift": return KeyCode.LeftShift;
-                case "right shift": return KeyCode.RightShift;
-                case "left ctrl": return KeyCode.LeftControl;
-                case "right ctrl": return KeyCode.RightControl;
-                case "left alt": return KeyCode.LeftAlt;
-                case "right alt": return KeyCode.RightAlt;
-                case "left cmd": return KeyCode.LeftCommand;
-                case "right cmd": return KeyCode.RightCommand;
             }
             throw new ArgumentException("Input Key named: " + name + " is unknown");
         }
@@ -536,60 +498,35 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        None = 0, Escape = 27, Space = 32,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127, KeypadEnter = 271, UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
         RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
-        RightCommand = 309, RightApple = 309, LeftCommand = 310, LeftApple = 310,
-        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
+        RightCommand = 309, LeftCommand = 310, Mouse0 = 323, Mouse1, Mouse2
     }
 
-    public enum RuntimePlatform
-    {
-        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
-        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17, LinuxServer = 43
-    }
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13 }
 
-    public enum SystemLanguage
-    {
-        Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian, Faroese,
-        Finnish, French, German, Greek, Hebrew, Hungarian = 18, Icelandic, Indonesian, Italian, Japanese, Korean, Latvian,
-        Lithuanian, Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian, Spanish, Swedish,
-        Thai, Turkish, Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown
-    }
+    // Only its names are read (matched against the game's language list).
+    public enum SystemLanguage { Arabic, Chinese, English, French, German, Italian, Japanese, Korean, Portuguese, Russian, Spanish, Unknown }
 
     public static class Application
     {
         public static bool isEditor { get; set; }
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
-        public static bool isPlaying { get { return true; } }
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isQuitting { get; private set; }
-        public static string dataPath { get { return AppContext.BaseDirectory; } }
-        public static string persistentDataPath { get { return Directory.GetCurrentDirectory(); } }
-        public static string streamingAssetsPath { get { return Path.Combine(AppContext.BaseDirectory, "StreamingAssets"); } }
-        public static string version { get; set; } = "1.0";
-        public static event Action quitting;
 
-        public static void Quit() { Quit(0); }
         static bool sendingQuit;
-        public static void Quit(int exitCode)
+        public static void Quit()
         {
-            isQuitting = true;
             if (sendingQuit) return;
             sendingQuit = true;
-            try
-            {
-                foreach (var b in Lifecycle.LiveObjects<MonoBehaviour>()) Lifecycle.Call(b, "OnApplicationQuit", null);
-                quitting?.Invoke();
-            }
+            try { foreach (var b in Lifecycle.LiveObjects<MonoBehaviour>()) Lifecycle.Call(b, "OnApplicationQuit", null); }
             finally { sendingQuit = false; }
         }
-        public static void CancelQuit() { isQuitting = false; }
+        public static void CancelQuit() { }
         public static void OpenURL(string url) { EngineHost.Log.Add("Application.OpenURL: " + url); }
 
         public static void LoadLevel(string name) { SceneManager.LoadScene(name); }
@@ -598,7 +535,7 @@ namespace UnityEngine
         internal static void ResetState()
         {
             isEditor = false; platform = RuntimePlatform.LinuxPlayer; systemLanguage = SystemLanguage.English;
-            runInBackground = false; targetFrameRate = -1; isQuitting = false;
+            runInBackground = false; targetFrameRate = -1;
         }
     }
 
@@ -606,15 +543,12 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi { get; set; } = 96f;
     }
 
     public static class SystemInfo
     {
         public static string operatingSystem { get; set; } = "Linux 6.12 Debian 12 64bit";
         public static string deviceUniqueIdentifier { get; set; } = DefaultDeviceId();
-        public static string deviceModel { get; set; } = "PC";
-        public static string deviceName { get; set; } = Environment.MachineName;
 
         static string DefaultDeviceId()
         {
@@ -625,40 +559,21 @@ namespace UnityEngine
         }
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
     }
-
-    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
-        static readonly bool toStderr = Environment.GetEnvironmentVariable("UNITY_LOG_STDERR") == "1";
-        public static bool isDebugBuild { get { return false; } }
-
         static void Write(string prefix, object message)
         {
             string line = prefix + (message == null ? "Null" : message.ToString());
             lock (EngineHost.Log) EngineHost.Log.Add(line);
-            if (toStderr) Console.Error.WriteLine(line);
         }
         public static void Log(object message) { Write("", message); }
-        public static void Log(object message, Object context) { Write("", message); }
         public static void LogWarning(object message) { Write("Warning: ", message); }
-        public static void LogWarning(object message, Object context) { Write("Warning: ", message); }
         public static void LogError(object message) { Write("Error: ", message); }
-        public static void LogError(object message, Object context) { Write("Error: ", message); }
         public static void LogException(Exception exception) { Write("Exception: ", exception); }
-        public static void LogException(Exception exception, Object context) { Write("Exception: ", exception); }
-        public static void LogFormat(string format, params object[] args) { Write("", string.Format(format, args)); }
-        public static void LogWarningFormat(string format, params object[] args) { Write("Warning: ", string.Format(format, args)); }
-        public static void LogErrorFormat(string format, params object[] args) { Write("Error: ", string.Format(format, args)); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
     }
 }

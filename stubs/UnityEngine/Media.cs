@@ -72,8 +72,8 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width { get; set; }
+        public int height { get; set; }
     }
 
     public enum TextureFormat { RGB24 = 3 }
@@ -129,8 +129,8 @@ namespace UnityEngine
         public void RequestCharactersInTexture(string characters, int size, FontStyle style) { }
     }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum FontStyle { Normal }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleRight }
 
     public class GUIStyle { }
     public class GUISkin : ScriptableObject { }
@@ -138,9 +138,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 4, CustomProvided }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightProbeUsage { Off, BlendProbes }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
 
     public static class OnDemandRendering
     {

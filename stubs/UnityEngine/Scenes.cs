@@ -9,23 +9,17 @@ namespace UnityEngine
     {
         internal bool done;
         public virtual bool isDone { get { return done; } }
-        public virtual float progress { get { return isDone ? 1f : 0f; } }
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed;
-        internal void Complete() { done = true; completed?.Invoke(this); }
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
-    [Flags] public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
+    [Flags] public enum LocalPhysicsMode { None = 0, Physics3D = 2 }
     public struct LoadSceneParameters
     {
         public LoadSceneMode loadSceneMode;
         public LocalPhysicsMode localPhysicsMode;
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; localPhysicsMode = LocalPhysicsMode.None; }
         public LoadSceneParameters(LoadSceneMode mode, LocalPhysicsMode physicsMode) { loadSceneMode = mode; localPhysicsMode = physicsMode; }
     }
 
@@ -43,12 +37,9 @@ namespace UnityEngine.SceneManagement
         internal readonly SceneData data;
         internal Scene(SceneData data) { this.data = data; }
         public string name { get { return data?.name; } }
-        public string path { get { return data != null ? "Assets/Scenes/" + data.name + ".unity" : null; } }
         public int handle { get { return data?.handle ?? 0; } }
-        public int buildIndex { get { return -1; } }
         public bool isLoaded { get { return data != null && data.loaded; } }
         public bool IsValid() { return data != null; }
-        public int rootCount { get { return GetRootGameObjects().Length; } }
         public GameObject[] GetRootGameObjects()
         {
             var d = data;
@@ -69,8 +60,6 @@ namespace UnityEngine.SceneManagement
         static readonly List<Action> pending = new List<Action>();
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
 
         internal static SceneData DontDestroyScene { get { return dontDestroy ?? (dontDestroy = new SceneData("DontDestroyOnLoad") { loaded = true }); } }
         internal static SceneData CreationScene
@@ -86,12 +75,10 @@ namespace UnityEngine.SceneManagement
         public static int sceneCount { get { return loaded.Count; } }
         public static Scene GetActiveScene() { return new Scene(active); }
         public static Scene GetSceneAt(int index) { return new Scene(loaded[index]); }
-        public static Scene GetSceneByName(string name) { return new Scene(loaded.FirstOrDefault(s => s.name == name)); }
         public static bool SetActiveScene(Scene scene)
         {
             if (scene.data == null || !loaded.Contains(scene.data)) return false;
-            var old = active; active = scene.data;
-            if (old != active) activeSceneChanged?.Invoke(new Scene(old), scene);
+            active = scene.data;
             return true;
         }
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
@@ -100,22 +87,18 @@ namespace UnityEngine.SceneManagement
             go.sceneData = scene.data;
         }
 
-        public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
-        public static void LoadScene(string sceneName, LoadSceneMode mode) { pending.Add(() => LoadNow(sceneName, mode, null)); }
-        public static AsyncOperation LoadSceneAsync(string sceneName) { return LoadSceneAsync(sceneName, LoadSceneMode.Single); }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) { return LoadSceneAsync(sceneName, new LoadSceneParameters(mode)); }
+        public static void LoadScene(string sceneName) { pending.Add(() => LoadNow(sceneName, LoadSceneMode.Single, null)); }
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters)
         {
             var op = new AsyncOperation();
             pending.Add(() => LoadNow(sceneName, parameters.loadSceneMode, op, (parameters.localPhysicsMode & LocalPhysicsMode.Physics3D) != 0));
             return op;
         }
-        public static AsyncOperation UnloadSceneAsync(string sceneName) { return UnloadSceneAsync(GetSceneByName(sceneName)); }
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             if (scene.data == null || !loaded.Contains(scene.data)) return null;
             var op = new AsyncOperation();
-            pending.Add(() => { Unload(scene.data); op.Complete(); });
+            pending.Add(() => { Unload(scene.data); op.done = true; });
             return op;
         }
 
@@ -126,7 +109,6 @@ namespace UnityEngine.SceneManagement
             s.loaded = false;
             loaded.Remove(s);
             if (active == s) active = loaded.FirstOrDefault();
-            sceneUnloaded?.Invoke(new Scene(s));
         }
 
         internal static void LoadNow(string name, LoadSceneMode mode, AsyncOperation op, bool localPhysics = false)
@@ -141,13 +123,12 @@ namespace UnityEngine.SceneManagement
             var scene = new SceneData(name) { loaded = true, localPhysics = localPhysics };
             loaded.Add(scene);
             if (active == null) active = scene;
-            if (mode == LoadSceneMode.Single) Time.levelLoadTime = Time.time;
             var outer = building;
             building = scene;
             try { EngineHost.SceneBuilder?.Invoke(name, mode); }
             finally { building = outer; }
             Lifecycle.FlushDeferred();
-            op?.Complete();
+            if (op != null) op.done = true;
             sceneLoaded?.Invoke(new Scene(scene), mode);
         }
 

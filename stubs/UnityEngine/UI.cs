@@ -8,7 +8,7 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }
+    public enum UnityEventCallState { Off, RuntimeOnly }
 
     // Persistent listeners are the scene's wiring; scenes are not written, so there are none.
     public abstract class UnityEventBase
@@ -23,8 +23,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction call) { calls.Add(call); }
-        public void RemoveListener(UnityAction call) { calls.Remove(call); }
-        public void RemoveAllListeners() { calls.Clear(); }
         public void Invoke() { foreach (var c in calls.ToArray()) c(); }
     }
 
@@ -32,8 +30,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { calls.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { calls.Remove(call); }
-        public void RemoveAllListeners() { calls.Clear(); }
         public void Invoke(T0 arg0) { foreach (var c in calls.ToArray()) c(arg0); }
     }
 }
@@ -48,17 +44,15 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
-        public virtual Color color { get; set; } = Color.white;
+        public Color color { get; set; } = Color.white;
         public RectTransform rectTransform { get { return transform as RectTransform; } }
-        public virtual void SetAllDirty() { }
+        public void SetAllDirty() { }
     }
 
-    public abstract class MaskableGraphic : Graphic { }
-
-    public class Text : MaskableGraphic
+    public class Text : Graphic
     {
         readonly TextGenerator generator = new TextGenerator();
-        public virtual string text { get; set; } = "";
+        public string text { get; set; } = "";
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
@@ -69,7 +63,7 @@ namespace UnityEngine.UI
         public float pixelsPerUnit { get { Canvas c = GetComponentInParent<Canvas>(); return c != null ? c.scaleFactor : 1f; } }
     }
 
-    public class Image : MaskableGraphic { }
+    public class Image : Graphic { }
 
     public class Selectable : UIBehaviour
     {
@@ -79,7 +73,7 @@ namespace UnityEngine.UI
     public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEvent { }
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
     }
 
     public class Toggle : Selectable
@@ -100,7 +94,7 @@ namespace UnityEngine.UI
     public class Slider : Selectable
     {
         public class SliderEvent : UnityEvent<float> { }
-        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        public SliderEvent onValueChanged { get; } = new SliderEvent();
         float min, max = 1f, current;
         bool whole;
         public float minValue { get { return min; } set { if (min == value) return; min = value; Set(current); } }
@@ -120,7 +114,7 @@ namespace UnityEngine.UI
     public class InputField : Selectable
     {
         public class OnChangeEvent : UnityEvent<string> { }
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
         public Graphic placeholder;
         // Set by the host's part while it "types" into the field.
         public bool isFocused { get; set; }
@@ -147,7 +141,7 @@ namespace UnityEngine.UI
 namespace UnityEngine
 {
     public struct UICharInfo { public Vector2 cursorPos; public float charWidth; }
-    public struct UILineInfo { public int startCharIdx; public int height; public float topY; public float leading; }
+    public struct UILineInfo { public int height; public float topY; }
 
     public class TextGenerator
     {
@@ -162,7 +156,7 @@ namespace UnityEngine
             lines.Clear();
             if (string.IsNullOrEmpty(text)) return;
             for (int i = 0; i < text.Length; i++) characters.Add(new UICharInfo { cursorPos = new Vector2(i * size / 2f, 0f), charWidth = size / 2f });
-            lines.Add(new UILineInfo { startCharIdx = 0, height = size, topY = 0f });
+            lines.Add(new UILineInfo { height = size, topY = 0f });
         }
     }
 }

@@ -15,12 +15,7 @@ namespace Billiards.Tests.CaromSnookerStraight
 			PlayerPrefs.SetInt("Game", game);
 			PlayerPrefs.SetInt("Mode", 1);
 			PlayerPrefs.SetInt("ComputerPlayer", computer ? 1 : 0);
-			UINavigation.gamestate = "RESTART";
 			UINavigation.currentplayer = player;
-			UINavigation.score1 = UINavigation.score2 = UINavigation.turns1 = UINavigation.turns2 = 0;
-			UINavigation.rounds1 = UINavigation.rounds2 = UINavigation.sequence = 0;
-			UISettings.targetcount = UISettings.caromcount = 10;
-			Ball_Control_Straight.remoteselection = Pocket_Selector.remoteselection = 0;
 			Program.Start(0);
 		}
 

@@ -22,16 +22,7 @@ namespace Billiards.Tests
 		public override void Dispose()
 		{
 			if (NetworkManager.singleton != null) {NetworkManager.singleton.StopServer();}
-			EndServerProcess();
 			base.Dispose();
-		}
-
-		// What ends with the server's process: its Editor flag and the dedicated role.
-		static void EndServerProcess()
-		{
-			Application.isEditor = false;
-			typeof(BilliardsNetworkBootstrap).GetProperty("RunningAsDedicatedServer").SetValue(null, false);
-			BilliardsOnlineMode.ClearDedicatedSeatLock();
 		}
 
 		static void Until(Func<bool> done, string what)
@@ -83,7 +74,8 @@ namespace Billiards.Tests
 
 			// The refused player's own process: its client joins the server and gets that message.
 			NetworkManager.singleton.StopServer();
-			EndServerProcess();
+			typeof(BilliardsNetworkBootstrap).GetProperty("RunningAsDedicatedServer").SetValue(null, false);
+			BilliardsOnlineMode.ClearDedicatedSeatLock();
 			EngineHost.Reset();
 			Scenes.Install();
 			BilliardsLanMatch.DedicatedServerHost = "127.0.0.1";

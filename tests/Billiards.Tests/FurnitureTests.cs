@@ -28,7 +28,6 @@ namespace Billiards.Tests
 		public void PocketHoldsTheEightAndRecordsItsPocket()
 		{
 			Collider ball = Ball("Game_8Ball", 8);
-			Ball_Spin_8Ball.pocketedpocket = 0;
 			ball.attachedRigidbody.linearVelocity = new Vector3(5, 0, 3);
 			GameObject pocket = GameObject.Find("Detector3");
 			pocket.SendMessage("OnTriggerEnter", ball);

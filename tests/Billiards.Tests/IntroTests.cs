@@ -37,11 +37,7 @@ namespace Billiards.Tests
 			for (int i = 0; i < 2000 && SceneManager.GetActiveScene().name == "Splash"; i++) {Program.Step(1);}
 			Program.Step(2);
 			Assert.Equal("Game_9Ball", SceneManager.GetActiveScene().name);
-			Program.Event("down 0");
-			for (int shot = 1; shot <= 5; shot++)
-			{
-				foreach (string line in new[] { "down 0", "drag 5", "up", "frames 10", "rest", "frames 40" }) {Program.Event(line);}
-			}
+			for (int shot = 1; shot <= 5; shot++) {PoolTests.Shot();}
 			Assert.Equal("About", SceneManager.GetActiveScene().name);
 			Assert.Equal("RESTART", UINavigation.gamestate);
 		}

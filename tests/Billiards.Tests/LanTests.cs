@@ -25,12 +25,7 @@ namespace Billiards.Tests
 
 		public LanTests()
 		{
-			EngineHost.Log.Clear();
 			UISettings.selectionMode = 2;
-			UINavigation.currentplayer = 1;
-			UINavigation.messagenabler = UINavigation.finished = false;
-			UISettings.player1 = UISettings.player2 = "";
-			BilliardsLanMatch.ClearMatchJoin();
 		}
 
 		public override void Dispose()
@@ -38,10 +33,6 @@ namespace Billiards.Tests
 			if (NetworkManager.singleton != null) {NetworkManager.singleton.StopHost();}
 			RemoteServer.Stop();
 			base.Dispose();
-			BilliardsLanMatch.ClearPending();
-			UISettings.RestoreLocalNames();
-			UISettings.selectionMode = 0;
-			UISettings.onlinemode = GUIQuabetix.loggedin = false;
 		}
 
 		// From the settings screen, as the lobby's Gotoplay loads the table; the remote host listens.

@@ -32,25 +32,13 @@ namespace Billiards.Tests
 			serverUp = true;
 			room = "http://127.0.0.1:" + port + "/BilliardsRoom/";
 			GUIQuabetix.servername = room;
-			GUIQuabetix.username = "";
-			GUIQuabetix.userid = "";
-			GUIQuabetix.lastID = "0";
-			GUIQuabetix.loggedin = false;
-			GUIQuabetix.errorstring = "";
-			GUIQuabetix.status = "";
-			GUIQuabetix.opponent = "";
 			UISettings.selectionMode = 2;
-			UISettings.selectionGame = 0;
-			UINavigation.gamestate = "RESTART";
-			BilliardsLanMatch.ClearPending();
-			BilliardsLanMatch.ClearMatchJoin();
 			EngineHost.LoadFirstScene("Settings");
 			EngineHost.RunFrames(2);
 		}
 
 		public override void Dispose()
 		{
-			GUIQuabetix.loggedin = false;
 			base.Dispose();
 			if (serverUp) {server.Stop();}
 		}
@@ -122,7 +110,8 @@ namespace Billiards.Tests
 		}
 
 		// Bob invites A to Straight; A accepts, Bob's game answers "Server ready", A's game scene loads as its client.
-		void AcceptBobsInvitation()
+		[Fact]
+		public void AcceptedInvitationLoadsTheMatchAsClientOfTheInviter()
 		{
 			LogIn();
 			BobJoins();
@@ -134,12 +123,6 @@ namespace Billiards.Tests
 			Assert.EndsWith(" matchid Bob" + me, BobGets("004 Invitation accepted from " + me + " to Bob withpublicip 127.0.0.1 andlocalip "));
 			Bob("127.0.0.1 Server ready from Bob to " + me + " matchid Bob" + me);
 			Until(() => SceneManager.GetActiveScene().name == "Game_Straight", "the game scene");
-		}
-
-		[Fact]
-		public void AcceptedInvitationLoadsTheMatchAsClientOfTheInviter()
-		{
-			AcceptBobsInvitation();
 			Assert.Equal(2, UISettings.myturn);
 			Assert.Equal(5, UISettings.targetcount);
 			Assert.Contains("[BilliardsNet] Auto LAN StartClient → 127.0.0.1", EngineHost.Log);

@@ -4,24 +4,21 @@ using Xunit;
 
 namespace Billiards.Tests
 {
-	// J3 8-ball and J4 9-ball rules, J8 the stroke, J9 the computer opponent, played through the example's input lines.
+	// J3 8-ball and J4 9-ball rules, J8 aim, spin and the stroke, J9 the computer opponent, played through the example's input lines.
 	public class PoolTests : World
 	{
 		// The saved game and mode, as a fresh program start has its tallies; Game 0 is 9-ball, 1 is 8-ball.
-		static void Begin(int game, bool computer)
+		internal static void Begin(int game, bool computer)
 		{
 			PlayerPrefs.SetInt("Game", game);
 			PlayerPrefs.SetInt("Mode", 1);
 			PlayerPrefs.SetInt("ComputerPlayer", computer ? 1 : 0);
-			UINavigation.gamestate = "RESTART";
-			UINavigation.currentplayer = 1;
-			UINavigation.score1 = UINavigation.score2 = UINavigation.turns1 = UINavigation.turns2 = UINavigation.rounds1 = UINavigation.rounds2 = 0;
 			Program.Start(0);
 		}
 
 		// The player on turn shoots: the cue ball put down when in hand, pressed, drawn back, released;
 		// after the stroke what the table does (hits and pots), then the table at rest.
-		static string Shot(params string[] table)
+		internal static string Shot(params string[] table)
 		{
 			if (CameraControl.whitegrabbed) {Program.Event("down 0");}
 			Program.Event("down 0");
@@ -91,6 +88,45 @@ namespace Billiards.Tests
 			Assert.Contains("player=2 score=10-0 turns=0-0 rounds=1-0 shots=2 state=RESTART phrase=\"Player1 is the winner\" winner=\"Player 1\"", Shot("hit 0 1", "pot 1 2", "pot 9 3"));
 		}
 
+		// J8: spin set on the spin ball, the cue aimed and drawn back from the cue ball with its aim line and
+		// trajectories, the stroke against the drag with that power and spin; "n" held shows the numbers.
+		[Fact]
+		public void AimSpinAndPowerMakeTheStrokeAndNShowsTheNumbers()
+		{
+			Begin(0, true);
+			Program.Event("down 0");
+			Program.Event("keydown n");
+			Assert.True(Quaternion.Angle(BallNumberRevealVisual.RevealRotation, Ball(1).Find("BallVisualReveal").rotation) < 0.01f);
+			Program.Event("keyup n");
+			Assert.True(Ball(1).Find("BallVisualReveal") == null);
+
+			Transform spin = GameObject.Find("SpinBall").transform, cue = GameObject.Find("CueStick").transform;
+			Vector3 at = Camera.main.WorldToScreenPoint(spin.position);
+			Program.Event("down SpinBall");
+			Program.Event("drag " + (at.x + 30) + " " + (at.y - 20));
+			Program.Event("up");
+			Assert.Equal(new Vector3(340, 330, 0), spin.localEulerAngles, new Approx());
+
+			at = Camera.main.WorldToScreenPoint(Ball(0).position + new Vector3(-3, 0, 4));
+			Program.Event("down 0");
+			Program.Event("drag " + at.x + " " + at.y);
+			Ball(0).gameObject.SendMessage("OnMouseDrag");
+			Assert.Equal(new Vector3(233.13f, 2, 10), new Vector3(cue.eulerAngles.y, cue.Find("Stick").localPosition.x, cue.Find("ShootingLine").localScale.x), new Approx());
+			Assert.True(cue.Find("ShootingLine").GetComponent<Renderer>().enabled);
+			Assert.NotEqual(0, GameObject.Find("Trajectories").transform.childCount);
+			Program.Event("up");
+			Program.Event("frames 10");
+			Rigidbody rb = Ball(0).GetComponent<Rigidbody>();
+			Assert.Equal(new Vector3(60, 0, -80) * (100 - Mathf.Sqrt(20 * 20 + 30 * 30)) / 270, rb.linearVelocity, new Approx());
+			Assert.Equal(new Vector3(16, -30, 12), rb.angularVelocity, new Approx());
+		}
+
+		class Approx : System.Collections.Generic.IEqualityComparer<Vector3>
+		{
+			public bool Equals(Vector3 a, Vector3 b) { return Vector3.Distance(a, b) < 0.01f; }
+			public int GetHashCode(Vector3 v) { return 0; }
+		}
+
 		// Player 1 leaves the cue ball and the lowest ball in line with the side pocket, the rest
 		// sunk but the game ball; the computer plans its pot and strikes along that line.
 		[Theory]
@@ -102,12 +138,7 @@ namespace Billiards.Tests
 			for (int i = 2; i < 16 && GameObject.Find("Ball " + i) != null; i++)
 			{Ball(i).position = i == keep ? new Vector3(10, Scenes.Y, -5) : new Vector3(i - 12, 3.5f, -7.4f);}
 			Program.Step(2);
-			Program.Event("down 0");
-			Program.Event("down 0");
-			Program.Event("drag 5");
-			Program.Event("up");
-			Program.Event("frames 10");
-			Program.Event("hit 0 1");
+			foreach (string e in new[] { "down 0", "down 0", "drag 5", "up", "frames 10", "hit 0 1" }) {Program.Event(e);}
 			Ball(0).position = new Vector3(0, Scenes.Y, -5.5f);
 			Ball(1).position = new Vector3(0, Scenes.Y, 3);
 			Program.Event("rest");

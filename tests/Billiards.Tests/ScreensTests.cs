@@ -10,31 +10,11 @@ namespace Billiards.Tests
 	// J11-J14: the settings, navigation and in-game screens, the narrator; issue 3: LanguageManager's texts.
 	public class ScreensTests : World
 	{
-		public override void Dispose()
-		{
-			UISettings.defaultLanguage = 0;
-			GUIQuabetix.loggedin = false;
-			Run(LanguageManager.LoadLanguage(0));
-			base.Dispose();
-		}
-
 		static void Run(IEnumerator e) { while (e.MoveNext()) {} }
 
 		static T Find<T>() where T : Object { return Object.FindObjectOfType<T>(); }
 
 		static string Scene() { return SceneManager.GetActiveScene().name; }
-
-		// Starts with these saved prefs and a fresh game (mode 1: a match between two humans).
-		static void Begin(int game)
-		{
-			PlayerPrefs.SetInt("Game", game);
-			PlayerPrefs.SetInt("Mode", 1);
-			PlayerPrefs.SetInt("ComputerPlayer", 0);
-			UINavigation.gamestate = "RESTART";
-			UINavigation.currentplayer = 1;
-			UINavigation.score1 = UINavigation.score2 = UINavigation.turns1 = UINavigation.turns2 = UINavigation.rounds1 = UINavigation.rounds2 = 0;
-			Program.Start(0);
-		}
 
 		// A toggle group's choice: the others off, this one on, then the handler the group wires.
 		static void Pick(GameObject[] toggles, int i, string handler)
@@ -42,16 +22,6 @@ namespace Billiards.Tests
 			foreach (GameObject t in toggles) {t.GetComponent<Toggle>().isOn = false;}
 			toggles[i].GetComponent<Toggle>().isOn = true;
 			Program.Event("click " + handler + " 0");
-		}
-
-		// A shot: the cue ball placed if in hand, aimed, struck, then these events and the table at rest.
-		static void Shot(params string[] events)
-		{
-			if (CameraControl.whitegrabbed) {Program.Event("down 0");}
-			foreach (string e in new[] { "down 0", "drag 5", "up", "frames 10" }) {Program.Event(e);}
-			foreach (string e in events) {Program.Event(e);}
-			Program.Event("rest");
-			Program.Event("frames 40");
 		}
 
 		[Fact]
@@ -91,8 +61,8 @@ namespace Billiards.Tests
 		[Fact]
 		public void LeavingAGameWaitsForTheSavedPositionsAndTheGameComesBackAsLeft()
 		{
-			Begin(0);
-			Shot();
+			PoolTests.Begin(0, false);
+			PoolTests.Shot();
 			Assert.NotEqual("RESTART", UINavigation.gamestate);
 			Vector3 moved = new Vector3(2, Scenes.Y, 3);
 			GameObject.Find("Ball 3").transform.position = moved;
@@ -111,10 +81,10 @@ namespace Billiards.Tests
 		[Fact]
 		public void HudShowsTheScoreOfAPottedBall()
 		{
-			Begin(0);
+			PoolTests.Begin(0, false);
 			UIGameHud hud = Find<UIGameHud>();
 			Assert.Equal("0", hud.textScore1.text);
-			Shot("hit 0 1", "pot 1 3");
+			PoolTests.Shot("hit 0 1", "pot 1 3");
 			Assert.Equal(1, UINavigation.score1);
 			Assert.Equal("1", hud.textScore1.text);
 			Assert.Equal(UISettings.player1, hud.textName1.text);
@@ -125,7 +95,7 @@ namespace Billiards.Tests
 		[Fact]
 		public void WonGameCountsTheRoundAndYesRestartsWithTheLoserBreaking()
 		{
-			Begin(0);
+			PoolTests.Begin(0, false);
 			UINavigation.winner = UISettings.player1;
 			UINavigation.finished = true;
 			Program.Step(1);
@@ -143,7 +113,7 @@ namespace Billiards.Tests
 		[Fact]
 		public void NarratorSpeaksThePhraseInTheChosenLanguageAtItsVolume()
 		{
-			Begin(0);
+			PoolTests.Begin(0, false);
 			UISettings.defaultLanguage = 1;
 			UISettings.volumeNT = 0.3f;
 			AudioPhrases.toSpeak = "Great shot!";

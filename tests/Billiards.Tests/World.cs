@@ -18,6 +18,7 @@ namespace Billiards.Tests
 		{
 			PlayerPrefs.FilePath = prefsFile;
 			EngineHost.Reset();
+			EngineHost.Log.Clear();
 			RestoreStatics();
 			UnityEngine.Random.InitState(1);
 			Example.Scenes.Install();
