@@ -13,7 +13,7 @@ namespace Example
 	// (or N frames), then reads engine events from standard input, one a line, and after each prints
 	// the game's state:
 	//   down BALL|NAME|X Y   pointer pressed on a ball / an object / at a screen point (OnMouseDown)
-	//   drag BALL|NAME|X Y   pointer moved there while pressed (OnMouseDrag on the pressed object)
+	//   drag BALL|NAME|X Y   pointer moved there (OnMouseDrag on the pressed object each frame it is held)
 	//   up                   pointer released (OnMouseUp on the pressed object)
 	//   key K | keydown K | keyup K   a key pressed and released / held / released (KeyCode name, or "l", "escape", "up"...)
 	//   hit A B [SPEED]      balls A and B collide (OnCollisionEnter on both)
@@ -86,7 +86,6 @@ namespace Example
 				case "drag":
 					GameObject over;
 					Input.mousePosition = Point(w, out over);
-					if (pressed != null) {pressed.SendMessage("OnMouseDrag", SendMessageOptions.DontRequireReceiver);}
 					break;
 				case "up":
 					Input.SetMouseButton(0, false);
@@ -185,6 +184,7 @@ namespace Example
 			for (int i = 0; i < n; i++)
 			{
 				Hear();
+				if (pressed != null && Input.GetMouseButton(0)) {pressed.SendMessage("OnMouseDrag", SendMessageOptions.DontRequireReceiver);}
 				EngineHost.Frame();
 				Hear();
 			}
