@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using Billiards.Networking;
 using Example;
 using Mirror;
@@ -23,12 +22,6 @@ namespace Billiards.Tests
 		{
 			if (NetworkManager.singleton != null) {NetworkManager.singleton.StopServer();}
 			base.Dispose();
-		}
-
-		static void Until(Func<bool> done, string what)
-		{
-			for (int i = 0; i < 1000 && !done(); i++) {EngineHost.Frame(); Thread.Sleep(5);}
-			Assert.True(done(), "timed out waiting for " + what);
 		}
 
 		static int Seat(NetworkConnectionToClient c)

@@ -45,18 +45,6 @@ namespace Billiards.Tests
 
 		static UISettings Screen() { return UnityEngine.Object.FindObjectOfType<UISettings>(); }
 
-		// Runs frames (web replies arrive in real time) until the condition holds.
-		static void Until(Func<bool> done, string what)
-		{
-			for (int i = 0; i < 4000; i++)
-			{
-				if (done()) {return;}
-				EngineHost.Frame();
-				Thread.Sleep(1);
-			}
-			Assert.True(done(), "timed out waiting for " + what);
-		}
-
 		// Bob's game: one poll of the room (with a chat line when given), as GUIQuabetix.Beam/SendMsg post it.
 		// Returns the users present; the lines addressed to him are kept in bobSeen.
 		string Bob(string line = null)

@@ -3,7 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using UnityEngine;
+using Xunit;
 
 namespace Billiards.Tests
 {
@@ -28,6 +30,18 @@ namespace Billiards.Tests
 		{
 			EngineHost.Reset();
 			File.Delete(prefsFile);
+		}
+
+		// Runs frames (web replies and the like arrive in real time) until the condition holds.
+		protected static void Until(Func<bool> done, string what)
+		{
+			for (int i = 0; i < 4000; i++)
+			{
+				if (done()) {return;}
+				EngineHost.Frame();
+				Thread.Sleep(1);
+			}
+			Assert.True(done(), "timed out waiting for " + what);
 		}
 
 		// The game's static fields back to their first values: arrays copied, empty collections emptied.
