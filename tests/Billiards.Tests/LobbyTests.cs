@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Threading;
 using Billiards.Networking;
 using UnityEngine;
 using UnityEngine.SceneManagement;
