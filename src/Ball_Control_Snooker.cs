@@ -719,7 +719,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 							this.transform.GetComponent<Rigidbody>().linearVelocity=new Vector3(0.0f,0.0f,0.0f);
 							this.transform.GetComponent<Rigidbody>().angularVelocity=new Vector3(0.0f,0.0f,0.0f);
 							Ball_Spin_Snooker.allballsin=false;
-							pocketed[21]=false;
+							GameObject.Find("Ball 21").GetComponent<Ball_Control_Snooker>().ReposBall();
 							if(UISettings.selectionMode==2) {BilliardsSnookerPoseSync.SendRemoteTie();}
 						}
 					}

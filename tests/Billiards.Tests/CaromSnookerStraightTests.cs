@@ -94,7 +94,7 @@ namespace Billiards.Tests.CaromSnookerStraight
 		}
 
 		[Fact]
-		public void TiedFrameIsPlayedOnUntilTheHigherScoreWins()
+		public void TiedFrameIsDecidedOnTheRespottedBlack()
 		{
 			// Every ball but the black went down in earlier shots.
 			for (int n = 1; n < 21; n++)
@@ -109,9 +109,12 @@ namespace Billiards.Tests.CaromSnookerStraight
 			Assert.Contains("score=7-7", state);
 			Assert.Contains("phrase=\"Tied Score\"", state);
 			Assert.False(Ball_Control_Snooker.pocketed[21]);
+			Assert.Equal(UINavigation.initposition[21], At(21));
 			state = Play("frames 40");
+			Assert.Contains("player=1 score=7-7", state);
 			Assert.Contains("winner=\"\"", state);
-			state = Shot(0);
+			state = Shot(0, "hit 0 21", "pot 21 3");
+			Assert.Contains("score=14-7", state);
 			Assert.Contains("winner=\"" + UISettings.player1 + "\"", state);
 			Assert.Contains("rounds=1-0", state);
 		}

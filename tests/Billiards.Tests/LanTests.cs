@@ -100,6 +100,10 @@ namespace Billiards.Tests
 				Call(sync, "CmdRemotePocketed", 20, bob);
 				Call(sync, "CmdRemoteFaultQuestion", 1, bob);
 				Assert.True(Ball_Control_Snooker.pocketed[20] && Ball_Control_Snooker.faultquestion);
+				// the client's frame ended tied: the black is back in play here too
+				Ball_Control_Snooker.pocketed[21] = true;
+				Call(sync, "CmdRemoteTie", bob);
+				Assert.False(Ball_Control_Snooker.pocketed[21]);
 			}
 
 			// the game dialog's close box and stop reach this game's sync; the client's reach the host

@@ -220,8 +220,8 @@ namespace Billiards.Networking
             }
 
             Ball_Spin_Snooker.allballsin = false;
-            if (Ball_Control_Snooker.pocketed != null && Ball_Control_Snooker.pocketed.Length > 16)
-                Ball_Control_Snooker.pocketed[16] = false;
+            if (Ball_Control_Snooker.pocketed != null && Ball_Control_Snooker.pocketed.Length > 21)
+                Ball_Control_Snooker.pocketed[21] = false;
         }
 
         #endregion
