@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace Example
 {
@@ -19,7 +20,14 @@ namespace Example
 	//   hit A B [SPEED]      balls A and B collide (OnCollisionEnter on both)
 	//   pot BALL N           the ball falls into pocket N (OnTriggerEnter on DetectorN, the ball moved below the cloth)
 	//   rest                 the table comes to rest (every Rigidbody stopped)
+	//   toggle NAME [off]    the named toggle turned on (the others of its group off) or off, as a user does
+	//   slide NAME VALUE     the named slider moved to VALUE
+	//   type NAME TEXT       TEXT typed into the named input field (or the one holding the named text)
+	//                        (these three run the control's own listeners; its inspector-wired handler is a click)
 	//   click Type.Method [ARG]  a control of the scene changed or clicked: its handler on the scene's Type
+	//   touch down|drag|up ...   as the pointer, with one finger on the screen (Input.touchCount 1) while it is down
+	//   show [NAME]          prints each active text of the screen (object: text), or the named object's
+	//                        position, rotation, scale, active, renderer enabled, material, velocity
 	//   frames N             N frames
 	//   quit                 the application quits (OnApplicationQuit)
 	// Each event but "frames" is followed by one frame.
@@ -113,7 +121,25 @@ namespace Example
 						r.angularVelocity = Vector3.zero;
 					}
 					break;
+				case "toggle":
+					Toggle toggle = Control<Toggle>(w[1]);
+					if (w.Length > 2 && w[2] == "off") {toggle.isOn = false; break;}
+					GameObject[] group;
+					if (Scenes.Groups.TryGetValue(toggle.gameObject, out group))
+					{
+						foreach (GameObject g in group) {if (g != toggle.gameObject) {g.GetComponent<Toggle>().isOn = false;}}
+					}
+					toggle.isOn = true;
+					break;
+				case "slide": Control<Slider>(w[1]).value = float.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture); break;
+				case "type": Control<InputField>(w[1]).text = string.Join(" ", w.Skip(2)); break;
 				case "click": Click(w[1], w.Skip(2).ToArray()); break;
+				case "touch":
+					Input.touches = new[] { new Touch { tapCount = 1 } };
+					Play(w.Skip(1).ToArray());
+					if (w[1] == "up") {Input.touches = new Touch[0];}
+					return;
+				case "show": Console.WriteLine(Show(w)); return;
 				case "quit": Quit(); break;
 				default: throw new ArgumentException("unknown event");
 			}
@@ -140,6 +166,32 @@ namespace Example
 			}
 			target = Find(w[1]);
 			return Camera.main.WorldToScreenPoint(target.transform.position);
+		}
+
+		// The named control, if a user can reach it: shown and not locked.
+		static T Control<T>(string name) where T : Selectable
+		{
+			T c = Find(name)?.GetComponentInParent<T>();
+			if (c == null || !c.interactable) {throw new ArgumentException(name + " is not shown or is locked");}
+			return c;
+		}
+
+		// What the screen shows: each active text that is not empty (input fields' too) with its object's
+		// name (and its parent's); or the named object, shown or hidden.
+		static string Show(string[] w)
+		{
+			if (w.Length < 2)
+			{
+				return string.Join("\n", UnityEngine.Object.FindObjectsOfType<Text>().Select(t => new { c = (Component)t, t.text })
+					.Concat(UnityEngine.Object.FindObjectsOfType<InputField>().Select(f => new { c = (Component)f, f.text })).Where(x => x.text != "")
+					.Select(x => "  " + x.c.transform.parent.name + "/" + x.c.name + ": " + x.text));
+			}
+			GameObject go = Find(w[1]) ?? SceneManager.GetActiveScene().GetRootGameObjects().SelectMany(g => g.GetComponentsInChildren<Transform>(true)).First(t => t.name == w[1]).gameObject;
+			Renderer r = go.GetComponent<Renderer>();
+			Rigidbody b = go.GetComponent<Rigidbody>();
+			Material m = r != null ? r.sharedMaterials.FirstOrDefault() : null;
+			return "  " + go.name + ": position=" + go.transform.position + " rotation=" + go.transform.eulerAngles + " scale=" + go.transform.localScale + " active=" + go.activeInHierarchy
+				+ (r != null ? " renderer=" + r.enabled + " material=" + (m != null ? m.name + " " + m.color : "") : "") + (b != null ? " velocity=" + b.linearVelocity : "");
 		}
 
 		static KeyCode Key(string k)
@@ -185,6 +237,7 @@ namespace Example
 			{
 				Hear();
 				if (pressed != null && Input.GetMouseButton(0)) {pressed.SendMessage("OnMouseDrag", SendMessageOptions.DontRequireReceiver);}
+				if (Input.touchCount > 0) {Input.touches[0].position = new Vector2(Input.mousePosition.x, Input.mousePosition.y);}
 				EngineHost.Frame();
 				Hear();
 			}

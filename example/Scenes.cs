@@ -16,6 +16,9 @@ namespace Example
 		// Ball centre height on the cloth, as the ball scripts clamp it.
 		public const float Y = 4.46013f;
 
+		// The scene's toggle groups: each array of controls and the settings' language buttons.
+		public static readonly Dictionary<GameObject, GameObject[]> Groups = new Dictionary<GameObject, GameObject[]>();
+
 		public static void Install()
 		{
 			EngineHost.SceneBuilder = Build;
@@ -116,6 +119,8 @@ namespace Example
 			GameObject canvas = Make("Canvas", Vector3.zero, typeof(Canvas), typeof(UIFontRefresh));
 			Ui(canvas.AddComponent<UINavigation>());
 			foreach (Type t in screen) {Ui(canvas.AddComponent(t));}
+			UISettings settings = canvas.GetComponent<UISettings>();
+			if (settings != null) {Group(Array.ConvertAll(LanguageManager.langNames, n => (GameObject)typeof(UISettings).GetField("button" + n).GetValue(settings)));}
 			UIIntructions text = canvas.GetComponent<UIIntructions>();
 			if (text != null) {text.scrollBar.AddComponent<FixedScrollbar>();}
 		}
@@ -239,7 +244,8 @@ namespace Example
 			refs["spinball"] = spinBall;
 			refs["bigSpinBall"] = big;
 			refs["bigSpinDot"] = dot;
-			refs["BallColor"] = new Material();
+			// The spin ball's own material, tinted for massé.
+			refs["BallColor"] = spinBall.GetComponent<Renderer>().material = new Material { name = "BallColor" };
 			refs["nonreflective"] = new[] { new Material() };
 			if (spin == typeof(Ball_Spin_Snooker))
 			{
@@ -298,7 +304,13 @@ namespace Example
 				Array a = Array.CreateInstance(e, e == typeof(GameObject) ? 5 : 1);
 				for (int i = 0; i < a.Length; i++) {a.SetValue(Control(c, f.Name + i, e), i);}
 				f.SetValue(c, a);
+				if (a is GameObject[]) {Group((GameObject[])a);}
 			}
+		}
+
+		static void Group(GameObject[] toggles)
+		{
+			foreach (GameObject g in toggles) {Groups[g] = toggles;}
 		}
 
 		static object Control(Component owner, string name, Type t)

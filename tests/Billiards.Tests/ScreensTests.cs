@@ -16,12 +16,10 @@ namespace Billiards.Tests
 
 		static string Scene() { return SceneManager.GetActiveScene().name; }
 
-		// A toggle group's choice: the others off, this one on, then the handler the group wires.
-		static void Pick(GameObject[] toggles, int i, string handler)
+		// A control changed as a user changes it, then the handler the scene wires to it.
+		static void Change(string control, string handler)
 		{
-			foreach (GameObject t in toggles) {t.GetComponent<Toggle>().isOn = false;}
-			toggles[i].GetComponent<Toggle>().isOn = true;
-			Program.Event("click " + handler + " 0");
+			Assert.DoesNotContain("cannot play", Program.Event(control) + Program.Event("click " + handler));
 		}
 
 		[Fact]
@@ -30,16 +28,14 @@ namespace Billiards.Tests
 			EngineHost.LoadFirstScene("Settings");
 			Program.Step(2);
 			UISettings s = Find<UISettings>();
-			Pick(s.buttonGame, 4, "UISettings.OnClickButtonDifficulty");
-			Pick(s.buttonMode, 1, "UISettings.OnClickButtonMode");
-			s.optionComputerOpponent.GetComponent<Toggle>().isOn = false;
-			Program.Event("click UISettings.OnClickOptionComputerOpponent");
-			s.inputPlayer2.text = "Bea";
-			s.slideSoundsVolume.GetComponent<Slider>().value = 0.25f;
-			Program.Event("click UISettings.OnChangeValueSlideSoundsVolume");
-			s.slideNarratorVolume.GetComponent<Slider>().value = 0.4f;
+			Change("toggle buttonGame4", "UISettings.OnClickButtonDifficulty");
+			Change("toggle buttonMode1", "UISettings.OnClickButtonMode");
+			Change("toggle optionComputerOpponent off", "UISettings.OnClickOptionComputerOpponent");
+			Program.Event("type inputPlayer2 Bea");
+			Change("slide slideSoundsVolume 0.25", "UISettings.OnChangeValueSlideSoundsVolume");
+			Program.Event("slide slideNarratorVolume 0.4");
 			Program.Event("click UISettings.OnClickButtonTiles");
-			Pick(new[] { s.buttonEnglish, s.buttonFrench, s.buttonGerman }, 2, "UISettings.OnClickButtonLanguage");
+			Change("toggle buttonGerman", "UISettings.OnClickButtonLanguage");
 			Program.Step(4);
 			Assert.Equal(2, LanguageManager.loadedLang);
 			Program.Event("key left");
