@@ -3,7 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 
 // The game's texts. Each language is a TextAsset Resources/Languages/<name>.txt, one key=text a line;
-// a language with no file uses the English texts, and a key with no text gives the key itself.
+// a key the language's file lacks (or a language with no file) uses the English text, and a key with
+// no text gives the key itself.
 // The first load starts on first use, with the saved language (PlayerPrefs "Language", else the
 // system language as PlayIntroSound picks it); UISettings loads another one through LoadLanguage.
 public static class LanguageManager
@@ -42,11 +43,11 @@ public static class LanguageManager
 		allDone = false;
 		if (lang < 0 || lang >= langNames.Length) {lang = 0;}
 		string name = langNames[lang];
-		TextAsset asset = Resources.Load<TextAsset>("Languages/" + name);
-		if (asset == null) {asset = Resources.Load<TextAsset>("Languages/English");}
 		Dictionary<string, string> loaded = new Dictionary<string, string>();
-		if (asset != null)
+		foreach (string file in new[] { "English", name })
 		{
+			TextAsset asset = Resources.Load<TextAsset>("Languages/" + file);
+			if (asset == null) {continue;}
 			foreach (string line in asset.text.Split('\n'))
 			{
 				string l = line.TrimEnd('\r');
@@ -54,8 +55,7 @@ public static class LanguageManager
 				if (eq > 0) {loaded[l.Substring(0, eq)] = l.Substring(eq + 1);}
 			}
 		}
-		else
-		{Debug.LogWarning("LanguageManager: no Resources/Languages/" + name + " or English texts");}
+		if (loaded.Count == 0) {Debug.LogWarning("LanguageManager: no Resources/Languages/" + name + " or English texts");}
 		texts = loaded;
 		loadedLang = lang;
 		allDone = true;
