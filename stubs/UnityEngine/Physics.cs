@@ -26,6 +26,7 @@ namespace UnityEngine
     public abstract class Collider : Component
     {
         PhysicMaterial mat;
+        protected Collider() { Physics.all.Add(this); }
         public bool isTrigger { get; set; }
         public PhysicMaterial material { get { return mat ?? (mat = new PhysicMaterial()); } }
         public Rigidbody attachedRigidbody
@@ -119,10 +120,14 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
+        // The colliders made, in order; the destroyed ones are dropped at the next query.
+        internal static readonly List<Collider> all = new List<Collider>();
+
         // Every object is on the Default layer (0).
         internal static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction q)
         {
-            return Lifecycle.LiveObjects<Collider>().Where(c => c.gameObject.activeInHierarchy && c.gameObject.scene.data?.localPhysics != true && (q != QueryTriggerInteraction.Ignore || !c.isTrigger) && (layerMask & 1) != 0);
+            all.RemoveAll(c => c.destroyed);
+            return all.Where(c => c.gameObject.activeInHierarchy && c.gameObject.scene.data?.localPhysics != true && (q != QueryTriggerInteraction.Ignore || !c.isTrigger) && (layerMask & 1) != 0).ToList();
         }
 
         // No physics engine: the host's part reports collisions, so there are none to skip.
