@@ -17,7 +17,7 @@ namespace Example
 	//   up                   pointer released (OnMouseUp on the pressed object)
 	//   key K | keydown K | keyup K   a key pressed and released / held / released (KeyCode name, or "l", "escape", "up"...)
 	//   hit A B [SPEED]      balls A and B collide (OnCollisionEnter on both)
-	//   pot BALL N           the ball falls into pocket N (OnTriggerEnter on DetectorN, the ball moved below the cloth)
+	//   pot BALL N           the ball falls into pocket N: into DetectorN for a frame, then onto the ramp below it
 	//   rest                 the table comes to rest (every Rigidbody stopped)
 	//   click Type.Method [ARG]  a control of the scene changed or clicked: its handler on the scene's Type
 	//   frames N             N frames
@@ -102,9 +102,13 @@ namespace Example
 					b.SendMessage("OnCollisionEnter", new Collision(a.GetComponent<Collider>(), (b.transform.position - a.transform.position).normalized * speed));
 					break;
 				case "pot":
-					GameObject ball = Find(w[1]), detector = GameObject.Find("Detector" + w[2]);
-					ball.transform.position = detector.transform.position;
-					detector.SendMessage("OnTriggerEnter", ball.GetComponent<Collider>());
+					// Into the pocket's Detector for a frame, then, unless the game has taken it out, on down
+					// onto the return's ramp below it; the engine's trigger pass tells each of them.
+					GameObject ball = Find(w[1]);
+					Vector3 pocket = GameObject.Find("Detector" + w[2]).transform.position;
+					ball.transform.position = pocket;
+					Step(1);
+					if (ball.transform.position == pocket) {ball.transform.position = new Vector3(pocket.x, Scenes.Return, pocket.z);}
 					break;
 				case "rest":
 					foreach (Rigidbody r in UnityEngine.Object.FindObjectsOfType<Rigidbody>())

@@ -13,8 +13,9 @@ namespace Example
 	// the inspector would: the table of each game, the screens, the intro.
 	public static class Scenes
 	{
-		// Ball centre height on the cloth, as the ball scripts clamp it.
-		public const float Y = 4.46013f;
+		// Ball centre height on the cloth, as the ball scripts clamp it; and on the ball return under
+		// the slate, below y=3, where the games no longer wait for a ball to stop.
+		public const float Y = 4.46013f, Return = 2.4f;
 
 		public static void Install()
 		{
@@ -184,6 +185,15 @@ namespace Example
 					// Reaching up to the balls' height, where the computer player's aim rays look for the pocket.
 					detector.GetComponent<SphereCollider>().radius = 1f;
 					detector.AddComponent<Pocket_Detector>().mynumber = i;
+				}
+				// The ball return: the ramp below the pockets sends a potted ball along x toward one end
+				// (RampDirector), where a rail carries it on along -z to the front (Rail_Pusher).
+				for (int i = 0; i < 3; i++)
+				{
+					GameObject part = Make(i == 0 ? "Ramp" : "Rail" + i, new Vector3(i == 0 ? 0 : i == 1 ? -14.1f : 14.1f, Return, 0), typeof(BoxCollider));
+					part.GetComponent<BoxCollider>().isTrigger = true;
+					part.GetComponent<BoxCollider>().size = new Vector3(i == 0 ? 27.2f : 1, 1, 15);
+					if (i == 0) {part.AddComponent<RampDirector>();} else {part.AddComponent<Rail_Pusher>().pushaxis = "-z";}
 				}
 			}
 			if (spin == typeof(Ball_Spin_8Ball) || spin == typeof(Ball_Spin_Straight))

@@ -55,6 +55,7 @@ namespace UnityEngine
                 if (!b.started && b.awoken && b.isActiveAndEnabled && !b.destroyed) { b.started = true; Lifecycle.Call(b, "Start", null); }
             Time.inFixedStep = true;
             foreach (var b in behaviours) if (b.started && b.isActiveAndEnabled && !b.destroyed) Lifecycle.Call(b, "FixedUpdate", null);
+            Physics.SendTriggers();
             Coroutines.Run(Coroutines.Phase.Fixed);
             Time.inFixedStep = false;
             foreach (var b in behaviours) if (b.started && b.isActiveAndEnabled && !b.destroyed) Lifecycle.Call(b, "Update", null);

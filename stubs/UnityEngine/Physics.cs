@@ -1,4 +1,4 @@
-// Engine stand-in for Unity's physics and camera: Rigidbody, Collider, SphereCollider, BoxCollider, Collision, RaycastHit, Physics queries, PhysicMaterial, Camera.
+// Engine stand-in for Unity's physics and camera: Rigidbody, Collider, SphereCollider, BoxCollider, Collision, RaycastHit, Physics queries and trigger messages, PhysicMaterial, Camera.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -128,6 +128,33 @@ namespace UnityEngine
         {
             all.RemoveAll(c => c.destroyed);
             return all.Where(c => c.gameObject.activeInHierarchy && c.gameObject.scene.data?.localPhysics != true && (q != QueryTriggerInteraction.Ignore || !c.isTrigger) && (layerMask & 1) != 0).ToList();
+        }
+
+        // The last step's contacts: a trigger collider and a body's collider whose centre is in it.
+        static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+
+        // The physics step's trigger messages, to both objects: OnTriggerEnter when the centre of a
+        // body's collider (one with a Rigidbody) has come into a trigger collider, OnTriggerStay each
+        // step it stays, OnTriggerExit when it has left. Bodies are where they were put: none moves here.
+        internal static void SendTriggers()
+        {
+            var live = Colliders(AllLayers, QueryTriggerInteraction.Collide);
+            var bodies = live.Where(c => c.attachedRigidbody != null).ToList();
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (var t in live)
+                if (t.isTrigger)
+                    foreach (var b in bodies)
+                        if (b.attachedRigidbody != t.attachedRigidbody && t.Overlaps(b.transform.position, 0f)) now.Add((t, b));
+            foreach (var p in touching) if (!now.Contains(p)) Send(p, "OnTriggerExit");
+            foreach (var p in now) Send(p, touching.Contains(p) ? "OnTriggerStay" : "OnTriggerEnter");
+            touching = now;
+        }
+
+        static void Send((Collider, Collider) p, string message)
+        {
+            if (!p.Item1 || !p.Item2 || !p.Item1.gameObject.activeInHierarchy || !p.Item2.gameObject.activeInHierarchy) return;
+            p.Item1.gameObject.SendMessage(message, p.Item2, SendMessageOptions.DontRequireReceiver);
+            p.Item2.gameObject.SendMessage(message, p.Item1, SendMessageOptions.DontRequireReceiver);
         }
 
         // No physics engine: the host's part reports collisions, so there are none to skip.

@@ -40,10 +40,10 @@ namespace Billiards.Tests.CaromSnookerStraight
 			return Play("rest", "frames 40");
 		}
 
-		// A ball taken off the table before the test's shots, as if potted earlier.
+		// A ball taken off the table before the test's shots, as if potted earlier: on the return.
 		protected static void Off(int n)
 		{
-			GameObject.Find("Ball " + n).transform.position = new Vector3(0, 3.5f, -7.45f);
+			GameObject.Find("Ball " + n).transform.position = new Vector3(0, Scenes.Return, -7.45f);
 		}
 
 		protected static Vector3 At(int n)
@@ -146,11 +146,10 @@ namespace Billiards.Tests.CaromSnookerStraight
 		{
 			for (int n = 1; n < 15; n++) {Off(n);}
 			Call(15, 2);
-			Play("down 0", "drag 0 0", "up", "frames 10", "hit 0 15", "pot 15 2", "rest", "frames 2");
-			GameObject triangle = GameObject.Find("Triangle");
-			triangle.SendMessage("OnTriggerEnter", GameObject.Find("Ball 0").GetComponent<Collider>());
-			Assert.Contains("player=1 score=1-0", Play("frames 10"));
-			Assert.False(triangle.activeSelf);
+			// The cue ball stands in the rack area, where the new rack's triangle takes it in.
+			GameObject.Find("Ball 0").transform.position = new Vector3(8, Scenes.Y, 0);
+			Assert.Contains("player=1 score=1-0", Shot(0, "hit 0 15", "pot 15 2"));
+			Assert.False(UnityEngine.Object.FindObjectOfType<Ball_Spin_Straight>().triangle.activeSelf);
 			for (int n = 0; n < 16; n++)
 			{
 				Assert.False(Ball_Control_Straight.pocketed[n]);

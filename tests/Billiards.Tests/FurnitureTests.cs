@@ -1,4 +1,3 @@
-using System;
 using Example;
 using UnityEngine;
 using Xunit;
@@ -8,8 +7,8 @@ namespace Billiards.Tests
 	// J10 table furniture, J19 menu scenery, J20 the shell helper.
 	public class FurnitureTests : World
 	{
-		// The table of a game, as the program loads it; the host stands for the physics engine and
-		// sends the trigger messages a ball's move would.
+		// The table of a game, as the program loads it; the engine's step sends a ball put into a
+		// trigger its messages.
 		static Collider Ball(string scene, int n)
 		{
 			EngineHost.LoadFirstScene(scene);
@@ -17,27 +16,22 @@ namespace Billiards.Tests
 			return GameObject.Find("Ball " + n).GetComponent<Collider>();
 		}
 
-		static GameObject Trigger(string name, Type script)
-		{
-			GameObject go = new GameObject(name, typeof(BoxCollider), typeof(AudioSource), script);
-			go.GetComponent<BoxCollider>().isTrigger = true;
-			return go;
-		}
-
 		[Fact]
 		public void PocketHoldsTheEightAndRecordsItsPocket()
 		{
 			Collider ball = Ball("Game_8Ball", 8);
 			ball.attachedRigidbody.linearVelocity = new Vector3(5, 0, 3);
-			GameObject pocket = GameObject.Find("Detector3");
-			pocket.SendMessage("OnTriggerEnter", ball);
-			Assert.Equal(pocket.transform.position, ball.transform.position);
+			Vector3 pocket = GameObject.Find("Detector3").transform.position;
+			ball.transform.position = pocket + new Vector3(-0.3f, 0.5f, 0);
+			EngineHost.Frame();
+			Assert.Equal(pocket, ball.transform.position);
 			Assert.Equal(Vector3.zero, ball.attachedRigidbody.linearVelocity);
 			Assert.Equal(3, Ball_Spin_8Ball.pocketedpocket);
-			pocket.SendMessage("OnTriggerStay", ball);
+			EngineHost.Frame();
 			Assert.Equal(-10f, ball.attachedRigidbody.linearVelocity.y);
 		}
 
+		// Down the return: the ramp below the pocket, then the rail at the player's end.
 		[Theory]
 		[InlineData(1, -8f)]
 		[InlineData(2, 8f)]
@@ -45,11 +39,10 @@ namespace Billiards.Tests
 		{
 			Collider ball = Ball("Game_9Ball", 4);
 			UINavigation.currentplayer = player;
-			Trigger("Ramp", typeof(RampDirector)).SendMessage("OnTriggerEnter", ball);
-			Assert.Equal(vx, ball.attachedRigidbody.linearVelocity.x);
-			GameObject rail = Trigger("Rail", typeof(Rail_Pusher));
-			rail.GetComponent<Rail_Pusher>().pushaxis = "-z";
-			rail.SendMessage("OnTriggerStay", ball);
+			Program.Event("pot 4 2");
+			Assert.Equal(new Vector3(vx, 0, 0), ball.attachedRigidbody.linearVelocity);
+			ball.transform.position = GameObject.Find("Rail" + player).transform.position;
+			EngineHost.Frame();
 			Assert.Equal(new Vector3(vx, 0, -12f), ball.attachedRigidbody.linearVelocity);
 		}
 

@@ -136,7 +136,7 @@ namespace Billiards.Tests
 		{
 			Begin(game, true);
 			for (int i = 2; i < 16 && GameObject.Find("Ball " + i) != null; i++)
-			{Ball(i).position = i == keep ? new Vector3(10, Scenes.Y, -5) : new Vector3(i - 12, 3.5f, -7.4f);}
+			{Ball(i).position = i == keep ? new Vector3(10, Scenes.Y, -5) : new Vector3(i - 12, Scenes.Return, -7.4f);}
 			Program.Step(2);
 			foreach (string e in new[] { "down 0", "down 0", "drag 5", "up", "frames 10", "hit 0 1" }) {Program.Event(e);}
 			Ball(0).position = new Vector3(0, Scenes.Y, -5.5f);
