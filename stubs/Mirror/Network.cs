@@ -1,15 +1,22 @@
-// Stand-in for Mirror's connections, NetworkServer and NetworkClient. Server and clients live in this one process
-// and messages travel in memory: Send delivers at once, the receiving side's handler runs before Send returns.
-// A server's connections are the host's own client (id 0), a client of this process that joined it with
-// StartClient, or a stand-in client that the host's part adds with NetworkServer.ConnectLocalClient (the
-// messages sent to it are kept in its Received list). A client of this process connects to the server of this
-// process listening on its transport's port, else to RemoteServer if the host's part listens there, else fails.
-// Spawned objects are the same objects on both sides: Spawn calls OnStartServer, and OnStartClient once the
-// client of this process is ready.
+// Stand-in for Mirror's connections, NetworkServer and NetworkClient. A server's connections are the host's own
+// client (id 0), a client of this process that joined it with StartClient, a client of another process over a socket
+// (Transport.sockets, see Transport.cs), or a stand-in client that the host's part adds with
+// NetworkServer.ConnectLocalClient (the messages sent to it are kept in its Received list). In this process messages
+// travel in memory: Send delivers at once, the receiving side's handler runs before Send returns; over a socket they
+// are handled on the receiver's frame. A client connects to the server of this process listening on its transport's
+// port, else to RemoteServer if the host's part listens there, else (with sockets) to the server of another process.
+// Objects the server spawns are the same objects for the client of this process (Spawn calls OnStartServer, and
+// OnStartClient once that client is ready); each other ready client that observes an object (all do, or with
+// SceneInterestManagement those whose player is in the object's scene) gets a SpawnMessage and makes its own copy
+// from the registered prefab with the same netId, and an ObjectDestroyMessage when it goes. Each frame the server
+// sends the SyncVars that changed (Broadcast).
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using UnityEngine;
 
 namespace Mirror
@@ -30,8 +37,12 @@ namespace Mirror
 
     public class NetworkConnectionToClient : NetworkConnection
     {
-        // true when the client is the one of this process (host or StartClient); false for a stand-in client
+        // true when the client is the one of this process (host or StartClient); false for a stand-in client or one
+        // of another process (link)
         internal readonly bool inProcess;
+        internal Link link;
+        // the netIds spawned on this client (not for the client of this process, which shares the server's objects)
+        internal readonly HashSet<uint> observing = new HashSet<uint>();
 
         // Host-facing view of a stand-in client (ConnectLocalClient).
         public bool ClientConnected { get; internal set; } = true;
@@ -43,13 +54,15 @@ namespace Mirror
         {
             if (!ClientConnected) return;
             if (inProcess) { NetworkClient.Receive(message); return; }
-            Received.Add(message);
+            if (link != null) link.Send(message);
+            else Received.Add(message);
         }
 
         public override void Disconnect()
         {
             if (!ClientConnected) return;
             ClientConnected = false;
+            link?.Close();
             NetworkServer.Disconnected(this);
             if (inProcess) NetworkClient.Dropped();
         }
@@ -82,6 +95,7 @@ namespace Mirror
         {
             if (!NetworkClient.isConnected) return;
             if (NetworkClient.serverSide != null) NetworkServer.Receive(NetworkClient.serverSide, message);
+            else if (NetworkClient.link != null) NetworkClient.link.Send(message);
             else RemoteServer.Receive(message);
         }
 
@@ -101,12 +115,54 @@ namespace Mirror
 
         static readonly Dictionary<Type, Action<NetworkConnectionToClient, NetworkMessage>> handlers = new Dictionary<Type, Action<NetworkConnectionToClient, NetworkMessage>>();
         static int nextConnectionId = 1;
+        static TcpListener listener;
+        static UdpClient portHolder;
 
         public static void Listen(int maxConns)
         {
             maxConnections = maxConns;
             listenPort = Transport.active is PortTransport p ? p.Port : (ushort)0;
             active = true;
+            if (Transport.sockets) ListenOnSockets();
+        }
+
+        static void ListenOnSockets()
+        {
+            try
+            {
+                portHolder = new UdpClient(new IPEndPoint(IPAddress.Loopback, listenPort));
+                listener = new TcpListener(IPAddress.Loopback, listenPort);
+                listener.Start();
+            }
+            catch (SocketException e)
+            {
+                Debug.LogError($"Server could not listen on port {listenPort}: {e.Message}");
+                StopSockets();
+                return;
+            }
+            var l = listener;
+            var accepting = new Thread(() =>
+            {
+                try { while (true) { var tcp = l.AcceptTcpClient(); NetworkLoop.Post(() => AcceptRemote(l, tcp)); } }
+                catch (Exception) { }
+            }) { IsBackground = true, Name = "Mirror accept" };
+            accepting.Start();
+            Debug.Log($"Server listening on 127.0.0.1:{listenPort} (TCP, UDP port held)");
+        }
+
+        static void AcceptRemote(TcpListener from, TcpClient tcp)
+        {
+            if (from != listener || !active) { tcp.Close(); return; }
+            var conn = Accept(false, tcp);
+            if (!conn.ClientConnected) conn.link.Close();
+        }
+
+        static void StopSockets()
+        {
+            listener?.Stop();
+            portHolder?.Close();
+            listener = null;
+            portHolder = null;
         }
 
         public static void RegisterHandler<T>(Action<NetworkConnectionToClient, T> handler) where T : struct, NetworkMessage
@@ -126,14 +182,17 @@ namespace Mirror
         internal static void Receive(NetworkConnectionToClient conn, NetworkMessage message)
         {
             if (!active || !connections.ContainsKey(conn.connectionId)) return;
+            if (message is CommandMessage command) { RemoteCalls.OnCommand(conn, command); return; }
             if (handlers.TryGetValue(message.GetType(), out var handler)) handler(conn, message);
             else Debug.LogWarning($"Unknown message {message.GetType().FullName} for connection: {conn}. This can happen if no handler was registered for this message.");
         }
 
         // A client reaches the listening server: refused (not added, disconnected) when maxConnections are in use.
-        internal static NetworkConnectionToClient Accept(bool inProcess)
+        internal static NetworkConnectionToClient Accept(bool inProcess, TcpClient tcp = null)
         {
             var conn = new NetworkConnectionToClient(nextConnectionId++, inProcess);
+            if (tcp != null)
+                conn.link = new Link(tcp, m => Receive(conn, m), () => { if (conn.ClientConnected) { conn.ClientConnected = false; Disconnected(conn); } });
             if (connections.Count >= maxConnections)
             {
                 Debug.LogWarning($"Server full, kicked client {conn.connectionId}");
@@ -186,12 +245,52 @@ namespace Mirror
             conn.isReady = true;
             if (conn is NetworkConnectionToClient c && c.inProcess)
                 foreach (var identity in spawned.Values.ToList()) identity.StartClient();
+            else if (conn is NetworkConnectionToClient other) RefreshObservers(other);
         }
 
         public static void SetClientNotReady(NetworkConnection conn)
         {
             conn.isReady = false;
+            if (conn is NetworkConnectionToClient c) c.observing.Clear();
             conn.Send(new NotReadyMessage());
+        }
+
+        // Whether a client of another process sees the object: every ready one, or with SceneInterestManagement
+        // those whose player is in the object's scene.
+        internal static bool Observes(NetworkConnectionToClient conn, NetworkIdentity identity)
+        {
+            if (!conn.isReady || !conn.ClientConnected || conn.inProcess || identity == null || identity.destroyCalled) return false;
+            var manager = NetworkManager.singleton;
+            if (manager == null || manager.GetComponent<SceneInterestManagement>() == null) return true;
+            return conn.identity != null && conn.identity.gameObject.scene == identity.gameObject.scene;
+        }
+
+        // Spawns the object on the client if it observes it and has not got it yet.
+        internal static void Show(NetworkConnectionToClient conn, NetworkIdentity identity)
+        {
+            if (!Observes(conn, identity) || !conn.observing.Add(identity.netId)) return;
+            conn.Send(new SpawnMessage { netId = identity.netId, isOwner = identity.connectionToClient == conn, assetId = identity.assetId, payload = RemoteCalls.PackSyncVars(identity) });
+        }
+
+        static void RefreshObservers(NetworkConnectionToClient conn)
+        {
+            foreach (var identity in spawned.Values.ToList())
+            {
+                if (Observes(conn, identity)) Show(conn, identity);
+                else if (conn.observing.Remove(identity.netId)) conn.Send(new ObjectDestroyMessage { netId = identity.netId });
+            }
+        }
+
+        // Each frame: what each client observes, then the SyncVars changed since they were last sent.
+        internal static void Broadcast()
+        {
+            if (!active) return;
+            var remote = connections.Values.Where(c => !c.inProcess).ToList();
+            foreach (var conn in remote) RefreshObservers(conn);
+            foreach (var identity in spawned.Values.ToList())
+                foreach (var change in RemoteCalls.ChangedSyncVars(identity))
+                    foreach (var conn in remote)
+                        if (conn.observing.Contains(identity.netId)) conn.Send(change);
         }
 
         public static void SetAllClientsNotReady()
@@ -215,7 +314,9 @@ namespace Mirror
             identity.connectionToClient = ownerConnection as NetworkConnectionToClient;
             spawned[identity.netId] = identity;
             identity.StartServer();
+            RemoteCalls.ChangedSyncVars(identity).ToList();
             if (InProcessClientReady && spawned.ContainsKey(identity.netId)) identity.StartClient();
+            foreach (var conn in connections.Values.ToList()) Show(conn, identity);
         }
 
         public static bool AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
@@ -268,7 +369,12 @@ namespace Mirror
             if (identity.destroyCalled) return;
             identity.destroyCalled = true;
             identity.StopClient();
-            if (identity.isServer) identity.StopServer();
+            if (identity.isServer)
+            {
+                identity.StopServer();
+                foreach (var conn in connections.Values.ToList())
+                    if (conn.observing.Remove(identity.netId)) conn.Send(new ObjectDestroyMessage { netId = identity.netId });
+            }
             spawned.Remove(identity.netId);
             NetworkClient.spawned.Remove(identity.netId);
             if (identity.connectionToClient != null && identity.connectionToClient.identity == identity) identity.connectionToClient.identity = null;
@@ -282,8 +388,10 @@ namespace Mirror
             foreach (var conn in connections.Values.ToList())
             {
                 conn.ClientConnected = false;
+                conn.link?.Close();
                 if (conn.inProcess && conn != localConnection) NetworkClient.Dropped();
             }
+            StopSockets();
             connections.Clear();
             localConnection = null;
             foreach (var identity in spawned.Values.ToList())
@@ -310,6 +418,8 @@ namespace Mirror
             OnDisconnectedEvent = null;
             active = false;
             listenPort = 0;
+            StopSockets();
+            EngineHost.EarlyUpdate = NetworkLoop.EarlyUpdate;
         }
     }
 
@@ -323,13 +433,16 @@ namespace Mirror
         public static string serverAddress { get; private set; } = "";
         public static NetworkIdentity localPlayer { get; internal set; }
         public static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
-        // objects spawned for this client by RemoteServer (a server of this process keeps its own in NetworkServer.spawned)
+        // objects spawned for this client by RemoteServer or the server of another process (a server of this process
+        // keeps its own in NetworkServer.spawned)
         public static readonly Dictionary<uint, NetworkIdentity> spawned = new Dictionary<uint, NetworkIdentity>();
         public static Action OnConnectedEvent;
         public static Action OnDisconnectedEvent;
 
         // the server's side of this client's connection when the server is in this process
         internal static NetworkConnectionToClient serverSide;
+        // the socket to the server of another process
+        internal static Link link;
         static bool disconnectReported;
         static readonly Dictionary<Type, Action<NetworkMessage>> handlers = new Dictionary<Type, Action<NetworkMessage>>();
 
@@ -341,6 +454,13 @@ namespace Mirror
         internal static void Receive(NetworkMessage message)
         {
             if (!isConnected) return;
+            switch (message)
+            {
+                case SpawnMessage m: RemoteCalls.OnSpawn(m); return;
+                case ObjectDestroyMessage m: RemoteCalls.OnDestroy(m); return;
+                case SyncVarMessage m: RemoteCalls.OnSyncVar(m); return;
+                case RpcMessage m: RemoteCalls.OnRpc(m); return;
+            }
             if (handlers.TryGetValue(message.GetType(), out var handler)) handler(message);
             else Debug.LogWarning($"Unknown message {message.GetType().FullName}. This can happen if no handler was registered for this message.");
         }
@@ -353,6 +473,7 @@ namespace Mirror
                 return;
             }
             prefabs[prefab.name] = prefab;
+            NetworkIdentity.MarkAsset(prefab);
         }
 
         // Starts connecting; FinishConnect, run after OnStartClient, reports the outcome.
@@ -373,6 +494,10 @@ namespace Mirror
                 serverSide = NetworkServer.Accept(true);
                 if (!serverSide.ClientConnected) { serverSide = null; Dropped(); return; }
             }
+            else if (Transport.sockets && !(RemoteServer.listening && RemoteServer.port == port))
+            {
+                if (!ConnectSocket(port)) { Dropped(); return; }
+            }
             else if (!RemoteServer.listening || RemoteServer.port != port)
             {
                 Debug.LogWarning($"Client could not connect to {serverAddress}:{port}: no server listens there.");
@@ -381,6 +506,28 @@ namespace Mirror
             }
             isConnected = true;
             OnConnectedEvent?.Invoke();
+        }
+
+        static bool ConnectSocket(ushort port)
+        {
+            IPAddress ip = Transport.ThisMachine(serverAddress);
+            if (ip == null)
+            {
+                Debug.LogWarning($"Client could not connect to {serverAddress}:{port}: not this machine (the stand-in's sockets stay on loopback).");
+                return false;
+            }
+            var tcp = new TcpClient();
+            try { tcp.Connect(ip, port); }
+            catch (SocketException)
+            {
+                tcp.Close();
+                Debug.LogWarning($"Client could not connect to {serverAddress}:{port}: no server listens there.");
+                return false;
+            }
+            Link l = null;
+            l = link = new Link(tcp, m => { if (link == l) Receive(m); }, () => { if (link == l) Dropped(); });
+            Debug.Log($"Client connected to {serverAddress}:{port} over 127.0.0.1");
+            return true;
         }
 
         public static void ConnectHost()
@@ -440,6 +587,7 @@ namespace Mirror
                 if (s == NetworkServer.localConnection) NetworkServer.RemoveLocalConnection();
                 else { s.ClientConnected = false; NetworkServer.Disconnected(s); }
             }
+            link?.Close();
             Dropped();
         }
 
@@ -470,6 +618,8 @@ namespace Mirror
         {
             spawned.Clear();
             handlers.Clear();
+            link?.Close();
+            link = null;
             connection = null;
             serverSide = null;
             localPlayer = null;
@@ -547,10 +697,7 @@ namespace Mirror
                 var f = behaviour.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 var attr = f?.GetCustomAttribute<SyncVarAttribute>();
                 if (attr == null) continue;
-                object old = f.GetValue(behaviour);
-                f.SetValue(behaviour, value);
-                if (!string.IsNullOrEmpty(attr.hook) && !Equals(old, value))
-                    behaviour.GetType().GetMethod(attr.hook, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(behaviour, new[] { old, value });
+                RemoteCalls.SetSyncVar(behaviour, f, value);
                 return;
             }
             Debug.LogError($"No SyncVar {field} on {obj}");

@@ -1,8 +1,9 @@
 // Stand-in for Mirror's NetworkManager, NetworkIdentity, NetworkBehaviour, NetworkManagerHUD and
-// SceneInterestManagement, working in memory in this one process (see Network.cs). Connection results arrive at
-// once: StartClient runs OnStartClient, then OnClientConnect, or OnClientDisconnect when no server listens on the
+// SceneInterestManagement (see Network.cs for how connections and messages go). Connection results arrive at once:
+// StartClient runs OnStartClient, then OnClientConnect, or OnClientDisconnect when no server listens on the
 // transport's port. ServerChangeScene loads the scene at the end of the frame (SceneManager.LoadScene), then calls
-// OnServerSceneChanged and, for the client of this process, OnClientSceneChanged.
+// OnServerSceneChanged and, for the client of this process, OnClientSceneChanged; a client of another process loads
+// it on the SceneMessage and gets ready again.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -44,6 +45,7 @@ namespace Mirror
         void SetupServer()
         {
             Transport.active = transport;
+            foreach (var prefab in spawnPrefabs.Append(playerPrefab).Where(p => p != null)) NetworkIdentity.MarkAsset(prefab);
             NetworkServer.Listen(maxConnections);
             NetworkServer.OnConnectedEvent = OnServerConnect;
             NetworkServer.OnDisconnectedEvent = OnServerDisconnect;
@@ -235,7 +237,16 @@ namespace Mirror
         static uint nextNetId = 1;
         internal static uint NextNetId() { return nextNetId++; }
 
+        internal static void MarkAsset(GameObject prefab)
+        {
+            var identity = prefab.GetComponent<NetworkIdentity>();
+            if (identity != null) identity.assetId = prefab.name;
+        }
+
         public uint netId { get; internal set; }
+        // the prefab a client makes its copy from (set on registered prefabs, copied to their instances)
+        internal string assetId;
+        internal Dictionary<string, object> syncVarsSent;
         public bool isServer { get; internal set; }
         public bool isClient { get; internal set; }
         public NetworkConnectionToClient connectionToClient { get; internal set; }
@@ -286,6 +297,7 @@ namespace Mirror
     // Settings only: the game starts its matches itself and disables the HUD.
     public class NetworkManagerHUD : MonoBehaviour { }
 
-    // Settings only: Rpcs run as direct calls, so there are no observers to filter by scene.
+    // Settings only: while a NetworkManager carries it, a client of another process observes the objects in its
+    // player's scene (NetworkServer.Observes).
     public class SceneInterestManagement : MonoBehaviour { }
 }

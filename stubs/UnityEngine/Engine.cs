@@ -1,4 +1,4 @@
-// Engine stand-in for Unity's player loop and runtime services: EngineHost (frame loop), Time, Input, Application, Screen, SystemInfo, Debug, Cursor.
+// Engine stand-in for Unity's player loop and runtime services: EngineHost (frame loop, with an early-update hook), Time, Input, Application, Screen, SystemInfo, Debug, Cursor.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,6 +14,8 @@ namespace UnityEngine
         public static Action<string, LoadSceneMode> SceneBuilder;
         public static float FrameStep = 0.02f;
         public static List<string> Log = new List<string>();
+        // The player loop's early update, before any script's: Mirror's stand-in handles what arrived from the network here.
+        public static Action EarlyUpdate;
         internal static event Action Resetting;
 
         public static void LoadFirstScene(string name)
@@ -50,6 +52,7 @@ namespace UnityEngine
         public static void Frame()
         {
             Time.Advance();
+            EarlyUpdate?.Invoke();
             var behaviours = Lifecycle.Behaviours();
             foreach (var b in behaviours)
                 if (!b.started && b.awoken && b.isActiveAndEnabled && !b.destroyed) { b.started = true; Lifecycle.Call(b, "Start", null); }
