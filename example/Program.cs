@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -22,7 +23,9 @@ namespace Example
 	//   click Type.Method [ARG]  a control of the scene changed or clicked: its handler on the scene's Type
 	//   frames N             N frames
 	//   quit                 the application quits (OnApplicationQuit)
-	// Each event but "frames" is followed by one frame.
+	// Each event but "frames" is followed by one frame. While no line is waiting, frames run in real time, so what
+	// another game process sends (a connection, its calls, a scene change) is handled; the Mirror stand-in uses real
+	// sockets in these starts (Mirror.Transport.sockets).
 	public static class Program
 	{
 		static GameObject pressed;
@@ -32,6 +35,7 @@ namespace Example
 
 		public static void Main(string[] args)
 		{
+			Mirror.Transport.sockets = true;
 			if (args.Length > 0 && args[0] == "--server") {Environment.Exit(Server.Run(args));}
 			int frames = 0;
 			for (int i = 0; i < args.Length - 1; i++)
@@ -43,11 +47,37 @@ namespace Example
 			Start(frames);
 			Console.WriteLine(State());
 			string line;
-			while ((line = Console.ReadLine()) != null)
+			while ((line = NextLine(Step)) != null)
 			{
 				if (line.Trim() != "" && !line.StartsWith("#")) {Console.WriteLine(Event(line));}
+				if (line.Trim() == "quit") {return;}
 			}
 			Quit();
+		}
+
+		static Queue<string> lines;
+
+		// The next line of standard input (null at its end); until it comes, frames run in real time.
+		public static string NextLine(Action<int> step)
+		{
+			if (lines == null)
+			{
+				lines = new Queue<string>();
+				Thread reader = new Thread(() =>
+				{
+					string l;
+					while ((l = Console.ReadLine()) != null) {lock (lines) {lines.Enqueue(l);}}
+					lock (lines) {lines.Enqueue(null);}
+				});
+				reader.IsBackground = true;
+				reader.Start();
+			}
+			while (true)
+			{
+				lock (lines) {if (lines.Count > 0) {return lines.Dequeue();}}
+				step(1);
+				Thread.Sleep((int)(EngineHost.FrameStep * 1000));
+			}
 		}
 
 		// Installs the scenes and loads "Splash"; runs `frames` frames, or with 0 until the intro has

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
+using System.Linq;
 using Billiards.Networking;
 using Mirror;
 using UnityEngine;
@@ -11,8 +11,8 @@ namespace Example
 	// The dedicated server's start: `dotnet run --project example -- --server [--frames N]`. It plays the
 	// host's part of a server process: presents itself as the Editor, loads a "Splash" that holds only
 	// BilliardsSplashServerBootstrap with its flag set (a server plays no intro), and keeps running frames
-	// (N first). Players of other processes are stand-in client connections, driven by lines on standard
-	// input; after each the tables are printed:
+	// (N first). Game processes connect to it over the Mirror stand-in's sockets (port 7777); more players are
+	// stand-in client connections, driven by lines on standard input; after each the tables are printed:
 	//   join MATCHID|- inviter|invitee [GAME]   a client connects and sends its MatchJoinMessage (- = no
 	//                                          match id; no GAME = none sent), then asks for its player
 	//   leave CONN                              that client leaves
@@ -33,23 +33,10 @@ namespace Example
 			if (!Start()) {Console.WriteLine("the server did not start"); return 1;}
 			Step(frames);
 			Console.WriteLine(State());
-			Queue<string> lines = new Queue<string>();
-			Thread reader = new Thread(() =>
+			string line;
+			while ((line = Program.NextLine(Step)) != null && line.Trim() != "quit")
 			{
-				string l;
-				while ((l = Console.ReadLine()) != null) {lock (lines) {lines.Enqueue(l);}}
-				lock (lines) {lines.Enqueue("quit");}
-			});
-			reader.IsBackground = true;
-			reader.Start();
-			while (true)
-			{
-				string line = null;
-				lock (lines) {if (lines.Count > 0) {line = lines.Dequeue();}}
-				if (line == null) {Step(1); Thread.Sleep((int)(EngineHost.FrameStep * 1000)); continue;}
-				if (line.Trim() == "" || line.StartsWith("#")) {continue;}
-				if (line.Trim() == "quit") {break;}
-				Console.WriteLine(Event(line));
+				if (line.Trim() != "" && !line.StartsWith("#")) {Console.WriteLine(Event(line));}
 			}
 			NetworkManager.singleton.StopServer();
 			Program.Quit();
@@ -131,7 +118,7 @@ namespace Example
 		{
 			string s = "server=" + (NetworkServer.active ? "listening:" + NetworkServer.listenPort : "stopped");
 			for (int t = 0; t < BilliardsNetworkBootstrap.DedicatedMaxMatches; t++) {s += " table" + t + "=" + (TableScene(t) ?? "-");}
-			foreach (NetworkConnectionToClient c in clients.Values)
+			foreach (NetworkConnectionToClient c in clients.Values.Union(NetworkServer.connections.Values))
 			{
 				int seat;
 				int table = Table(c, out seat);
