@@ -8,8 +8,9 @@
 // Objects the server spawns are the same objects for the client of this process (Spawn calls OnStartServer, and
 // OnStartClient once that client is ready); each other ready client that observes an object (all do, or with
 // SceneInterestManagement those whose player is in the object's scene) gets a SpawnMessage and makes its own copy
-// from the registered prefab with the same netId, and an ObjectDestroyMessage when it goes. Each frame the server
-// sends the SyncVars that changed (Broadcast).
+// from the registered prefab with the same netId, and an ObjectDestroyMessage when it goes. Each frame (Broadcast)
+// the server spawns and destroys objects on the clients as they observe them, then sends the SyncVars that changed;
+// a remote call for an object spawns it first.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -245,7 +246,6 @@ namespace Mirror
             conn.isReady = true;
             if (conn is NetworkConnectionToClient c && c.inProcess)
                 foreach (var identity in spawned.Values.ToList()) identity.StartClient();
-            else if (conn is NetworkConnectionToClient other) RefreshObservers(other);
         }
 
         public static void SetClientNotReady(NetworkConnection conn)
@@ -316,7 +316,6 @@ namespace Mirror
             identity.StartServer();
             RemoteCalls.ChangedSyncVars(identity).ToList();
             if (InProcessClientReady && spawned.ContainsKey(identity.netId)) identity.StartClient();
-            foreach (var conn in connections.Values.ToList()) Show(conn, identity);
         }
 
         public static bool AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
