@@ -234,6 +234,7 @@ namespace Example
 				+ " score=" + UINavigation.score1 + "-" + UINavigation.score2 + " turns=" + UINavigation.turns1 + "-" + UINavigation.turns2
 				+ " rounds=" + UINavigation.rounds1 + "-" + UINavigation.rounds2 + " shots=" + UINavigation.shotcount
 				+ " state=" + UINavigation.gamestate + " phrase=\"" + phrase + "\" winner=\"" + UINavigation.winner + "\"";
+			if (!string.IsNullOrEmpty(UISettings.serverDialog)) {s += " dialog=\"" + UISettings.serverDialog + "\"";}
 			if (logShown > EngineHost.Log.Count) {logShown = 0;}
 			for (; logShown < EngineHost.Log.Count; logShown++) {s += "\n  log: " + EngineHost.Log[logShown];}
 			return s;
