@@ -25,7 +25,8 @@ namespace Example
 	//   slide NAME VALUE     the named slider moved to VALUE
 	//   type NAME TEXT       TEXT typed into the named input field (or the one holding the named text)
 	//                        (these three run the control's own listeners; its inspector-wired handler is a click)
-	//   click Type.Method [ARG]  a control of the scene changed or clicked: its handler on the scene's Type
+	//   click Type.Method [ARG]  a control of the scene changed or clicked: its handler on the scene's Type (an ARG
+	//                        for a control names it, or the text it shows)
 	//   touch down|drag|up ...   as the pointer, with one finger on the screen (Input.touchCount 1) while it is down
 	//   show [NAME]          prints each active text of the screen (object: text), or the named object's
 	//                        position, rotation, scale, active, renderer enabled, material, velocity
@@ -180,11 +181,12 @@ namespace Example
 			Step(1);
 		}
 
-		// A ball's number, else an object's name.
+		// A ball's number, else an object's name, else the text an object shows (a list entry's label).
 		static GameObject Find(string name)
 		{
 			int n;
-			return GameObject.Find(int.TryParse(name, out n) ? "Ball " + n : name);
+			GameObject go = GameObject.Find(int.TryParse(name, out n) ? "Ball " + n : name);
+			return go ?? UnityEngine.Object.FindObjectsOfType<Text>().Where(x => x.text == name).Select(x => x.gameObject).FirstOrDefault();
 		}
 
 		// The screen point of "X Y", or of the named object (returned in target).
@@ -252,9 +254,17 @@ namespace Example
 			ParameterInfo[] p = m.GetParameters();
 			object[] values = new object[p.Length];
 			for (int i = 0; i < p.Length; i++)
-			{values[i] = i < args.Length ? Convert.ChangeType(args[i], p[i].ParameterType, System.Globalization.CultureInfo.InvariantCulture) : (p[i].ParameterType == typeof(bool) ? (object)true : null);}
+			{values[i] = i < args.Length ? Arg(args[i], p[i].ParameterType) : (p[i].ParameterType == typeof(bool) ? (object)true : null);}
 			object result = m.Invoke(target, values);
 			if (result is IEnumerator) {target.StartCoroutine((IEnumerator)result);}
+		}
+
+		// A handler's argument: a value, or for a control the named control (or the one holding the named text).
+		static object Arg(string arg, Type type)
+		{
+			if (!typeof(Component).IsAssignableFrom(type)) {return Convert.ChangeType(arg, type, System.Globalization.CultureInfo.InvariantCulture);}
+			for (Transform t = Find(arg).transform; t != null; t = t.parent) {if (t.gameObject.GetComponent(type) != null) {return t.gameObject.GetComponent(type);}}
+			return null;
 		}
 
 		// The engine quitting: OnApplicationQuit on every object, then the prefs written.
