@@ -219,11 +219,8 @@ namespace Example
 				refs["triangle"] = triangle;
 			}
 
-			// Snooker settles each potted ball in its own LateUpdate before the cue ball ends the
-			// shot, so there the cue ball's script comes last: the balls are made from the top.
-			for (int k = 0; k < rack.Length; k++)
+			for (int n = 0; n < rack.Length; n++)
 			{
-				int n = control == typeof(Ball_Control_Snooker) ? rack.Length - 1 - k : k;
 				GameObject ball = Make("Ball " + n, rack[n], typeof(SphereCollider), typeof(Rigidbody), typeof(AudioSource), typeof(MeshFilter), typeof(MeshRenderer));
 				ball.GetComponent<SphereCollider>().radius = 0.5f;
 				ball.GetComponent<MeshFilter>().sharedMesh = new Mesh();

@@ -1275,7 +1275,7 @@ public class Ball_Control_3Balls : MonoBehaviour
             deltax = vector2.x;
             deltay = vector2.z;
             CueStickControl();
-            vector2 = Vector3.Slerp(vector4, vector3, n * 0.02f);
+            vector2 = Vector3.Slerp(vector4, vector3, (n + 1) * (1f / 49));
             yield return null;
         }
 

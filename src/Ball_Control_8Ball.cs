@@ -2012,7 +2012,7 @@ public virtual IEnumerator WaitForAcceptance()
 	    	deltax = grabpoint.x;
 	    	deltay = grabpoint.z;
 	    	CueStickControl();
-		    grabpoint = Vector3.Slerp(grabpoint1, grabpoint2 , n*.02f);
+		    grabpoint = Vector3.Slerp(grabpoint1, grabpoint2 , (n+1)*(1f/49));
 		    yield return null;
 		}
 		
@@ -2348,9 +2348,7 @@ public virtual IEnumerator WaitForAcceptance()
 			
 			Collider[] colliders = Physics.OverlapSphere(transform.position, 0.5f);
 			bool esperar = false;
-			// Unlike the other nudge loops, a single overlap counts only when its name has "Ball",
-			// so table colliders on their own do not move the ball.
-			while(!esperar && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name.Contains("Ball")))) {
+			while(!esperar && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name != transform.name))) {
 				if(transform.position.x > 0.5f){
 					transform.position = new Vector3(transform.position.x - 0.01f, transform.position.y, transform.position.z);
 				}

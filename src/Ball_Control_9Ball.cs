@@ -1312,9 +1312,10 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		float armed=0f;
 		while(armed<0.15f){
 			if(!Ball_Spin_9Ball.allstopped){
-				break;
+				armed=0f;
+			}else{
+				armed+=Time.unscaledDeltaTime;
 			}
-			armed+=Time.unscaledDeltaTime;
 			yield return null;
 		}
 		while(!Ball_Spin_9Ball.allstopped){
@@ -1536,7 +1537,7 @@ public class Ball_Control_9Ball:MonoBehaviour {
 			this.deltax=stripedir2.x;
 			this.deltay=stripedir2.z;
 			CueStickControl();
-			stripedir2=Vector3.Slerp(firsttouch2,firsttouch0,n*(1f/50));
+			stripedir2=Vector3.Slerp(firsttouch2,firsttouch0,(n+1)*(1f/49));
 			yield return null;
 		}
 		yield return new WaitForSeconds(0.2f);
@@ -1771,9 +1772,7 @@ public class Ball_Control_9Ball:MonoBehaviour {
   		}
 		Collider[] ballsFound= Physics.OverlapSphere (transform.position, 0.5f);
 		bool foundPosition=false;
-		// Unlike the other overlap searches, a single hit counts as blocked whenever its name
-		// contains "Ball", including the cue ball itself.
-		while(foundPosition==false && (ballsFound.Length>1 || (ballsFound.Length==1 && ballsFound[0].name.Contains("Ball")))){
+		while(foundPosition==false && (ballsFound.Length>1 || (ballsFound.Length==1 && ballsFound[0].name!=transform.name))){
 			if(transform.position.x>0.5f){
 				float tempobj=transform.position.x-0.01f;
 				Vector3 vec=transform.position;

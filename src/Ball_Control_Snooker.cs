@@ -548,9 +548,18 @@ public class Ball_Control_Snooker : MonoBehaviour {
                         }
 					}
 				}
-				// The shot ends when the cue ball sees the table go from moving to still.
+				// The shot ends when the cue ball sees the table go from moving to still, once every
+				// ball potted on it has settled in its own LateUpdate, whichever runs first.
 				// prevmotion is updated at the end of this method, so this runs once per shot.
+				bool settled=true;
 				if(mynumber==0 && UINavigation.shotstarted && Ball_Spin_Snooker.allstopped  && !prevmotion){
+					for(i=1;i<22;i++){
+						if(pocketed[i] && !GameObject.Find("Ball "+i).GetComponent<Ball_Control_Snooker>().amIpocketed){
+							settled=false;
+						}
+					}
+				}
+				if(mynumber==0 && UINavigation.shotstarted && Ball_Spin_Snooker.allstopped  && !prevmotion && settled){
 					computershot=false;
 					UINavigation.shotstarted=false;
 					if(UISettings.selectionMode==0){
@@ -726,7 +735,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 				}
 				// prevmotion must be updated after the shot-end checks above. Moving it earlier
 				// would stop the shot-end block from ever firing.
-				if(mynumber==0){
+				if(mynumber==0 && settled){
 					prevmotion=Ball_Spin_Snooker.allstopped;
 				}
 			}
@@ -1807,7 +1816,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 			deltax=grabpoint.x;
 			deltay=grabpoint.z;
 			CueStickControl();
-			grabpoint=Vector3.Slerp(grabpoint1,grabpoint2,n*0.02f);
+			grabpoint=Vector3.Slerp(grabpoint1,grabpoint2,(n+1)*(1f/49));
 			yield return null;
 		}
 		yield return new WaitForSeconds(0.2f);
@@ -2106,8 +2115,8 @@ public class Ball_Control_Snooker : MonoBehaviour {
 		yield return null;
 		yield return null;
 		if(Ball_Spin_Snooker.allballsin){
-			// This clears computingshot, not relocating, so the early exit leaves relocating true.
 			computingshot=false;
+			relocating=false;
 			yield break;
 		}
 		if(kitchenstart){
@@ -2154,7 +2163,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 			}
 			// If no target was found closer than 100, it takes the last legal ball and its nearest
 			// clear pocket.
-			if(targetball==16){
+			if(temp4==100f){
 				for(m=1;m<tope;m++){
 					if(!Ball_Spin_Snooker.redballs && m<16){m=16;}
 					if(!pocketed[m]){
@@ -2203,8 +2212,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 				}
 			Collider[] colls1=Physics.OverlapSphere(transform.position, 0.5f);
 			bi=false;
-			// Unlike the other slides, any single ball collider counts as blocking, even this one.
-			while(!bi && (colls1.Length>1 || (colls1.Length==1 && colls1[0].name.Contains("Ball")))){
+			while(!bi && (colls1.Length>1 || (colls1.Length==1 && colls1[0].name!=transform.name))){
 				if(this.transform.position.x>0.5f) {
 					this.transform.position = new Vector3(this.transform.position.x-0.01f,this.transform.position.y,this.transform.position.z);
 				}

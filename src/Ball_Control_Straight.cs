@@ -1819,8 +1819,8 @@ public class Ball_Control_Straight : MonoBehaviour
 		shootinglineEnd.gameObject.GetComponent<Renderer>().enabled = true;
 		UINavigation.allowswap = true;
 		shootpointer = transform.position;
-		// Animates the cue from 1% to the planned vector over 50 frames. The shot fires with the
-		// last value drawn, the 0.96 slerp step. CueStickControl still clamps it to 210.
+		// Animates the cue from 1% to the planned vector over 50 frames; the shot fires with the
+		// last value drawn, the planned one. CueStickControl still clamps it to 210.
 		deltax = dxor * 0.01f;
 		deltay = dyor * 0.01f;
 		grabpoint1 = new Vector3(deltax, 0, deltay);
@@ -1831,7 +1831,7 @@ public class Ball_Control_Straight : MonoBehaviour
 			deltax = grabpoint.x;
 			deltay = grabpoint.z;
 			CueStickControl();
-			grabpoint = Vector3.Slerp(grabpoint1, grabpoint2, n * 0.02f);
+			grabpoint = Vector3.Slerp(grabpoint1, grabpoint2, (n + 1) * (1f / 49));
 			yield return null;
 		}
 		yield return new WaitForSeconds(0.2f);
@@ -2209,7 +2209,7 @@ public class Ball_Control_Straight : MonoBehaviour
 			bool ninc;
 			ncolls = Physics.OverlapSphere(transform.position, 0.5f);
 			ninc = false;
-			while (!ninc && (ncolls.Length > 1 || (ncolls.Length == 1 && ncolls[0].name.Contains("Ball"))))
+			while (!ninc && (ncolls.Length > 1 || (ncolls.Length == 1 && ncolls[0].name != transform.name)))
 			{
 				if (transform.position.x > 0.5f)
 				{

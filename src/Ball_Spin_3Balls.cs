@@ -145,7 +145,7 @@ public class Ball_Spin_3Balls : MonoBehaviour {
 
 		// The click must fall within 0.2 world units of the ball on a plane through it that faces
 		// the camera.
-		if (Input.GetMouseButtonDown (0) && Input.touchCount == 1 && touchDistance (Input.mousePosition, transform.position) < 0.2f) {
+		if (Input.GetMouseButtonDown (0) && Input.touchCount < 2 && touchDistance (Input.mousePosition, transform.position) < 0.2f) {
 			// Online, only the player whose turn it is may open the spin ball or toggle massé; a
 			// second click on an open spin ball toggles massé.
 			if (UISettings.selectionMode < 2 || (UISettings.selectionMode == 2 && UISettings.myturn == UINavigation.currentplayer)) {
@@ -361,7 +361,7 @@ public class Ball_Spin_3Balls : MonoBehaviour {
 	}
 
 	private static bool TryParseFinite (string s, out float value) {
-		return float.TryParse(s, out value) && !float.IsNaN(value) && !float.IsInfinity(value);
+		return float.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value) && !float.IsNaN(value) && !float.IsInfinity(value);
 	}
 
 	public virtual System.Collections.IEnumerator Logout () {

@@ -318,7 +318,7 @@ public class Ball_Spin_8Ball : MonoBehaviour {
 
 
 		//masse ball
-		if (Input.GetMouseButtonDown (0) && Input.touchCount == 1 && touchDistance(Input.mousePosition, transform.position) < .2f) {
+		if (Input.GetMouseButtonDown (0) && Input.touchCount < 2 && touchDistance(Input.mousePosition, transform.position) < .2f) {
 
 			// A single click within 0.2 world units of this ball opens the large spin ball. A
 			// second click while it is open toggles massé instead. In online mode this works only
@@ -693,7 +693,7 @@ public class Ball_Spin_8Ball : MonoBehaviour {
 	/// Rejects NaN and infinity, which float.TryParse would otherwise accept.
 	/// </summary>
 	private static bool TryParseFinite(string text, out float value) {
-		return float.TryParse(text, out value) && !float.IsNaN(value) && !float.IsInfinity(value);
+		return float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value) && !float.IsNaN(value) && !float.IsInfinity(value);
 	}
 
 	/// <summary>

@@ -266,7 +266,7 @@ if (UINavigation.gamestate == "RESTART")
 
  // A single touch within 0.2 units of the ball, measured on a plane through the ball, opens the
  // big spin ball; if it is already open the touch toggles masse instead.
- if (((Input.GetMouseButtonDown(0) && Input.touchCount == 1) && touchDistance(Input.mousePosition, transform.position) < 0.2f))
+ if (((Input.GetMouseButtonDown(0) && Input.touchCount < 2) && touchDistance(Input.mousePosition, transform.position) < 0.2f))
 {
   // In online mode only the player whose turn it is may change spin.
   if (UISettings.selectionMode < 2 || (UISettings.selectionMode == 2 && UISettings.myturn == UINavigation.currentplayer))
@@ -544,7 +544,7 @@ else
 {
  // Rejects NaN and infinity as well as unparsable text so a ball is never placed at an invalid
  // position.
- return float.TryParse(text, out value) && !float.IsNaN(value) && !float.IsInfinity(value);
+ return float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value) && !float.IsNaN(value) && !float.IsInfinity(value);
 }
 
  public virtual IEnumerator Logout ()

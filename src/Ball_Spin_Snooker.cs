@@ -286,9 +286,9 @@ public class Ball_Spin_Snooker : MonoBehaviour
         //SpinBall 
         if (Input.GetMouseButtonDown(0))
         {
-            // touchCount == 1 means this only fires on a single touch. The distance is in world
-            // units, measured on a plane through the ball.
-            if (Input.touchCount == 1 && touchDistance(Input.mousePosition, transform.position) < 0.2f)
+            // A mouse click or a single touch; the distance is in world units, measured on a
+            // plane through the ball.
+            if (Input.touchCount < 2 && touchDistance(Input.mousePosition, transform.position) < 0.2f)
             {
                 // In online mode the spin can only be opened on the player's own turn.
                 if (UISettings.selectionMode < 2 || (UISettings.selectionMode == 2 && UISettings.myturn == UINavigation.currentplayer))
@@ -571,7 +571,7 @@ public class Ball_Spin_Snooker : MonoBehaviour
         values = new float[count];
         for (int i = 0; i < count; i++)
         {
-            if (!float.TryParse(parts[start + i], out values[i]) || float.IsNaN(values[i]) || float.IsInfinity(values[i]))
+            if (!float.TryParse(parts[start + i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out values[i]) || float.IsNaN(values[i]) || float.IsInfinity(values[i]))
             {
                 return false;
             }

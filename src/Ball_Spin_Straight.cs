@@ -5,6 +5,7 @@ using UnityEngine.Networking;
 using System.Collections;
 using System.Collections.Generic;
 using System;
+using System.Globalization;
 using Mirror;
 
 [Serializable]
@@ -496,7 +497,7 @@ public class Ball_Spin_Straight : MonoBehaviour
         // A press counts as a tap on the small spin ball only when it lands within 0.2 world units
         // of it. Online, it works only on this player's turn. The first tap opens the big spin
         // picker, and a later tap while it's open toggles massé.
-        if (((Input.GetMouseButtonDown(0) == true) && (Input.touchCount == 1) && (touchDistance(Input.mousePosition, transform.position) < 0.2f)))
+        if (((Input.GetMouseButtonDown(0) == true) && (Input.touchCount < 2) && (touchDistance(Input.mousePosition, transform.position) < 0.2f)))
         {
             if (((UISettings.selectionMode < 2) || ((UISettings.selectionMode == 2) && (UISettings.myturn == UINavigation.currentplayer))))
             {
@@ -755,8 +756,8 @@ public class Ball_Spin_Straight : MonoBehaviour
                     // instead of throwing or moving the wrong object.
                     if ((msgpayload.Length > 16) && int.TryParse(msgpayload[7], out ballIndex)
                         && (ballIndex >= 0) && (ballIndex < Balls.Length)
-                        && float.TryParse(msgpayload[9], out px) && float.TryParse(msgpayload[10], out py) && float.TryParse(msgpayload[11], out pz)
-                        && float.TryParse(msgpayload[13], out rx) && float.TryParse(msgpayload[14], out ry) && float.TryParse(msgpayload[15], out rz) && float.TryParse(msgpayload[16], out rw))
+                        && float.TryParse(msgpayload[9], NumberStyles.Float, CultureInfo.InvariantCulture, out px) && float.TryParse(msgpayload[10], NumberStyles.Float, CultureInfo.InvariantCulture, out py) && float.TryParse(msgpayload[11], NumberStyles.Float, CultureInfo.InvariantCulture, out pz)
+                        && float.TryParse(msgpayload[13], NumberStyles.Float, CultureInfo.InvariantCulture, out rx) && float.TryParse(msgpayload[14], NumberStyles.Float, CultureInfo.InvariantCulture, out ry) && float.TryParse(msgpayload[15], NumberStyles.Float, CultureInfo.InvariantCulture, out rz) && float.TryParse(msgpayload[16], NumberStyles.Float, CultureInfo.InvariantCulture, out rw))
                     {
                         Balls[ballIndex].transform.position = new Vector3(px, py, pz);
                         Balls[ballIndex].transform.rotation = new Quaternion(rx, ry, rz, rw);

@@ -12,7 +12,7 @@ public class Big_Ball_Spin : MonoBehaviour {
 	
 	// Update is called once per frame
 	public virtual void Update () {
-		if (ballRotable && Input.touchCount == 1){
+		if (ballRotable && Input.touchCount < 2){
 			// Offset in pixels from the ball's on-screen centre to the pointer; e.g. pointer at
 			// 700 with ball centre at 640 gives 60.
 			float x = Input.mousePosition.x-Screen.width*Camera.main.WorldToViewportPoint(transform.position).x;

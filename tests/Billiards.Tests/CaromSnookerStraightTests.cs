@@ -105,7 +105,7 @@ namespace Billiards.Tests.CaromSnookerStraight
 			Play("frames 1");
 			Ball_Spin_Snooker.redballs = Ball_Spin_Snooker.lastred = false;
 			UINavigation.score2 = 7;
-			string state = Play("down 0", "drag 0 0", "up", "frames 10", "hit 0 21", "pot 21 3", "rest", "frames 1");
+			string state = Play("down 0", "drag 0 0", "up", "frames 10", "hit 0 21", "pot 21 3", "rest", "frames 2");
 			Assert.Contains("score=7-7", state);
 			Assert.Contains("phrase=\"Tied Score\"", state);
 			Assert.False(Ball_Control_Snooker.pocketed[21]);
@@ -120,6 +120,23 @@ namespace Billiards.Tests.CaromSnookerStraight
 		}
 	}
 
+	public class SnookerComputerTests : Table
+	{
+		public SnookerComputerTests() : base(4, true) {}
+
+		// After player 1 sinks the white the computer takes it in hand and sets it 2 units behind
+		// the red it plays, on that red's line to a pocket.
+		[Fact]
+		public void ComputerPutsTheWhiteInHandBehindItsTarget()
+		{
+			for (int n = 2; n < 16; n++) {Off(n);}
+			Play("down 0");
+			Assert.Contains("player=2", Shot(0, "hit 0 1", "pot 0 3"));
+			Assert.False(CameraControl.whitegrabbed);
+			Assert.True(Mathf.Abs(Vector3.Distance(At(0), At(1)) - 2) < 0.05f, At(0).ToString());
+		}
+	}
+
 	public class StraightPoolTests : Table
 	{
 		public StraightPoolTests() : base(3, false)
@@ -128,7 +145,7 @@ namespace Billiards.Tests.CaromSnookerStraight
 		}
 
 		// Calls a ball and a pocket as the player clicks them.
-		static void Call(int ball, int pocket)
+		internal static void Call(int ball, int pocket)
 		{
 			Play("down " + ball, "up", "frames 35", "down Selector" + pocket, "up", "frames 60");
 			Assert.Equal(ball, Ball_Spin_Straight.selectedball);
@@ -180,6 +197,24 @@ namespace Billiards.Tests.CaromSnookerStraight
 			for (int n = 1; n < 15; n++) {Off(n);}
 			Assert.Contains("shots=2", Play("frames 300"));
 			Assert.Equal(15, Ball_Spin_Straight.selectedball);
+		}
+	}
+
+	public class StraightPoolBallInHandTests : Table
+	{
+		public StraightPoolBallInHandTests() : base(3, true) {}
+
+		// After player 1 sinks the cue ball the computer takes it in hand and sets it 2 units
+		// behind the ball it plays.
+		[Fact]
+		public void ComputerPutsTheBallInHandBehindItsTarget()
+		{
+			for (int n = 2; n < 16; n++) {Off(n);}
+			Play("down 0");
+			StraightPoolTests.Call(1, 3);
+			Assert.Contains("player=2", Shot(0, "hit 0 1", "pot 0 3"));
+			Assert.False(CameraControl.whitegrabbed);
+			Assert.True(Mathf.Abs(Vector3.Distance(At(0), At(1)) - 2) < 0.05f, At(0).ToString());
 		}
 	}
 

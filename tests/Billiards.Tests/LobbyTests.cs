@@ -142,6 +142,32 @@ namespace Billiards.Tests
 			Assert.DoesNotContain("#" + me + "*", Bob());
 		}
 
+		// J16: Bob's game relays where a ball lies, its numbers written with a dot, to a player whose
+		// language writes decimals with a comma.
+		[Theory]
+		[InlineData(0, "Game_9Ball")]
+		[InlineData(2, "Game_3Balls")]
+		public void GameRoomRelaysBallPositionsWhateverTheDecimalSeparator(int game, string scene)
+		{
+			LogIn();
+			BobJoins();
+			string me = GUIQuabetix.username;
+			GUIQuabetix.opponent = "Bob";
+			GUIQuabetix.status = "playing#";
+			UISettings.selectionGame = game;
+			UISettings.myturn = 2;
+			SceneManager.LoadScene(scene);
+			Until(() => SceneManager.GetActiveScene().name == scene, "the game scene");
+			var culture = System.Globalization.CultureInfo.CurrentCulture;
+			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			try
+			{
+				Bob("Ball position from Bob to " + me + " Number 1 at 1.5 4.46 -2.25 rot 0 0 0 1");
+				Until(() => GameObject.Find("Ball 1").transform.position == new Vector3(1.5f, 4.46f, -2.25f), "the ball moved");
+			}
+			finally {System.Globalization.CultureInfo.CurrentCulture = culture;}
+		}
+
 		[Fact]
 		public void DeniedInvitationIsReportedToTheInviter()
 		{

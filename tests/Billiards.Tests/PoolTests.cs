@@ -121,6 +121,21 @@ namespace Billiards.Tests
 			Assert.Equal(new Vector3(16, -30, 12), rb.angularVelocity, new Approx());
 		}
 
+		// A mouse click on the spin ball opens the big spin ball; a second one turns massé on.
+		[Fact]
+		public void ClickOnTheSpinBallOpensTheBigOneAndASecondTurnsMasseOn()
+		{
+			Begin(1, false);
+			Program.Event("down 0");
+			Program.Event("up");
+			Program.Event("down SpinBall");
+			Program.Event("up");
+			Assert.True(Object.FindObjectOfType<Ball_Spin_8Ball>().bigSpinBall.activeSelf);
+			Program.Event("down SpinBall");
+			Program.Event("up");
+			Assert.True(Ball_Spin_8Ball.Masse);
+		}
+
 		class Approx : System.Collections.Generic.IEqualityComparer<Vector3>
 		{
 			public bool Equals(Vector3 a, Vector3 b) { return Vector3.Distance(a, b) < 0.01f; }
@@ -147,6 +162,23 @@ namespace Billiards.Tests
 			Assert.Equal(2, UINavigation.currentplayer);
 			Vector3 v = Ball(0).GetComponent<Rigidbody>().linearVelocity;
 			Assert.True(Vector3.Angle(v, Vector3.forward) < 2f, v.ToString());
+		}
+
+		// After player 1 sinks the cue ball the computer takes it in hand and sets it 2 units
+		// behind the ball it plays, on that ball's line to a pocket.
+		[Theory]
+		[InlineData(1, 8)]
+		[InlineData(0, 9)]
+		public void ComputerPutsTheBallInHandBehindItsTarget(int game, int keep)
+		{
+			Begin(game, true);
+			for (int i = 2; i < 16 && GameObject.Find("Ball " + i) != null; i++)
+			{Ball(i).position = i == keep ? new Vector3(10, Scenes.Y, -5) : new Vector3(i - 12, Scenes.Return, -7.4f);}
+			Program.Step(2);
+			Assert.Contains("player=2", Shot("hit 0 1", "pot 0 3"));
+			Assert.False(CameraControl.whitegrabbed);
+			float near = Mathf.Min(Vector3.Distance(Ball(0).position, Ball(1).position), Vector3.Distance(Ball(0).position, Ball(keep).position));
+			Assert.True(Mathf.Abs(near - 2) < 0.05f, Ball(0).position.ToString());
 		}
 	}
 }
