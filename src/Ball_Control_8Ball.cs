@@ -437,6 +437,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 		{
 			print("SendMsg Error: " + hs_send.error);
 		}
+		hs_send.Dispose();
 	}
 
 

@@ -269,6 +269,7 @@ public class Ball_Spin_3Balls : MonoBehaviour {
 				// row without them, about 22 seconds at the 2-second beacon, before disconnecting.
 				disconncounter++;
 				if(disconncounter > 10){
+					disconncounter = 0;
 					UINavigation.chatLog = UINavigation.chatLog + "\n" + GUIQuabetix.opponent + " is not online. Disconnecting...";
 					UINavigation.showchat = true;
 					yield return new WaitForSeconds (2);

@@ -613,6 +613,7 @@ public class Ball_Spin_8Ball : MonoBehaviour {
 				if(!remoteplayerpresent){
 					disconncounter += 1;
 					if(disconncounter > 10){
+						disconncounter = 0;
 						UINavigation.chatLog=UINavigation.chatLog + "\n" + GUIQuabetix.opponent + " is not online. Disconnecting...";
 						UINavigation.showchat = true;
 						yield return new WaitForSeconds (2.0f);

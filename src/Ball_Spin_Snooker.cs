@@ -454,6 +454,7 @@ public class Ball_Spin_Snooker : MonoBehaviour
                 disconncounter = disconncounter + 1;
                 if (disconncounter > 10)
                 {
+                    disconncounter = 0;
                     UINavigation.chatLog = UINavigation.chatLog + "\n" + GUIQuabetix.opponent + " is not online. Disconnecting...";
                     UINavigation.showchat = true;
                     yield return new WaitForSeconds(2);

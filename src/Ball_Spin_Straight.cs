@@ -701,6 +701,7 @@ public class Ball_Spin_Straight : MonoBehaviour
                 disconncounter++;
                 if ((disconncounter > 10))
                 {
+                    disconncounter = 0;
                     UINavigation.chatLog = ((UINavigation.chatLog + ("" + ("\n" + (GUIQuabetix.opponent + " is not online. Disconnecting..."))))); 
                     UINavigation.showchat = true;
                     // The chat is kept open for 2 s so the disconnect notice can be read before
@@ -815,6 +816,7 @@ public class Ball_Spin_Straight : MonoBehaviour
                 }
             }
         } 
+        bk.Dispose();
     }
 
     /// <summary>
@@ -823,12 +825,13 @@ public class Ball_Spin_Straight : MonoBehaviour
     /// </summary>
     public virtual IEnumerator Logout()
     {
-        UnityWebRequest hs_out = UnityWebRequest.Get((GUIQuabetix.servername + "login.php?blab_name=" + GUIQuabetix.username));
+        UnityWebRequest hs_out = UnityWebRequest.Get((GUIQuabetix.servername + "login.php?blab_name=" + UnityWebRequest.EscapeURL(GUIQuabetix.username)));
         yield return hs_out.SendWebRequest();
         if (hs_out.result == UnityWebRequest.Result.ConnectionError || hs_out.result == UnityWebRequest.Result.ProtocolError)
         {
             print(("Error: " + hs_out.error));
         }
+        hs_out.Dispose();
         UISettings.disabled = false;
         GUIQuabetix.loggedin = false;
     }
@@ -851,5 +854,6 @@ public class Ball_Spin_Straight : MonoBehaviour
         {
             UINavigation.chatLog = ((UINavigation.chatLog + ("" + ("\nMessage Error: " + hs_send.error))));
         }
+        hs_send.Dispose();
     }
 }

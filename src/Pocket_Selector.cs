@@ -78,6 +78,7 @@ public class Pocket_Selector : MonoBehaviour {
 		WWW hs_send = new WWW(GUIQuabetix.servername+"aroom.php", form);
 		yield return hs_send;
 		if(!string.IsNullOrEmpty(hs_send.error)){UINavigation.chatLog=UINavigation.chatLog+"\n"+LanguageManager.GetText("Message Error")+": "+hs_send.error;}
+		hs_send.Dispose();
 		}
 
 }

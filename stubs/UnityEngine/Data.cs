@@ -139,7 +139,7 @@ namespace UnityEngine
     }
 
     // The old web access: starts at once, and a coroutine that yields it resumes when it is done.
-    public class WWW : CustomYieldInstruction
+    public class WWW : CustomYieldInstruction, IDisposable
     {
         readonly HttpCall call;
         public WWW(string url) { call = new HttpCall(HttpMethod.Get, url, null, 0); }
@@ -147,6 +147,7 @@ namespace UnityEngine
         public string error { get { return call.Done ? call.Error : null; } }
         public string text { get { return call.Done ? call.Text ?? "" : ""; } }
         public override bool keepWaiting { get { return !call.Done; } }
+        public void Dispose() { }
     }
 
     // One HTTP exchange on a shared HttpClient; the outcome is read once the task has ended.
@@ -220,6 +221,7 @@ namespace UnityEngine.Networking
         UnityWebRequest(string url, HttpMethod method, WWWForm form) { this.url = url; this.method = method; this.form = form; }
         public static UnityWebRequest Get(string uri) { return new UnityWebRequest(uri, HttpMethod.Get, null); }
         public static UnityWebRequest Post(string uri, WWWForm formData) { return new UnityWebRequest(uri, HttpMethod.Post, formData); }
+        public static string EscapeURL(string s) { return Uri.EscapeDataString(s); }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
