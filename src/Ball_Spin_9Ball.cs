@@ -264,7 +264,7 @@ if (UINavigation.gamestate == "RESTART")
 
 }
 
- // A single touch within 0.2 units of the ball, measured on a plane through the ball, opens the
+ // A click or a single touch within 0.2 units of the ball, measured on a plane through the ball, opens the
  // big spin ball; if it is already open the touch toggles masse instead.
  if (((Input.GetMouseButtonDown(0) && Input.touchCount < 2) && touchDistance(Input.mousePosition, transform.position) < 0.2f))
 {
