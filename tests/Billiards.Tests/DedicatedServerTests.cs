@@ -89,6 +89,24 @@ namespace Billiards.Tests
 			Assert.False(NetworkClient.active);
 		}
 
+		// A LAN table was open when the server was started: that manager serves all the server's matches, each
+		// unseen by the others.
+		[Fact]
+		public void AServerStartedOverALanTableSeatsTwoMatchesApart()
+		{
+			NetworkManager.singleton.StopServer();
+			typeof(BilliardsNetworkBootstrap).GetProperty("RunningAsDedicatedServer").SetValue(null, false);
+			BilliardsOnlineMode.ClearDedicatedSeatLock();
+			foreach (string scene in new[] { "Settings", "Game_9Ball", "Splash" }) {SceneManager.LoadScene(scene); Server.Step(2);}
+			Assert.True(NetworkServer.active && BilliardsOnlineMode.IsDedicatedServer);
+			var inviter = Server.Join("m1", true, "Game_9Ball");
+			var invitee = Server.Join("m1", false, "Game_9Ball");
+			var other = Server.Join("m2", true, "Game_8Ball");
+			Until(() => Seat(inviter) == 1 && Seat(invitee) == 2 && Seat(other) == 1, "two matches seated");
+			uint pose = Billiards8BallPoseSync.ForMatch(Server.Table(other, out _)).GetComponent<NetworkIdentity>().netId;
+			Assert.DoesNotContain(inviter.Received, m => m is SpawnMessage s && s.netId == pose);
+		}
+
 		[Fact]
 		public void ATableIsUnloadedWhenBothPlayersLeave()
 		{

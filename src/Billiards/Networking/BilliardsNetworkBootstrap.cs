@@ -414,6 +414,10 @@ namespace Billiards.Networking
             }
 
             nm.networkAddress = "localhost";
+            // A LAN manager reused for this start still has the LAN cap and no room isolation.
+            nm.maxConnections = DedicatedMaxConnections + 2;
+            if (nm.GetComponent<SceneInterestManagement>() == null)
+                nm.gameObject.AddComponent<SceneInterestManagement>();
             RunningAsDedicatedServer = true;
             // The server starts with no tables; rooms are registered later through
             // SetDedicatedMatchScene.
