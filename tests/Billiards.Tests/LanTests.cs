@@ -100,6 +100,9 @@ namespace Billiards.Tests
 				Call(sync, "CmdRemotePocketed", 20, bob);
 				Call(sync, "CmdRemoteFaultQuestion", 1, bob);
 				Assert.True(Ball_Control_Snooker.pocketed[20] && Ball_Control_Snooker.faultquestion);
+				// the client's turn handoff asks for no recolour of the spin dot
+				Call(sync, "CmdChangeRemotePlayer", "", 1, 1, 2, true, false, bob);
+				Assert.False(Spin_Dot_Snooker.changecolor);
 				// the client's frame ended tied: the black is back in play here too
 				Ball_Control_Snooker.pocketed[21] = true;
 				Call(sync, "CmdRemoteTie", bob);

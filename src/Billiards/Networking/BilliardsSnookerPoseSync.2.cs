@@ -462,7 +462,7 @@ namespace Billiards.Networking
             UINavigation.turns2 = turns2;
             UINavigation.currentplayer = newPlayer;
             Ball_Spin_Snooker.redballs = redballs;
-            Spin_Dot_Snooker.changecolor = true;
+            Spin_Dot_Snooker.changecolor = changecolor;
             Ball_Control_Snooker cue = FindCueBall();
             if (cue != null)
             {

@@ -22,7 +22,7 @@ namespace Billiards.Networking
             UINavigation.turns2 = turns2;
             UINavigation.currentplayer = newPlayer;
             Ball_Spin_Snooker.redballs = redballs;
-            Spin_Dot_Snooker.changecolor = true;
+            Spin_Dot_Snooker.changecolor = changecolor;
             Ball_Control_Snooker cue = FindCueBall();
             if (cue != null)
                 cue.SpeakString(initphrase + (newPlayer == 1 ? "Your turn Player 1" : "Your turn Player 2"));
@@ -92,7 +92,7 @@ namespace Billiards.Networking
         private static void ApplyRemoteFlags2(bool redballs, bool changecolor)
         {
             Ball_Spin_Snooker.redballs = redballs;
-            Spin_Dot_Snooker.changecolor = true;
+            Spin_Dot_Snooker.changecolor = changecolor;
         }
 
         #endregion
