@@ -45,7 +45,8 @@ public class Shell : MonoBehaviour
     /// <param name="arguments">Arguments to be passed via the StartInfo.Arguments Property</param>
     static public String shell (string filename, string arguments)
     {
-        var process = Shell.shellp (filename, arguments);
+        using var process = Shell.shellp (filename, arguments);
+        process.BeginErrorReadLine ();
         String ret = process.StandardOutput.ReadToEnd ();
         process.WaitForExit ();
         return ret;

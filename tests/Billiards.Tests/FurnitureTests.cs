@@ -80,6 +80,10 @@ namespace Billiards.Tests
 		public void ShellReturnsWhatTheCommandPrints()
 		{
 			Assert.Equal("hello world\n", Shell.shell("echo", "hello world"));
+			// a command that also writes much to its error stream
+			var run = System.Threading.Tasks.Task.Run(() => Shell.shell("sh", "-c \"seq 100000 >&2; echo done\""));
+			Assert.True(run.Wait(10000), "the command did not come back");
+			Assert.Equal("done\n", run.Result);
 		}
 	}
 }
