@@ -78,6 +78,7 @@ public class UINavigation : MonoBehaviour
 
 	private bool changeLanguage;
 	private bool loadedScene;
+	private bool quitSaved;
 
 
 	// Use this for initialization
@@ -141,7 +142,7 @@ public class UINavigation : MonoBehaviour
 			}
 			else if (sceneName == "Game")
 			{
-				Texture2D screen = new Texture2D(512, 512, TextureFormat.RGB24, false);
+				Texture2D screen = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
 				screen.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
 				screen.Apply();
 				Color[] currentPixels = screen.GetPixels(0);
@@ -682,6 +683,9 @@ public class UINavigation : MonoBehaviour
 	void OnApplicationQuit()
 	{
 		if (inGame && !gameLogicHere) return;
+		// The quit that SavePrefs asks for goes through.
+		if (quitSaved) return;
+		quitSaved = true;
 		Application.CancelQuit();
 		StartCoroutine(Analytiks.LogEvent("Quit Game"));
 		SavePrefs(true);
