@@ -1021,9 +1021,10 @@ public class UISettings : MonoBehaviour {
 		}
 		int idx = selfToggle.GetComponent<MyIndex>().myIndex;
 		float now = Time.unscaledTime;
-		// Two clicks on the same entry within 0.4 s of unscaled time count as a double-click, so a
-		// paused or slowed game clock does not stretch the window.
-		if (idx == lastClickedFriend && (now - lastClickedTime) <= 0.4f) {
+		// Two clicks selecting the same entry within 0.4 s of unscaled time count as a double-click,
+		// so a paused or slowed game clock does not stretch the window; the group turning the entry
+		// off when another is picked is no click on it.
+		if (selfToggle.isOn && idx == lastClickedFriend && (now - lastClickedTime) <= 0.4f) {
 			lastClickedFriend = -1;														// consume: a third click alone is not another double-click
 			Debug.Log("[DblClickInvite] double-click on " + idx);
 			OnDoubleClickOnlinePlayer(selfToggle.GetComponent<MyIndex>());

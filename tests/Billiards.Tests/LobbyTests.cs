@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using Billiards.Networking;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Billiards.Tests
@@ -156,6 +157,19 @@ namespace Billiards.Tests
 			Bob("004 Invitation denied from Bob to " + me);
 			Until(() => GUIQuabetix.invited == "", "the refusal");
 			Assert.Equal("Bob " + LanguageManager.GetText("DidNotAccept"), GUIQuabetix.errorstring);
+		}
+
+		// Bob's entry picked, then at once another: the group turning Bob's off is no double-click on him.
+		[Fact]
+		public void PickingAnotherPlayerSoonAfterInvitesNobody()
+		{
+			LogIn();
+			BobJoins();
+			Until(() => UISettings.friendsButtons.Length == GUIQuabetix.friendslist.Length, "the list shown");
+			Toggle bob = UISettings.friendsButtons[Array.IndexOf(GUIQuabetix.friendslist, "Bob")].GetComponent<Toggle>();
+			Toggle me = UISettings.friendsButtons[Array.IndexOf(GUIQuabetix.friendslist, GUIQuabetix.username)].GetComponent<Toggle>();
+			foreach (Toggle t in new[] { bob, bob, me }) {t.isOn = !t.isOn; Screen().OnClickOnlinePlayer(t);}
+			Assert.Equal("", GUIQuabetix.invited);
 		}
 
 		// Both invite each other to the same game at once: A is told so, and does not refuse it as another game.
