@@ -366,6 +366,7 @@ public class GUIQuabetix : MonoBehaviour
             connected = false;
             if (!string.IsNullOrEmpty(hs_checken.error)) {
                 errorstring = LanguageManager.GetText("Error") + ": " + hs_checken.error;
+                UISettings.disabled = false;
                 loggedin = false;
                 StartCoroutine(FadeMessage());
                 yield break;
@@ -380,7 +381,7 @@ public class GUIQuabetix : MonoBehaviour
             }
             if (content.Count > 0) {
                 for (int i = 0; i < content.Count; i++) {
-                    if (content[i].IndexOf(username) > -1) {
+                    if (content[i].Substring(content[i].IndexOf("#") + 1) == username) {
                         connected = true;
                     }
                 }
@@ -419,7 +420,7 @@ public class GUIQuabetix : MonoBehaviour
                 }
                 if (content.Count > 0) {
                     for (int i = 0; i < content.Count; i++) {
-                        if (content[i].IndexOf(username) > -1) {
+                        if (content[i].Substring(content[i].IndexOf("#") + 1) == username) {
                             connected = true;
                         }
                     }
@@ -466,7 +467,7 @@ public class GUIQuabetix : MonoBehaviour
     public virtual IEnumerator Beacon()
     {
         while (loggedin && Application.loadedLevelName == "Settings") {
-            StartCoroutine(Beam());
+            yield return StartCoroutine(Beam());
             yield return new WaitForSeconds(2);
         }
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Threading;
 using Billiards.Networking;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -95,6 +96,19 @@ namespace Billiards.Tests
 			Screen().OnClickButtonLogout();
 			Until(() => !GUIQuabetix.loggedin, "logout");
 			Assert.DoesNotContain("#" + me + "*", Bob());
+		}
+
+		// A player whose name holds the name drawn for A is in the room: that name is still free.
+		[Fact]
+		public void ANameInsideAnotherPlayersNameIsStillFree()
+		{
+			UnityEngine.Random.InitState(2);
+			string drawn = "Trial" + UnityEngine.Random.Range(100, 1000);
+			UnityEngine.Random.InitState(2);
+			var form = new Dictionary<string, string> { { "ajx_user", "00098" }, { "ajx_name", "available#" + drawn + "0" }, { "ajx_last", "0" }, { "ajx_zone", "0" } };
+			http.PostAsync(room + "aroom.php", new FormUrlEncodedContent(form)).Result.Dispose();
+			LogIn();
+			Assert.Equal(drawn, GUIQuabetix.username);
 		}
 
 		// Bob invites A to Straight; A accepts, Bob's game answers "Server ready", A's game scene loads as its client.
@@ -210,6 +224,36 @@ namespace Billiards.Tests
 			BobGets("004 Different protocols from " + me + " to Bob");
 			Assert.Equal("Bob " + LanguageManager.GetText("SentInvitationDiffVersion"), GUIQuabetix.errorstring);
 			Assert.Equal("", GUIQuabetix.invitedby);
+		}
+
+		// The room answers slowly (Bob's poll on a slow link holds it) while 6 s pass: A's next poll waits for its
+		// last, so Bob's invitation from another version is read and answered once.
+		[Fact]
+		public void SlowPollsDoNotReadAMessageTwice()
+		{
+			LogIn();
+			BobJoins();
+			string me = GUIQuabetix.username;
+			byte[] body = System.Text.Encoding.ASCII.GetBytes("ajx_user=00099&ajx_name=available%23Bob&ajx_last=" + bobLast + "&ajx_zone=0");
+			byte[] head = System.Text.Encoding.ASCII.GetBytes("POST /BilliardsRoom/aroom.php HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + body.Length + "\r\n\r\n");
+			using (var slow = new TcpClient("127.0.0.1", new Uri(room).Port))
+			{
+				slow.GetStream().Write(head, 0, head.Length);
+				slow.GetStream().Write(body, 0, body.Length - 1);
+				Thread.Sleep(100);
+				var invitation = new Dictionary<string, string> { { "ajx_user", "00099" }, { "ajx_name", "available#Bob" }, { "ajx_last", bobLast }, { "ajx_zone", "0" }, { "ajx_line", "003 0 0 invitation to " + me + " withpublicip 198.51.100.7 andlocalip 10.1.1.2 andsubnet 255.255.255.0 natstatus N" } };
+				var sent = http.PostAsync(room + "aroom.php", new FormUrlEncodedContent(invitation));
+				Thread.Sleep(100);
+				EngineHost.RunFrames(300);
+				slow.GetStream().Write(body, body.Length - 1, 1);
+				sent.Result.Dispose();
+			}
+			BobGets("004 Different protocols from " + me + " to Bob");
+			Thread.Sleep(300);
+			EngineHost.RunFrames(5);
+			Thread.Sleep(300);
+			Bob();
+			Assert.Single(bobSeen, m => m.IndexOf("Different protocols") > -1);
 		}
 
 		[Fact]
