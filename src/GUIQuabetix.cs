@@ -314,8 +314,8 @@ public class GUIQuabetix : MonoBehaviour
             }
             var gameServerAddress = serverGUID;
             if (string.IsNullOrEmpty(gameServerAddress)) {
-                errorstring = "Server ready did not include a connect address.";
                 StartCoroutine(BackToList());
+                errorstring = "Server ready did not include a connect address.";
                 yield break;
             }
             BilliardsLanMatch.SetClientPending(gameServerAddress.Trim(), opponent, username);
@@ -430,7 +430,7 @@ public class GUIQuabetix : MonoBehaviour
             }
         }
         if (!connected) {
-            hs_get = new WWW(servername+"blab.php?blab_name="+status+username);
+            hs_get = new WWW(servername+"blab.php?blab_name="+System.Uri.EscapeDataString(status+username));
             yield return hs_get;
             if (!string.IsNullOrEmpty(hs_get.error)) {
                 errorstring = LanguageManager.GetText("Error") + ": " + hs_get.error;
