@@ -314,8 +314,8 @@ public class GUIQuabetix : MonoBehaviour
             }
             var gameServerAddress = serverGUID;
             if (string.IsNullOrEmpty(gameServerAddress)) {
-                errorstring = "Server ready did not include a connect address.";
                 StartCoroutine(BackToList());
+                errorstring = "Server ready did not include a connect address.";
                 yield break;
             }
             BilliardsLanMatch.SetClientPending(gameServerAddress.Trim(), opponent, username);
@@ -366,6 +366,7 @@ public class GUIQuabetix : MonoBehaviour
             connected = false;
             if (!string.IsNullOrEmpty(hs_checken.error)) {
                 errorstring = LanguageManager.GetText("Error") + ": " + hs_checken.error;
+                UISettings.disabled = false;
                 loggedin = false;
                 StartCoroutine(FadeMessage());
                 yield break;
@@ -380,7 +381,7 @@ public class GUIQuabetix : MonoBehaviour
             }
             if (content.Count > 0) {
                 for (int i = 0; i < content.Count; i++) {
-                    if (content[i].IndexOf(username) > -1) {
+                    if (content[i].Substring(content[i].IndexOf("#") + 1) == username) {
                         connected = true;
                     }
                 }
@@ -419,7 +420,7 @@ public class GUIQuabetix : MonoBehaviour
                 }
                 if (content.Count > 0) {
                     for (int i = 0; i < content.Count; i++) {
-                        if (content[i].IndexOf(username) > -1) {
+                        if (content[i].Substring(content[i].IndexOf("#") + 1) == username) {
                             connected = true;
                         }
                     }
@@ -429,7 +430,7 @@ public class GUIQuabetix : MonoBehaviour
             }
         }
         if (!connected) {
-            hs_get = new WWW(servername+"blab.php?blab_name="+status+username);
+            hs_get = new WWW(servername+"blab.php?blab_name="+System.Uri.EscapeDataString(status+username));
             yield return hs_get;
             if (!string.IsNullOrEmpty(hs_get.error)) {
                 errorstring = LanguageManager.GetText("Error") + ": " + hs_get.error;
@@ -466,7 +467,7 @@ public class GUIQuabetix : MonoBehaviour
     public virtual IEnumerator Beacon()
     {
         while (loggedin && Application.loadedLevelName == "Settings") {
-            StartCoroutine(Beam());
+            yield return StartCoroutine(Beam());
             yield return new WaitForSeconds(2);
         }
     }
