@@ -202,10 +202,10 @@ public class Ball_Spin_3Balls : MonoBehaviour {
 //---------Login & Multiplayer-----------------------------------
 	
 	public virtual System.Collections.IEnumerator Beacon () {
-		// A new request starts every 2 seconds without waiting for the last one, so slow replies
-		// can overlap and arrive out of order.
+		// Each request is answered before the next one starts, 2 seconds later, so every poll sends
+		// the last id that the one before it read.
 		while (GUIQuabetix.loggedin && !BilliardsNetworkBootstrap.RunningAsDedicatedServer && !BilliardsNetworkBootstrap.DedicatedServerPending) {
-			StartCoroutine (Beam ());
+			yield return StartCoroutine (Beam ());
 			yield return new WaitForSeconds (2f);
 		}
 	}

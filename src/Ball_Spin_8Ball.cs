@@ -538,15 +538,15 @@ public class Ball_Spin_8Ball : MonoBehaviour {
 	}
 
 	/// <summary>
-	/// Starts a Beam every 2 seconds for as long as the user stays logged in and the process is not
-	/// a dedicated server. Beams are not awaited, so slow replies can overlap.
+	/// Runs a Beam, then waits 2 seconds, for as long as the user stays logged in and the process is
+	/// not a dedicated server. Each Beam is awaited, so the next one sends the last id it read.
 	/// </summary>
 	public IEnumerator Beacon() {
 		if (Billiards.Networking.BilliardsNetworkBootstrap.RunningAsDedicatedServer || Billiards.Networking.BilliardsNetworkBootstrap.DedicatedServerPending) {
 			yield break;
 		}
 		while (GUIQuabetix.loggedin && !Billiards.Networking.BilliardsNetworkBootstrap.RunningAsDedicatedServer && !Billiards.Networking.BilliardsNetworkBootstrap.DedicatedServerPending) {
-		StartCoroutine (Beam()); 
+		yield return StartCoroutine (Beam()); 
 			yield return new WaitForSeconds (2.0f);
 		}
 	}

@@ -351,11 +351,11 @@ else
   yield break; 
 }
 
- // Starts a new poll every two seconds while logged in; polls are not awaited, so a slow reply can
- // overlap the next one.
+ // Polls while logged in, two seconds after each reply, so each poll sends the last id that the
+ // one before it read.
  while (GUIQuabetix.loggedin && !BilliardsNetworkBootstrap.RunningAsDedicatedServer && !BilliardsNetworkBootstrap.DedicatedServerPending)
 {
- StartCoroutine(Beam());
+ yield return StartCoroutine(Beam());
  yield return new WaitForSeconds(2);
 }
 

@@ -369,11 +369,11 @@ public class Ball_Spin_Snooker : MonoBehaviour
     {
         if (!BilliardsNetworkBootstrap.RunningAsDedicatedServer && !BilliardsNetworkBootstrap.DedicatedServerPending)
         {
-        // Polls every 2 seconds until logout. Beam is started without waiting for it, so a slow
-        // request can overlap the next one.
+        // Polls until logout, 2 seconds after each reply, so each poll sends the last id that the
+        // one before it read.
         while (GUIQuabetix.loggedin && (!BilliardsNetworkBootstrap.RunningAsDedicatedServer && !BilliardsNetworkBootstrap.DedicatedServerPending))
         {
-            StartCoroutine(Beam());
+            yield return StartCoroutine(Beam());
             yield return new WaitForSeconds(2);
         }
         }

@@ -617,8 +617,8 @@ public class Ball_Spin_Straight : MonoBehaviour
     }
 
     /// <summary>
-    /// Each loop starts a new Beam without waiting for the last one, so one slow reply can overlap
-    /// the next poll. The loop ends once the player is logged out.
+    /// Each loop waits for its Beam, so the next poll sends the last id that this one read. The loop
+    /// ends once the player is logged out.
     /// </summary>
     public virtual IEnumerator Beacon()
     {
@@ -628,7 +628,7 @@ public class Ball_Spin_Straight : MonoBehaviour
         }
         while (GUIQuabetix.loggedin && !BilliardsNetworkBootstrap.RunningAsDedicatedServer && !BilliardsNetworkBootstrap.DedicatedServerPending)
         {
-            StartCoroutine(Beam());
+            yield return StartCoroutine(Beam());
             yield return new WaitForSeconds(2f);
         }
     }

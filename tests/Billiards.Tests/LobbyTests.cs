@@ -183,6 +183,26 @@ namespace Billiards.Tests
 			finally {System.Globalization.CultureInfo.CurrentCulture = culture;}
 		}
 
+		// J16: in the match the next poll of the room waits for the last, so Bob's chat line is shown once.
+		[Fact]
+		public void GameRoomShowsALineOnceWhenTheRoomIsSlow()
+		{
+			LogIn();
+			BobJoins();
+			string me = GUIQuabetix.username;
+			GUIQuabetix.opponent = "Bob";
+			GUIQuabetix.status = "playing#";
+			UISettings.selectionGame = 3;
+			UISettings.myturn = 2;
+			SceneManager.LoadScene("Game_Straight");
+			Until(() => SceneManager.GetActiveScene().name == "Game_Straight", "the game scene");
+			BobSendsWhileTheRoomIsSlow("Send Message from Bob to " + me + " :good luck");
+			Until(() => UINavigation.chatLog.Contains("good luck"), "the chat line");
+			Thread.Sleep(300);
+			EngineHost.RunFrames(5);
+			Assert.Equal(UINavigation.chatLog.IndexOf("good luck"), UINavigation.chatLog.LastIndexOf("good luck"));
+		}
+
 		[Fact]
 		public void DeniedInvitationIsReportedToTheInviter()
 		{
@@ -252,14 +272,10 @@ namespace Billiards.Tests
 			Assert.Equal("", GUIQuabetix.invitedby);
 		}
 
-		// The room answers slowly (Bob's poll on a slow link holds it) while 6 s pass: A's next poll waits for its
-		// last, so Bob's invitation from another version is read and answered once.
-		[Fact]
-		public void SlowPollsDoNotReadAMessageTwice()
+		// Bob's game sends the line while the room answers slowly (a poll of Bob's on a slow link holds it) and 6 s
+		// of A's frames pass.
+		void BobSendsWhileTheRoomIsSlow(string line)
 		{
-			LogIn();
-			BobJoins();
-			string me = GUIQuabetix.username;
 			byte[] body = System.Text.Encoding.ASCII.GetBytes("ajx_user=00099&ajx_name=available%23Bob&ajx_last=" + bobLast + "&ajx_zone=0");
 			byte[] head = System.Text.Encoding.ASCII.GetBytes("POST /BilliardsRoom/aroom.php HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + body.Length + "\r\n\r\n");
 			using (var slow = new TcpClient("127.0.0.1", new Uri(room).Port))
@@ -267,13 +283,23 @@ namespace Billiards.Tests
 				slow.GetStream().Write(head, 0, head.Length);
 				slow.GetStream().Write(body, 0, body.Length - 1);
 				Thread.Sleep(100);
-				var invitation = new Dictionary<string, string> { { "ajx_user", "00099" }, { "ajx_name", "available#Bob" }, { "ajx_last", bobLast }, { "ajx_zone", "0" }, { "ajx_line", "003 0 0 invitation to " + me + " withpublicip 198.51.100.7 andlocalip 10.1.1.2 andsubnet 255.255.255.0 natstatus N" } };
-				var sent = http.PostAsync(room + "aroom.php", new FormUrlEncodedContent(invitation));
+				var form = new Dictionary<string, string> { { "ajx_user", "00099" }, { "ajx_name", "available#Bob" }, { "ajx_last", bobLast }, { "ajx_zone", "0" }, { "ajx_line", line } };
+				var sent = http.PostAsync(room + "aroom.php", new FormUrlEncodedContent(form));
 				Thread.Sleep(100);
 				EngineHost.RunFrames(300);
 				slow.GetStream().Write(body, body.Length - 1, 1);
 				sent.Result.Dispose();
 			}
+		}
+
+		// A's next poll waits for its last, so Bob's invitation from another version is read and answered once.
+		[Fact]
+		public void SlowPollsDoNotReadAMessageTwice()
+		{
+			LogIn();
+			BobJoins();
+			string me = GUIQuabetix.username;
+			BobSendsWhileTheRoomIsSlow("003 0 0 invitation to " + me + " withpublicip 198.51.100.7 andlocalip 10.1.1.2 andsubnet 255.255.255.0 natstatus N");
 			BobGets("004 Different protocols from " + me + " to Bob");
 			Thread.Sleep(300);
 			EngineHost.RunFrames(5);
