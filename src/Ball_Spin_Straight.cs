@@ -825,7 +825,7 @@ public class Ball_Spin_Straight : MonoBehaviour
     /// </summary>
     public virtual IEnumerator Logout()
     {
-        UnityWebRequest hs_out = UnityWebRequest.Get((GUIQuabetix.servername + "login.php?blab_name=" + UnityWebRequest.EscapeURL(GUIQuabetix.username)));
+        UnityWebRequest hs_out = UnityWebRequest.Get((GUIQuabetix.servername + "login.php?blab_name=" + Uri.EscapeDataString(GUIQuabetix.username)));
         yield return hs_out.SendWebRequest();
         if (hs_out.result == UnityWebRequest.Result.ConnectionError || hs_out.result == UnityWebRequest.Result.ProtocolError)
         {

@@ -221,7 +221,6 @@ namespace UnityEngine.Networking
         UnityWebRequest(string url, HttpMethod method, WWWForm form) { this.url = url; this.method = method; this.form = form; }
         public static UnityWebRequest Get(string uri) { return new UnityWebRequest(uri, HttpMethod.Get, null); }
         public static UnityWebRequest Post(string uri, WWWForm formData) { return new UnityWebRequest(uri, HttpMethod.Post, formData); }
-        public static string EscapeURL(string s) { return Uri.EscapeDataString(s); }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
