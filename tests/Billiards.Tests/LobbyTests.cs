@@ -130,20 +130,26 @@ namespace Billiards.Tests
 			Assert.Contains("[BilliardsNet] Auto LAN StartClient → 127.0.0.1", EngineHost.Log);
 		}
 
-		// J16: in a match against Bob with no Mirror session (the relay's own case), Bob's game relays his
-		// selections, a chat line and the end of the game through the room.
-		[Fact]
-		public void GameRoomRelaysSelectionsChatAndStopGame()
+		// A logged in, in a match of the game against Bob, with no Mirror session (the relay's own case); A's name.
+		string InAMatchWithBob(int game, string scene)
 		{
 			LogIn();
 			BobJoins();
-			string me = GUIQuabetix.username;
 			GUIQuabetix.opponent = "Bob";
 			GUIQuabetix.status = "playing#";
-			UISettings.selectionGame = 3;
+			UISettings.selectionGame = game;
 			UISettings.myturn = 2;
-			SceneManager.LoadScene("Game_Straight");
-			Until(() => SceneManager.GetActiveScene().name == "Game_Straight", "the game scene");
+			SceneManager.LoadScene(scene);
+			Until(() => SceneManager.GetActiveScene().name == scene, "the game scene");
+			return GUIQuabetix.username;
+		}
+
+		// J16: in a match against Bob, Bob's game relays his selections, a chat line and the end of the game
+		// through the room.
+		[Fact]
+		public void GameRoomRelaysSelectionsChatAndStopGame()
+		{
+			string me = InAMatchWithBob(3, "Game_Straight");
 			Bob("Ball selection from Bob to " + me + " Number 5");
 			Until(() => Ball_Spin_Straight.selectedball == 5, "the ball selection");
 			Bob("Pocket selection from Bob to " + me + " Number 2");
@@ -164,15 +170,7 @@ namespace Billiards.Tests
 		[InlineData(2, "Game_3Balls")]
 		public void GameRoomRelaysBallPositionsWhateverTheDecimalSeparator(int game, string scene)
 		{
-			LogIn();
-			BobJoins();
-			string me = GUIQuabetix.username;
-			GUIQuabetix.opponent = "Bob";
-			GUIQuabetix.status = "playing#";
-			UISettings.selectionGame = game;
-			UISettings.myturn = 2;
-			SceneManager.LoadScene(scene);
-			Until(() => SceneManager.GetActiveScene().name == scene, "the game scene");
+			string me = InAMatchWithBob(game, scene);
 			var culture = System.Globalization.CultureInfo.CurrentCulture;
 			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
 			try
@@ -187,15 +185,7 @@ namespace Billiards.Tests
 		[Fact]
 		public void GameRoomShowsALineOnceWhenTheRoomIsSlow()
 		{
-			LogIn();
-			BobJoins();
-			string me = GUIQuabetix.username;
-			GUIQuabetix.opponent = "Bob";
-			GUIQuabetix.status = "playing#";
-			UISettings.selectionGame = 3;
-			UISettings.myturn = 2;
-			SceneManager.LoadScene("Game_Straight");
-			Until(() => SceneManager.GetActiveScene().name == "Game_Straight", "the game scene");
+			string me = InAMatchWithBob(3, "Game_Straight");
 			BobSendsWhileTheRoomIsSlow("Send Message from Bob to " + me + " :good luck");
 			Until(() => UINavigation.chatLog.Contains("good luck"), "the chat line");
 			Thread.Sleep(300);

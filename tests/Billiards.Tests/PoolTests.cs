@@ -142,6 +142,15 @@ namespace Billiards.Tests
 			public int GetHashCode(Vector3 v) { return 0; }
 		}
 
+		// A game against the computer with only the 1 and the game ball `keep` left on the table, the rest sunk.
+		static void BeginWithTwoBalls(int game, int keep)
+		{
+			Begin(game, true);
+			for (int i = 2; i < 16 && GameObject.Find("Ball " + i) != null; i++)
+			{Ball(i).position = i == keep ? new Vector3(10, Scenes.Y, -5) : new Vector3(i - 12, Scenes.Return, -7.4f);}
+			Program.Step(2);
+		}
+
 		// Player 1 leaves the cue ball and the lowest ball in line with the side pocket, the rest
 		// sunk but the game ball; the computer plans its pot and strikes along that line.
 		[Theory]
@@ -149,10 +158,7 @@ namespace Billiards.Tests
 		[InlineData(0, 9)]
 		public void ComputerPlansItsPotAndStrikes(int game, int keep)
 		{
-			Begin(game, true);
-			for (int i = 2; i < 16 && GameObject.Find("Ball " + i) != null; i++)
-			{Ball(i).position = i == keep ? new Vector3(10, Scenes.Y, -5) : new Vector3(i - 12, Scenes.Return, -7.4f);}
-			Program.Step(2);
+			BeginWithTwoBalls(game, keep);
 			foreach (string e in new[] { "down 0", "down 0", "drag 5", "up", "frames 10", "hit 0 1" }) {Program.Event(e);}
 			Ball(0).position = new Vector3(0, Scenes.Y, -5.5f);
 			Ball(1).position = new Vector3(0, Scenes.Y, 3);
@@ -171,10 +177,7 @@ namespace Billiards.Tests
 		[InlineData(0, 9)]
 		public void ComputerPutsTheBallInHandBehindItsTarget(int game, int keep)
 		{
-			Begin(game, true);
-			for (int i = 2; i < 16 && GameObject.Find("Ball " + i) != null; i++)
-			{Ball(i).position = i == keep ? new Vector3(10, Scenes.Y, -5) : new Vector3(i - 12, Scenes.Return, -7.4f);}
-			Program.Step(2);
+			BeginWithTwoBalls(game, keep);
 			Assert.Contains("player=2", Shot("hit 0 1", "pot 0 3"));
 			Assert.False(CameraControl.whitegrabbed);
 			float near = Mathf.Min(Vector3.Distance(Ball(0).position, Ball(1).position), Vector3.Distance(Ball(0).position, Ball(keep).position));
