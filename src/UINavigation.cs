@@ -119,7 +119,7 @@ public class UINavigation : MonoBehaviour
 			isMobile = true;
 		}
 
-		SetLanguageButttons();
+		SetLanguageButtons();
 		InitializeInterface();
 		loadedScene = true;
 		if (!inGame) Application.targetFrameRate = 60;
@@ -186,7 +186,7 @@ public class UINavigation : MonoBehaviour
 	{
 		if (sceneName == "Settings")
 		{
-			SetLanguageButttons();
+			SetLanguageButtons();
 		}
 
 		if (inGame){
@@ -538,7 +538,7 @@ public class UINavigation : MonoBehaviour
 		}
 	}
 
-	void SetLanguageButttons()
+	void SetLanguageButtons()
 	{
 		if (changeLanguage || sceneName != "Settings")
 		{
