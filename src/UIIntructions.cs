@@ -16,11 +16,11 @@ public class UIIntructions : MonoBehaviour
         {
             mobile = true;
         }
-        initializeInterfaz();
+        initializeInterface();
     }
 
     // Mobile builds get the touch variants of the first two paragraphs.
-    private void initializeInterfaz()
+    private void initializeInterface()
     {
         if (mobile)
         {
