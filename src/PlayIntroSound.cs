@@ -417,7 +417,7 @@ public class PlayIntroSound : MonoBehaviour
 						if (UISettings.selectionGame==3) {Application.LoadLevel("Game_Straight");}
 						if (UISettings.selectionGame==4) {Application.LoadLevel("Game_Snooker");}
 				}
-				UpdatetInterface();
+				UpdateInterface();
 		}
 
 
@@ -428,7 +428,7 @@ public class PlayIntroSound : MonoBehaviour
 				textMessage.gameObject.SetActive(false);
 				buttonDownload.gameObject.SetActive(false);
 		}
-		public void UpdatetInterface()
+		public void UpdateInterface()
 		{				
 				if (!string.IsNullOrEmpty(messageString)) 
 				{
