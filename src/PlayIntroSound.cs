@@ -103,9 +103,8 @@ public class PlayIntroSound : MonoBehaviour
 				Analytiks.totalsessions = PlayerPrefs.GetInt("TotalSessions", 0);
 
 				int defaultlang=0; 
-				SystemLanguage sl = Application.systemLanguage;
-				string systemlang = sl.ToString();
-				for (int i=0; i<12; i++)
+				string systemlang = Application.systemLanguage.ToString();
+				for (int i=0; i<LanguageManager.langNames.Length; i++)
 				{if (LanguageManager.langNames[i]==systemlang) {defaultlang=i;}}
 				UISettings.defaultLanguage = PlayerPrefs.GetInt("Language", defaultlang);
 				string lngver="Arabic,1\nChinese,1\nEnglish,1\nFrench,1\nGerman,1\nHindi,1\nItalian,1\nJapanese,1\nKorean,1\nPortuguese,1\nRussian,1\nSpanish,1";
