@@ -71,7 +71,7 @@ public class GUIQuabetix : MonoBehaviour
 
     private bool useNAT;
     private bool usePRX = false;
-    private string serverGUID;
+    private string serverAddress;
 
     public static GUIQuabetix instance;
 
@@ -98,7 +98,7 @@ public class GUIQuabetix : MonoBehaviour
         closeBox = false;
         invited = "";
         invitedby = "";
-        serverGUID = "";
+        serverAddress = "";
 
         friendslist = new string[0];
         statuslist = new string[0];
@@ -312,7 +312,7 @@ public class GUIQuabetix : MonoBehaviour
                     yield break;
                 }
             }
-            var gameServerAddress = serverGUID;
+            var gameServerAddress = serverAddress;
             if (string.IsNullOrEmpty(gameServerAddress)) {
                 StartCoroutine(BackToList());
                 errorstring = "Server ready did not include a connect address.";
@@ -345,7 +345,7 @@ public class GUIQuabetix : MonoBehaviour
 
         WWW hs_get;
         WWW hs_checken;
-        serverGUID = "";
+        serverAddress = "";
         connectedtoserver = false;
         serverready = false;
         serverinitialized = false;
@@ -699,12 +699,12 @@ public class GUIQuabetix : MonoBehaviour
 
                 // OK on this one !!
                 if (invitedby == name && message.IndexOf("Server ready from " + invitedby + " to " + username) > -1) {
-                    serverGUID = (message2[0]);
+                    serverAddress = (message2[0]);
 
                     var mid = BilliardsLanMatch.TryParseMatchIdSuffix(message);
                     if (!string.IsNullOrEmpty(mid))
                         BilliardsLanMatch.PendingMatchId = mid;
-                    Debug.Log(LanguageManager.GetText("ServerReady") + " " + serverGUID);
+                    Debug.Log(LanguageManager.GetText("ServerReady") + " " + serverAddress);
                     serverready = true;
                 }
 
