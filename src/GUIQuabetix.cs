@@ -540,7 +540,7 @@ public class GUIQuabetix : MonoBehaviour
                 string message = messages.Substring(0, messages.IndexOf("|"));
                 messages = messages.Substring(messages.IndexOf("|") + 1);
 
-                string[] message2 = message.Split(" "[0]);
+                string[] words = message.Split(" "[0]);
                 string msgProtocol = message.Length >= 3 ? message.Substring(0, 3) : "";
 
                 // my invitation has been refused !
@@ -608,7 +608,7 @@ public class GUIQuabetix : MonoBehaviour
                     StartCoroutine(Gotoplay(1));
                 }
 
-                if (invited == name && (msgProtocol == protocol) && message2.Length > 1 && (message2[1] == UISettings.selectionGame.ToString()) && (message.IndexOf("invitation to " + username) > -1)) {
+                if (invited == name && (msgProtocol == protocol) && words.Length > 1 && (words[1] == UISettings.selectionGame.ToString()) && (message.IndexOf("invitation to " + username) > -1)) {
                     errorstring = LanguageManager.GetText("SimultaneousInvitations");
                     invitedby = "";
                     StartCoroutine(FadeMessage());
@@ -628,9 +628,9 @@ public class GUIQuabetix : MonoBehaviour
                         && (maskIndex > locIndex
                             ? (maskIndex >= locIndex + 12 && (natIndex <= maskIndex || natIndex >= maskIndex + 11))
                             : endIdx >= locIndex + 12)
-                        && message2.Length > 2
-                        && int.TryParse(message2[1], out parsedGame) && parsedGame >= 0 && parsedGame < Games.Length
-                        && int.TryParse(message2[2], out parsedCount);
+                        && words.Length > 2
+                        && int.TryParse(words[1], out parsedGame) && parsedGame >= 0 && parsedGame < Games.Length
+                        && int.TryParse(words[2], out parsedCount);
                     if (wellFormed) {
                         invitedby = name;
                         senderpubip = message.Substring(pubIndex, locIndex - pubIndex);
@@ -659,7 +659,7 @@ public class GUIQuabetix : MonoBehaviour
                 }
 
                 // wrong game !
-                if (invited == name && (msgProtocol == protocol) && message2.Length > 1 && (message2[1] != UISettings.selectionGame.ToString()) && (message.IndexOf("invitation to " + username) > -1)) {
+                if (invited == name && (msgProtocol == protocol) && words.Length > 1 && (words[1] != UISettings.selectionGame.ToString()) && (message.IndexOf("invitation to " + username) > -1)) {
                     errorstring = invited + " sent you an invitation to play a different game. Please try again.";
                     StartCoroutine(SendMsg(protocol + " Invitation denied from " + username + " to " + name));
                     invited = "";
@@ -699,7 +699,7 @@ public class GUIQuabetix : MonoBehaviour
 
                 // OK on this one !!
                 if (invitedby == name && message.IndexOf("Server ready from " + invitedby + " to " + username) > -1) {
-                    serverAddress = (message2[0]);
+                    serverAddress = (words[0]);
 
                     var mid = BilliardsLanMatch.TryParseMatchIdSuffix(message);
                     if (!string.IsNullOrEmpty(mid))
