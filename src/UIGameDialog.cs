@@ -42,18 +42,18 @@ public class UIGameDialog : MonoBehaviour
         if (!messageEnabled) return;
 
         // Match-target suffix ("New Target Score" + count) for game types 2 and 3.
-        string message2 = "";
+        string targetSuffix = "";
         if (UISettings.selectionGame == 2 || UISettings.selectionGame == 3)
         {
             // No space goes before the following localized string, so the "IsTheWinner" and
             // follow-up texts must carry their own spacing.
-            message2 = LanguageManager.GetText("NewTargetScore") + " " +
+            targetSuffix = LanguageManager.GetText("NewTargetScore") + " " +
                        UISettings.targetcount.ToString() + ".";
         }
 
         string message = "";
-        if (mywin)  message = UINavigation.winner + " " + LanguageManager.GetText("IsTheWinner") + message2 + LanguageManager.GetText("WaitingConfirmation");
-        if (mylose) message = UINavigation.winner + " " + LanguageManager.GetText("IsTheWinner") + message2 + LanguageManager.GetText("WantToContinue");
+        if (mywin)  message = UINavigation.winner + " " + LanguageManager.GetText("IsTheWinner") + targetSuffix + LanguageManager.GetText("WaitingConfirmation");
+        if (mylose) message = UINavigation.winner + " " + LanguageManager.GetText("IsTheWinner") + targetSuffix + LanguageManager.GetText("WantToContinue");
 
         SetText(textMessage, message);
 
