@@ -42,7 +42,7 @@ public class AudioPhrases : MonoBehaviour
         }
     }
 
-    public virtual IEnumerator Speak(string s)
+    public virtual IEnumerator Speak(string phrase)
     {
 
         // Cleared before the first yield, so Update does not start a second coroutine for the same
@@ -65,7 +65,7 @@ public class AudioPhrases : MonoBehaviour
         // plays nothing.
         for (int i = 0; i < myPhrases.Length; i++)
         {
-            if (s == myPhrases[i])
+            if (phrase == myPhrases[i])
             {
                 GetComponent<AudioSource>().volume = UISettings.volumeNT;
                 GetComponent<AudioSource>().clip = LanguageClip(i);
@@ -84,7 +84,7 @@ public class AudioPhrases : MonoBehaviour
 
     {
 
-        AudioClip[] a = englishAudios;
+        AudioClip[] clips = englishAudios;
 
         // Numbering follows the language setting, not the field order; values outside 1–11 use
         // English.
@@ -93,37 +93,37 @@ public class AudioPhrases : MonoBehaviour
         {
 
             case 1:
-                a = frenchAudios;
+                clips = frenchAudios;
                 break;
             case 2:
-                a = germanAudios;
+                clips = germanAudios;
                 break;
             case 3:
-                a = italianAudios;
+                clips = italianAudios;
                 break;
             case 4:
-                a = portugueseAudios;
+                clips = portugueseAudios;
                 break;
             case 5:
-                a = spanishAudios;
+                clips = spanishAudios;
                 break;
             case 6:
-                a = russianAudios;
+                clips = russianAudios;
                 break;
             case 7:
-                a = japaneseAudios;
+                clips = japaneseAudios;
                 break;
             case 8:
-                a = chineseAudios;
+                clips = chineseAudios;
                 break;
             case 9:
-                a = koreanAudios;
+                clips = koreanAudios;
                 break;
             case 10:
-                a = arabicAudios;
+                clips = arabicAudios;
                 break;
             case 11:
-                a = hindiAudios;
+                clips = hindiAudios;
                 break;
 
         }
@@ -131,17 +131,17 @@ public class AudioPhrases : MonoBehaviour
 
 
         // A missing array or clip falls back to the English clip at the same index.
-        if (a == null || n >= a.Length || a[n] == null)
+        if (clips == null || n >= clips.Length || clips[n] == null)
 
         {
 
-            a = englishAudios;
+            clips = englishAudios;
 
         }
 
  
 
-        return a[n];
+        return clips[n];
 
     }
 }
