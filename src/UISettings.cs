@@ -1070,7 +1070,7 @@ public class UISettings : MonoBehaviour {
 		friendsButtons = new GameObject[GUIQuabetix.friendslist.Length];
 		for (int i = 0; i < GUIQuabetix.friendslist.Length; i++) {
 			//	Instantiate entry
-			GameObject tempButton = Instantiate(friendButtonTemplateStatic) as GameObject;
+			GameObject tempButton = Instantiate(friendButtonTemplateStatic);
 			//	Parent
 			tempButton.transform.SetParent(friendButtonTemplateStatic.transform.parent, false);
 			tempButton.SetActive(true);
