@@ -13,7 +13,7 @@ using Debug = UnityEngine.Debug;
 /// <summary>
 /// More Easily Use Shell Commands
 /// </summary>
-#pragma warning disable IDE1006 // Benennungsstile
+#pragma warning disable IDE1006 // Naming Styles
 [System.Serializable]
 public class Shell : MonoBehaviour
 {
@@ -52,4 +52,4 @@ public class Shell : MonoBehaviour
         return ret;
     }
 }
-#pragma warning restore IDE1006 // Benennungsstile
+#pragma warning restore IDE1006 // Naming Styles
