@@ -12,7 +12,7 @@ public class UISettings : MonoBehaviour {
 	public Light mainLight;
 	//	UI
 	public Text sliderTitle;
-	//	Controls stile
+	//	Controls style
 	[Header("Controls Style")]
 	public Text textPips;
 	public GameObject[] buttonPips;
