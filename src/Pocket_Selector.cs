@@ -3,7 +3,7 @@ using System.Collections;
 
 [System.Serializable]
 public class Pocket_Selector : MonoBehaviour {
-	public int mynumber=0;										// Identificador de cada buchaca
+	public int mynumber=0;										// Identifier of each pocket
 	public static int remoteselection=0;
 
 	public virtual void Update()
@@ -16,7 +16,7 @@ public class Pocket_Selector : MonoBehaviour {
 		}
 	}
 
-	public virtual void OnMouseUp() {							// Deteccion de click sobre una buchaca
+	public virtual void OnMouseUp() {							// Detects a click on a pocket
 
 		// Online mode send sync
 		if (UISettings.selectionMode == 2 && UISettings.myturn == UINavigation.currentplayer)
@@ -45,21 +45,21 @@ public class Pocket_Selector : MonoBehaviour {
 	public virtual IEnumerator SelectMe()		
 	{
 		// Select pocket method
-			GetComponent<AudioSource>().volume=UISettings.volumeFX;								// Volumen de pulsaciï¿½n
-			GetComponent<AudioSource>().Play();													// Reproduce sonido de pulsacion
-			Ball_Spin_Straight.selectedpocket = mynumber;										// Numero de buchaca en el gestor del juego
+			GetComponent<AudioSource>().volume=UISettings.volumeFX;								// Volume of the click
+			GetComponent<AudioSource>().Play();													// Plays the click sound
+			Ball_Spin_Straight.selectedpocket = mynumber;										// Pocket number in the game manager
 			Ball_Spin_8Ball.selectedpocket = mynumber;
 			yield return new WaitForSeconds(0.2f);
-			Ball_Spin_Straight.hidepockets = "Hide";											// Oculta todas las buchacas
+			Ball_Spin_Straight.hidepockets = "Hide";											// Hides all the pockets
 			Ball_Spin_8Ball.hidepockets = "Hide";
 			yield return new WaitForSeconds(0.2f);
-			gameObject.GetComponent<Renderer>().enabled=true;									// Aparecen la buchaca seleccionada
+			gameObject.GetComponent<Renderer>().enabled=true;									// Shows the selected pocket
 			yield return new WaitForSeconds(0.2f);
-			gameObject.GetComponent<Renderer>().enabled=false;									// Desaparecen la buchaca seleccionada
+			gameObject.GetComponent<Renderer>().enabled=false;									// Hides the selected pocket
 			yield return new WaitForSeconds(0.2f);
-			gameObject.GetComponent<Renderer>().enabled=true;									// Aparecen la buchaca seleccionada
+			gameObject.GetComponent<Renderer>().enabled=true;									// Shows the selected pocket
 			yield return new WaitForSeconds(0.2f);	
-			Ball_Spin_Straight.hidepockets = "Kill";											// Oculta todas las buchacas
+			Ball_Spin_Straight.hidepockets = "Kill";											// Hides all the pockets
 			Ball_Spin_8Ball.hidepockets = "Kill";
 	}
 	public virtual IEnumerator SendMsg(string msg)
