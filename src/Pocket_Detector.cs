@@ -29,9 +29,8 @@ public class Pocket_Detector : MonoBehaviour {
 	public virtual void OnTriggerStay(Collider other) {			// Keeps balls from sticking in the pocket
 
 		if(other.attachedRigidbody){						// ...if it has one...
-		int y = -10;
 		Vector3 v = other.attachedRigidbody.linearVelocity;     // Gets the ball's velocity
-		v.y = y;											// Sets the Y velocity
+		v.y = -10;											// Sets the Y velocity
 		other.attachedRigidbody.linearVelocity = v;        // Applies the Y value to the ball	
 		}
 	}
