@@ -579,7 +579,7 @@ public class Ball_Spin_8Ball : MonoBehaviour {
 				readdata = readdata.Substring (readdata.IndexOf ("^") + 1);
 				// A trailing "|" is appended to both lists so that the final entry parses like the
 				// others. The loops stop once only that character remains.
-				string userListString =	readdata.Substring (0, readdata.IndexOf ("^")) + "|"; 
+				string commandList =	readdata.Substring (0, readdata.IndexOf ("^")) + "|"; 
 				readdata = readdata.Substring (readdata.IndexOf ("^") + 1) + "|";
 			
 				List<string> remoteusers = new List<string>();
@@ -593,15 +593,15 @@ public class Ball_Spin_8Ball : MonoBehaviour {
 
 				bool remoteplayerpresent = false;
 				if(remoteusers.Count > 0){
-					string[] rawremoteusers = new string[remoteusers.Count];
-					string[] parsedremoteusers = new string[remoteusers.Count];
+					string[] remotenames = new string[remoteusers.Count];
+					string[] remotestatuses = new string[remoteusers.Count];
 					for(int i = 0; i < remoteusers.Count; i++){
 						string remoteuser = remoteusers[i];
-						// The part after "#" is the raw user name that is compared against the
-						// opponent.
-						parsedremoteusers[i] = remoteuser.Substring(0, remoteuser.IndexOf("#"));
-						rawremoteusers[i] = remoteuser.Substring(remoteuser.IndexOf("#") + 1);
-						if(GUIQuabetix.opponent == rawremoteusers[i]){
+						// The part before "#" is the status and the part after it the user
+						// name that is compared against the opponent.
+						remotestatuses[i] = remoteuser.Substring(0, remoteuser.IndexOf("#"));
+						remotenames[i] = remoteuser.Substring(remoteuser.IndexOf("#") + 1);
+						if(GUIQuabetix.opponent == remotenames[i]){
 							remoteplayerpresent = true;
 						}
 					}
@@ -634,13 +634,13 @@ public class Ball_Spin_8Ball : MonoBehaviour {
 				// Each command entry has the form user*...#via*text|. Only entries whose via
 				// matches the opponent and whose text is addressed from the opponent to this user
 				// are acted on.
-				while (userListString.Length > 1) {  //process commands
-					string useroflog = userListString.Substring(0, userListString.IndexOf("*"));
-					userListString = userListString.Substring (userListString.IndexOf ("*") + 1);
-					string uservia = userListString.Substring(userListString.IndexOf("#") + 1, userListString.IndexOf("*") - userListString.IndexOf("#") - 1);
-					userListString = userListString.Substring (userListString.IndexOf ("*") + 1);
-					string command = userListString.Substring(0, userListString.IndexOf("|"));
-					userListString = userListString.Substring (userListString.IndexOf ("|") + 1);
+				while (commandList.Length > 1) {  //process commands
+					string useroflog = commandList.Substring(0, commandList.IndexOf("*"));
+					commandList = commandList.Substring (commandList.IndexOf ("*") + 1);
+					string uservia = commandList.Substring(commandList.IndexOf("#") + 1, commandList.IndexOf("*") - commandList.IndexOf("#") - 1);
+					commandList = commandList.Substring (commandList.IndexOf ("*") + 1);
+					string command = commandList.Substring(0, commandList.IndexOf("|"));
+					commandList = commandList.Substring (commandList.IndexOf ("|") + 1);
 					string[] commandarray = command.Split(" "[0]);
 					if(uservia == GUIQuabetix.opponent && (command.IndexOf("Ball position from " + GUIQuabetix.opponent + " to " + GUIQuabetix.username) > -1)){
 						int ballnumber;
