@@ -189,8 +189,8 @@ public class Ball_Spin_8Ball : MonoBehaviour {
 			spinballposition = Camera.main.WorldToViewportPoint(transform.position);
 			// spinballposition holds the spin ball's centre as a fraction of the screen, which is
 			// why it is multiplied by the width and height.
-			spinX = (Input.mousePosition.x - ((float)Screen.width * spinballposition.x));
-			spinY = (Input.mousePosition.y - ((float)Screen.height * spinballposition.y));
+			spinX = (Input.mousePosition.x - (Screen.width * spinballposition.x));
+			spinY = (Input.mousePosition.y - (Screen.height * spinballposition.y));
 
 			Vector2 inputXY = new Vector2 (spinX, spinY);
 
