@@ -363,30 +363,30 @@ else
 
  public virtual IEnumerator Beam ()
 {
- List<string> newmsg = new List<string>();
- WWWForm lognewmsg = new WWWForm();
- lognewmsg.AddField("ajx_user", GUIQuabetix.userid);
- lognewmsg.AddField("ajx_name", GUIQuabetix.status + GUIQuabetix.username);
- lognewmsg.AddField("ajx_last", GUIQuabetix.lastID);
- lognewmsg.AddField("ajx_zone", 0);
- lognewmsg.AddField("rnd", 36843314);
- WWW hs_post1 = new WWW(GUIQuabetix.servername + "aroom.php", lognewmsg);
- yield return hs_post1;
- if (!string.IsNullOrEmpty(hs_post1.error))
+ List<string> userentries = new List<string>();
+ WWWForm form = new WWWForm();
+ form.AddField("ajx_user", GUIQuabetix.userid);
+ form.AddField("ajx_name", GUIQuabetix.status + GUIQuabetix.username);
+ form.AddField("ajx_last", GUIQuabetix.lastID);
+ form.AddField("ajx_zone", 0);
+ form.AddField("rnd", 36843314);
+ WWW hs_post = new WWW(GUIQuabetix.servername + "aroom.php", form);
+ yield return hs_post;
+ if (!string.IsNullOrEmpty(hs_post.error))
 {
- UINavigation.chatLog = UINavigation.chatLog + "\nGame Room Error: " + hs_post1.error;
+ UINavigation.chatLog = UINavigation.chatLog + "\nGame Room Error: " + hs_post.error;
  UINavigation.chatLog += "\nYou may experience problems";
  yield return new WaitForSeconds(2.0f);
  yield break;
 }
 
-   string returnmsg = hs_post1.text;
- // The reply is split on '^': first field is the new last ID, second the name list, the rest the
+   string returnmsg = hs_post.text;
+ // The reply is split on '^': first field is the new last ID, second the messages, the rest the
  // user list. A reply with fewer than two '^' makes IndexOf return -1 and Substring throw, ending
  // this poll.
  GUIQuabetix.lastID = returnmsg.Substring(0, returnmsg.IndexOf("^"));
  returnmsg = returnmsg.Substring(returnmsg.IndexOf("^") + 1);
- string _names = returnmsg.Substring(0, returnmsg.IndexOf("^")) + "|";
+ string messages = returnmsg.Substring(0, returnmsg.IndexOf("^")) + "|";
  // A '|' is appended so the last entry is also terminated; the loop stops once only that trailing
  // '|' (length 1) remains.
  returnmsg = returnmsg.Substring(returnmsg.IndexOf("^") + 1) + "|";
@@ -396,7 +396,7 @@ else
    // out of the user list.
    if (returnmsg.Substring(0, returnmsg.IndexOf("*")).ToLower().IndexOf("quabetix") < 0)
 {
- newmsg.Add(returnmsg.Substring(0, returnmsg.IndexOf("*")));
+ userentries.Add(returnmsg.Substring(0, returnmsg.IndexOf("*")));
 }
 
  returnmsg = returnmsg.Substring(returnmsg.IndexOf("|") + 1);
@@ -404,17 +404,17 @@ else
 
  bool opponentfound = false;
  string[] userlist;
- string[] userip;
- if (newmsg.Count > 0)
+ string[] userstatus;
+ if (userentries.Count > 0)
 {
- userlist = new string [newmsg.Count];
- userip = new string [newmsg.Count];
-  for ( int count = 0; count < newmsg.Count; count++ )
+ userlist = new string [userentries.Count];
+ userstatus = new string [userentries.Count];
+  for ( int count = 0; count < userentries.Count; count++ )
  {
-   string userline = newmsg[count];
- // A user line is "ip#name"; the part before '#' goes to userip and the rest is compared with the
- // opponent's name.
- userip[count] = userline.Substring(0, userline.IndexOf("#"));
+   string userline = userentries[count];
+ // A user line is "status#name"; the part before '#' goes to userstatus and the rest is compared
+ // with the opponent's name.
+ userstatus[count] = userline.Substring(0, userline.IndexOf("#"));
  userlist[count] = userline.Substring(userline.IndexOf("#") + 1);
   if (GUIQuabetix.opponent == userlist[count])
  {
@@ -470,35 +470,35 @@ else
  disconncounter = 0;
 }
 
-   string userLine;
-   while (_names.Length > 1)
+   string sender;
+   while (messages.Length > 1)
  {
- // Each name entry is read as "...*sender#name*message|": the text after '#' up to the next '*' is
- // the sender and the text up to '|' is the message.
- _names = _names.Substring(_names.IndexOf("*") + 1);
- userLine = _names.Substring(_names.IndexOf("#") + 1, _names.IndexOf("*") - _names.IndexOf("#") - 1);
- _names = _names.Substring(_names.IndexOf("*") + 1);
- string newmsg1 = _names.Substring(0, _names.IndexOf("|"));
- _names = _names.Substring(_names.IndexOf("|") + 1);
+ // Each message entry is read as "...*status#sender*message|": the text after '#' up to the next
+ // '*' is the sender and the text up to '|' is the message.
+ messages = messages.Substring(messages.IndexOf("*") + 1);
+ sender = messages.Substring(messages.IndexOf("#") + 1, messages.IndexOf("*") - messages.IndexOf("#") - 1);
+ messages = messages.Substring(messages.IndexOf("*") + 1);
+ string message = messages.Substring(0, messages.IndexOf("|"));
+ messages = messages.Substring(messages.IndexOf("|") + 1);
  // The message is split on single spaces, so the ball index is word 7, position words 9 to 11 and
  // rotation words 13 to 16; extra or missing spaces shift these fields.
- string[] _array = newmsg1.Split(" "[0]);
-  if ((userLine == GUIQuabetix.opponent && newmsg1.IndexOf("Ball position from " + GUIQuabetix.opponent + " to " + GUIQuabetix.username) > -1))
+ string[] words = message.Split(" "[0]);
+  if ((sender == GUIQuabetix.opponent && message.IndexOf("Ball position from " + GUIQuabetix.opponent + " to " + GUIQuabetix.username) > -1))
  {
    int ballIndex;
    float px, py, pz, qx, qy, qz, qw;
    // Each field is checked before use, so a short, non-numeric, NaN or infinite entry, or an index
    // outside Balls, is ignored instead of moving a ball.
-   if (_array.Length > 16 && int.TryParse(_array[7], out ballIndex) && ballIndex >= 0 && ballIndex < Balls.Length
-       && TryParseFinite(_array[9], out px) && TryParseFinite(_array[10], out py) && TryParseFinite(_array[11], out pz)
-       && TryParseFinite(_array[13], out qx) && TryParseFinite(_array[14], out qy) && TryParseFinite(_array[15], out qz) && TryParseFinite(_array[16], out qw))
+   if (words.Length > 16 && int.TryParse(words[7], out ballIndex) && ballIndex >= 0 && ballIndex < Balls.Length
+       && TryParseFinite(words[9], out px) && TryParseFinite(words[10], out py) && TryParseFinite(words[11], out pz)
+       && TryParseFinite(words[13], out qx) && TryParseFinite(words[14], out qy) && TryParseFinite(words[15], out qz) && TryParseFinite(words[16], out qw))
   {
    Balls[ballIndex].transform.position = new Vector3(px, py, pz);
    Balls[ballIndex].transform.rotation = new Quaternion(qx, qy, qz, qw);
   }
 }
 
-  if ((userLine == GUIQuabetix.opponent && newmsg1.IndexOf("Stop Game from " + GUIQuabetix.opponent + " to " + GUIQuabetix.username) > -1))
+  if ((sender == GUIQuabetix.opponent && message.IndexOf("Stop Game from " + GUIQuabetix.opponent + " to " + GUIQuabetix.username) > -1))
  {
  UINavigation.chatLog = UINavigation.chatLog + "\nGame terminated by " + GUIQuabetix.opponent + "\n" + "Disconnecting...";
  UINavigation.messagenabler = false;
@@ -530,11 +530,11 @@ else
 
 }
 
-  if ((userLine == GUIQuabetix.opponent && newmsg1.IndexOf("Send Message from " + GUIQuabetix.opponent + " to " + GUIQuabetix.username) > -1))
+  if ((sender == GUIQuabetix.opponent && message.IndexOf("Send Message from " + GUIQuabetix.opponent + " to " + GUIQuabetix.username) > -1))
  {
  // The sender name is padded with spaces and cut to 8 characters so chat lines align; "Al" becomes
  // "Al      ".
- UINavigation.chatLog = UINavigation.chatLog + "\n" + (GUIQuabetix.opponent + "        ").Substring(0, 8) + ": " + newmsg1.Substring(newmsg1.IndexOf(":") + 1);
+ UINavigation.chatLog = UINavigation.chatLog + "\n" + (GUIQuabetix.opponent + "        ").Substring(0, 8) + ": " + message.Substring(message.IndexOf(":") + 1);
 }
 
 }
