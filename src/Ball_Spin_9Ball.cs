@@ -95,12 +95,12 @@ allstopped = false;
    // fraction of screen width and height.
    int iX = ( int ) ( Input.mousePosition.x - Screen.width * spinballposition.x );
    int iY = ( int ) ( Input.mousePosition.y - Screen.height * spinballposition.y );
-   Vector2 vDif = new Vector2 ( (float) iX, (float) iY );
+   Vector2 vDif = new Vector2 ( iX, iY );
    // The offset is clamped to a 60-pixel radius so the spin angle never passes 60 degrees; (120,
    // 0) becomes (60, 0).
    if (vDif.magnitude > 60.0f)
   {
-   vDif = new Vector2 ( (float) iX, (float) iY );
+   vDif = new Vector2 ( iX, iY );
    Vector2 v2MDif = vDif.normalized * 60.0f;
    iX = ( int ) v2MDif.x;
    iY = ( int ) v2MDif.y;
@@ -170,15 +170,13 @@ if (UINavigation.gamestate == "RESTART")
     tempxAngles = tempxAngles - 360f;
   }
 
-    float fX = tempxAngles - 1.0f;
     Vector3 tempVectorX = transform.localEulerAngles;
-    tempVectorX.x = fX;
+    tempVectorX.x = tempxAngles - 1.0f;
     transform.localEulerAngles = tempVectorX;
     if ((tempxAngles - 1.0f) < -60.0f)
    {
-    int iX = - 60;
     Vector3 tempVectorMinX = transform.localEulerAngles;
-    tempVectorMinX.x = iX;
+    tempVectorMinX.x = -60;
     transform.localEulerAngles = tempVectorMinX;
   }
 
@@ -196,15 +194,13 @@ if (UINavigation.gamestate == "RESTART")
  tempxAngles = tempxAngles - 360f;
 }
 
- float fX = tempxAngles + 1.0f;
  Vector3 tempVectorX = transform.localEulerAngles;
- tempVectorX.x = fX;
+ tempVectorX.x = tempxAngles + 1.0f;
  transform.localEulerAngles = tempVectorX;
  if ((tempxAngles + 1.0f) > 60.0f)
 {
- int iX = 60;
  Vector3 tempVectorMaxX = transform.localEulerAngles;
- tempVectorMaxX.x = iX;
+ tempVectorMaxX.x = 60;
  transform.localEulerAngles = tempVectorMaxX;
 }
 
@@ -222,15 +218,13 @@ if (UINavigation.gamestate == "RESTART")
  tempxAngles = tempxAngles - 360f;
 }
 
- float fY = tempxAngles - 1.0f;
  Vector3 tempVectorY = transform.localEulerAngles;
- tempVectorY.y = fY;
+ tempVectorY.y = tempxAngles - 1.0f;
  transform.localEulerAngles = tempVectorY;
  if ((tempxAngles - 1.0f) < -60.0f)
 {
- int iY = - 60;
  Vector3 tempVectorMinY = transform.localEulerAngles;
- tempVectorMinY.y = iY;
+ tempVectorMinY.y = -60;
  transform.localEulerAngles = tempVectorMinY;
 }
 
@@ -248,15 +242,13 @@ if (UINavigation.gamestate == "RESTART")
  tempxAngles = tempxAngles - 360f;
 }
 
- float fY = tempxAngles + 1.0f;
  Vector3 tempVectorY = transform.localEulerAngles;
- tempVectorY.y = fY;
+ tempVectorY.y = tempxAngles + 1.0f;
  transform.localEulerAngles = tempVectorY;
  if ((tempxAngles + 1.0f) > 60.0f)
 {
- int iY = 60;
  Vector3 tempVectorMaxY = transform.localEulerAngles;
- tempVectorMaxY.y = iY;
+ tempVectorMaxY.y = 60;
  transform.localEulerAngles = tempVectorMaxY;
 }
 
