@@ -231,8 +231,8 @@ public class Ball_Spin_3Balls : MonoBehaviour {
 		{
 			string responseText = hs_get_Beacon.text;
 			// The reply is three sections split by "^": the new last-message ID, the message
-			// block, then the user list; each user entry runs "id#name*...|". A reply without two
-			// "^" makes IndexOf return -1 and Substring throw, ending this poll.
+			// block, then the user list; each user entry runs "status#name*...|". A reply
+			// without two "^" makes IndexOf return -1 and Substring throw, ending this poll.
 			GUIQuabetix.lastID = responseText.Substring(0, responseText.IndexOf("^"));
 			responseText = responseText.Substring(responseText.IndexOf("^") + 1);
 			// The trailing "|" closes the last message so the parse loop below always finds a
@@ -253,11 +253,11 @@ public class Ball_Spin_3Balls : MonoBehaviour {
 			bool findFriend = false;
 
 			if(names.Count > 0){
-				string[] ids = new string[ names.Count ];
+				string[] statuses = new string[ names.Count ];
 				string[] users = new string[ names.Count ];
 				for(n = 0; n < names.Count; n++) {
 					var str = names[n];
-	    				ids[ n ] = str.Substring(0, str.IndexOf("#"));
+	    				statuses[ n ] = str.Substring(0, str.IndexOf("#"));
 					users[ n ] = str.Substring(str.IndexOf("#") + 1);
 					if(GUIQuabetix.opponent == users[ n ]){
 						findFriend = true;
@@ -297,27 +297,27 @@ public class Ball_Spin_3Balls : MonoBehaviour {
 			while(messages.Length > 1){
 				var trash = messages.Substring(0, messages.IndexOf("*"));
 				messages = messages.Substring(messages.IndexOf("*") + 1);
-				var cuser = messages.Substring(messages.IndexOf("#")+1, messages.IndexOf("*") - messages.IndexOf("#")-1);
+				var sender = messages.Substring(messages.IndexOf("#")+1, messages.IndexOf("*") - messages.IndexOf("#")-1);
 				messages = messages.Substring(messages.IndexOf("*") + 1);
 				var tempmsg = messages.Substring(0, messages.IndexOf("|"));
 				messages = messages.Substring(messages.IndexOf("|") + 1);
 				
-				var tempmsg2 = tempmsg.Split (new char [] {' '});
-				if(cuser == GUIQuabetix.opponent && tempmsg.IndexOf("Ball position from "+GUIQuabetix.opponent+" to "+GUIQuabetix.username) > -1){
+				var words = tempmsg.Split (new char [] {' '});
+				if(sender == GUIQuabetix.opponent && tempmsg.IndexOf("Ball position from "+GUIQuabetix.opponent+" to "+GUIQuabetix.username) > -1){
 					int ballIndex;
 					float px, py, pz, qx, qy, qz, qw;
 					// The text is split on single spaces: token 7 is the ball index, tokens 9 to
 					// 11 the position, and tokens 13 to 16 the rotation. Any missing, non-numeric,
 					// NaN or infinite token, or an index outside Balls, leaves the ball untouched.
-					if (tempmsg2.Length > 16
-						&& int.TryParse(tempmsg2[7], out ballIndex) && ballIndex >= 0 && ballIndex < Balls.Length
-						&& TryParseFinite(tempmsg2[9], out px)
-						&& TryParseFinite(tempmsg2[10], out py)
-						&& TryParseFinite(tempmsg2[11], out pz)
-						&& TryParseFinite(tempmsg2[13], out qx)
-						&& TryParseFinite(tempmsg2[14], out qy)
-						&& TryParseFinite(tempmsg2[15], out qz)
-						&& TryParseFinite(tempmsg2[16], out qw)) {
+					if (words.Length > 16
+						&& int.TryParse(words[7], out ballIndex) && ballIndex >= 0 && ballIndex < Balls.Length
+						&& TryParseFinite(words[9], out px)
+						&& TryParseFinite(words[10], out py)
+						&& TryParseFinite(words[11], out pz)
+						&& TryParseFinite(words[13], out qx)
+						&& TryParseFinite(words[14], out qy)
+						&& TryParseFinite(words[15], out qz)
+						&& TryParseFinite(words[16], out qw)) {
 						Balls[ballIndex].transform.position = new Vector3(
 						px,
 						py,
@@ -332,7 +332,7 @@ public class Ball_Spin_3Balls : MonoBehaviour {
 					}
 				}
 
-				if( cuser == GUIQuabetix.opponent && tempmsg.IndexOf("Stop Game from "+GUIQuabetix.opponent+" to "+GUIQuabetix.username) > -1){
+				if( sender == GUIQuabetix.opponent && tempmsg.IndexOf("Stop Game from "+GUIQuabetix.opponent+" to "+GUIQuabetix.username) > -1){
 					UINavigation.chatLog = UINavigation.chatLog + "\nGame terminated by " + GUIQuabetix.opponent + "\nDisconnecting...";
 					UINavigation.messagenabler = false;
 					UINavigation.showchat = true;
@@ -352,7 +352,7 @@ public class Ball_Spin_3Balls : MonoBehaviour {
 						}
 					}
 				}
-				if(cuser == GUIQuabetix.opponent && tempmsg.IndexOf("Send Message from "+GUIQuabetix.opponent+" to "+GUIQuabetix.username) > -1){
+				if(sender == GUIQuabetix.opponent && tempmsg.IndexOf("Send Message from "+GUIQuabetix.opponent+" to "+GUIQuabetix.username) > -1){
 					// The sender name is padded with spaces and cut to 8 characters so chat lines
 					// line up; "Bob" becomes "Bob     ".
 					UINavigation.chatLog = UINavigation.chatLog + "\n" + (GUIQuabetix.opponent+"        ").Substring(0, 8) +": " +  tempmsg.Substring(tempmsg.IndexOf(":")+1) ;
