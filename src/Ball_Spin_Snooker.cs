@@ -343,21 +343,21 @@ public class Ball_Spin_Snooker : MonoBehaviour
     {
         Ray ray;
         ray = Camera.main.ScreenPointToRay(touchPos);
-        Plane palyaKatmani;
+        Plane plane;
         // The plane passes through objectPos and faces the camera's direction from the world
         // origin.
-        palyaKatmani = new Plane(Camera.main.gameObject.transform.position / Camera.main.gameObject.transform.position.magnitude, objectPos);
-        float deger;
-        deger = 0f;
-        Vector3 poz;
-        poz = Vector3.zero;
-        // If the ray misses the plane, poz stays at zero, and touchDistance then returns
+        plane = new Plane(Camera.main.gameObject.transform.position / Camera.main.gameObject.transform.position.magnitude, objectPos);
+        float distance;
+        distance = 0f;
+        Vector3 point;
+        point = Vector3.zero;
+        // If the ray misses the plane, point stays at zero, and touchDistance then returns
         // objectPos's magnitude.
-        if (palyaKatmani.Raycast(ray, out deger))
+        if (plane.Raycast(ray, out distance))
         {
-            poz = ray.GetPoint(deger);
+            point = ray.GetPoint(distance);
         }
-        return poz;
+        return point;
     }
     public virtual float touchDistance(Vector3 touchPos, Vector3 objectPos)
     {
@@ -411,8 +411,8 @@ public class Ball_Spin_Snooker : MonoBehaviour
             // others.
             GUIQuabetix.lastID = Message.Substring(0, Message.IndexOf("^"));
             Message = Message.Substring(Message.IndexOf("^") + 1);
-            string UserList;
-            UserList = Message.Substring(0, Message.IndexOf("^")) + "|";
+            string ChatList;
+            ChatList = Message.Substring(0, Message.IndexOf("^")) + "|";
             Message = Message.Substring(Message.IndexOf("^") + 1) + "|";
             System.Collections.Generic.List<string> users =  new System.Collections.Generic.List<string>();
 
@@ -429,9 +429,9 @@ public class Ball_Spin_Snooker : MonoBehaviour
 
             if (users.Count > 0)
             {
-                string[] serverUserName, serverUserID;
+                string[] serverUserName, serverUserStatus;
                 serverUserName = new string[users.Count];
-                serverUserID = new string[users.Count];
+                serverUserStatus = new string[users.Count];
                 for (int k = 0; k < users.Count; k++)
                 {
                     string TempPerson;
@@ -442,7 +442,7 @@ public class Ball_Spin_Snooker : MonoBehaviour
                     // Entries with no "#", or starting with one, are skipped and leave null slots.
                     // Only the name after "#" is compared with the opponent.
                     if (Separator <= 0) continue;
-                    serverUserID[k] = TempPerson.Substring(0, Separator);
+                    serverUserStatus[k] = TempPerson.Substring(0, Separator);
                     serverUserName[k] = TempPerson.Substring(Separator + 1);
                     if(GUIQuabetix.opponent == serverUserName[k]) isopponent = true;
                 }
@@ -487,17 +487,17 @@ public class Ball_Spin_Snooker : MonoBehaviour
             {
             disconncounter = 0;
             }
-            while (UserList.Length > 1)
+            while (ChatList.Length > 1)
             {
-                line = UserList.Substring(0, UserList.IndexOf("*"));
-                UserList = UserList.Substring(UserList.IndexOf("*") + 1);
+                line = ChatList.Substring(0, ChatList.IndexOf("*"));
+                ChatList = ChatList.Substring(ChatList.IndexOf("*") + 1);
                 // The sender is the text between "#" and the next "*".
-                sender = UserList.Substring(UserList.IndexOf("#") + 1, UserList.IndexOf("*") - UserList.IndexOf("#") - 1);
-                UserList = UserList.Substring(UserList.IndexOf("*") + 1);
+                sender = ChatList.Substring(ChatList.IndexOf("#") + 1, ChatList.IndexOf("*") - ChatList.IndexOf("#") - 1);
+                ChatList = ChatList.Substring(ChatList.IndexOf("*") + 1);
                 string thisline;
-                thisline = UserList.Substring(0, UserList.IndexOf("|"));
+                thisline = ChatList.Substring(0, ChatList.IndexOf("|"));
 
-                UserList = UserList.Substring(UserList.IndexOf("|") + 1);
+                ChatList = ChatList.Substring(ChatList.IndexOf("|") + 1);
                 string[] game_parameters = thisline.Split(' ');
                 if (sender == GUIQuabetix.opponent && thisline.IndexOf("Ball position from " + GUIQuabetix.opponent + " to " + GUIQuabetix.username) > -1)
                 {
@@ -559,7 +559,7 @@ public class Ball_Spin_Snooker : MonoBehaviour
                 sender = null;
                 thisline = null;
             }
-            UserList = null;
+            ChatList = null;
 
         }
     }
