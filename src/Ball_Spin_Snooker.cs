@@ -123,7 +123,7 @@ public class Ball_Spin_Snooker : MonoBehaviour
 			vect = new Vector2(x,y);
 			// Limit the offset to a 60 pixel radius so the angles stay within ±60 degrees. For
 			// example (80, 60) has magnitude 100 and becomes (48, 36).
-			if ((double) vect.magnitude > 60){
+			if (vect.magnitude > 60){
 				vect = new Vector2(x,y);
 				Vector2 newvect;
 				newvect = vect.normalized * 60f;
@@ -198,20 +198,17 @@ public class Ball_Spin_Snooker : MonoBehaviour
                 // the clamp work, for example 355 becomes -5.
                 if (pos > 180f) pos = pos - 360;
 
-                float power = pos - 1f;
                 Vector3 temp;
                 temp = this.transform.localEulerAngles;
-                temp.x = power;
+                temp.x = pos - 1f;
                 this.transform.localEulerAngles = temp;
                 // Stepping past the limit is written and then overwritten: -60 steps to -61 and is
                 // set back to -60.
                 if (pos -1 <-60)
                 {
-                    int flow;
-                    flow = -60;
                     Vector3 temp1;
                     temp1 = this.transform.localEulerAngles;
-                    temp1.x = flow;
+                    temp1.x = -60;
                     this.transform.localEulerAngles = temp1;
                 }
             }
@@ -223,18 +220,15 @@ public class Ball_Spin_Snooker : MonoBehaviour
                 var pos = this.transform.localEulerAngles.x;
                 if (pos > 180f) pos = pos - 360;
 
-                float power = pos + 1f;
                 Vector3 temp;
                 temp = this.transform.localEulerAngles;
-                temp.x = power;
+                temp.x = pos + 1f;
                 this.transform.localEulerAngles = temp;
                 if (pos + 1f > 60)
                 {
-                    int flow;
-                    flow = 60;
                     Vector3 temp1;
                     temp1 = this.transform.localEulerAngles;
-                    temp1.x = flow;
+                    temp1.x = 60;
                     this.transform.localEulerAngles = temp1;
                 }
             }
@@ -245,18 +239,15 @@ public class Ball_Spin_Snooker : MonoBehaviour
             {
                 var pos = this.transform.localEulerAngles.y;
                 if (pos > 180f) pos = pos - 360;
-                float power = pos - 1f;
                 Vector3 temp;
                 temp = this.transform.localEulerAngles;
-                temp.y = power;
+                temp.y = pos - 1f;
                 this.transform.localEulerAngles = temp;
                 if (pos -1 <-60)
                 {
-                    int flow;
-                    flow = -60;
                     Vector3 temp1;
                     temp1 = this.transform.localEulerAngles;
-                    temp1.y = flow;
+                    temp1.y = -60;
                     this.transform.localEulerAngles = temp1;
                 }
             }
@@ -267,18 +258,15 @@ public class Ball_Spin_Snooker : MonoBehaviour
             {
                 var pos = this.transform.localEulerAngles.y;
                 if (pos > 180f) pos = pos - 360;
-                float power = pos + 1f;
                 Vector3 temp;
                 temp = this.transform.localEulerAngles;
-                temp.y = power;
+                temp.y = pos + 1f;
                 this.transform.localEulerAngles = temp;
                 if (pos +1 >60)
                 {
-                    int flow;
-                    flow = 60;
                     Vector3 temp1;
                     temp1 = this.transform.localEulerAngles;
-                    temp1.y = flow;
+                    temp1.y = 60;
                     this.transform.localEulerAngles = temp1;
                 }
             }
