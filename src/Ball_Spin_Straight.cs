@@ -601,11 +601,11 @@ public class Ball_Spin_Straight : MonoBehaviour
         // Dividing by the magnitude normalizes the normal. A camera sitting exactly at the origin
         // would divide by zero.
         Plane aimedplane = new Plane(Camera.main.gameObject.transform.position / Camera.main.gameObject.transform.position.magnitude, objectPos);
-        float skip = 0f;
+        float distance = 0f;
         Vector3 aimedplanepoint = Vector3.zero;
-        if (aimedplane.Raycast(touched, out skip))
+        if (aimedplane.Raycast(touched, out distance))
         {
-            aimedplanepoint = touched.GetPoint(skip);
+            aimedplanepoint = touched.GetPoint(distance);
         }
         return aimedplanepoint;
     }
@@ -635,59 +635,59 @@ public class Ball_Spin_Straight : MonoBehaviour
 
     public virtual IEnumerator Beam()
     {
-        WWWForm pwn = new WWWForm();
-        pwn.AddField("ajx_user", GUIQuabetix.userid);
-        pwn.AddField("ajx_name", ((GUIQuabetix.status + GUIQuabetix.username)));
-        pwn.AddField("ajx_last", GUIQuabetix.lastID);
-        pwn.AddField("ajx_zone", 0);
-        pwn.AddField("rnd", 36843314);
+        WWWForm form = new WWWForm();
+        form.AddField("ajx_user", GUIQuabetix.userid);
+        form.AddField("ajx_name", ((GUIQuabetix.status + GUIQuabetix.username)));
+        form.AddField("ajx_last", GUIQuabetix.lastID);
+        form.AddField("ajx_zone", 0);
+        form.AddField("rnd", 36843314);
 
-        UnityWebRequest bk = UnityWebRequest.Post(((GUIQuabetix.servername + "aroom.php")), pwn);
-        yield return bk.SendWebRequest();
-        if (bk.result == UnityWebRequest.Result.ConnectionError || bk.result == UnityWebRequest.Result.ProtocolError)
+        UnityWebRequest hs_get = UnityWebRequest.Post(((GUIQuabetix.servername + "aroom.php")), form);
+        yield return hs_get.SendWebRequest();
+        if (hs_get.result == UnityWebRequest.Result.ConnectionError || hs_get.result == UnityWebRequest.Result.ProtocolError)
         {
-            UINavigation.chatLog = ((UINavigation.chatLog + ("" + ("\nGame Room Error: " + bk.error))));
+            UINavigation.chatLog = ((UINavigation.chatLog + ("" + ("\nGame Room Error: " + hs_get.error))));
             UINavigation.chatLog = UINavigation.chatLog + ("" + ("\nYou may experience problems"));
             yield return new WaitForSeconds(2f);
         }
         else
         {
-            string tString;
-            tString = bk.downloadHandler.text;
-            // The reply is split on '^' as lastID ^ player list ^ messages. IndexOf returning -1
+            string reply;
+            reply = hs_get.downloadHandler.text;
+            // The reply is split on '^' as lastID ^ messages ^ users. IndexOf returning -1
             // on a reply without '^' makes Substring throw, and that ends this Beam coroutine.
-            GUIQuabetix.lastID = tString.Substring(0, tString.IndexOf("^"));
-            tString = tString.Substring((tString.IndexOf("^") + 1));
+            GUIQuabetix.lastID = reply.Substring(0, reply.IndexOf("^"));
+            reply = reply.Substring((reply.IndexOf("^") + 1));
             // A '|' is added to both lists so that the last record ends with a separator too. The
             // loops run while more than one character is left, so the final added '|' is what
             // stops them.
-            string playerList = (((tString.Substring(0, tString.IndexOf("^"))) + "|"));
-            tString = (((tString.Substring((tString.IndexOf("^") + 1))) + "|"));
-            List<string> msgs = new List<string>();
-            while ((tString.Length > 1))
+            string messageList = (((reply.Substring(0, reply.IndexOf("^"))) + "|"));
+            reply = (((reply.Substring((reply.IndexOf("^") + 1))) + "|"));
+            List<string> users = new List<string>();
+            while ((reply.Length > 1))
             {
                 // Records are split up to '*' and ended by '|'. Any record whose text before '*'
-                // contains "quabetix" in any case is dropped from the message list.
-                if ((tString.Substring(0, tString.IndexOf("*")).ToLower().IndexOf("quabetix") < 0))
+                // contains "quabetix" in any case is dropped from the user list.
+                if ((reply.Substring(0, reply.IndexOf("*")).ToLower().IndexOf("quabetix") < 0))
                 {
-                    msgs.Add(tString.Substring(0, tString.IndexOf("*")));
+                    users.Add(reply.Substring(0, reply.IndexOf("*")));
                 }
-                tString = tString.Substring((tString.IndexOf("|") + 1));
+                reply = reply.Substring((reply.IndexOf("|") + 1));
             }
             bool oppMark = false;
-            if ((msgs.Count > 0))
+            if ((users.Count > 0))
             {
-                string[] tempmsg = new string[msgs.Count];
-                string[] nameStr = new string[msgs.Count];
-                for (int m = 0; (m < msgs.Count); m++)
+                string[] userNames = new string[users.Count];
+                string[] userStatuses = new string[users.Count];
+                for (int m = 0; (m < users.Count); m++)
                 {
-                    string tString1 = msgs[m];
-                    // Each kept record splits at its first '#' into a name part and the rest. The
-                    // opponent only counts as present when that rest is exactly
+                    string userEntry = users[m];
+                    // Each kept record splits at its first '#' into a status part and the rest.
+                    // The opponent only counts as present when that rest is exactly
                     // GUIQuabetix.opponent.
-                    nameStr[m] = tString1.Substring(0, tString1.IndexOf("#"));
-                    tempmsg[m] = tString1.Substring((tString1.IndexOf("#") + 1));
-                    if ((GUIQuabetix.opponent == tempmsg[m]))
+                    userStatuses[m] = userEntry.Substring(0, userEntry.IndexOf("#"));
+                    userNames[m] = userEntry.Substring((userEntry.IndexOf("#") + 1));
+                    if ((GUIQuabetix.opponent == userNames[m]))
                     {
                         oppMark = true;
                     }
@@ -729,26 +729,26 @@ public class Ball_Spin_Straight : MonoBehaviour
             {
                 disconncounter = 0;
             }
-            while ((playerList.Length > 1))
+            while ((messageList.Length > 1))
             {
-                // Each player entry is read as name * text#playerName * payload |, and each field
+                // Each message entry is read as name * text#playerName * payload |, and each field
                 // is cut off in turn. An entry that doesn't match this shape makes IndexOf return
                 // -1 and Substring throw.
-                string wholename = playerList.Substring(0, playerList.IndexOf("*"));
-                playerList = playerList.Substring((playerList.IndexOf("*") + 1));
-                string playerName = playerList.Substring((playerList.IndexOf("#") + 1), ((playerList.IndexOf("*") - playerList.IndexOf("#")) - 1));
-                playerList = playerList.Substring((playerList.IndexOf("*") + 1));
-                string valtype = playerList.Substring(0, playerList.IndexOf("|"));
-                playerList = playerList.Substring((playerList.IndexOf("|") + 1));
+                string wholename = messageList.Substring(0, messageList.IndexOf("*"));
+                messageList = messageList.Substring((messageList.IndexOf("*") + 1));
+                string playerName = messageList.Substring((messageList.IndexOf("#") + 1), ((messageList.IndexOf("*") - messageList.IndexOf("#")) - 1));
+                messageList = messageList.Substring((messageList.IndexOf("*") + 1));
+                string payload = messageList.Substring(0, messageList.IndexOf("|"));
+                messageList = messageList.Substring((messageList.IndexOf("|") + 1));
                 // The payload is split on single spaces, so the word positions are fixed. Word 7
                 // is the ball or pocket index, words 9–11 are the position and words 13–16 are the
                 // quaternion x, y, z, w.
-                string[] msgpayload = valtype.Split(" "[0]);
+                string[] msgpayload = payload.Split(" "[0]);
                 // Only a message from the current opponent that names this user as the receiver is
                 // applied. Text from other players in the room, or text meant for someone else,
                 // leaves the table as it is.
                 if (((playerName == GUIQuabetix.opponent) 
-                    && (valtype.IndexOf((("Ball position from " + (GUIQuabetix.opponent + (" to " + GUIQuabetix.username))))) > -1)))
+                    && (payload.IndexOf((("Ball position from " + (GUIQuabetix.opponent + (" to " + GUIQuabetix.username))))) > -1)))
                 {
                     int ballIndex;
                     float px, py, pz, rx, ry, rz, rw;
@@ -765,7 +765,7 @@ public class Ball_Spin_Straight : MonoBehaviour
                     }
                 }
                 if (((playerName == GUIQuabetix.opponent) 
-                    && (valtype.IndexOf((("Stop Game from " + (GUIQuabetix.opponent + (" to " + GUIQuabetix.username))))) > -1)))
+                    && (payload.IndexOf((("Stop Game from " + (GUIQuabetix.opponent + (" to " + GUIQuabetix.username))))) > -1)))
                 {           
                     UINavigation.chatLog = ((UINavigation.chatLog + ("" + ("\n" + (("Game terminated by " + (GUIQuabetix.opponent + "" + ("\n" + "Disconnecting...")))))))); 
                     UINavigation.messagenabler = false;
@@ -788,7 +788,7 @@ public class Ball_Spin_Straight : MonoBehaviour
                     }
                 }
                 if (((playerName == GUIQuabetix.opponent) 
-                    && (valtype.IndexOf((("Ball selection from " + (GUIQuabetix.opponent + (" to " + GUIQuabetix.username))))) > -1)))
+                    && (payload.IndexOf((("Ball selection from " + (GUIQuabetix.opponent + (" to " + GUIQuabetix.username))))) > -1)))
                 {
                     int remoteBall;
                     if ((msgpayload.Length > 7) && int.TryParse(msgpayload[7], out remoteBall))
@@ -797,7 +797,7 @@ public class Ball_Spin_Straight : MonoBehaviour
                     }
                 }
                 if (((playerName == GUIQuabetix.opponent) 
-                    && (valtype.IndexOf((("Pocket selection from " + (GUIQuabetix.opponent + (" to " + GUIQuabetix.username))))) > -1)))
+                    && (payload.IndexOf((("Pocket selection from " + (GUIQuabetix.opponent + (" to " + GUIQuabetix.username))))) > -1)))
                 {
                     int remotePocket;
                     if ((msgpayload.Length > 7) && int.TryParse(msgpayload[7], out remotePocket))
@@ -806,17 +806,17 @@ public class Ball_Spin_Straight : MonoBehaviour
                     }
                 }
                 if (((playerName == GUIQuabetix.opponent) 
-                    && (valtype.IndexOf((("Send Message from " + (GUIQuabetix.opponent + (" to " + GUIQuabetix.username))))) > -1)))
+                    && (payload.IndexOf((("Send Message from " + (GUIQuabetix.opponent + (" to " + GUIQuabetix.username))))) > -1)))
                 {
                     // The opponent name is padded with 8 spaces and then cut to exactly 8
                     // characters, so chat lines line up. For example, "Bob" becomes "Bob     ".
                     // Everything after the payload's first ':' is the message text.
                     UINavigation.chatLog = ((UINavigation.chatLog + (""
-                        + (("\n" + (((GUIQuabetix.opponent + "        ").Substring(0, 8) + (": " + valtype.Substring((valtype.IndexOf(":") + 1)))))))))); 
+                        + (("\n" + (((GUIQuabetix.opponent + "        ").Substring(0, 8) + (": " + payload.Substring((payload.IndexOf(":") + 1)))))))))); 
                 }
             }
         } 
-        bk.Dispose();
+        hs_get.Dispose();
     }
 
     /// <summary>
@@ -838,17 +838,17 @@ public class Ball_Spin_Straight : MonoBehaviour
 
     public virtual IEnumerator SendMsg(string msg)
     {
-        WWWForm newf = new WWWForm();
-        newf.AddField("ajx_user", GUIQuabetix.userid);
-        newf.AddField("ajx_name", ((GUIQuabetix.status + GUIQuabetix.username)));
-        newf.AddField("ajx_last", GUIQuabetix.lastID);
-        newf.AddField("ajx_zone", 0);
-        newf.AddField("rnd", 36843314);
-        newf.AddField("ajx_line", msg);
-        newf.AddField("ajx_lbiu", "000");
-        newf.AddField("ajx_lclr", 0);
+        WWWForm form = new WWWForm();
+        form.AddField("ajx_user", GUIQuabetix.userid);
+        form.AddField("ajx_name", ((GUIQuabetix.status + GUIQuabetix.username)));
+        form.AddField("ajx_last", GUIQuabetix.lastID);
+        form.AddField("ajx_zone", 0);
+        form.AddField("rnd", 36843314);
+        form.AddField("ajx_line", msg);
+        form.AddField("ajx_lbiu", "000");
+        form.AddField("ajx_lclr", 0);
 
-        UnityWebRequest hs_send = UnityWebRequest.Post((GUIQuabetix.servername + "aroom.php"), newf);
+        UnityWebRequest hs_send = UnityWebRequest.Post((GUIQuabetix.servername + "aroom.php"), form);
         yield return hs_send.SendWebRequest();
         if (hs_send.result == UnityWebRequest.Result.ConnectionError || hs_send.result == UnityWebRequest.Result.ProtocolError)
         {
