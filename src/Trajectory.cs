@@ -24,9 +24,9 @@ public class Trajectory : MonoBehaviour
             line.transform.localScale = oscale;
 
             float size2 = dir.magnitude;
-            Vector3 oscale2 = end2.transform.localPosition;
-            oscale2.z = size2;
-            end2.transform.localPosition = oscale2;
+            Vector3 endpos = end2.transform.localPosition;
+            endpos.z = size2;
+            end2.transform.localPosition = endpos;
 
             // Points local forward along dir.
             transform.LookAt(start + dir);
