@@ -13,11 +13,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"TargetRPC TargetAssignSeat called on server.");
+                Debug.LogError("TargetRPC TargetAssignSeat called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).TargetAssignSeat(null, reader.ReadVarInt());
+                ((BilliardsSnookerPoseSync)obj).TargetAssignSeat(null, reader.ReadVarInt());
             }
         }
 
@@ -66,11 +66,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdRequestSeat called on client.");
+                Debug.LogError("Command CmdRequestSeat called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdRequestSeat__NetworkConnectionToClient(senderConnection);
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdRequestSeat__NetworkConnectionToClient(senderConnection);
             }
         }
 
@@ -91,11 +91,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdRequestTurnChange called on client.");
+                Debug.LogError("Command CmdRequestTurnChange called on client.");
             }
             else
             {
-                BilliardsSnookerPoseSync self = (BilliardsSnookerPoseSync)(object)obj;
+                BilliardsSnookerPoseSync self = (BilliardsSnookerPoseSync)obj;
                 int player = reader.ReadVarInt();
                 // On a dedicated server, a connection from another match could otherwise change
                 // whose turn it is on this table.
@@ -140,11 +140,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdRemoteScore called on client.");
+                Debug.LogError("Command CmdRemoteScore called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdRemoteScore__Int32__Int32__Int32__Int32__Int32__Int32__NetworkConnectionToClient(reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), senderConnection);
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdRemoteScore__Int32__Int32__Int32__Int32__Int32__Int32__NetworkConnectionToClient(reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), senderConnection);
             }
         }
 
@@ -160,11 +160,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"TargetRPC TargetRemoteScore called on server.");
+                Debug.LogError("TargetRPC TargetRemoteScore called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_TargetRemoteScore__NetworkConnectionToClient__Int32__Int32__Int32__Int32__Int32__Int32(null, reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt());
+                ((BilliardsSnookerPoseSync)obj).UserCode_TargetRemoteScore__NetworkConnectionToClient__Int32__Int32__Int32__Int32__Int32__Int32(null, reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt());
             }
         }
 
@@ -185,11 +185,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"RPC RpcRemoteScore called on server.");
+                Debug.LogError("RPC RpcRemoteScore called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_RpcRemoteScore__Int32__Int32__Int32__Int32__Int32__Int32(reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt());
+                ((BilliardsSnookerPoseSync)obj).UserCode_RpcRemoteScore__Int32__Int32__Int32__Int32__Int32__Int32(reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt(), reader.ReadVarInt());
             }
         }
 
@@ -214,11 +214,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdRemoteFinishGame called on client.");
+                Debug.LogError("Command CmdRemoteFinishGame called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdRemoteFinishGame__String__NetworkConnectionToClient(reader.ReadString(), senderConnection);
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdRemoteFinishGame__String__NetworkConnectionToClient(reader.ReadString(), senderConnection);
             }
         }
 
@@ -234,11 +234,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"TargetRPC TargetRemoteFinishGame called on server.");
+                Debug.LogError("TargetRPC TargetRemoteFinishGame called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_TargetRemoteFinishGame__NetworkConnectionToClient__String(null, reader.ReadString());
+                ((BilliardsSnookerPoseSync)obj).UserCode_TargetRemoteFinishGame__NetworkConnectionToClient__String(null, reader.ReadString());
             }
         }
 
@@ -259,11 +259,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"RPC RpcRemoteFinishGame called on server.");
+                Debug.LogError("RPC RpcRemoteFinishGame called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_RpcRemoteFinishGame__String(reader.ReadString());
+                ((BilliardsSnookerPoseSync)obj).UserCode_RpcRemoteFinishGame__String(reader.ReadString());
             }
         }
 
@@ -287,11 +287,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdCloseBox called on client.");
+                Debug.LogError("Command CmdCloseBox called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdCloseBox__NetworkConnectionToClient(senderConnection);
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdCloseBox__NetworkConnectionToClient(senderConnection);
             }
         }
 
@@ -304,11 +304,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"TargetRPC TargetCloseBox called on server.");
+                Debug.LogError("TargetRPC TargetCloseBox called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_TargetCloseBox__NetworkConnectionToClient(null);
+                ((BilliardsSnookerPoseSync)obj).UserCode_TargetCloseBox__NetworkConnectionToClient(null);
             }
         }
 
@@ -329,11 +329,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"RPC RpcCloseBox called on server.");
+                Debug.LogError("RPC RpcCloseBox called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_RpcCloseBox();
+                ((BilliardsSnookerPoseSync)obj).UserCode_RpcCloseBox();
             }
         }
 
@@ -357,11 +357,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdStopGame called on client.");
+                Debug.LogError("Command CmdStopGame called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdStopGame__NetworkConnectionToClient(senderConnection);
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdStopGame__NetworkConnectionToClient(senderConnection);
             }
         }
 
@@ -374,11 +374,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"TargetRPC TargetStopGame called on server.");
+                Debug.LogError("TargetRPC TargetStopGame called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_TargetStopGame__NetworkConnectionToClient(null);
+                ((BilliardsSnookerPoseSync)obj).UserCode_TargetStopGame__NetworkConnectionToClient(null);
             }
         }
 
@@ -398,11 +398,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"RPC RpcStopGame called on server.");
+                Debug.LogError("RPC RpcStopGame called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_RpcStopGame();
+                ((BilliardsSnookerPoseSync)obj).UserCode_RpcStopGame();
             }
         }
 
@@ -419,11 +419,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdPlayHit called on client.");
+                Debug.LogError("Command CmdPlayHit called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdPlayHit__Single(reader.ReadFloat());
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdPlayHit__Single(reader.ReadFloat());
             }
         }
 
@@ -443,11 +443,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"RPC RpcPlayHit called on server.");
+                Debug.LogError("RPC RpcPlayHit called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_RpcPlayHit__Single(reader.ReadFloat());
+                ((BilliardsSnookerPoseSync)obj).UserCode_RpcPlayHit__Single(reader.ReadFloat());
             }
         }
 
@@ -463,11 +463,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdRemotePhrase called on client.");
+                Debug.LogError("Command CmdRemotePhrase called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdRemotePhrase();
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdRemotePhrase();
             }
         }
 
@@ -487,11 +487,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"RPC RpcRemotePhrase called on server.");
+                Debug.LogError("RPC RpcRemotePhrase called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_RpcRemotePhrase();
+                ((BilliardsSnookerPoseSync)obj).UserCode_RpcRemotePhrase();
             }
         }
 
@@ -508,11 +508,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdRemoteColor called on client.");
+                Debug.LogError("Command CmdRemoteColor called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdRemoteColor__Single__Single__Single__Single(reader.ReadFloat(), reader.ReadFloat(), reader.ReadFloat(), reader.ReadFloat());
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdRemoteColor__Single__Single__Single__Single(reader.ReadFloat(), reader.ReadFloat(), reader.ReadFloat(), reader.ReadFloat());
             }
         }
 
@@ -532,11 +532,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"RPC RpcRemoteColor called on server.");
+                Debug.LogError("RPC RpcRemoteColor called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_RpcRemoteColor__Single__Single__Single__Single(reader.ReadFloat(), reader.ReadFloat(), reader.ReadFloat(), reader.ReadFloat());
+                ((BilliardsSnookerPoseSync)obj).UserCode_RpcRemoteColor__Single__Single__Single__Single(reader.ReadFloat(), reader.ReadFloat(), reader.ReadFloat(), reader.ReadFloat());
             }
         }
 
@@ -552,11 +552,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdHideYou called on client.");
+                Debug.LogError("Command CmdHideYou called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdHideYou();
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdHideYou();
             }
         }
 
@@ -572,11 +572,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdHideYouNow called on client.");
+                Debug.LogError("Command CmdHideYouNow called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdHideYouNow();
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdHideYouNow();
             }
         }
 
@@ -592,11 +592,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdShowYou called on client.");
+                Debug.LogError("Command CmdShowYou called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdShowYou();
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdShowYou();
             }
         }
 
@@ -612,11 +612,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"RPC RpcHideYou called on server.");
+                Debug.LogError("RPC RpcHideYou called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_RpcHideYou();
+                ((BilliardsSnookerPoseSync)obj).UserCode_RpcHideYou();
             }
         }
 
@@ -632,11 +632,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"RPC RpcHideYouNow called on server.");
+                Debug.LogError("RPC RpcHideYouNow called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_RpcHideYouNow();
+                ((BilliardsSnookerPoseSync)obj).UserCode_RpcHideYouNow();
             }
         }
 
@@ -657,11 +657,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"RPC RpcShowYou called on server.");
+                Debug.LogError("RPC RpcShowYou called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_RpcShowYou();
+                ((BilliardsSnookerPoseSync)obj).UserCode_RpcShowYou();
             }
         }
 
@@ -687,11 +687,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdRemotePocketed called on client.");
+                Debug.LogError("Command CmdRemotePocketed called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdRemotePocketed__Int32__NetworkConnectionToClient(reader.ReadVarInt(), senderConnection);
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdRemotePocketed__Int32__NetworkConnectionToClient(reader.ReadVarInt(), senderConnection);
             }
         }
 
@@ -707,11 +707,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"TargetRPC TargetRemotePocketed called on server.");
+                Debug.LogError("TargetRPC TargetRemotePocketed called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_TargetRemotePocketed__NetworkConnectionToClient__Int32(null, reader.ReadVarInt());
+                ((BilliardsSnookerPoseSync)obj).UserCode_TargetRemotePocketed__NetworkConnectionToClient__Int32(null, reader.ReadVarInt());
             }
         }
 
@@ -731,11 +731,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"RPC RpcRemotePocketed called on server.");
+                Debug.LogError("RPC RpcRemotePocketed called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_RpcRemotePocketed__Int32(reader.ReadVarInt());
+                ((BilliardsSnookerPoseSync)obj).UserCode_RpcRemotePocketed__Int32(reader.ReadVarInt());
             }
         }
 
@@ -759,11 +759,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdRemoteRespotwhite called on client.");
+                Debug.LogError("Command CmdRemoteRespotwhite called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdRemoteRespotwhite__NetworkConnectionToClient(senderConnection);
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdRemoteRespotwhite__NetworkConnectionToClient(senderConnection);
             }
         }
 
@@ -776,11 +776,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"TargetRPC TargetRemoteRespotwhite called on server.");
+                Debug.LogError("TargetRPC TargetRemoteRespotwhite called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_TargetRemoteRespotwhite__NetworkConnectionToClient(null);
+                ((BilliardsSnookerPoseSync)obj).UserCode_TargetRemoteRespotwhite__NetworkConnectionToClient(null);
             }
         }
 
@@ -800,11 +800,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"RPC RpcRemoteRespotwhite called on server.");
+                Debug.LogError("RPC RpcRemoteRespotwhite called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_RpcRemoteRespotwhite();
+                ((BilliardsSnookerPoseSync)obj).UserCode_RpcRemoteRespotwhite();
             }
         }
 
@@ -828,11 +828,11 @@ namespace Billiards.Networking
         {
             if (!NetworkServer.active)
             {
-                Debug.LogError((object)"Command CmdRemoteWhiteGrab called on client.");
+                Debug.LogError("Command CmdRemoteWhiteGrab called on client.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_CmdRemoteWhiteGrab__NetworkConnectionToClient(senderConnection);
+                ((BilliardsSnookerPoseSync)obj).UserCode_CmdRemoteWhiteGrab__NetworkConnectionToClient(senderConnection);
             }
         }
 
@@ -845,11 +845,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"TargetRPC TargetRemoteWhiteGrab called on server.");
+                Debug.LogError("TargetRPC TargetRemoteWhiteGrab called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_TargetRemoteWhiteGrab__NetworkConnectionToClient(null);
+                ((BilliardsSnookerPoseSync)obj).UserCode_TargetRemoteWhiteGrab__NetworkConnectionToClient(null);
             }
         }
 
@@ -869,11 +869,11 @@ namespace Billiards.Networking
         {
             if (!NetworkClient.active)
             {
-                Debug.LogError((object)"RPC RpcRemoteWhiteGrab called on server.");
+                Debug.LogError("RPC RpcRemoteWhiteGrab called on server.");
             }
             else
             {
-                ((BilliardsSnookerPoseSync)(object)obj).UserCode_RpcRemoteWhiteGrab();
+                ((BilliardsSnookerPoseSync)obj).UserCode_RpcRemoteWhiteGrab();
             }
         }
     }
