@@ -8,8 +8,8 @@ namespace Billiards.Networking
     {
         public int MatchIndex { get; private set; } = -1;
 
-        private Transform[]        _balls = new Transform[22];
-        private Rigidbody[]        _ballBodies = new Rigidbody[22];
+        private Transform[]        _balls = new Transform[BallCount];
+        private Rigidbody[]        _ballBodies = new Rigidbody[BallCount];
         [SyncVar(hook = nameof(OnSyncedCurrentPlayerChanged))]
         private int _syncedCurrentPlayer = 1;
 

@@ -14,8 +14,7 @@ namespace Billiards.Networking
                 UINavigation.messagenabler = false;
                 UINavigation.finished = false;
                 UINavigation.gamestate = "RESTART";
-                Scene scene = SceneManager.GetActiveScene();
-                string currentSceneName = scene.name;
+                string currentSceneName = SceneManager.GetActiveScene().name;
                 Debug.Log("[BilliardsNetSnooker] CmdRestartGame — ServerChangeScene " + currentSceneName);
                 NetworkManager.singleton.ServerChangeScene(currentSceneName);
                 return;
