@@ -12,7 +12,7 @@ namespace Billiards.Networking
 
         public static Billiards3BallsPoseSync Instance { get; private set; }
 
-        /// <summary>Dedicated: varias partidas en la misma escena — una instancia por match.</summary>
+        /// <summary>Dedicated: several matches in the same scene — one instance per match.</summary>
         static readonly System.Collections.Generic.Dictionary<int, Billiards3BallsPoseSync> s_byMatch =
             new System.Collections.Generic.Dictionary<int, Billiards3BallsPoseSync>();
 
@@ -23,7 +23,7 @@ namespace Billiards.Networking
             return sync;
         }
 
-        /// <summary>Asignado en el servidor mediante ServerConfigureMatchIndex (no SyncVar).</summary>
+        /// <summary>Assigned on the server through ServerConfigureMatchIndex (not a SyncVar).</summary>
         public int MatchIndex { get; private set; } = -1;
 
         Transform _cue;
@@ -41,7 +41,7 @@ namespace Billiards.Networking
             MatchIndex = matchIndex;
         }
 
-        /// <summary>True si el servidor es dedicado (SyncVar o flag local).</summary>
+        /// <summary>True if the server is dedicated (SyncVar or local flag).</summary>
         public bool ServerIsDedicated =>
             _serverIsDedicated || BilliardsOnlineMode.IsDedicatedServer;
 
@@ -61,7 +61,7 @@ namespace Billiards.Networking
             BindSceneObjects();
             _serverIsDedicated = dedicated;
 
-            // Dedicado: empieza P1. Host: el jugador actual local.
+            // Dedicated: P1 starts. Host: the local current player.
             _syncedCurrentPlayer = dedicated
                 ? 1
                 : Mathf.Clamp(UINavigation.currentplayer, 1, 2);
@@ -84,7 +84,7 @@ namespace Billiards.Networking
                 BilliardsOnlineMode.ApplyAsHost();
             else if (_serverIsDedicated)
             {
-                // Tomar P1/P2 del juego existente; no asumir seat 1.
+                // Take P1/P2 from the existing game; do not assume seat 1.
                 CmdRequestSeat();
             }
             else
@@ -100,7 +100,7 @@ namespace Billiards.Networking
                 SpeakOpeningTurn();
         }
 
-        /// <summary>El dedicado asigna el asiento (P1/P2) a este cliente.</summary>
+        /// <summary>The dedicated server assigns the seat (P1/P2) to this client.</summary>
         [TargetRpc]
         public void TargetAssignSeat(NetworkConnectionToClient conn, int seat)
         {
@@ -114,8 +114,8 @@ namespace Billiards.Networking
         }
 
         /// <summary>
-        /// El cliente pide su asiento al dedicado. GetOrAllocateDedicatedAssignment devuelve
-        /// el asiento y el match asignados a la conexión.
+        /// The client asks the dedicated server for its seat. GetOrAllocateDedicatedAssignment returns
+        /// the seat and the match assigned to the connection.
         /// </summary>
         [Command(requiresAuthority = false)]
         void CmdRequestSeat(NetworkConnectionToClient sender = null)
@@ -140,7 +140,7 @@ namespace Billiards.Networking
         }
 
         /// <summary>
-        /// Al parar el cliente: solo deja de simular, sin tocar el estado de la partida.
+        /// When the client stops: it only stops simulating, without touching the game state.
         /// </summary>
         public override void OnStopClient()
         {
@@ -196,7 +196,7 @@ namespace Billiards.Networking
             ServerSetCurrentPlayer(player);
         }
 
-        /// <summary>Aplica SOLO el quién-mueve (currentplayer + authority). Dedicado no simula ni habla turnos.</summary>
+        /// <summary>Applies ONLY whose move it is (currentplayer + authority). A dedicated server neither simulates nor announces turns.</summary>
         void OnSyncedCurrentPlayerChanged(int oldValue, int newValue)
         {
             if (BilliardsOnlineMode.IsDedicatedServer)
@@ -214,7 +214,7 @@ namespace Billiards.Networking
         }
 
         // ------------------------------------------------------------
-        // RemoteScore: autoritativo → todos los clientes del match
+        // RemoteScore: authoritative → all clients of the match
         // ------------------------------------------------------------
 
         /// <summary>Sender sets local UINavigation fields, calls SendRemoteScore. Receivers apply via RPC.</summary>
@@ -237,7 +237,7 @@ namespace Billiards.Networking
             if (BilliardsOnlineMode.IsDedicatedServer && !DedicatedSenderIsThisMatch(sender))
                 return;
 
-            // Host: aplicar localmente (dedicado nunca llama ApplyRemoteScore)
+            // Host: apply locally (a dedicated server never calls ApplyRemoteScore)
             if (!BilliardsOnlineMode.IsDedicatedServer)
                 ApplyRemoteScore(turns1, turns2, score1, score2, rounds1, rounds2);
             RpcRemoteScore(turns1, turns2, score1, score2, rounds1, rounds2);
@@ -260,7 +260,7 @@ namespace Billiards.Networking
         }
 
         // ------------------------------------------------------------
-        // RemoteFinishGame: autoritativo → todos los clientes del match
+        // RemoteFinishGame: authoritative → all clients of the match
         // ------------------------------------------------------------
 
         /// <summary>Sender sets local state, calls SendRemoteFinishGame. Receivers apply via RPC.</summary>
@@ -304,7 +304,7 @@ namespace Billiards.Networking
         }
 
         // ------------------------------------------------------------
-        // CloseBox: ambos clientes pulsan Continue
+        // CloseBox: both clients press Continue
         // ------------------------------------------------------------
 
         public static void SendCloseBox()
@@ -346,7 +346,7 @@ namespace Billiards.Networking
         }
 
         // ------------------------------------------------------------
-        // StopGame: todos salen a Practice
+        // StopGame: everyone leaves to Practice
         // ------------------------------------------------------------
 
         public static void SendStopGame()
@@ -389,7 +389,7 @@ namespace Billiards.Networking
         }
 
         // ------------------------------------------------------------
-        // PlayHit: sonido del golpe — todos los clientes del match, no el sender
+        // PlayHit: hit sound — all clients of the match, not the sender
         // ------------------------------------------------------------
 
         /// <summary>Static invoker for the hit sound. The local sound still plays locally.</summary>
@@ -451,7 +451,7 @@ namespace Billiards.Networking
         }
 
         // ------------------------------------------------------------
-        // RemotePhrase: cambiar la frase hablada — todos del match
+        // RemotePhrase: change the spoken phrase — everyone in the match
         // ------------------------------------------------------------
 
         /// <summary>Static invoker for a spoken phrase on the other side.</summary>
@@ -503,7 +503,7 @@ namespace Billiards.Networking
         }
 
         // ------------------------------------------------------------
-        // RemoteColor: cambiar color del shootingline — todos del match
+        // RemoteColor: change the shootingline color — everyone in the match
         // ------------------------------------------------------------
 
         /// <summary>Static invoker for the shooting line color.</summary>
@@ -622,7 +622,7 @@ namespace Billiards.Networking
         }
 
         // ------------------------------------------------------------
-        // ChangeRemotePlayer: anuncia turno a ambos — todos del match
+        // ChangeRemotePlayer: announces the turn to both — everyone in the match
         // ------------------------------------------------------------
 
         /// <summary>Announces the new turn on the other side.</summary>
@@ -686,7 +686,7 @@ namespace Billiards.Networking
             ball.SpeakString(initphrase + (newPlayer == 1 ? "Your turn Player 1" : "Your turn Player 2"));
         }
 
-        /// <summary>Mismo match, peer listo, distinta conn — para relay en dedicado.</summary>
+        /// <summary>Same match, peer ready, different conn — for relaying on a dedicated server.</summary>
         static bool DedicatedSameMatchPeer(NetworkConnectionToClient sender, NetworkConnectionToClient peer)
         {
             if (peer == null || !peer.isReady)
@@ -702,7 +702,7 @@ namespace Billiards.Networking
             return senderMatch == peerMatch;
         }
 
-        /// <summary>True si el emisor pertenece a este match.</summary>
+        /// <summary>True if the sender belongs to this match.</summary>
         bool DedicatedSenderIsThisMatch(NetworkConnectionToClient sender)
         {
             if (sender == null)
@@ -890,7 +890,7 @@ namespace Billiards.Networking
 
             if (BilliardsOnlineMode.IsDedicatedServer)
             {
-                // El dedicado nunca simula las bolas.
+                // The dedicated server never simulates the balls.
                 SetAllBallsKinematic(true);
                 return;
             }
@@ -964,7 +964,7 @@ namespace Billiards.Networking
                     return;
                 if (sender == null)
                     return;
-                // Pose aceptada solo si el emisor pertenece a este match y tiene el turno
+                // Pose accepted only if the sender belongs to this match and has the turn
                 if (!BilliardsNetworkManager.TryGetDedicatedMatch(sender.connectionId, out int senderMatch, out int senderSeat))
                     return;
                 if (senderMatch != MatchIndex)
