@@ -1,4 +1,3 @@
-using Billiards.Networking;
 using Mirror;
 using UnityEngine;
 

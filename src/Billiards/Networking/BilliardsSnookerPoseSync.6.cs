@@ -224,61 +224,61 @@ namespace Billiards.Networking
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdRemoteFlags(bool a, bool b, NetworkConnectionToClient sender = null)
+        private void CmdRemoteFlags(bool allreds, bool tlastred, NetworkConnectionToClient sender = null)
         {
             if (BilliardsOnlineMode.IsDedicatedServer)
             {
                 if (!DedicatedSenderIsThisMatch(sender))
                     return;
                 foreach (NetworkConnectionToClient c in DedicatedOthers(sender))
-                    TargetRemoteFlags(c, a, b);
+                    TargetRemoteFlags(c, allreds, tlastred);
                 return;
             }
 
-            ApplyRemoteFlags(a, b);
+            ApplyRemoteFlags(allreds, tlastred);
         }
 
         [TargetRpc]
-        private void TargetRemoteFlags(NetworkConnectionToClient conn, bool a, bool b)
+        private void TargetRemoteFlags(NetworkConnectionToClient conn, bool allreds, bool tlastred)
         {
-            ApplyRemoteFlags(a, b);
+            ApplyRemoteFlags(allreds, tlastred);
         }
 
         [ClientRpc(includeOwner = false)]
-        private void RpcRemoteFlags(bool a, bool b)
+        private void RpcRemoteFlags(bool allreds, bool tlastred)
         {
             if (NetworkServer.active)
                 return;
-            ApplyRemoteFlags(a, b);
+            ApplyRemoteFlags(allreds, tlastred);
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdRemoteFlags2(bool a, bool b, NetworkConnectionToClient sender = null)
+        private void CmdRemoteFlags2(bool redballs, bool changecolor, NetworkConnectionToClient sender = null)
         {
             if (BilliardsOnlineMode.IsDedicatedServer)
             {
                 if (!DedicatedSenderIsThisMatch(sender))
                     return;
                 foreach (NetworkConnectionToClient c in DedicatedOthers(sender))
-                    TargetRemoteFlags2(c, a, b);
+                    TargetRemoteFlags2(c, redballs, changecolor);
                 return;
             }
 
-            ApplyRemoteFlags2(a, b);
+            ApplyRemoteFlags2(redballs, changecolor);
         }
 
         [TargetRpc]
-        private void TargetRemoteFlags2(NetworkConnectionToClient conn, bool a, bool b)
+        private void TargetRemoteFlags2(NetworkConnectionToClient conn, bool redballs, bool changecolor)
         {
-            ApplyRemoteFlags2(a, b);
+            ApplyRemoteFlags2(redballs, changecolor);
         }
 
         [ClientRpc(includeOwner = false)]
-        private void RpcRemoteFlags2(bool a, bool b)
+        private void RpcRemoteFlags2(bool redballs, bool changecolor)
         {
             if (NetworkServer.active)
                 return;
-            ApplyRemoteFlags2(a, b);
+            ApplyRemoteFlags2(redballs, changecolor);
         }
 
         [Command(requiresAuthority = false)]

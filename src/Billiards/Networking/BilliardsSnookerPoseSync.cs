@@ -414,9 +414,9 @@ namespace Billiards.Networking
             AudioSource src = null;
             foreach (Ball_Control_Snooker b in balls)
             {
-                AudioSource as_ = b.GetComponent<AudioSource>();
-                if (as_ != null && as_.clip != null) { src = as_; break; }
-                if (src == null && as_ != null) src = as_;
+                AudioSource candidate = b.GetComponent<AudioSource>();
+                if (candidate != null && candidate.clip != null) { src = candidate; break; }
+                if (src == null && candidate != null) src = candidate;
             }
             if (src == null) return;
 
