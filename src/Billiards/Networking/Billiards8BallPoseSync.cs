@@ -86,8 +86,8 @@ namespace Billiards.Networking
 
         public override void OnStartServer()
         {
-            bool perMatchScene = BilliardsNetworkBootstrap.RunningAsDedicatedServer;
-            if (perMatchScene && MatchIndex >= 0)
+            bool dedicated = BilliardsNetworkBootstrap.RunningAsDedicatedServer;
+            if (dedicated && MatchIndex >= 0)
             {
                 s_byMatch[MatchIndex] = this;
             }
@@ -97,8 +97,8 @@ namespace Billiards.Networking
             }
             ResetOpenTableGroups();
             BindSceneObjects();
-            _serverIsDedicated = perMatchScene;
-            _syncedCurrentPlayer = perMatchScene ? 1 : Mathf.Clamp(UINavigation.currentplayer, 1, 2);
+            _serverIsDedicated = dedicated;
+            _syncedCurrentPlayer = dedicated ? 1 : Mathf.Clamp(UINavigation.currentplayer, 1, 2);
             if (BilliardsOnlineMode.IsDedicatedServer)
                 BilliardsOnlineMode.ApplyAsDedicatedServer();
             ApplySimulationAuthority();
@@ -110,7 +110,7 @@ namespace Billiards.Networking
             ResetOpenTableGroups();
             BindSceneObjects();
 
-            bool firstSeatlessClient = false;
+            bool shouldSpeakTurn = false;
             if (BilliardsOnlineMode.IsDedicatedServer)
             {
                 BilliardsOnlineMode.ApplyAsDedicatedServer();
@@ -127,13 +127,13 @@ namespace Billiards.Networking
             else
             {
                 BilliardsOnlineMode.ApplyAsClient();
-                firstSeatlessClient = true;
+                shouldSpeakTurn = true;
             }
 
             UINavigation.currentplayer = _syncedCurrentPlayer;
             ApplySimulationAuthority();
 
-            if (firstSeatlessClient)
+            if (shouldSpeakTurn)
                 SpeakOpeningTurn();
         }
 
@@ -143,11 +143,11 @@ namespace Billiards.Networking
         [TargetRpc]
         public void TargetAssignSeat(NetworkConnectionToClient conn, int seat)
         {
-            bool firstSeatlessClient = !BilliardsOnlineMode.IsDedicatedSeatLocked;
+            bool shouldSpeakTurn = !BilliardsOnlineMode.IsDedicatedSeatLocked;
             BilliardsOnlineMode.ApplyAsSeat(seat);
             UINavigation.currentplayer = _syncedCurrentPlayer;
             ApplySimulationAuthority();
-            if (firstSeatlessClient)
+            if (shouldSpeakTurn)
                 SpeakOpeningTurn();
             UnityEngine.Debug.Log($"[BilliardsNet8] TargetAssignSeat P{seat} (myturn={UISettings.myturn} current={UINavigation.currentplayer})");
         }
@@ -480,9 +480,9 @@ namespace Billiards.Networking
             UnityEngine.AudioSource src = null;
             foreach (Ball_Control_8Ball b in all)
             {
-                UnityEngine.AudioSource a = b.GetComponent<UnityEngine.AudioSource>();
-                if (a != null && a.clip != null) { src = a; break; }
-                if (src == null && a != null) src = a;
+                UnityEngine.AudioSource candidate = b.GetComponent<UnityEngine.AudioSource>();
+                if (candidate != null && candidate.clip != null) { src = candidate; break; }
+                if (src == null && candidate != null) src = candidate;
             }
             if (src == null)
                 return;
@@ -572,40 +572,40 @@ namespace Billiards.Networking
             // The shooting player draws its own aim locally.
             if (Instance != null && Instance.LocalPlayerSimulates())
                 return;
-            Ball_Control_8Ball src = FindCueBall();
-            if (src == null || src.shootingline == null)
+            Ball_Control_8Ball cue = FindCueBall();
+            if (cue == null || cue.shootingline == null)
                 return;
             Color col = new Color(rr, gg, bb, aa);
             // 1) Shooting line: make visible and paint.
-            Renderer shootingRend = src.shootingline.GetComponent<Renderer>();
+            Renderer shootingRend = cue.shootingline.GetComponent<Renderer>();
             if (shootingRend != null)
                 shootingRend.enabled = true;
-            MeshRenderer endR = src.shootingline.GetComponent<MeshRenderer>();
-            if (endR != null)
-                endR.material.color = col;
+            MeshRenderer shootingMesh = cue.shootingline.GetComponent<MeshRenderer>();
+            if (shootingMesh != null)
+                shootingMesh.material.color = col;
             // 2) Line length by aim power, end marker follows.
             float scaled = Mathf.Clamp(rr * 210f, 0f, 210f);
-            Vector3 ls = src.shootingline.transform.localScale;
+            Vector3 ls = cue.shootingline.transform.localScale;
             ls.x = scaled / 10f;
-            src.shootingline.transform.localScale = ls;
-            if (src.shootinglineEnd != null)
+            cue.shootingline.transform.localScale = ls;
+            if (cue.shootinglineEnd != null)
             {
-                Renderer endRend = src.shootinglineEnd.GetComponent<Renderer>();
+                Renderer endRend = cue.shootinglineEnd.GetComponent<Renderer>();
                 if (endRend != null)
                     endRend.enabled = true;
-                MeshRenderer rendE = src.shootinglineEnd.GetComponent<MeshRenderer>();
-                if (rendE != null)
-                    rendE.material.color = col;
-                Vector3 lp = src.shootinglineEnd.transform.localPosition;
+                MeshRenderer endMesh = cue.shootinglineEnd.GetComponent<MeshRenderer>();
+                if (endMesh != null)
+                    endMesh.material.color = col;
+                Vector3 lp = cue.shootinglineEnd.transform.localPosition;
                 lp.x = -ls.x;
-                src.shootinglineEnd.transform.localPosition = lp;
+                cue.shootinglineEnd.transform.localPosition = lp;
             }
             // 3) Stick pull-back.
-            if (src.stick != null)
+            if (cue.stick != null)
             {
-                Vector3 cp = src.stick.transform.localPosition;
+                Vector3 cp = cue.stick.transform.localPosition;
                 cp.x = scaled / 50f;
-                src.stick.transform.localPosition = cp;
+                cue.stick.transform.localPosition = cp;
             }
         }
 
@@ -919,18 +919,18 @@ namespace Billiards.Networking
 
         private static void ApplyChangeRemotePlayer(string initphrase, int newPlayer)
         {
-            Ball_Control_8Ball any = FindCueBall();
-            if (any == null)
+            Ball_Control_8Ball cue = FindCueBall();
+            if (cue == null)
                 return;
             newPlayer = Mathf.Clamp(newPlayer, 1, 2);
             UINavigation.currentplayer = newPlayer;
-            any.SpeakString(initphrase + (newPlayer == 1 ? "Your turn Player 1" : "Your turn Player 2"));
+            cue.SpeakString(initphrase + (newPlayer == 1 ? "Your turn Player 1" : "Your turn Player 2"));
 
             // A "Relocate" foul phrase gives ball-in-hand to the incoming player.
             if (!string.IsNullOrEmpty(initphrase) && initphrase.IndexOf("Relocate", System.StringComparison.OrdinalIgnoreCase) >= 0
                 && UISettings.myturn == newPlayer)
             {
-                any.kitchenstart = false;
+                cue.kitchenstart = false;
                 CameraControl.whitegrabbed = true;
                 UnityEngine.Debug.Log("[BilliardsNet8] Foul Relocate → ball-in-hand for incoming player");
             }
@@ -1027,13 +1027,13 @@ namespace Billiards.Networking
         /// </summary>
         private static void DoApplyRemoteRespotwhite()
         {
-            Ball_Control_8Ball src = FindCueBall();
-            if (src == null)
+            Ball_Control_8Ball cue = FindCueBall();
+            if (cue == null)
             {
                 UnityEngine.Debug.LogWarning("[BilliardsNet8] RemoteRespotwhite: cue ball (mynumber==0) not found");
                 return;
             }
-            src.StartCoroutine(src.Respotwhite());
+            cue.StartCoroutine(cue.Respotwhite());
             if (Ball_Control_8Ball.pocketed != null && Ball_Control_8Ball.pocketed.Length > 0)
                 Ball_Control_8Ball.pocketed[0] = false;
             UnityEngine.Debug.Log("[BilliardsNet8] RemoteRespotwhite applied (immediate, 2018-identical)");
@@ -1099,9 +1099,9 @@ namespace Billiards.Networking
         /// </summary>
         private static void DoApplyRemoteWhiteGrab()
         {
-            Ball_Control_8Ball src = FindCueBall();
-            if (src != null)
-                src.kitchenstart = false;
+            Ball_Control_8Ball cue = FindCueBall();
+            if (cue != null)
+                cue.kitchenstart = false;
             CameraControl.whitegrabbed = true;
             UnityEngine.Debug.Log("[BilliardsNet8] RemoteWhiteGrab applied (immediate, 2018-identical)");
         }
@@ -1111,13 +1111,13 @@ namespace Billiards.Networking
         /// </summary>
         private static void SpeakOpeningTurn()
         {
-            Ball_Control_8Ball src = FindCueBall();
-            if (src == null)
+            Ball_Control_8Ball cue = FindCueBall();
+            if (cue == null)
                 return;
             if (UINavigation.currentplayer == 1)
-                src.SpeakString("Your turn Player 1");
+                cue.SpeakString("Your turn Player 1");
             else
-                src.SpeakString("Your turn Player 2");
+                cue.SpeakString("Your turn Player 2");
         }
 
         /// <summary>
@@ -1126,9 +1126,9 @@ namespace Billiards.Networking
         /// </summary>
         private static Ball_Control_8Ball FindCueBall()
         {
-            UnityEngine.SceneManagement.Scene cell = default(UnityEngine.SceneManagement.Scene);
+            UnityEngine.SceneManagement.Scene scene = default(UnityEngine.SceneManagement.Scene);
             if (Instance != null)
-                cell = Instance.gameObject.scene;
+                scene = Instance.gameObject.scene;
             Ball_Control_8Ball[] all = UnityEngine.Object.FindObjectsOfType<Ball_Control_8Ball>();
             if (all == null)
                 return null;
@@ -1138,9 +1138,9 @@ namespace Billiards.Networking
                     continue;
                 if (all[i].mynumber != 0)
                     continue;
-                if (cell.IsValid())
+                if (scene.IsValid())
                 {
-                    if (all[i].gameObject.scene != cell)
+                    if (all[i].gameObject.scene != scene)
                         continue;
                 }
                 return all[i];
@@ -1185,10 +1185,9 @@ namespace Billiards.Networking
                 UINavigation.messagenabler = false;
                 UINavigation.finished = false;
                 UINavigation.gamestate = "RESTART";
-                Scene cell = SceneManager.GetActiveScene();
-                string name = cell.name;
-                UnityEngine.Debug.Log("[BilliardsNet8] CmdRestartGame — ServerChangeScene " + name);
-                NetworkManager.singleton.ServerChangeScene(name);
+                string currentSceneName = SceneManager.GetActiveScene().name;
+                UnityEngine.Debug.Log("[BilliardsNet8] CmdRestartGame — ServerChangeScene " + currentSceneName);
+                NetworkManager.singleton.ServerChangeScene(currentSceneName);
                 return;
             }
 
@@ -1199,8 +1198,8 @@ namespace Billiards.Networking
                 UnityEngine.Debug.LogWarning($"[BilliardsNet8] CmdRestartGame dedicated: ignore (bad sender) match={MatchIndex}");
                 return;
             }
-            int senderIdx, unusedReady;
-            if (!BilliardsNetworkManager.TryGetDedicatedMatch(sender.connectionId, out senderIdx, out unusedReady))
+            int senderIdx, unusedSeat;
+            if (!BilliardsNetworkManager.TryGetDedicatedMatch(sender.connectionId, out senderIdx, out unusedSeat))
             {
                 UnityEngine.Debug.LogWarning($"[BilliardsNet8] CmdRestartGame dedicated: no match for conn={sender.connectionId}");
                 return;
