@@ -244,8 +244,8 @@ namespace Billiards.Networking
             if (UISettings.myturn != newValue)
             {
                 CameraControl.whitegrabbed = false;
-                var cueBalls = UnityEngine.Object.FindObjectsOfType<Ball_Control_Straight>();
-                foreach (var b in cueBalls)
+                var balls = UnityEngine.Object.FindObjectsOfType<Ball_Control_Straight>();
+                foreach (var b in balls)
                     if (b != null && b.mynumber == 0)
                         b.kitchenstart = false;
             }
@@ -522,9 +522,9 @@ namespace Billiards.Networking
             if (rend != null) rend.material.color = color;
 
             float sl = Mathf.Clamp(rr * 210f, 0f, 210f);
-            Vector3 tempScale = cueBall.shootingline.transform.localScale;
-            tempScale.x = sl / 10f;
-            cueBall.shootingline.transform.localScale = tempScale;
+            Vector3 lineScale = cueBall.shootingline.transform.localScale;
+            lineScale.x = sl / 10f;
+            cueBall.shootingline.transform.localScale = lineScale;
 
             if (cueBall.shootinglineEnd != null)
             {
@@ -532,9 +532,9 @@ namespace Billiards.Networking
                 if (endRenderer != null) endRenderer.enabled = true;
                 var endRend = (MeshRenderer)cueBall.shootinglineEnd.GetComponent("MeshRenderer");
                 if (endRend != null) endRend.material.color = color;
-                Vector3 tempScale2 = cueBall.shootinglineEnd.transform.localPosition;
-                tempScale2.x = -tempScale.x;
-                cueBall.shootinglineEnd.transform.localPosition = tempScale2;
+                Vector3 endPos = cueBall.shootinglineEnd.transform.localPosition;
+                endPos.x = -lineScale.x;
+                cueBall.shootinglineEnd.transform.localPosition = endPos;
             }
 
             if (cueBall.stick != null)
