@@ -527,7 +527,7 @@ namespace Billiards.Networking
             if (any == null || any.phrases == null || any.phrases.Length < 2)
                 return;
             // Index 0 is skipped by the random pick.
-            int idx = Mathf.RoundToInt(UnityEngine.Random.Range(1, BallCount));
+            int idx = Mathf.RoundToInt(UnityEngine.Random.Range(1, 16));
             if (idx < 0) idx = 0;
             if (idx >= any.phrases.Length) idx = any.phrases.Length - 1;
             string phrase = any.phrases[idx];

@@ -480,7 +480,7 @@ namespace Billiards.Networking
             var ball = UnityEngine.Object.FindObjectOfType<Ball_Control_Straight>();
             if (ball == null || ball.phrases == null || ball.phrases.Length < 2) return;
 
-            int index = Mathf.RoundToInt(UnityEngine.Random.Range(1, BallCount));
+            int index = Mathf.RoundToInt(UnityEngine.Random.Range(1, 16));
             if (index < 0) index = 0;
             if (index >= ball.phrases.Length) index = ball.phrases.Length - 1;
             string sentence = ball.phrases[index];
