@@ -1,5 +1,4 @@
 using Mirror;
-using Billiards.Networking;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 namespace Billiards.Networking
@@ -98,7 +97,7 @@ namespace Billiards.Networking
             }
             else if (_serverIsDedicated)
             {
-                // Match onStartClient may run before seat Target_; request again.
+                // OnStartClient may run before the seat's TargetAssignSeat arrives; request the seat.
                 CmdRequestSeat();
             }
             else
@@ -113,15 +112,15 @@ namespace Billiards.Networking
                 SpeakOpeningTurn();
         }
 
-        /// <summary>Per-client seat: only the connection that called CmdRequestSeat gets Target_.</summary>
+        /// <summary>Per-client seat: only the connection that called CmdRequestSeat gets TargetAssignSeat.</summary>
         [TargetRpc]
         public void TargetAssignSeat(NetworkConnectionToClient conn, int seat)
         {
-            bool spoke = !BilliardsOnlineMode.IsDedicatedSeatLocked;
+            bool shouldSpeakTurn = !BilliardsOnlineMode.IsDedicatedSeatLocked;
             BilliardsOnlineMode.ApplyAsSeat(seat);
             UINavigation.currentplayer = _syncedCurrentPlayer;
             ApplySimulationAuthority();
-            if (spoke)
+            if (shouldSpeakTurn)
                 SpeakOpeningTurn();
             Debug.Log($"[BilliardsNet9] TargetAssignSeat P{seat} (myturn={UISettings.myturn} current={UINavigation.currentplayer})");
         }
@@ -506,19 +505,19 @@ namespace Billiards.Networking
             if (Instance != null && Instance.LocalPlayerSimulates())
                 return;
 
-            Ball_Control_9Ball cue = FindObjectOfType<Ball_Control_9Ball>();
-            if (cue == null || cue.phrases == null || cue.phrases.Length < 2)
+            Ball_Control_9Ball ball = FindObjectOfType<Ball_Control_9Ball>();
+            if (ball == null || ball.phrases == null || ball.phrases.Length < 2)
                 return;
 
             int index = Mathf.RoundToInt(UnityEngine.Random.Range(1, 16));
             if (index < 0)
                 index = 0;
-            if (index >= cue.phrases.Length)
-                index = cue.phrases.Length - 1;
+            if (index >= ball.phrases.Length)
+                index = ball.phrases.Length - 1;
 
-            string phrase = cue.phrases[index];
+            string phrase = ball.phrases[index];
             AudioPhrases.toSpeak = phrase;
-            cue.SpeakString(phrase);
+            ball.SpeakString(phrase);
         }
 
         // ========================================================================
@@ -563,9 +562,9 @@ namespace Billiards.Networking
             MeshRenderer mr = cue.shootingline.GetComponent<MeshRenderer>();
             if (mr != null) mr.material.color = c;
 
-            float magnitude1 = Mathf.Clamp(rr * 210.0f, 0.0f, 210.0f);
+            float magnitude = Mathf.Clamp(rr * 210.0f, 0.0f, 210.0f);
             Vector3 scale = cue.shootingline.transform.localScale;
-            scale.x = magnitude1 / 10.0f;
+            scale.x = magnitude / 10.0f;
             cue.shootingline.transform.localScale = scale;
 
             if (cue.shootinglineEnd != null)
@@ -583,7 +582,7 @@ namespace Billiards.Networking
             if (cue.stick != null)
             {
                 Vector3 stickPos = cue.stick.transform.localPosition;
-                stickPos.x = magnitude1 / 50.0f;
+                stickPos.x = magnitude / 50.0f;
                 cue.stick.transform.localPosition = stickPos;
             }
         }
@@ -988,9 +987,9 @@ namespace Billiards.Networking
 
         private static Ball_Control_9Ball FindCueBall()
         {
-            Scene match = default(Scene);
+            Scene scene = default(Scene);
             if (Instance != null)
-                match = Instance.gameObject.scene;
+                scene = Instance.gameObject.scene;
             Ball_Control_9Ball[] balls = FindObjectsOfType<Ball_Control_9Ball>();
             if (balls == null)
                 return null;
@@ -999,7 +998,7 @@ namespace Billiards.Networking
                 Ball_Control_9Ball ball = balls[i];
                 if (ball == null || ball.mynumber != 0)
                     continue;
-                if (match.IsValid() && ball.gameObject.scene != match)
+                if (scene.IsValid() && ball.gameObject.scene != scene)
                     continue;
                 return ball;
             }
@@ -1062,19 +1061,19 @@ namespace Billiards.Networking
                 return;
             }
 
-            string sceneName2 = "Game_9Ball";
-            int n = 0;
+            string restartSceneName = "Game_9Ball";
+            int restartNotified = 0;
             foreach (var peer in NetworkServer.connections.Values)
             {
-                int pm, ps;
-                if (peer == null || !BilliardsNetworkManager.TryGetDedicatedMatch(peer.connectionId, out pm, out ps) || pm != match)
+                int peerMatch, peerSeat;
+                if (peer == null || !BilliardsNetworkManager.TryGetDedicatedMatch(peer.connectionId, out peerMatch, out peerSeat) || peerMatch != match)
                     continue;
                 NetworkServer.SetClientNotReady(peer);
-                peer.Send(new SceneMessage { sceneName = sceneName2, sceneOperation = SceneOperation.Normal });
-                n++;
+                peer.Send(new SceneMessage { sceneName = restartSceneName, sceneOperation = SceneOperation.Normal });
+                restartNotified++;
             }
             ServerSetCurrentPlayer(_syncedCurrentPlayer == 1 ? 2 : 1);
-            Debug.Log($"[BilliardsNet9] CmdRestartGame dedicated match={match} — SceneMessage x{n}, turn→P1 (server kept)");
+            Debug.Log($"[BilliardsNet9] CmdRestartGame dedicated match={match} — SceneMessage x{restartNotified}, turn→P1 (server kept)");
         }
 
         // ========================================================================
@@ -1301,8 +1300,8 @@ namespace Billiards.Networking
                     return;
                 foreach (var peer in NetworkServer.connections.Values)
                 {
-                    int pm, ps;
-                    if (peer != null && peer.isReady && BilliardsNetworkManager.TryGetDedicatedMatch(peer.connectionId, out pm, out ps) && pm == MatchIndex)
+                    int peerMatch, peerSeat;
+                    if (peer != null && peer.isReady && BilliardsNetworkManager.TryGetDedicatedMatch(peer.connectionId, out peerMatch, out peerSeat) && peerMatch == MatchIndex)
                         TargetApplyPoses(peer, positions, rotations, cuePos, cueRot, cueActive);
                 }
                 return;
