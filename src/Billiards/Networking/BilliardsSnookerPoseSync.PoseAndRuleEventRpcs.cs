@@ -36,7 +36,7 @@ namespace Billiards.Networking
             int restartNotified = 0;
             foreach (NetworkConnectionToClient c in NetworkServer.connections.Values)
             {
-                if (c == null || !BilliardsNetworkManager.TryGetDedicatedMatch(c.connectionId, out int m, out _) || m != restartMatch)
+                if (c == null || !BilliardsNetworkManager.TryGetDedicatedMatch(c.connectionId, out int peerMatch, out _) || peerMatch != restartMatch)
                     continue;
                 NetworkServer.SetClientNotReady(c);
                 c.Send(new SceneMessage { sceneName = restartSceneName, sceneOperation = SceneOperation.Normal });
@@ -78,15 +78,15 @@ namespace Billiards.Networking
                     return;
                 if (sender == null)
                     return;
-                if (!BilliardsNetworkManager.TryGetDedicatedMatch(sender.connectionId, out int sm, out int ss))
+                if (!BilliardsNetworkManager.TryGetDedicatedMatch(sender.connectionId, out int senderMatch, out int senderSeat))
                     return;
-                if (sm != MatchIndex)
+                if (senderMatch != MatchIndex)
                     return;
-                if (ss != _syncedCurrentPlayer)
+                if (senderSeat != _syncedCurrentPlayer)
                     return;
                 foreach (NetworkConnectionToClient c in NetworkServer.connections.Values)
                 {
-                    if (c == null || !c.isReady || !BilliardsNetworkManager.TryGetDedicatedMatch(c.connectionId, out int cm, out _) || cm != MatchIndex)
+                    if (c == null || !c.isReady || !BilliardsNetworkManager.TryGetDedicatedMatch(c.connectionId, out int peerMatch, out _) || peerMatch != MatchIndex)
                         continue;
                     TargetApplyPoses(c, positions, rotations, cuePos, cueRot, cueActive);
                 }

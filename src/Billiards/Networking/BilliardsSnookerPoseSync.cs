@@ -453,14 +453,14 @@ namespace Billiards.Networking
         private static void ApplyRemotePhrase()
         {
             if (Instance != null && Instance.LocalPlayerSimulates()) return;
-            Ball_Control_Snooker cue = Object.FindObjectOfType<Ball_Control_Snooker>();
-            if (cue == null || cue.phrases == null || cue.phrases.Length < 2) return;
+            Ball_Control_Snooker ball = Object.FindObjectOfType<Ball_Control_Snooker>();
+            if (ball == null || ball.phrases == null || ball.phrases.Length < 2) return;
             int r = Mathf.RoundToInt(Random.Range(1, 16));
             if (r < 0) r = 0;
-            if (r >= cue.phrases.Length) r = cue.phrases.Length - 1;
-            string phrase = cue.phrases[r];
+            if (r >= ball.phrases.Length) r = ball.phrases.Length - 1;
+            string phrase = ball.phrases[r];
             AudioPhrases.toSpeak = phrase;
-            cue.SpeakString(phrase);
+            ball.SpeakString(phrase);
         }
 
         public static void SendRemoteColor(float rr, float gg, float bb, float aa)
