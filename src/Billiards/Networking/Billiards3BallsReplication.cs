@@ -47,11 +47,11 @@ namespace Billiards.Networking
             if (_syncGo != null)
                 return;
 
-            GameObject prefab = InstantiatePoseSyncPrefab();
-            if (prefab == null)
+            GameObject go = InstantiatePoseSyncPrefab();
+            if (go == null)
                 return;
 
-            _syncGo = prefab;
+            _syncGo = go;
             NetworkServer.Spawn(_syncGo);
             Debug.Log("[BilliardsNet3] Spawned Billiards3BallsPoseSync on server.");
         }
@@ -74,12 +74,12 @@ namespace Billiards.Networking
                 && existing != null)
                 return existing;
 
-            GameObject prefab = InstantiatePoseSyncPrefab();
-            if (prefab == null)
+            GameObject go = InstantiatePoseSyncPrefab();
+            if (go == null)
                 return null;
 
-            prefab.name = $"Billiards3BallsPoseSync_M{matchIndex}";
-            var sync = prefab.GetComponent<Billiards3BallsPoseSync>();
+            go.name = $"Billiards3BallsPoseSync_M{matchIndex}";
+            var sync = go.GetComponent<Billiards3BallsPoseSync>();
             // The match index is set before Spawn so it is part of the state clients receive on
             // spawn.
             if (sync != null)
@@ -87,16 +87,16 @@ namespace Billiards.Networking
 
             // MoveGameObjectToScene only accepts root objects, so any parent is dropped first
             // while keeping the world pose.
-            if (prefab.transform.parent != null)
-                prefab.transform.SetParent(null, worldPositionStays: true);
-            SceneManager.MoveGameObjectToScene(prefab, scene);
+            if (go.transform.parent != null)
+                go.transform.SetParent(null, worldPositionStays: true);
+            SceneManager.MoveGameObjectToScene(go, scene);
 
-            NetworkServer.Spawn(prefab);
-            _dedicatedSyncByMatch[matchIndex] = prefab;
+            NetworkServer.Spawn(go);
+            _dedicatedSyncByMatch[matchIndex] = go;
 
             Debug.Log(
                 $"[BilliardsNet3] Spawned Billiards3BallsPoseSync match={matchIndex} in scene '{scene.name}'");
-            return prefab;
+            return go;
         }
 
         public void DestroyDedicatedMatch(int matchIndex)
