@@ -31,7 +31,7 @@ namespace Billiards.Networking
         public static int DedicatedMaxMatches { get; private set; } = DedicatedMaxMatchesDefault;
 
         /// <summary>Connections with every room occupied (2 players per room).</summary>
-        public static int DedicatedMaxConnections => DedicatedMaxMatches * 2;
+        public static int DedicatedMaxConnections => DedicatedMaxMatches * PlayersPerMatch;
 
         static Scene[] _dedicatedMatchSlots = new Scene[DedicatedMaxMatchesDefault];
 
@@ -240,7 +240,7 @@ namespace Billiards.Networking
             // Any scene that is not one of the four named modes falls back to 3-Balls, so a new
             // mode scene must be added here and in every branch below or it silently gets 3-Balls
             // replication.
-            var want3 = !is9Ball && !is8Ball && !isStraight && !isSnooker;
+            var is3Balls = !is9Ball && !is8Ball && !isStraight && !isSnooker;
 
             if (NetworkManager.singleton != null)
             {
@@ -268,7 +268,7 @@ namespace Billiards.Networking
                         && NetworkManager.singleton.GetComponent<Billiards8BallReplication>() == null
                         && NetworkManager.singleton.GetComponent<Billiards3BallsReplication>() == null
                         && NetworkManager.singleton.GetComponent<BilliardsStraightReplication>() == null)
-                    || (want3 && NetworkManager.singleton.GetComponent<Billiards3BallsReplication>() != null
+                    || (is3Balls && NetworkManager.singleton.GetComponent<Billiards3BallsReplication>() != null
                         && NetworkManager.singleton.GetComponent<Billiards9BallReplication>() == null
                         && NetworkManager.singleton.GetComponent<Billiards8BallReplication>() == null
                         && NetworkManager.singleton.GetComponent<BilliardsStraightReplication>() == null
@@ -361,12 +361,12 @@ namespace Billiards.Networking
             nmComponent.networkAddress = "localhost"; // overridden on client
             nmComponent.playerPrefab = prefab;
             // Register the mode's pose sync prefab so Mirror can spawn it on clients.
-            var lazyPrefab = Resources.Load<GameObject>(is9Ball ? "Billiards9BallPoseSync" : (is8Ball ? "Billiards8BallPoseSync" : (isStraight ? "BilliardsStraightPoseSync" : (isSnooker ? "BilliardsSnookerPoseSync" : "Billiards3BallsPoseSync"))));
+            var poseSyncPrefab = Resources.Load<GameObject>(is9Ball ? "Billiards9BallPoseSync" : (is8Ball ? "Billiards8BallPoseSync" : (isStraight ? "BilliardsStraightPoseSync" : (isSnooker ? "BilliardsSnookerPoseSync" : "Billiards3BallsPoseSync"))));
             // The Contains check avoids a duplicate registration; a missing pose-sync prefab is
             // skipped without an error.
-            if (lazyPrefab != null && !nmComponent.spawnPrefabs.Contains(lazyPrefab))
+            if (poseSyncPrefab != null && !nmComponent.spawnPrefabs.Contains(poseSyncPrefab))
             {
-                nmComponent.spawnPrefabs.Add(lazyPrefab);
+                nmComponent.spawnPrefabs.Add(poseSyncPrefab);
             }
             // Empty scene names stop Mirror from changing scenes on start or stop; this class
             // drives scene loading itself.
@@ -377,7 +377,7 @@ namespace Billiards.Networking
             // LAN host or client: exactly the two players of one match.
             nmComponent.maxConnections = DedicatedServerPending
                 ? DedicatedMaxConnections + 2
-                : 2;
+                : PlayersPerMatch;
 
             // Scene interest management is added only on the dedicated path, so each room's two
             // players observe only objects in their own match scene.
