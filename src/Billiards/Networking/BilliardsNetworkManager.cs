@@ -318,9 +318,9 @@ namespace Billiards.Networking
 
         public static bool TryGetDedicatedSeat(int connectionId, out int seat)
         {
-            if (DedicatedSeats.TryGetValue(connectionId, out var a))
+            if (DedicatedSeats.TryGetValue(connectionId, out var assignment))
             {
-                seat = a.seat;
+                seat = assignment.seat;
                 return true;
             }
             seat = 0;
@@ -329,10 +329,10 @@ namespace Billiards.Networking
 
         public static bool TryGetDedicatedMatch(int connectionId, out int matchIndex, out int seat)
         {
-            if (DedicatedSeats.TryGetValue(connectionId, out var a))
+            if (DedicatedSeats.TryGetValue(connectionId, out var assignment))
             {
-                matchIndex = a.matchIndex;
-                seat = a.seat;
+                matchIndex = assignment.matchIndex;
+                seat = assignment.seat;
                 return true;
             }
             matchIndex = -1;
@@ -711,14 +711,14 @@ namespace Billiards.Networking
             // remove it.
             TablesLoading.Add(matchIndex);
 
-            string name;
-            if (!TableGames.TryGetValue(matchIndex, out name) || !BilliardsDedicatedGames.IsSupported(name))
+            string gameScene;
+            if (!TableGames.TryGetValue(matchIndex, out gameScene) || !BilliardsDedicatedGames.IsSupported(gameScene))
             {
                 Debug.LogError($"[BilliardsNet] Dedicated: no game for table {matchIndex} (matchId={matchId})");
                 FailLoad(matchIndex, matchId);
                 yield break;
             }
-            Debug.Log($"[BilliardsNet] Dedicated: loading table {matchIndex} for matchId={matchId} game={name}");
+            Debug.Log($"[BilliardsNet] Dedicated: loading table {matchIndex} for matchId={matchId} game={gameScene}");
 
             // Additive load with its own physics scene, so tables running at once do not collide
             // with each other's balls.
@@ -726,7 +726,7 @@ namespace Billiards.Networking
             // Scenes loaded several times share a name, so the new instance is found by comparing
             // against the set of scenes open before the load.
             HashSet<Scene> before = SnapshotSceneHandles();
-            AsyncOperation op = SceneManager.LoadSceneAsync(name, parameters);
+            AsyncOperation op = SceneManager.LoadSceneAsync(gameScene, parameters);
             if (op == null)
             {
                 Debug.LogError($"[BilliardsNet] Dedicated: LoadSceneAsync failed match={matchIndex}");
@@ -735,7 +735,7 @@ namespace Billiards.Networking
             }
             yield return op;
 
-            Scene newScene = FindNewScene(before, name);
+            Scene newScene = FindNewScene(before, gameScene);
             if (!newScene.IsValid() || !newScene.isLoaded)
             {
                 Debug.LogError($"[BilliardsNet] Dedicated: scene not found after load match={matchIndex}");
@@ -744,9 +744,9 @@ namespace Billiards.Networking
             }
 
             // Each table scene ships its own AudioListener; Unity allows only one enabled listener.
-            bool hasAktiveListener = false;
+            bool hasActiveListener = false;
             int sceneCount = SceneManager.sceneCount;
-            for (int si = 0; si < sceneCount && !hasAktiveListener; si++)
+            for (int si = 0; si < sceneCount && !hasActiveListener; si++)
             {
                 Scene other = SceneManager.GetSceneAt(si);
                 if (!other.IsValid() || !other.isLoaded || other.handle == newScene.handle) continue;
@@ -756,14 +756,14 @@ namespace Billiards.Networking
                     {
                         if (listener != null && listener.enabled)
                         {
-                            hasAktiveListener = true;
+                            hasActiveListener = true;
                             break;
                         }
                     }
-                    if (hasAktiveListener) break;
+                    if (hasActiveListener) break;
                 }
             }
-            if (hasAktiveListener)
+            if (hasActiveListener)
             {
                 foreach (var root in newScene.GetRootGameObjects())
                 {
@@ -781,7 +781,7 @@ namespace Billiards.Networking
                 SceneManager.SetActiveScene(newScene);
             }
 
-            var rep = BilliardsDedicatedGames.GetOrAddReplication(gameObject, name);
+            var rep = BilliardsDedicatedGames.GetOrAddReplication(gameObject, gameScene);
             var pose = rep?.SpawnDedicatedMatch(matchIndex, newScene);
             if (pose == null)
             {
@@ -934,12 +934,12 @@ namespace Billiards.Networking
                 }
                 if (matchIndex >= 0)
                 {
-                    bool still = false;
+                    bool stillNeeded = false;
                     foreach (var kv in DedicatedSeats)
                     {
-                        if (kv.Value.matchIndex == matchIndex) { still = true; break; }
+                        if (kv.Value.matchIndex == matchIndex) { stillNeeded = true; break; }
                     }
-                    if (!still)
+                    if (!stillNeeded)
                     {
                         StartCoroutine(UnloadDedicatedMatchTable(matchIndex, matchId));
                     }
