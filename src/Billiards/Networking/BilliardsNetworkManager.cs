@@ -147,7 +147,7 @@ namespace Billiards.Networking
             string scene = SceneManager.GetActiveScene().name;
             // Only one game component is spawned, chosen by the active scene's name; any other
             // scene spawns nothing.
-            if (scene == "Game_9Ball")
+            if (scene == BilliardsNetworkBootstrap.Game9BallScene)
             {
                 var r = GetComponent<Billiards9BallReplication>();
                 if (r == null)
@@ -157,7 +157,7 @@ namespace Billiards.Networking
                 r.SpawnOnServer();
                 return;
             }
-            if (scene == "Game_8Ball")
+            if (scene == BilliardsNetworkBootstrap.Game8BallScene)
             {
                 var r = GetComponent<Billiards8BallReplication>();
                 if (r == null)
@@ -167,7 +167,7 @@ namespace Billiards.Networking
                 r.SpawnOnServer();
                 return;
             }
-            if (scene == "Game_Straight")
+            if (scene == BilliardsNetworkBootstrap.GameStraightScene)
             {
                 var r = GetComponent<BilliardsStraightReplication>();
                 if (r == null)
@@ -177,7 +177,7 @@ namespace Billiards.Networking
                 r.SpawnOnServer();
                 return;
             }
-            if (scene == "Game_Snooker")
+            if (scene == BilliardsNetworkBootstrap.GameSnookerScene)
             {
                 var r = GetComponent<BilliardsSnookerReplication>();
                 if (r == null)
@@ -187,7 +187,7 @@ namespace Billiards.Networking
                 r.SpawnOnServer();
                 return;
             }
-            if (scene == "Game_3Balls")
+            if (scene == BilliardsNetworkBootstrap.Game3BallsScene)
             {
                 var r = GetComponent<Billiards3BallsReplication>();
                 if (r == null)
@@ -558,7 +558,7 @@ namespace Billiards.Networking
             }
             if (string.IsNullOrEmpty(gameScene))
             {
-                gameScene = "Game_9Ball";
+                gameScene = BilliardsDedicatedGames.FallbackScene;
                 Debug.Log($"[BilliardsNet] Dedicated: conn={conn.connectionId} sent no game — fallback {gameScene}");
             }
             if (!BilliardsDedicatedGames.IsSupported(gameScene))
@@ -600,7 +600,7 @@ namespace Billiards.Networking
                     // time before disconnecting. The client can then show the "limit" dialog
                     // instead of "Server not available". The connection check skips a client that
                     // already left.
-                    conn.Send(new ServerFullMessage(), 0);
+                    conn.Send(new ServerFullMessage(), Channels.Reliable);
                     yield return new WaitForSecondsRealtime(1.0f);
                     AddPlayerInProgress.Remove(connId);
                     if (conn != null && NetworkServer.connections.ContainsKey(connId)) conn.Disconnect();
