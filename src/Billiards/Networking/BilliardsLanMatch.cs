@@ -20,10 +20,10 @@ namespace Billiards.Networking
         public static bool IsAutoMatchPending => HostPending || ClientPending;
 
         /// <summary>Lobby override before connecting. Used when LAN listen host is not allowed; empty falls back to the default host.</summary>
-        public static string DedicatedServerHost = "203.0.113.10";
+        public static string DedicatedServerHost = DefaultDedicatedServerHost;
 
         /// <summary>UDP port for Room service / room server (default <c>7777</c>). Override per process via <c>-port &lt;int&gt;</c>.</summary>
-        public static ushort DedicatedServerPort = 7777;
+        public static ushort DedicatedServerPort = DefaultDedicatedServerPort;
 
         /// <summary>
         /// LAN SERVER players always connect to this host where the room service listens (has local UDP :7777).
@@ -108,7 +108,7 @@ namespace Billiards.Networking
             try
             {
                 // The socket is disposed at once, so the probe never keeps the port occupied.
-                using (var c = new UdpClient(new IPEndPoint(IPAddress.Any, (int)DefaultDedicatedServerPort)))
+                using (var c = new UdpClient(new IPEndPoint(IPAddress.Any, DefaultDedicatedServerPort)))
                     return false;
             }
             catch
