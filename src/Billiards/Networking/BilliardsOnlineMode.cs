@@ -211,18 +211,18 @@ namespace Billiards.Networking
             // example, myturn=2 with currentplayer=1 gives false on every cue controller.
             bool isMyTurn = UISettings.myturn == UINavigation.currentplayer;
             CameraControl.whitegrabbed = isMyTurn;
-            Ball_Control_9Ball c9b = FindCue9();
-            if (c9b != null)
-                c9b.kitchenstart = isMyTurn;
-            Ball_Control_8Ball c8b = FindCue8();
-            if (c8b != null)
-                c8b.kitchenstart = isMyTurn;
-            Ball_Control_Straight csb = FindCueStraight();
-            if (csb != null)
-                csb.kitchenstart = isMyTurn;
-            Ball_Control_Snooker cspb = FindCueSnooker();
-            if (cspb != null)
-                cspb.kitchenstart = isMyTurn;
+            Ball_Control_9Ball cue9 = FindCue9();
+            if (cue9 != null)
+                cue9.kitchenstart = isMyTurn;
+            Ball_Control_8Ball cue8 = FindCue8();
+            if (cue8 != null)
+                cue8.kitchenstart = isMyTurn;
+            Ball_Control_Straight cueStraight = FindCueStraight();
+            if (cueStraight != null)
+                cueStraight.kitchenstart = isMyTurn;
+            Ball_Control_Snooker cueSnooker = FindCueSnooker();
+            if (cueSnooker != null)
+                cueSnooker.kitchenstart = isMyTurn;
             Debug.Log("[BilliardsNet] Kitchen grab for role: myturn=" + UISettings.myturn + " current=" + UINavigation.currentplayer + " whitegrabbed=" + isMyTurn);
         }
 
