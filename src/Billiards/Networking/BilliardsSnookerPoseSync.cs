@@ -500,10 +500,10 @@ namespace Billiards.Networking
             cue.shootingline.transform.localScale = ls;
             if (cue.shootinglineEnd != null)
             {
-                Renderer re = cue.shootinglineEnd.GetComponent<Renderer>();
-                if (re != null) re.enabled = true;
-                MeshRenderer me = (MeshRenderer)cue.shootinglineEnd.GetComponent("MeshRenderer");
-                if (me != null) me.material.color = col;
+                Renderer endRend = cue.shootinglineEnd.GetComponent<Renderer>();
+                if (endRend != null) endRend.enabled = true;
+                MeshRenderer endMesh = (MeshRenderer)cue.shootinglineEnd.GetComponent("MeshRenderer");
+                if (endMesh != null) endMesh.material.color = col;
                 Vector3 lp = cue.shootinglineEnd.transform.localPosition;
                 lp.x = -ls.x;
                 cue.shootinglineEnd.transform.localPosition = lp;
