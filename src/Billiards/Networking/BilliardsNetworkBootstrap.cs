@@ -216,7 +216,7 @@ namespace Billiards.Networking
             }
 
             Debug.Log("[BilliardsNet] Tearing down NetworkManager (left game scene).");
-            var nm = NetworkManager.singleton.gameObject;
+            var managerObject = NetworkManager.singleton.gameObject;
             // StopHost covers host, server-only and client-only cases, so one call stops whichever
             // side is active.
             if (NetworkServer.active || NetworkClient.active)
@@ -228,7 +228,7 @@ namespace Billiards.Networking
             // bootstraps as a normal LAN session.
             RunningAsDedicatedServer = false;
             BilliardsOnlineMode.ClearDedicatedSeatLock();
-            Object.Destroy(nm);
+            Object.Destroy(managerObject);
         }
 
         static void EnsureBootstrap(string sceneName)
@@ -298,7 +298,7 @@ namespace Billiards.Networking
                 }
 
                 Debug.Log($"[BilliardsNet] Rebuilding NetworkManager for {sceneName}");
-                var nm = NetworkManager.singleton.gameObject;
+                var managerObject = NetworkManager.singleton.gameObject;
                 if (NetworkServer.active || NetworkClient.active)
                 {
                     NetworkManager.singleton.StopHost();
@@ -306,7 +306,7 @@ namespace Billiards.Networking
 
                 // DestroyImmediate rather than Destroy, so the old singleton is gone before the
                 // new manager is created in this same call and the two never coexist.
-                Object.DestroyImmediate(nm);
+                Object.DestroyImmediate(managerObject);
             }
 
             var prefab = Resources.Load<GameObject>("NetworkPlayer");
