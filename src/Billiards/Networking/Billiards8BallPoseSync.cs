@@ -1161,9 +1161,9 @@ namespace Billiards.Networking
             UINavigation.gamestate     = "RESTART";
             if (NetworkServer.active)
             {
-                string s = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
-                UnityEngine.Debug.Log("[BilliardsNet8] RestartGame — ServerChangeScene " + s);
-                NetworkManager.singleton.ServerChangeScene(s);
+                string sceneName = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+                UnityEngine.Debug.Log("[BilliardsNet8] RestartGame — ServerChangeScene " + sceneName);
+                NetworkManager.singleton.ServerChangeScene(sceneName);
             }
             else if (NetworkClient.active && Instance != null)
             {
