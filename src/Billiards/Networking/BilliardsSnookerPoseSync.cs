@@ -414,9 +414,9 @@ namespace Billiards.Networking
             AudioSource src = null;
             foreach (Ball_Control_Snooker b in balls)
             {
-                AudioSource as_ = b.GetComponent<AudioSource>();
-                if (as_ != null && as_.clip != null) { src = as_; break; }
-                if (src == null && as_ != null) src = as_;
+                AudioSource candidate = b.GetComponent<AudioSource>();
+                if (candidate != null && candidate.clip != null) { src = candidate; break; }
+                if (src == null && candidate != null) src = candidate;
             }
             if (src == null) return;
 
@@ -453,14 +453,14 @@ namespace Billiards.Networking
         private static void ApplyRemotePhrase()
         {
             if (Instance != null && Instance.LocalPlayerSimulates()) return;
-            Ball_Control_Snooker cue = Object.FindObjectOfType<Ball_Control_Snooker>();
-            if (cue == null || cue.phrases == null || cue.phrases.Length < 2) return;
+            Ball_Control_Snooker ball = Object.FindObjectOfType<Ball_Control_Snooker>();
+            if (ball == null || ball.phrases == null || ball.phrases.Length < 2) return;
             int r = Mathf.RoundToInt(Random.Range(1, 16));
             if (r < 0) r = 0;
-            if (r >= cue.phrases.Length) r = cue.phrases.Length - 1;
-            string phrase = cue.phrases[r];
+            if (r >= ball.phrases.Length) r = ball.phrases.Length - 1;
+            string phrase = ball.phrases[r];
             AudioPhrases.toSpeak = phrase;
-            cue.SpeakString(phrase);
+            ball.SpeakString(phrase);
         }
 
         public static void SendRemoteColor(float rr, float gg, float bb, float aa)
@@ -500,10 +500,10 @@ namespace Billiards.Networking
             cue.shootingline.transform.localScale = ls;
             if (cue.shootinglineEnd != null)
             {
-                Renderer re = cue.shootinglineEnd.GetComponent<Renderer>();
-                if (re != null) re.enabled = true;
-                MeshRenderer me = (MeshRenderer)cue.shootinglineEnd.GetComponent("MeshRenderer");
-                if (me != null) me.material.color = col;
+                Renderer endRend = cue.shootinglineEnd.GetComponent<Renderer>();
+                if (endRend != null) endRend.enabled = true;
+                MeshRenderer endMesh = (MeshRenderer)cue.shootinglineEnd.GetComponent("MeshRenderer");
+                if (endMesh != null) endMesh.material.color = col;
                 Vector3 lp = cue.shootinglineEnd.transform.localPosition;
                 lp.x = -ls.x;
                 cue.shootinglineEnd.transform.localPosition = lp;

@@ -14,8 +14,7 @@ namespace Billiards.Networking
                 UINavigation.messagenabler = false;
                 UINavigation.finished = false;
                 UINavigation.gamestate = "RESTART";
-                Scene scene = SceneManager.GetActiveScene();
-                string currentSceneName = scene.name;
+                string currentSceneName = SceneManager.GetActiveScene().name;
                 Debug.Log("[BilliardsNetSnooker] CmdRestartGame — ServerChangeScene " + currentSceneName);
                 NetworkManager.singleton.ServerChangeScene(currentSceneName);
                 return;
@@ -37,7 +36,7 @@ namespace Billiards.Networking
             int restartNotified = 0;
             foreach (NetworkConnectionToClient c in NetworkServer.connections.Values)
             {
-                if (c == null || !BilliardsNetworkManager.TryGetDedicatedMatch(c.connectionId, out int m, out _) || m != restartMatch)
+                if (c == null || !BilliardsNetworkManager.TryGetDedicatedMatch(c.connectionId, out int peerMatch, out _) || peerMatch != restartMatch)
                     continue;
                 NetworkServer.SetClientNotReady(c);
                 c.Send(new SceneMessage { sceneName = restartSceneName, sceneOperation = SceneOperation.Normal });
@@ -79,15 +78,15 @@ namespace Billiards.Networking
                     return;
                 if (sender == null)
                     return;
-                if (!BilliardsNetworkManager.TryGetDedicatedMatch(sender.connectionId, out int sm, out int ss))
+                if (!BilliardsNetworkManager.TryGetDedicatedMatch(sender.connectionId, out int senderMatch, out int senderSeat))
                     return;
-                if (sm != MatchIndex)
+                if (senderMatch != MatchIndex)
                     return;
-                if (ss != _syncedCurrentPlayer)
+                if (senderSeat != _syncedCurrentPlayer)
                     return;
                 foreach (NetworkConnectionToClient c in NetworkServer.connections.Values)
                 {
-                    if (c == null || !c.isReady || !BilliardsNetworkManager.TryGetDedicatedMatch(c.connectionId, out int cm, out _) || cm != MatchIndex)
+                    if (c == null || !c.isReady || !BilliardsNetworkManager.TryGetDedicatedMatch(c.connectionId, out int peerMatch, out _) || peerMatch != MatchIndex)
                         continue;
                     TargetApplyPoses(c, positions, rotations, cuePos, cueRot, cueActive);
                 }
@@ -225,61 +224,61 @@ namespace Billiards.Networking
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdRemoteFlags(bool a, bool b, NetworkConnectionToClient sender = null)
+        private void CmdRemoteFlags(bool allreds, bool tlastred, NetworkConnectionToClient sender = null)
         {
             if (BilliardsOnlineMode.IsDedicatedServer)
             {
                 if (!DedicatedSenderIsThisMatch(sender))
                     return;
                 foreach (NetworkConnectionToClient c in DedicatedOthers(sender))
-                    TargetRemoteFlags(c, a, b);
+                    TargetRemoteFlags(c, allreds, tlastred);
                 return;
             }
 
-            ApplyRemoteFlags(a, b);
+            ApplyRemoteFlags(allreds, tlastred);
         }
 
         [TargetRpc]
-        private void TargetRemoteFlags(NetworkConnectionToClient conn, bool a, bool b)
+        private void TargetRemoteFlags(NetworkConnectionToClient conn, bool allreds, bool tlastred)
         {
-            ApplyRemoteFlags(a, b);
+            ApplyRemoteFlags(allreds, tlastred);
         }
 
         [ClientRpc(includeOwner = false)]
-        private void RpcRemoteFlags(bool a, bool b)
+        private void RpcRemoteFlags(bool allreds, bool tlastred)
         {
             if (NetworkServer.active)
                 return;
-            ApplyRemoteFlags(a, b);
+            ApplyRemoteFlags(allreds, tlastred);
         }
 
         [Command(requiresAuthority = false)]
-        private void CmdRemoteFlags2(bool a, bool b, NetworkConnectionToClient sender = null)
+        private void CmdRemoteFlags2(bool redballs, bool changecolor, NetworkConnectionToClient sender = null)
         {
             if (BilliardsOnlineMode.IsDedicatedServer)
             {
                 if (!DedicatedSenderIsThisMatch(sender))
                     return;
                 foreach (NetworkConnectionToClient c in DedicatedOthers(sender))
-                    TargetRemoteFlags2(c, a, b);
+                    TargetRemoteFlags2(c, redballs, changecolor);
                 return;
             }
 
-            ApplyRemoteFlags2(a, b);
+            ApplyRemoteFlags2(redballs, changecolor);
         }
 
         [TargetRpc]
-        private void TargetRemoteFlags2(NetworkConnectionToClient conn, bool a, bool b)
+        private void TargetRemoteFlags2(NetworkConnectionToClient conn, bool redballs, bool changecolor)
         {
-            ApplyRemoteFlags2(a, b);
+            ApplyRemoteFlags2(redballs, changecolor);
         }
 
         [ClientRpc(includeOwner = false)]
-        private void RpcRemoteFlags2(bool a, bool b)
+        private void RpcRemoteFlags2(bool redballs, bool changecolor)
         {
             if (NetworkServer.active)
                 return;
-            ApplyRemoteFlags2(a, b);
+            ApplyRemoteFlags2(redballs, changecolor);
         }
 
         [Command(requiresAuthority = false)]
