@@ -816,7 +816,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 
 						// Pocketing the 8 on shot 2 without a scratch wins for the shooter. Shot 1
 						// counts as the break.
-						if(UINavigation.shotcount == 2 && pocketed[8] && !pocketed[0])    // Mal comienzo
+						if(UINavigation.shotcount == 2 && pocketed[8] && !pocketed[0])    // Bad start
 						{
 							if(UINavigation.currentplayer == 1){
 								UINavigation.winner = UISettings.player1;
@@ -840,7 +840,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 
 						// After shot 2, pocketing the 8 loses when the shooter's group is not
 						// cleared, or when the shot was a foul.
-						if(UINavigation.shotcount > 2 && pocketed[8]) //Comienzo - Pierde		
+						if(UINavigation.shotcount > 2 && pocketed[8]) // Start - loses		
                         {
 							if ( 
                                     (!Ball_Spin_8Ball.allin1 && UINavigation.currentplayer == 1) || 
@@ -873,7 +873,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 						// When the 8 is pocketed legally with the group cleared, the shooter wins
 						// only if it went into the pocket they selected. Any other pocket, or no
 						// pocket selected (0), loses.
-						if(UINavigation.validshot == true && pocketed[8]) //Comienzo - Gana o Pierde por confundirse de tronera
+						if(UINavigation.validshot == true && pocketed[8]) // Start - wins, or loses by mistaking the pocket
 				 		{
 							if((Ball_Spin_8Ball.allin1 == true && UINavigation.currentplayer ==1) || (Ball_Spin_8Ball.allin2 == true && UINavigation.currentplayer ==2)){
 								Debug.Log($"[8Ball] Win check selectedpocket={Ball_Spin_8Ball.selectedpocket} pocketedpocket={Ball_Spin_8Ball.pocketedpocket} allin1={Ball_Spin_8Ball.allin1} allin2={Ball_Spin_8Ball.allin2} player={UINavigation.currentplayer}");
@@ -1522,7 +1522,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 		}
 	}
 
-	// Determina el punto donde se toca con el touch
+	// Finds the point that the touch lands on
 	public virtual Vector3 touchPosition(Vector3 touchPos, Vector3 objectPos){
     	// Casts the touch ray onto a plane through the object that faces the camera. It returns
     	// Vector3.zero when the ray misses, which makes the distance large for a distant ball.
@@ -1536,7 +1536,7 @@ public class Ball_Control_8Ball : MonoBehaviour
         return interPoint;
 	}
 	
-	// Determina La distancia del objeto con el Touch
+	// Finds the object's distance from the touch
     public virtual float touchDistance(Vector3 touchPos, Vector3 objectPos){
         Vector3 touchPunto = touchPosition(touchPos, objectPos);
         return (objectPos - touchPunto).magnitude;
