@@ -1027,7 +1027,7 @@ public class Ball_Control_8Ball : MonoBehaviour
         {
             // Right-drag moving of balls is allowed only in mode 0. While a ball is held, its
             // collider is a trigger so it passes through other balls.
-            if (Input.GetMouseButtonDown((int)1) && Ball_Spin_8Ball.allstopped && UISettings.selectionMode == 0)
+            if (Input.GetMouseButtonDown(1) && Ball_Spin_8Ball.allstopped && UISettings.selectionMode == 0)
             {
                 ballGrabbed = true;
                 CameraControl.cameraRotable = false;
@@ -1242,7 +1242,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 		}
 		
 		// Grabbing the WHITE BALL
-        if ((Input.GetMouseButton((int)1) && ballGrabbed) || (CameraControl.whitegrabbed == true && mynumber == 0 && (UISettings.selectionMode != 2 || UISettings.myturn == UINavigation.currentplayer)))
+        if ((Input.GetMouseButton(1) && ballGrabbed) || (CameraControl.whitegrabbed == true && mynumber == 0 && (UISettings.selectionMode != 2 || UISettings.myturn == UINavigation.currentplayer)))
         {
             CameraControl.cameraRotable = false;
 			ballPos = Camera.main.WorldToViewportPoint(transform.position);
@@ -1326,7 +1326,7 @@ public class Ball_Control_8Ball : MonoBehaviour
         }
   
         // Letting go of the right button drops a grabbed ball and makes it solid again.
-        if (!Input.GetMouseButton((int)1) && ballGrabbed)
+        if (!Input.GetMouseButton(1) && ballGrabbed)
         {
             ballGrabbed = false;
             transform.GetComponent<Collider>().isTrigger = false;
