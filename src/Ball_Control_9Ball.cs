@@ -1353,7 +1353,7 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		
 		scanmode=true;
 		for(n=0;n<max_deltas;n++){
-			float angle=(float)(n*2*3.1415927f/(float)max_deltas);
+			float angle=n*2*3.1415927f/max_deltas;
 			deltax=Mathf.Cos(angle);
 			deltay=Mathf.Sin(angle);
 			firstHit=0;
@@ -1373,7 +1373,7 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		
 		int minValue=100;
 		for(n=0;n<max_deltas;n++){
-			if(all_cushionsHits[n]<(float)minValue){
+			if(all_cushionsHits[n]<minValue){
 				minValue=(int)all_cushionsHits[n];
 			}
 		}
@@ -1382,7 +1382,7 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		// cushion count (under 20) and end at n.
 		int[] matrix=new int[max_deltas];
 		for(n=0;n<max_deltas;n++){
-			if(all_cushionsHits[n]==(float)minValue && all_cushionsHits[n]<20){
+			if(all_cushionsHits[n]==minValue && all_cushionsHits[n]<20){
 				if(n==0){
 					matrix[n]=1;
 				}else{

@@ -1171,7 +1171,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 						// -180..180 offset of the spin dot.
 						tempanglez=spinball.transform.localEulerAngles.y;
 						if(tempanglez>180){
-							tempanglez=(float) (tempanglez-360);
+							tempanglez=tempanglez-360;
 						}
 						transform.GetComponent<Rigidbody>().angularVelocity=new Vector3(transform.GetComponent<Rigidbody>().angularVelocity.x,tempanglez*angvelmult,transform.GetComponent<Rigidbody>().angularVelocity.z);
 						if(tempanglez!=0){
@@ -1181,7 +1181,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 						}
 						tempanglexy=spinball.transform.localEulerAngles.x;
 						if(tempanglexy>180){
-							tempanglexy=(float) (tempanglexy-360);
+							tempanglexy=tempanglexy-360;
 						}
 						// Rotates the top/back spin into the shot direction, so the roll axis lies
 						// across the line of travel.
@@ -1196,11 +1196,11 @@ public class Ball_Control_Snooker : MonoBehaviour {
 					}else{
 						tempanglez=spinball.transform.localEulerAngles.y;
 						if(tempanglez>180){
-							tempanglez=(float) (tempanglez-360);
+							tempanglez=tempanglez-360;
 						}
 						tempanglexy=spinball.transform.localEulerAngles.x;
 						if(tempanglexy>180){
-							tempanglexy=(float) (tempanglexy-360);
+							tempanglexy=tempanglexy-360;
 						}
 						tempanglex=-tempanglexy*Mathf.Cos(Mathf.Atan2(deltax,deltay))-tempanglez*Mathf.Cos(Mathf.Atan2(deltay,deltax));
 						tempangley=tempanglexy*Mathf.Sin(Mathf.Atan2(deltax,deltay))-tempanglez*Mathf.Sin(Mathf.Atan2(deltay,deltax));

@@ -274,9 +274,9 @@ public class Ball_Control_Straight : MonoBehaviour
 			p = Camera.main.WorldToViewportPoint(shootpointer);
 			Vector3 sp;
 			sp = Camera.main.ScreenToWorldPoint(new Vector3(Input.mousePosition.x, Input.mousePosition.y, p.z));
-			shootpointer.x = (float)sp.x;
+			shootpointer.x = sp.x;
 			shootpointer.y = 4.46013f;
-			shootpointer.z = (float)sp.z;
+			shootpointer.z = sp.z;
 			// The factor 20 turns world distance into drag units, so 10.5 units of drag from the
 			// ball reaches full power.
 			deltax = (shootpointer.x - base.transform.position.x) * 20;
@@ -1437,9 +1437,9 @@ public class Ball_Control_Straight : MonoBehaviour
 			{
 				ballPos = Camera.main.WorldToViewportPoint(shootpointer);
 				p = Camera.main.ScreenToWorldPoint(new Vector3(Input.GetTouch(0).position.x, Input.GetTouch(0).position.y, ballPos.z));
-				shootpointer.x = (float)p.x;
+				shootpointer.x = p.x;
 				shootpointer.y = 4.46013f;
-				shootpointer.z = (float)p.z;
+				shootpointer.z = p.z;
 				deltax = (shootpointer.x - base.transform.position.x) * 20;
 				deltay = (shootpointer.z - base.transform.position.z) * 20;
 				CueStickControl();
@@ -1456,7 +1456,7 @@ public class Ball_Control_Straight : MonoBehaviour
 		mouseRay = Camera.main.ScreenPointToRay(touchPos);
 		// The plane passes through the object. Its normal is the camera's position direction from
 		// the world origin.
-		Plane playerPlane = new Plane(((Camera)Camera.main).gameObject.transform.position / ((Camera)Camera.main).gameObject.transform.position.magnitude, objectPos);
+		Plane playerPlane = new Plane(Camera.main.gameObject.transform.position / Camera.main.gameObject.transform.position.magnitude, objectPos);
 		float hitdist;
 		hitdist = 0;
 		Vector3 targetPoint;
@@ -1726,7 +1726,7 @@ public class Ball_Control_Straight : MonoBehaviour
 						}
 						// Used only when no sample pockets a ball. That case also leaves i below
 						// 2000, so the target is skipped.
-						selpos = (int)UnityEngine.Random.Range(25, 75);
+						selpos = UnityEngine.Random.Range(25, 75);
 						if (maxh > 0)
 						{
 							n = 0;
@@ -1788,17 +1788,17 @@ public class Ball_Control_Straight : MonoBehaviour
 			}
 			else
 			{
-				balltopocket = (int)UnityEngine.Random.Range(1, 16);
+				balltopocket = UnityEngine.Random.Range(1, 16);
 				while (pocketed[balltopocket])
 				{
-					balltopocket = (int)UnityEngine.Random.Range(1, 16);
+					balltopocket = UnityEngine.Random.Range(1, 16);
 					yield return null;
 				}
 			}
 		}
 		if (lowerpocket < 1 || lowerpocket > 6)
 		{
-			lowerpocket = (int)UnityEngine.Random.Range(1, 7);
+			lowerpocket = UnityEngine.Random.Range(1, 7);
 		}
 		// LateUpdate on the matching ball turns this into a SelectMe once everything has stopped,
 		// as it does for a remote player's call.
