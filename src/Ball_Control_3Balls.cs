@@ -79,12 +79,12 @@ public class Ball_Control_3Balls : MonoBehaviour
             deltax /= num;
             deltay /= num;
         }
-        // Atan2 gives the aim angle in radians, and 57.29578 converts it to degrees. The 90 degree
-        // offset lines the stick model up with the drag. For example, deltax 0 and deltay 100 give
-        // 0 degrees minus 90, so the yaw is -90.
+        // Atan2 gives the aim angle in radians, and Mathf.Rad2Deg converts it to degrees. The 90
+        // degree offset lines the stick model up with the drag. For example, deltax 0 and deltay
+        // 100 give 0 degrees minus 90, so the yaw is -90.
         cuestick.transform.eulerAngles = new Vector3(
             cuestick.transform.eulerAngles.x,
-            Mathf.Atan2(deltax, deltay) * 57.29578f - 90f,
+            Mathf.Atan2(deltax, deltay) * Mathf.Rad2Deg - 90f,
             cuestick.transform.eulerAngles.z);
         currentcueangle = cuestick.transform.eulerAngles.y;
         vector = new Vector2(deltax, deltay);

@@ -1353,7 +1353,7 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		
 		scanmode=true;
 		for(n=0;n<max_deltas;n++){
-			float angle=n*2*3.1415927f/max_deltas;
+			float angle=n*2*Mathf.PI/max_deltas;
 			deltax=Mathf.Cos(angle);
 			deltay=Mathf.Sin(angle);
 			firstHit=0;

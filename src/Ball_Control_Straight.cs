@@ -164,7 +164,7 @@ public class Ball_Control_Straight : MonoBehaviour
 			deltay = (deltay / resizefactor);
 		}
 		float angle;
-		angle = (((Mathf.Atan2(deltax, deltay)) * 180) / 3.1415927f) - 90;
+		angle = (((Mathf.Atan2(deltax, deltay)) * 180) / Mathf.PI) - 90;
 		Vector3 euleruler;
 		euleruler = cuestick.transform.eulerAngles;
 		euleruler.y = angle;
@@ -1537,7 +1537,7 @@ public class Ball_Control_Straight : MonoBehaviour
 						float xyan;
 						// 2000 evenly spaced headings, 0.18° apart, each traced to find which ball
 						// is struck first and after how many cushions.
-						xyan = n * 2 * 3.1415927f / maxrays;
+						xyan = n * 2 * Mathf.PI / maxrays;
 						deltax = Mathf.Cos(xyan);
 						deltay = Mathf.Sin(xyan);
 						firstHit = 0;
