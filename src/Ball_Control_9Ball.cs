@@ -143,9 +143,8 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		// This keeps the ball from rising above the cloth height of 4.46013. Update applies the
 		// same clamp.
 		if(transform.position.y>4.460135f){
-			float temppos=4.46013f;
 			Vector3 vec4=transform.position;
-			vec4.y=temppos;
+			vec4.y=4.46013f;
 			transform.position=vec4;
 		}
 	}
@@ -646,34 +645,29 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		// without checking that spot again.
 		while(foundPosition==false && (ballsFound.Length>1 || (ballsFound.Length==1 && ballsFound[0].name.IndexOf("Ball 9")==-1))){
 			if(Ball9.transform.position.x>0.5f){
-				float tempposc=Ball9.transform.position.x-0.01f;
 				Vector3 vcc=Ball9.transform.position;
-				vcc.x=tempposc;
+				vcc.x=Ball9.transform.position.x-0.01f;
 				Ball9.transform.position=vcc;
 			}
 			if(Ball9.transform.position.x<-0.5f){
-				float tempposc=Ball9.transform.position.x+0.01f;
 				Vector3 vcc=Ball9.transform.position;
-				vcc.x=tempposc;
+				vcc.x=Ball9.transform.position.x+0.01f;
 				Ball9.transform.position=vcc;
 			}
 			if(Ball9.transform.position.x<=0.5f && Ball9.transform.position.x>=-0.5f){
 				if(Ball9.transform.position.z>0.5f){
-					float tempposc=Ball9.transform.position.z-0.01f;
 					Vector3 vcc=Ball9.transform.position;
-					vcc.z=tempposc;
+					vcc.z=Ball9.transform.position.z-0.01f;
 					Ball9.transform.position=vcc;
 				}
 				if(Ball9.transform.position.z<-0.5f){
-					float tempposc=Ball9.transform.position.z+0.01f;
 					Vector3 vcc=Ball9.transform.position;
-					vcc.z=tempposc;
+					vcc.z=Ball9.transform.position.z+0.01f;
 					Ball9.transform.position=vcc;
 				}
 				if(Ball9.transform.position.z<=0.5f && Ball9.transform.position.z>=-0.5f){
-					float tempposc=Ball9.transform.position.x-2;
 					Vector3 vcc=Ball9.transform.position;
-					vcc.x=tempposc;
+					vcc.x=Ball9.transform.position.x-2;
 					Ball9.transform.position=vcc;
 					foundPosition=true;
 				}
@@ -696,34 +690,29 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		// counts as clear.
 		while(foundPosition==false && (ballsFound.Length>1 || (ballsFound.Length==1 && ballsFound[0].name!=this.transform.name))){
 			if(this.transform.position.x>0.5f){
-				float tempposc=this.transform.position.x-0.01f;
 				Vector3 vcc=this.transform.position;
-				vcc.x=tempposc;
+				vcc.x=this.transform.position.x-0.01f;
 				this.transform.position=vcc;
 			}
 			if(this.transform.position.x<-0.5f){
-				float tempposc=this.transform.position.x+0.01f;
 				Vector3 vcc=this.transform.position;
-				vcc.x=tempposc;
+				vcc.x=this.transform.position.x+0.01f;
 				this.transform.position=vcc;
 			}
 			if(this.transform.position.x<=0.5f && this.transform.position.x>=-0.5f){
 				if(this.transform.position.z>0.5f){
-					float tempposc=this.transform.position.z-0.01f;
 					Vector3 vcc=this.transform.position;
-					vcc.z=tempposc;
+					vcc.z=this.transform.position.z-0.01f;
 					this.transform.position=vcc;
 				}
 				if(this.transform.position.z<-0.5f){
-					float tempposc=this.transform.position.z+0.01f;
 					Vector3 vcc=this.transform.position;
-					vcc.z=tempposc;
+					vcc.z=this.transform.position.z+0.01f;
 					this.transform.position=vcc;
 				}
 				if(this.transform.position.z<=0.5f && this.transform.position.z>=-0.5f){
-					float tempposc=this.transform.position.x-2;
 					Vector3 vcc=this.transform.position;
-					vcc.x=tempposc;
+					vcc.x=this.transform.position.x-2;
 					this.transform.position=vcc;
 					foundPosition=true;
 				}
@@ -823,9 +812,8 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		// Unity's default angular speed limit would cut off the spin set by the stroke.
 		GetComponent<Rigidbody>().maxAngularVelocity=1000;
 		if(transform.position.y>4.460135f){
-			float temppos=4.46013f;
 			Vector3 vec4=transform.position;
-			vec4.y=temppos;
+			vec4.y=4.46013f;
 			transform.position=vec4;
 		}
 		
@@ -837,14 +825,12 @@ public class Ball_Control_9Ball:MonoBehaviour {
 			// The stick speeds up by 0.2 each frame. From 4.2 at full power it reaches 0 after six
 			// frames (0.2+0.4+…+1.2=4.2), and the ball is struck then.
 			stickvel+=0.2f;
-			float temppos=stick.transform.localPosition.x-stickvel;
 			Vector3 vec4=stick.transform.localPosition;
-			vec4.x=temppos;
+			vec4.x=stick.transform.localPosition.x-stickvel;
 			stick.transform.localPosition=vec4;
 			if(stick.transform.localPosition.x<0){
-				int temppos2=0;
 				Vector3 vec42=stick.transform.localPosition;
-				vec42.x=temppos2;
+				vec42.x=0;
 				stick.transform.localPosition=vec42;
 				pushstick=false;
 				stickvel=0;
@@ -859,9 +845,8 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		if(tempanglez>180){
 			tempanglez=tempanglez-360;
 		}
-			float temppos3=tempanglez*angvelmult;
 			Vector3 vec43=transform.GetComponent<Rigidbody>().angularVelocity;
-			vec43.y=temppos3;
+			vec43.y=tempanglez*angvelmult;
 			transform.GetComponent<Rigidbody>().angularVelocity=vec43;
 			if(tempanglez!=0){
 				Cushion_hit.spinspeed=0.6f;
@@ -876,13 +861,11 @@ public class Ball_Control_9Ball:MonoBehaviour {
 			// direction, so it spins about the axis across the line of travel.
 			tempanglex=-tempanglexy*Mathf.Cos(Mathf.Atan2(deltax,deltay));
 			tempangley=tempanglexy*Mathf.Sin(Mathf.Atan2(deltax,deltay));
-			float temppos4=tempanglex*angvelmult;
 			Vector3 vec44=transform.GetComponent<Rigidbody>().angularVelocity;
-			vec44.x=temppos4;
+			vec44.x=tempanglex*angvelmult;
 			transform.GetComponent<Rigidbody>().angularVelocity=vec44;
-			float temppos5=tempangley*angvelmult;
 			Vector3 vec45=transform.GetComponent<Rigidbody>().angularVelocity;
-			vec45.z=temppos5;
+			vec45.z=tempangley*angvelmult;
 			transform.GetComponent<Rigidbody>().angularVelocity=vec45;
 			
 			Vector2 vectemp=new Vector2(tempanglexy,tempanglez);
@@ -902,25 +885,21 @@ public class Ball_Control_9Ball:MonoBehaviour {
 			// perpendicular angle, which curves the ball's path.
 			tempanglex=-tempanglexy*Mathf.Cos(Mathf.Atan2(deltax,deltay))-tempanglez*Mathf.Cos(Mathf.Atan2(deltay,deltax));
 			tempangley=tempanglexy*Mathf.Sin(Mathf.Atan2(deltax,deltay))-tempanglez*Mathf.Sin(Mathf.Atan2(deltay,deltax));
-			float temppos6=tempanglex*angvelmult;
 			Vector3 vec46=transform.GetComponent<Rigidbody>().angularVelocity;
-			vec46.x=temppos6;
+			vec46.x=tempanglex*angvelmult;
 			transform.GetComponent<Rigidbody>().angularVelocity=vec46;
-			float temppos7=tempangley*angvelmult;
 			Vector3 vec47=transform.GetComponent<Rigidbody>().angularVelocity;
-			vec47.z=temppos7;
+			vec47.z=tempangley*angvelmult;
 			transform.GetComponent<Rigidbody>().angularVelocity=vec47;
 			Vector2 vectemp2=new Vector2(tempanglexy,tempanglez);
 			velmult=(100-vectemp2.magnitude)/1000;
 		}
 			// The ball moves opposite the drag, the way a pulled-back cue strikes.
-			float temppos8=-deltax*velmult;
 			Vector3 vec48=transform.GetComponent<Rigidbody>().linearVelocity;
-			vec48.x=temppos8;
+			vec48.x=-deltax*velmult;
 			transform.GetComponent<Rigidbody>().linearVelocity=vec48;
-			float temppos9=-deltay*velmult;
 			Vector3 vec49=transform.GetComponent<Rigidbody>().linearVelocity;
-			vec49.z=temppos9;
+			vec49.z=-deltay*velmult;
 			transform.GetComponent<Rigidbody>().linearVelocity=vec49;
 			// Per-shot state is reset only once the ball is actually struck. A cancelled aim keeps
 			// the previous shot's flags.
@@ -956,52 +935,44 @@ public class Ball_Control_9Ball:MonoBehaviour {
 			CameraControl.cameraRotable=false;
 		ballPos = Camera.main.WorldToViewportPoint (transform.position);
   		Vector3 p = Camera.main.ScreenToWorldPoint (new Vector3(Input.mousePosition.x, Input.mousePosition.y, ballPos.z));
-  		float tempposd=p.x;
   		Vector3 vecd=transform.position;
-  		vecd.x=tempposd;
+  		vecd.x=p.x;
   		transform.position=vecd;
-  		float tempposd2=4.46013f;
   		Vector3 vecd2=transform.position;
-  		vecd2.y=tempposd2;
+  		vecd2.y=4.46013f;
   		transform.position=vecd2;
-  		float tempposd3=p.z;
   		Vector3 vecd3=transform.position;
-  		vecd3.z=tempposd3;
+  		vecd3.z=p.z;
   		transform.position=vecd3;
   		// A break placement keeps the cue ball behind x=-7.
   		if(CameraControl.whitegrabbed && kitchenstart && mynumber==0){
 			if(UISettings.selectionMode!=2 || UISettings.myturn==UINavigation.currentplayer){
 				if(transform.position.x>-7){
-					float tempposd4=-7;
 					Vector3 vecd4=transform.position;
-					vecd4.x=tempposd4;
+					vecd4.x=-7;
 					transform.position=vecd4;
 				}
 			}
 		}   		
   		// The ball is clamped inside the rails: z from -5.98 to 6 and x from -12.5 to 12.5.
   		if(transform.position.z>6){
-  			float tempposd5=6;
   			Vector3 vecd5=transform.position;
-  			vecd5.z=tempposd5;
+  			vecd5.z=6;
   			transform.position=vecd5;
   		}
   		if(transform.position.z<-5.98f){
-  			float tempposd6=-5.98f;
   			Vector3 vecd6=transform.position;
-  			vecd6.z=tempposd6;
+  			vecd6.z=-5.98f;
   			transform.position=vecd6;
   		}
   		if(transform.position.x>12.5f){
-  			float tempposd7=12.5f;
   			Vector3 vecd7=transform.position;
-  			vecd7.x=tempposd7;
+  			vecd7.x=12.5f;
   			transform.position=vecd7;
   		}
   		if(transform.position.x<-12.5f){
-  			float tempposd8=-12.5f;
   			Vector3 vecd8=transform.position;
-  			vecd8.x=tempposd8;
+  			vecd8.x=-12.5f;
   			transform.position=vecd8;
   		}
   		// Near each end, the position is pulled inside a radius of 8 around (±6,4.47,0). This
@@ -1021,34 +992,29 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		// The same overlap-clearing search as the respot; the ball's own collider counts as clear.
 		while(foundPosition==false && (ballsFound.Length>1 || (ballsFound.Length==1 && ballsFound[0].name!=transform.name))){
 			if(transform.position.x>0.5f){
-				float tempposc=transform.position.x-0.01f;
 				Vector3 vcc=transform.position;
-				vcc.x=tempposc;
+				vcc.x=transform.position.x-0.01f;
 				transform.position=vcc;
 			}
 			if(transform.position.x<-0.5f){
-				float tempposc=transform.position.x+0.01f;
 				Vector3 vcc=transform.position;
-				vcc.x=tempposc;
+				vcc.x=transform.position.x+0.01f;
 				transform.position=vcc;
 			}
 			if(transform.position.x<=0.5f && transform.position.x>=-0.5f){
 				if(transform.position.z>0.5f){
-					float tempposc=transform.position.z-0.01f;
 					Vector3 vcc=transform.position;
-					vcc.z=tempposc;
+					vcc.z=transform.position.z-0.01f;
 					transform.position=vcc;
 				}
 				if(transform.position.z<-0.5f){
-					float tempposc=transform.position.z+0.01f;
 					Vector3 vcc=transform.position;
-					vcc.z=tempposc;
+					vcc.z=transform.position.z+0.01f;
 					transform.position=vcc;
 				}
 				if(transform.position.z<=0.5f && transform.position.z>=-0.5f){
-					float tempposc=transform.position.x-2;
 					Vector3 vcc=transform.position;
-					vcc.x=tempposc;
+					vcc.x=transform.position.x-2;
 					transform.position=vcc;
 					foundPosition=true;
 				}
@@ -1737,27 +1703,23 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		// pocket, so the straight shot aims into it.
 		transform.position=worldposition[Ball_Spin_9Ball.lowestball]-mydir.normalized*2;
 		if(transform.position.z>5.9f){
-			float tempobj0=5.9f;
 			Vector3 vec0=transform.position;
-			vec0.z=tempobj0;
+			vec0.z=5.9f;
 			transform.position=vec0;
 		}
 		if(transform.position.z<-5.98f){
-			float tempobj0=-5.98f;
 			Vector3 vec0=transform.position;
-			vec0.z=tempobj0;
+			vec0.z=-5.98f;
 			transform.position=vec0;
 		}
 		if(transform.position.x>12.5f){
-			float tempobj0=12.5f;
 			Vector3 vec0=transform.position;
-			vec0.x=tempobj0;
+			vec0.x=12.5f;
 			transform.position=vec0;
 		}
 		if(transform.position.x<-12.5f){
-			float tempobj0=-12.5f;
 			Vector3 vec0=transform.position;
-			vec0.x=tempobj0;
+			vec0.x=-12.5f;
 			transform.position=vec0;
 		}
 		if(transform.position.x<-11){
@@ -1774,34 +1736,29 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		bool foundPosition=false;
 		while(foundPosition==false && (ballsFound.Length>1 || (ballsFound.Length==1 && ballsFound[0].name!=transform.name))){
 			if(transform.position.x>0.5f){
-				float tempobj=transform.position.x-0.01f;
 				Vector3 vec=transform.position;
-				vec.x=tempobj;
+				vec.x=transform.position.x-0.01f;
 				transform.position=vec;
 			}
 			if(transform.position.x<-0.5f){
-				float tempobj=transform.position.x+0.01f;
 				Vector3 vec=transform.position;
-				vec.x=tempobj;
+				vec.x=transform.position.x+0.01f;
 				transform.position=vec;
 			}
 			if(transform.position.x<=0.5f && transform.position.x>=-0.5f){
 				if(transform.position.z>0.5f){
-					float tempobj=transform.position.z-0.01f;
 					Vector3 vec=transform.position;
-					vec.z=tempobj;
+					vec.z=transform.position.z-0.01f;
 					transform.position=vec;
 				}
 				if(transform.position.z<-0.5f){
-					float tempobj=transform.position.z+0.01f;
 					Vector3 vec=transform.position;
-					vec.z=tempobj;
+					vec.z=transform.position.z+0.01f;
 					transform.position=vec;
 				}
 				if(transform.position.z<=0.5f && transform.position.z>=-0.5f){
-					float tempobj2=transform.position.x-2;
 					Vector3 vec2=transform.position;
-					vec2.x=tempobj2;
+					vec2.x=transform.position.x-2;
 					transform.position=vec2;
 					foundPosition=true;
 				}
