@@ -129,8 +129,7 @@ public class Ball_Control_3Balls : MonoBehaviour
         // the cloth. Update repeats this clamp every frame.
         if (transform.position.y > 4.460135f)
         {
-            const float num = 4.46013f;
-            transform.position = new Vector3(transform.position.x, num,
+            transform.position = new Vector3(transform.position.x, 4.46013f,
                 transform.position.z);
         }
     }
@@ -507,8 +506,7 @@ public class Ball_Control_3Balls : MonoBehaviour
                     // A carom scores when a later hit touches a ball other than the first one
                     // struck. The validshot check above makes sure it scores at most once per
                     // shot.
-                    var flag = firstball != int.Parse(collision.gameObject.name.Substring(5));
-                    if (flag)
+                    if (firstball != int.Parse(collision.gameObject.name.Substring(5)))
                     {
                         UINavigation.validshot = true;
                         if (UINavigation.currentplayer == 1)
@@ -631,8 +629,7 @@ public class Ball_Control_3Balls : MonoBehaviour
         ballposition = new Vector3[3];
         computershot = false;
         currentcueangle = 180f;
-        var num = Screen.width / 2;
-        currentxpos = num;
+        currentxpos = Screen.width / 2;
         // 5 matches none of the balls 0 to 2.
         firstball = 5;
         UINavigation.sequence = 0;
@@ -659,27 +656,20 @@ public class Ball_Control_3Balls : MonoBehaviour
         prevmotion = true;
         pushstick = false;
         stickvel = 0f;
-        var gameObject = GameObject.Find("Trajectories");
-        traj = (TrajectoriesControl)gameObject.GetComponent("TrajectoriesControl");
+        traj = (TrajectoriesControl)GameObject.Find("Trajectories").GetComponent("TrajectoriesControl");
         worldposition = new Vector3[3];
-        var shootline = UISettings.shootline;
-        shootingline.transform.localScale = new Vector3(shootline,
+        shootingline.transform.localScale = new Vector3(UISettings.shootline,
             shootingline.transform.localScale.y, shootingline.transform.localScale.z);
-        var shootline2 = UISettings.shootline;
         shootingline.transform.localScale = new Vector3(shootingline.transform.localScale.x,
-            shootline2, shootingline.transform.localScale.z);
-        var shootline3 = UISettings.shootline;
+            UISettings.shootline, shootingline.transform.localScale.z);
         shootingline.transform.localScale = new Vector3(shootingline.transform.localScale.x,
-            shootingline.transform.localScale.y, shootline3);
-        var shootline4 = UISettings.shootline;
-        shootinglineEnd.transform.localScale = new Vector3(shootline4,
+            shootingline.transform.localScale.y, UISettings.shootline);
+        shootinglineEnd.transform.localScale = new Vector3(UISettings.shootline,
             shootinglineEnd.transform.localScale.y, shootinglineEnd.transform.localScale.z);
-        var shootline5 = UISettings.shootline;
         shootinglineEnd.transform.localScale = new Vector3(shootinglineEnd.transform.localScale.x,
-            shootline5, shootinglineEnd.transform.localScale.z);
-        var shootline6 = UISettings.shootline;
+            UISettings.shootline, shootinglineEnd.transform.localScale.z);
         shootinglineEnd.transform.localScale = new Vector3(
-            shootinglineEnd.transform.localScale.x, shootinglineEnd.transform.localScale.y, shootline6);
+            shootinglineEnd.transform.localScale.x, shootinglineEnd.transform.localScale.y, UISettings.shootline);
         // "RESTART" re-racks from the scene positions. Any other state restores the saved
         // positions and rotations with motion cleared.
         if (UINavigation.gamestate == "RESTART")
@@ -716,8 +706,7 @@ public class Ball_Control_3Balls : MonoBehaviour
         GetComponent<Rigidbody>().maxAngularVelocity = 1000f;
         if (transform.position.y > 4.460135f)
         {
-            const float num = 4.46013f;
-            transform.position = new Vector3(transform.position.x, num,
+            transform.position = new Vector3(transform.position.x, 4.46013f,
                 transform.position.z);
         }
 
@@ -732,9 +721,8 @@ public class Ball_Control_3Balls : MonoBehaviour
                 stick.transform.localPosition.y, stick.transform.localPosition.z);
             if (stick.transform.localPosition.x < 0f)
             {
-                var num2 = 0;
                 stick.transform.localPosition = new Vector3(
-                    num2, stick.transform.localPosition.y, stick.transform.localPosition.z);
+                    0f, stick.transform.localPosition.y, stick.transform.localPosition.z);
                 pushstick = false;
                 stickvel = 0f;
                 var vector = new Vector2(deltax, deltay);
@@ -748,9 +736,8 @@ public class Ball_Control_3Balls : MonoBehaviour
                     if (tempanglez > 180f)
                         tempanglez -= 360f;
 
-                    var num3 = tempanglez * angvelmult;
                     transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
-                        transform.GetComponent<Rigidbody>().angularVelocity.x, num3,
+                        transform.GetComponent<Rigidbody>().angularVelocity.x, tempanglez * angvelmult,
                         transform.GetComponent<Rigidbody>().angularVelocity.z);
                     if (tempanglez != 0f)
                         Cushion_hit.spinspeed = 0.6f;
@@ -766,14 +753,12 @@ public class Ball_Control_3Balls : MonoBehaviour
                     tempanglex = -tempanglexy *
                                  Mathf.Cos(Mathf.Atan2(deltax, deltay));
                     tempangley = tempanglexy * Mathf.Sin(Mathf.Atan2(deltax, deltay));
-                    var num4 = tempanglex * angvelmult;
                     transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
-                        num4, transform.GetComponent<Rigidbody>().angularVelocity.y,
+                        tempanglex * angvelmult, transform.GetComponent<Rigidbody>().angularVelocity.y,
                         transform.GetComponent<Rigidbody>().angularVelocity.z);
-                    var num5 = tempangley * angvelmult;
                     transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
                         transform.GetComponent<Rigidbody>().angularVelocity.x,
-                        transform.GetComponent<Rigidbody>().angularVelocity.y, num5);
+                        transform.GetComponent<Rigidbody>().angularVelocity.y, tempangley * angvelmult);
                     vector = new Vector2(tempanglexy, tempanglez);
                     // More spin offset means less speed. With no spin, 100 / 270 is about 0.37,
                     // and a 210 drag gives a speed of about 77.8.
@@ -796,27 +781,23 @@ public class Ball_Control_3Balls : MonoBehaviour
                         Mathf.Atan2(deltay, deltax));
                     tempangley = tempanglexy * Mathf.Sin(Mathf.Atan2(deltax, deltay)) -
                                  tempanglez * Mathf.Sin(Mathf.Atan2(deltay, deltax));
-                    var num6 = tempanglex * angvelmult;
                     transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
-                        num6, transform.GetComponent<Rigidbody>().angularVelocity.y,
+                        tempanglex * angvelmult, transform.GetComponent<Rigidbody>().angularVelocity.y,
                         transform.GetComponent<Rigidbody>().angularVelocity.z);
-                    var num7 = tempangley * angvelmult;
                     transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
                         transform.GetComponent<Rigidbody>().angularVelocity.x,
-                        transform.GetComponent<Rigidbody>().angularVelocity.y, num7);
+                        transform.GetComponent<Rigidbody>().angularVelocity.y, tempangley * angvelmult);
                     vector = new Vector2(tempanglexy, tempanglez);
                     velmult = (100f - vector.magnitude) / 1000f;
                 }
 
                 // The ball travels opposite the drag, so the drag deltas are negated.
-                var num8 = -1f * deltax * velmult;
-                transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(num8,
+                transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(-1f * deltax * velmult,
                     transform.GetComponent<Rigidbody>().linearVelocity.y,
                     transform.GetComponent<Rigidbody>().linearVelocity.z);
-                var num9 = -1f * deltay * velmult;
                 transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(
                     transform.GetComponent<Rigidbody>().linearVelocity.x,
-                    transform.GetComponent<Rigidbody>().linearVelocity.y, num9);
+                    transform.GetComponent<Rigidbody>().linearVelocity.y, -1f * deltay * velmult);
                 // All per-shot scoring state is reset at the strike. The collision handler then
                 // counts hits for this shot only.
                 Stick_Control.hideme = true;
@@ -849,40 +830,33 @@ public class Ball_Control_3Balls : MonoBehaviour
                         Input.mousePosition.y, vector2.z));
                     Collider[] array;
                     var flag2 = false;
-                    var x = p.x;
-                    transform.position = new Vector3(x, transform.position.y,
+                    transform.position = new Vector3(p.x, transform.position.y,
                         transform.position.z);
-                    const float y = 4.46013f;
-                    transform.position = new Vector3(transform.position.x, y,
+                    transform.position = new Vector3(transform.position.x, 4.46013f,
                         transform.position.z);
-                    var z = p.z;
                     transform.position = new Vector3(transform.position.x,
-                        transform.position.y, z);
+                        transform.position.y, p.z);
                     if (transform.position.z > 6f)
                     {
-                        const float z2 = 6f;
                         transform.position = new Vector3(transform.position.x,
-                            transform.position.y, z2);
+                            transform.position.y, 6f);
                     }
 
                     if (transform.position.z < -5.98f)
                     {
-                        const float z3 = -5.98f;
                         transform.position = new Vector3(transform.position.x,
-                            transform.position.y, z3);
+                            transform.position.y, -5.98f);
                     }
 
                     if (transform.position.x > 12.5f)
                     {
-                        const float x2 = 12.5f;
-                        transform.position = new Vector3(x2, transform.position.y,
+                        transform.position = new Vector3(12.5f, transform.position.y,
                             transform.position.z);
                     }
 
                     if (transform.position.x < -12.5f)
                     {
-                        const float x3 = -12.5f;
-                        transform.position = new Vector3(x3, transform.position.y,
+                        transform.position = new Vector3(-12.5f, transform.position.y,
                             transform.position.z);
                     }
 
