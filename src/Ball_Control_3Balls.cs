@@ -68,16 +68,16 @@ public class Ball_Control_3Balls : MonoBehaviour
     public virtual void CueStickControl()
     {
         CameraControl.cameraZoom = false;
-        Vector2 vector = new Vector2(deltax, deltay);
+        Vector2 drag = new Vector2(deltax, deltay);
         // Caps the drag vector at length 210 while keeping its direction. For example, deltax 300
-        // and deltay 0 give num 1.4286, so deltax becomes 210. Every power-based value below, such
+        // and deltay 0 give ratio 1.4286, so deltax becomes 210. Every power-based value below, such
         // as stick pull-back, line length, colour and shot speed, relies on this 210 ceiling.
-        if (vector.magnitude > 210f)
+        if (drag.magnitude > 210f)
         {
-            vector = new Vector2(deltax, deltay);
-            var num = vector.magnitude / 210f;
-            deltax /= num;
-            deltay /= num;
+            drag = new Vector2(deltax, deltay);
+            var ratio = drag.magnitude / 210f;
+            deltax /= ratio;
+            deltay /= ratio;
         }
         // Atan2 gives the aim angle in radians, and Mathf.Rad2Deg converts it to degrees. The 90
         // degree offset lines the stick model up with the drag. For example, deltax 0 and deltay
@@ -87,8 +87,8 @@ public class Ball_Control_3Balls : MonoBehaviour
             Mathf.Atan2(deltax, deltay) * Mathf.Rad2Deg - 90f,
             cuestick.transform.eulerAngles.z);
         currentcueangle = cuestick.transform.eulerAngles.y;
-        vector = new Vector2(deltax, deltay);
-        var magnitude = vector.magnitude;
+        drag = new Vector2(deltax, deltay);
+        var magnitude = drag.magnitude;
         // The stick is pulled back by power / 50, so a full 210 drag gives 4.2 units. The
         // expression below cancels the old x and sets x to exactly this value. Update later pushes
         // the stick back to 0 from here.
@@ -184,10 +184,10 @@ public class Ball_Control_3Balls : MonoBehaviour
                         if (UISettings.selectionMode == 1 && UISettings.computer &&
                             UINavigation.currentplayer == 2)
                             return;
-                        var vector = Camera.main.WorldToViewportPoint(shootpointer);
-                        var vector2 = Camera.main.ScreenToWorldPoint(new Vector3(Input.mousePosition.x,
-                            Input.mousePosition.y, vector.z));
-                        shootpointer = new Vector3(vector2.x, 4.46013f, vector2.z);
+                        var viewportPos = Camera.main.WorldToViewportPoint(shootpointer);
+                        var worldPos = Camera.main.ScreenToWorldPoint(new Vector3(Input.mousePosition.x,
+                            Input.mousePosition.y, viewportPos.z));
+                        shootpointer = new Vector3(worldPos.x, 4.46013f, worldPos.z);
                         // One world unit of drag equals 20 power. So the 210 cap is reached 10.5
                         // units from the ball. The sign is reversed later, because the ball moves
                         // away from the drag point.
@@ -608,8 +608,8 @@ public class Ball_Control_3Balls : MonoBehaviour
     {
         // Adds up to ±0.03 of jitter on x and z, plus a random rotation, so restarts are not
         // exactly identical.
-        var vector = new Vector3(Random.Range(-0.03f, 0.03f), 0f, Random.Range(-0.03f, 0.03f));
-        transform.position = initpos + vector;
+        var jitter = new Vector3(Random.Range(-0.03f, 0.03f), 0f, Random.Range(-0.03f, 0.03f));
+        transform.position = initpos + jitter;
         transform.rotation = Random.rotation;
         transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(0f, 0f, 0f);
         transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(0f, 0f, 0f);
@@ -825,11 +825,11 @@ public class Ball_Control_3Balls : MonoBehaviour
             if (Input.GetMouseButton(1))
                 if (ballGrabbed)
                 {
-                    var vector2 = Camera.main.WorldToViewportPoint(transform.position);
+                    var viewportPos = Camera.main.WorldToViewportPoint(transform.position);
                     p = Camera.main.ScreenToWorldPoint(new Vector3(Input.mousePosition.x,
-                        Input.mousePosition.y, vector2.z));
-                    Collider[] array;
-                    var flag2 = false;
+                        Input.mousePosition.y, viewportPos.z));
+                    Collider[] ballsFound;
+                    var foundPosition = false;
                     transform.position = new Vector3(p.x, transform.position.y,
                         transform.position.z);
                     transform.position = new Vector3(transform.position.x, 4.46013f,
@@ -860,14 +860,14 @@ public class Ball_Control_3Balls : MonoBehaviour
                             transform.position.z);
                     }
 
-                    array = Physics.OverlapSphere(transform.position, 0.5f);
+                    ballsFound = Physics.OverlapSphere(transform.position, 0.5f);
                     // Runs while the dragged ball overlaps something beyond the expected
                     // colliders. It steps the ball 0.01 toward the centre, first on x and then on
                     // z. Inside the central 1 by 1 square it jumps 2 units to -x and stops
                     // looping.
-                    while (!flag2 && (
-                               array.Length > 2 || array.Length == 2 && array[0].name.IndexOf(
-                                   "Ball " + mynumber) == -1 && array[1].name != transform.name))
+                    while (!foundPosition && (
+                               ballsFound.Length > 2 || ballsFound.Length == 2 && ballsFound[0].name.IndexOf(
+                                   "Ball " + mynumber) == -1 && ballsFound[1].name != transform.name))
                     {
                         if (transform.position.x > 0.5f)
                             transform.position = new Vector3(transform.position.x - 0.01f,
@@ -891,11 +891,11 @@ public class Ball_Control_3Balls : MonoBehaviour
                             {
                                 transform.position = new Vector3(transform.position.x - 2f,
                                     transform.position.y, transform.position.z);
-                                flag2 = true;
+                                foundPosition = true;
                             }
                         }
 
-                        array = Physics.OverlapSphere(transform.position, 0.5f);
+                        ballsFound = Physics.OverlapSphere(transform.position, 0.5f);
                     }
                 }
 
@@ -1089,10 +1089,10 @@ public class Ball_Control_3Balls : MonoBehaviour
                             || UISettings.selectionMode == 2 &&
                             UISettings.myturn == UINavigation.currentplayer)
                         {
-                            var vector3 = Camera.main.WorldToViewportPoint(shootpointer);
+                            var viewportPos = Camera.main.WorldToViewportPoint(shootpointer);
                             p = Camera.main.ScreenToWorldPoint(new Vector3(
                                 Input.GetTouch(0).position.x, Input.GetTouch(0).position.y,
-                                vector3.z));
+                                viewportPos.z));
                             shootpointer = new Vector3(p.x, 4.46013f, p.z);
                             deltax = (shootpointer.x - transform.position.x) * 20f;
                             deltay = (shootpointer.z - transform.position.z) * 20f;
@@ -1110,17 +1110,17 @@ public class Ball_Control_3Balls : MonoBehaviour
         var plane = new Plane(
             Camera.main.gameObject.transform.position /
             Camera.main.gameObject.transform.position.magnitude, objectPos);
-        var num = 0f;
-        var zero = Vector3.zero;
-        if (plane.Raycast(ray, out num)) zero = ray.GetPoint(num);
+        var distance = 0f;
+        var interPoint = Vector3.zero;
+        if (plane.Raycast(ray, out distance)) interPoint = ray.GetPoint(distance);
 
-        return zero;
+        return interPoint;
     }
 
     public virtual float touchDistance(Vector3 touchPos, Vector3 objectPos)
     {
-        var vector = touchPosition(touchPos, objectPos);
-        return (objectPos - vector).magnitude;
+        var touchPoint = touchPosition(touchPos, objectPos);
+        return (objectPos - touchPoint).magnitude;
     }
 
     public virtual IEnumerator ComputerShot()
