@@ -1125,42 +1125,42 @@ public class Ball_Control_3Balls : MonoBehaviour
 
     public virtual IEnumerator ComputerShot()
     {
-        Vector3 vector;
-        vector = default;
+        Vector3 target;
+        target = default;
         computershot = true;
         yield return null;
         // The computer aims around whichever of ball 0 or ball 2 is nearer to its own ball.
         if (Vector3.Distance(worldposition[1], worldposition[0]) <
             Vector3.Distance(worldposition[1], worldposition[2]))
-            vector = worldposition[0];
+            target = worldposition[0];
         else
-            vector = worldposition[2];
+            target = worldposition[2];
 
         i = 25;
-        var vector2 = Vector3.zero;
-        var vector3 = Vector3.zero;
-        var vector4 = Vector3.zero;
+        var sweep = Vector3.zero;
+        var sweepEnd1 = Vector3.zero;
+        var sweepEnd2 = Vector3.zero;
         // Searches fans of directions, widening the range by 25 each pass up to 210. Setting i to
         // 2000 on success ends the loop after the += 25.
         while (i < 210)
         {
-            deltax = worldposition[mynumber].x - vector.x;
-            deltay = worldposition[mynumber].z - vector.z;
-            vector2 = new Vector3(deltax, 0f, deltay);
-            var normalized =
-                Vector3.Cross(vector2, new Vector3(0f, 1f, 0f)).normalized;
+            deltax = worldposition[mynumber].x - target.x;
+            deltay = worldposition[mynumber].z - target.z;
+            sweep = new Vector3(deltax, 0f, deltay);
+            var side =
+                Vector3.Cross(sweep, new Vector3(0f, 1f, 0f)).normalized;
             // The unit perpendicular added to or subtracted from the aim vector bounds the fan at
             // an angle of about atan(1 / distance) to each side. Both edges are scaled to length
             // i.
-            vector3 = (vector2 + normalized).normalized * i;
-            vector4 = (vector2 - normalized).normalized * i;
-            var array = new float[100];
-            var array2 = new float[100];
-            var array3 = new int[100];
+            sweepEnd1 = (sweep + side).normalized * i;
+            sweepEnd2 = (sweep - side).normalized * i;
+            var candidateDeltax = new float[100];
+            var candidateDeltay = new float[100];
+            var candidateHits = new int[100];
             for (n = 0; n < 100; n++)
             {
-                deltax = vector2.x;
-                deltay = vector2.z;
+                deltax = sweep.x;
+                deltay = sweep.z;
                 hitBall0 = false;
                 hitBall2 = false;
                 hitCount = 0;
@@ -1171,55 +1171,55 @@ public class Ball_Control_3Balls : MonoBehaviour
                     new Vector2(deltax, deltay).magnitude * 0.4f);
                 if (hitBall0 && hitBall2)
                 {
-                    array[n] = deltax;
-                    array2[n] = deltay;
-                    array3[n] = hitCount;
+                    candidateDeltax[n] = deltax;
+                    candidateDeltay[n] = deltay;
+                    candidateHits[n] = hitCount;
                 }
                 else
                 {
                     // A candidate that misses either object ball gets cost 100, so it can never be
                     // chosen.
-                    array3[n] = 100;
+                    candidateHits[n] = 100;
                 }
 
-                vector2 = Vector3.Slerp(vector3, vector4, n * 0.01f);
+                sweep = Vector3.Slerp(sweepEnd1, sweepEnd2, n * 0.01f);
             }
 
-            var num = 100;
+            var fewestHits = 100;
             for (n = 0; n < 100; n++)
-                if (array3[n] < num)
-                    num = array3[n];
+                if (candidateHits[n] < fewestHits)
+                    fewestHits = candidateHits[n];
 
             // Counts runs of consecutive candidates that share the lowest hit count, if that count
             // is under 20. A gap leaves 0, so the count restarts after it.
-            var array4 = new int[100];
+            var runLength = new int[100];
             for (n = 0; n < 100; n++)
-                if (array3[n] == num && array3[n] < 20)
+                if (candidateHits[n] == fewestHits && candidateHits[n] < 20)
                 {
                     if (n == 0)
-                        array4[n] = 1;
+                        runLength[n] = 1;
                     else
-                        array4[n] = array4[n - 1] + 1;
+                        runLength[n] = runLength[n - 1] + 1;
                 }
                 
 
-            var num2 = 0;
+            var longestRun = 0;
             for (n = 0; n < 100; n++)
-                if (array4[n] > num2)
-                    num2 = array4[n];
+                if (runLength[n] > longestRun)
+                    longestRun = runLength[n];
 
-            var num3 = Random.Range(25, 75);
-            if (num2 > 0)
+            var chosen = Random.Range(25, 75);
+            if (longestRun > 0)
             {
                 // Takes the middle of the longest run. Integer division halves the length. For
                 // example, a run of 5 ending at n = 40 gives index 38.
                 for (n = 0; n < 100; n++)
-                    if (array4[n] == num2)
-                        num3 =
-                            (int)(n - Mathf.Round(num2 / 2));
+                    if (runLength[n] == longestRun)
+                        chosen =
+                            (int)(n - Mathf.Round(longestRun / 2));
 
-                deltax = array[num3];
-                deltay = array2[num3];
+                deltax = candidateDeltax[chosen];
+                deltay = candidateDeltay[chosen];
                 i = 2000;
             }
 
@@ -1241,15 +1241,15 @@ public class Ball_Control_3Balls : MonoBehaviour
         // fires through the same power check as a human shot.
         deltax = tempdeltax * 0.01f;
         deltay = tempdeltay * 0.01f;
-        vector4 = new Vector3(deltax, 0f, deltay);
-        vector2 = vector4;
-        vector3 = new Vector3(tempdeltax, 0f, tempdeltay);
+        sweepEnd2 = new Vector3(deltax, 0f, deltay);
+        sweep = sweepEnd2;
+        sweepEnd1 = new Vector3(tempdeltax, 0f, tempdeltay);
         for (n = 0; n < 50; n++)
         {
-            deltax = vector2.x;
-            deltay = vector2.z;
+            deltax = sweep.x;
+            deltay = sweep.z;
             CueStickControl();
-            vector2 = Vector3.Slerp(vector4, vector3, (n + 1) * (1f / 49));
+            sweep = Vector3.Slerp(sweepEnd2, sweepEnd1, (n + 1) * (1f / 49));
             yield return null;
         }
 
@@ -1269,109 +1269,109 @@ public class Ball_Control_3Balls : MonoBehaviour
     /// </summary>
     public virtual void DrawTrajectories(Vector3 ball1pos, Vector3 dir1, float force1)
     {
-        var raycastHit = default(RaycastHit);
-        var raycastHit2 = default(RaycastHit);
-        var raycastHit3 = default(RaycastHit);
+        var centreHit = default(RaycastHit);
+        var sideHit1 = default(RaycastHit);
+        var sideHit2 = default(RaycastHit);
         // Two side rays offset by ±0.5 cover the ball's width, alongside the centre ray. The
         // centre ray reaches 0.5 further.
-        var vector = Vector3.Cross(dir1, new Vector3(0f, 1f, 0f)).normalized * 0.5f;
-        var flag = false;
-        var flag2 = false;
-        var flag3 = false;
+        var side = Vector3.Cross(dir1, new Vector3(0f, 1f, 0f)).normalized * 0.5f;
+        var hasCentreHit = false;
+        var hasSideHit1 = false;
+        var hasSideHit2 = false;
         if (force1 > 0f)
         {
-            flag = Physics.Raycast(ball1pos, dir1, out raycastHit, force1 + 0.5f);
-            flag2 = Physics.Raycast(ball1pos + vector, dir1, out raycastHit2, force1);
-            flag3 = Physics.Raycast(ball1pos - vector, dir1, out raycastHit3, force1);
+            hasCentreHit = Physics.Raycast(ball1pos, dir1, out centreHit, force1 + 0.5f);
+            hasSideHit1 = Physics.Raycast(ball1pos + side, dir1, out sideHit1, force1);
+            hasSideHit2 = Physics.Raycast(ball1pos - side, dir1, out sideHit2, force1);
         }
 
-        var a = default(Vector3);
-        string text;
-        if ((flag || flag2) | flag3)
+        var hitPos = default(Vector3);
+        string hitName;
+        if ((hasCentreHit || hasSideHit1) | hasSideHit2)
         {
-            text = "";
-            if (flag && !flag2 && !flag3)
+            hitName = "";
+            if (hasCentreHit && !hasSideHit1 && !hasSideHit2)
             {
-                a = raycastHit.transform.position;
-                text = raycastHit.transform.name;
+                hitPos = centreHit.transform.position;
+                hitName = centreHit.transform.name;
             }
 
             // When both side rays hit, the nearer one decides. A lone side ray takes precedence
             // over the centre ray.
-            if (flag2 && !flag3)
+            if (hasSideHit1 && !hasSideHit2)
             {
-                a = raycastHit2.transform.position;
-                text = raycastHit2.transform.name;
+                hitPos = sideHit1.transform.position;
+                hitName = sideHit1.transform.name;
             }
 
-            if (!flag2 && flag3)
+            if (!hasSideHit1 && hasSideHit2)
             {
-                a = raycastHit3.transform.position;
-                text = raycastHit3.transform.name;
+                hitPos = sideHit2.transform.position;
+                hitName = sideHit2.transform.name;
             }
 
-            if (flag2 && flag3)
+            if (hasSideHit1 && hasSideHit2)
             {
-                if (raycastHit2.distance < raycastHit3.distance)
+                if (sideHit1.distance < sideHit2.distance)
                 {
-                    a = raycastHit2.transform.position;
-                    text = raycastHit2.transform.name;
+                    hitPos = sideHit1.transform.position;
+                    hitName = sideHit1.transform.name;
                 }
                 else
                 {
-                    a = raycastHit3.transform.position;
-                    text = raycastHit3.transform.name;
+                    hitPos = sideHit2.transform.position;
+                    hitName = sideHit2.transform.name;
                 }
             }
 
-            if (text.Contains("Ball") && text != "Ball 1")
+            if (hitName.Contains("Ball") && hitName != "Ball 1")
             {
                 hitCount++;
-                if (text == "Ball 0")
+                if (hitName == "Ball 0")
                 {
                     hitBall0 = true;
                 }
-                if (text == "Ball 2")
+                if (hitName == "Ball 2")
                 {
                     hitBall2 = true;
                 }
-                var num = a.x - ball1pos.x;
-                var num2 = a.z - ball1pos.z;
+                var dx = hitPos.x - ball1pos.x;
+                var dz = hitPos.z - ball1pos.z;
                 // Avoids dividing by zero in the slope when the direction is exactly along z.
                 if (dir1.x == 0f) dir1.x = 0.00000000001f;
 
-                var num3 = dir1.z / dir1.x;
+                var slope = dir1.z / dir1.x;
                 // Solves where the moving centre comes within 1 (two radii of 0.5) of the struck
                 // ball, along the line of the given slope. Both roots are computed. The
                 // discriminant check below keeps only real contacts.
-                var num4 = (2f * num + 2f * num2 * num3 +
-                            Mathf.Sqrt((2f * num + 2f * num2 * num3) * (2f * num + 2f * num2 * num3) -
-                                       4f * (1f + num3 * num3) * (num * num + num2 * num2 - 1f))) /
-                           (2f + 2f * num3 * num3);
-                var num5 = (2f * num + 2f * num2 * num3 -
-                            Mathf.Sqrt((2f * num + 2f * num2 * num3) * (2f * num + 2f * num2 * num3) -
-                                       4f * (1f + num3 * num3) * (num * num + num2 * num2 - 1f))) /
-                           (2f + 2f * num3 * num3);
-                if ((2f * num + 2f * num2 * num3) * (2f * num + 2f * num2 * num3) >
-                    4f * (1f + num3 * num3) * (num * num + num2 * num2 - 1f))
+                var rootX1 = (2f * dx + 2f * dz * slope +
+                              Mathf.Sqrt((2f * dx + 2f * dz * slope) * (2f * dx + 2f * dz * slope) -
+                                         4f * (1f + slope * slope) * (dx * dx + dz * dz - 1f))) /
+                             (2f + 2f * slope * slope);
+                var rootX2 = (2f * dx + 2f * dz * slope -
+                              Mathf.Sqrt((2f * dx + 2f * dz * slope) * (2f * dx + 2f * dz * slope) -
+                                         4f * (1f + slope * slope) * (dx * dx + dz * dz - 1f))) /
+                             (2f + 2f * slope * slope);
+                if ((2f * dx + 2f * dz * slope) * (2f * dx + 2f * dz * slope) >
+                    4f * (1f + slope * slope) * (dx * dx + dz * dz - 1f))
                 {
-                    var num6 = num3 * num4;
-                    var num7 = num3 * num5;
-                    var vector2 = new Vector3(num4, 0f, num6).magnitude <
-                                  new Vector3(num5 + 0.1f, 0f, num7 + 0.1f).magnitude
-                        ? new Vector3(num4, 0f, num6)
-                        : new Vector3(num5 + 0.1f, 0f, num7 + 0.1f);
-                    var vector3 = ball1pos + vector2;
-                    var vector4 = a - vector3;
-                    var num8 = Mathf.Atan2(dir1.x, dir1.z);
-                    var num9 = Mathf.Atan2(vector4.x, vector4.z);
-                    var num10 = num8 - num9;
-                    var num11 = force1 - vector2.magnitude;
+                    var rootZ1 = slope * rootX1;
+                    var rootZ2 = slope * rootX2;
+                    var toContact = new Vector3(rootX1, 0f, rootZ1).magnitude <
+                                    new Vector3(rootX2 + 0.1f, 0f, rootZ2 + 0.1f).magnitude
+                        ? new Vector3(rootX1, 0f, rootZ1)
+                        : new Vector3(rootX2 + 0.1f, 0f, rootZ2 + 0.1f);
+                    var contactPos = ball1pos + toContact;
+                    var centresDir = hitPos - contactPos;
+                    var shotAngle = Mathf.Atan2(dir1.x, dir1.z);
+                    var centresAngle = Mathf.Atan2(centresDir.x, centresDir.z);
+                    var cutAngle = shotAngle - centresAngle;
+                    var remainingForce = force1 - toContact.magnitude;
                     // The struck ball's deflection continues at right angles to the line of
                     // centres. Its force is the remaining force × |sin| of the cut angle.
-                    DrawTrajectories(vector3,
-                        (Vector3.Cross(vector4, new Vector3(0f, 1f, 0f)).normalized *
-                         -Mathf.Sin(num10)).normalized, Mathf.Abs(num11 * Mathf.Sin(num10)));
+                    DrawTrajectories(contactPos,
+                        (Vector3.Cross(centresDir, new Vector3(0f, 1f, 0f)).normalized *
+                         -Mathf.Sin(cutAngle)).normalized, Mathf.Abs(remainingForce * Mathf.Sin(cutAngle)));
                     return;
                 }
                 
@@ -1380,37 +1380,37 @@ public class Ball_Control_3Balls : MonoBehaviour
             {
                 // The x cushions sit at ±12.5, matching the placement clamp. The bounce flips the
                 // x direction and keeps z.
-                if (text == "Banda2" || text == "Banda4")
+                if (hitName == "Banda2" || hitName == "Banda4")
                 {
                     hitCount = hitCount + 1;
-                    if (text == "Banda2")
-                        a.x = -12.5f;
+                    if (hitName == "Banda2")
+                        hitPos.x = -12.5f;
                     else
-                        a.x = 12.5f;
-                    a.y = ball1pos.y;
+                        hitPos.x = 12.5f;
+                    hitPos.y = ball1pos.y;
                     if (dir1.x == 0) dir1.x = 0.00000000001f;
-                    var num12 = dir1.z / dir1.x;
-                    a.z = ball1pos.z + (a.x - ball1pos.x) * num12;
+                    var slope = dir1.z / dir1.x;
+                    hitPos.z = ball1pos.z + (hitPos.x - ball1pos.x) * slope;
                     var dir2 = new Vector3(-dir1.x, 0f, dir1.z);
-                    var num13 = force1 - Vector3.Distance(a, ball1pos);
-                    DrawTrajectories(a, dir2, num13);
+                    var force2 = force1 - Vector3.Distance(hitPos, ball1pos);
+                    DrawTrajectories(hitPos, dir2, force2);
                 }
 
                 // The z cushions sit at ±6. The bounce flips the z direction and keeps x.
-                if (text == "Banda1" || text == "Banda3")
+                if (hitName == "Banda1" || hitName == "Banda3")
                 {
                     hitCount = hitCount + 1;
-                    if (text == "Banda1")
-                        a.z = -6f;
+                    if (hitName == "Banda1")
+                        hitPos.z = -6f;
                     else
-                        a.z = 6f;
-                    a.y = ball1pos.y;
+                        hitPos.z = 6f;
+                    hitPos.y = ball1pos.y;
                     if (dir1.z == 0) dir1.z = 0.00000000001f;
-                    var num14 = dir1.x / dir1.z;
-                    a.x = ball1pos.x + (a.z - ball1pos.z) * num14;
+                    var slope = dir1.x / dir1.z;
+                    hitPos.x = ball1pos.x + (hitPos.z - ball1pos.z) * slope;
                     var dir3 = new Vector3(dir1.x, 0f, -dir1.z);
-                    var num15 = force1 - Vector3.Distance(a, ball1pos);
-                    DrawTrajectories(a, dir3, num15);
+                    var force2 = force1 - Vector3.Distance(hitPos, ball1pos);
+                    DrawTrajectories(hitPos, dir3, force2);
                 }
             }
         }
@@ -1422,92 +1422,92 @@ public class Ball_Control_3Balls : MonoBehaviour
     /// </summary>
     public virtual void GameTrajectories(Vector3 ball1pos, Vector3 dir1, float force1)
     {
-        Vector3 vector;
-        Vector3 vector2;
-        vector = default;
-        vector2 = default;
+        Vector3 hitPos;
+        Vector3 contactPos;
+        hitPos = default;
+        contactPos = default;
         if (force1 > 0f && Ball_Spin_3Balls.allstopped)
         {
-            RaycastHit[] array = null;
+            RaycastHit[] hits = null;
             // A sphere of the ball's radius 0.5 is swept, so contacts are found at the ball's
             // edge. The cue ball and the table slab are ignored.
-            array = Physics.SphereCastAll(ball1pos, 0.5f, dir1, force1 + 0.5f);
-            if (array.Length != 0)
+            hits = Physics.SphereCastAll(ball1pos, 0.5f, dir1, force1 + 0.5f);
+            if (hits.Length != 0)
             {
-                var text = "";
-                var num = 1000f;
-                for (n = 0; n < array.Length; n++)
-                    if (array[n].distance < num && array[n].transform.name != "Ball 0" &&
-                        array[n].transform.name != "Losa")
+                var hitName = "";
+                var nearest = 1000f;
+                for (n = 0; n < hits.Length; n++)
+                    if (hits[n].distance < nearest && hits[n].transform.name != "Ball 0" &&
+                        hits[n].transform.name != "Losa")
                     {
-                        vector = array[n].transform.position;
-                        text = array[n].transform.name;
+                        hitPos = hits[n].transform.position;
+                        hitName = hits[n].transform.name;
                         // Mirrors the centre through the contact point: 2 × point − centre. For
                         // example, a centre at x 2 with contact at 1.5 gives 1, which is where the
                         // cue ball's centre sits at impact.
-                        vector2 = vector - 2f * (vector - array[n].point);
-                        num = array[n].distance;
+                        contactPos = hitPos - 2f * (hitPos - hits[n].point);
+                        nearest = hits[n].distance;
                     }
 
-                float num2;
+                float slope;
                 // 1000 means nothing usable was hit, so a straight green ray is drawn.
-                if (num == 1000f) traj.DrawTsRay(ball1pos, dir1 * force1, Color.green);
+                if (nearest == 1000f) traj.DrawTsRay(ball1pos, dir1 * force1, Color.green);
 
-                if (text.Contains("Ball") && text != "Ball 0")
+                if (hitName.Contains("Ball") && hitName != "Ball 0")
                 {
                     hitCount++;
-                    var vector3 = vector - vector2;
-                    var num3 = Mathf.Atan2(dir1.x, dir1.z);
-                    var num4 = Mathf.Atan2(vector3.x, vector3.z);
-                    var num5 = num3 - num4;
-                    var num6 = force1 - (vector2 - ball1pos).magnitude;
+                    var centresDir = hitPos - contactPos;
+                    var shotAngle = Mathf.Atan2(dir1.x, dir1.z);
+                    var centresAngle = Mathf.Atan2(centresDir.x, centresDir.z);
+                    var cutAngle = shotAngle - centresAngle;
+                    var remainingForce = force1 - (contactPos - ball1pos).magnitude;
                     // The object ball moves along the line of centres with cos of the cut angle,
                     // and the cue ball moves tangentially with sin.
-                    traj.DrawTsRay(vector, vector3 * num6 * Mathf.Cos(num5), Color.white);
-                    var normalized =
-                        Vector3.Cross(vector3, new Vector3(0f, 1f, 0f)).normalized;
-                    traj.DrawTsRay(vector2, normalized * num6 * -Mathf.Sin(num5), Color.white);
-                    traj.DrawTsRay(ball1pos, vector2 - ball1pos, Color.red);
+                    traj.DrawTsRay(hitPos, centresDir * remainingForce * Mathf.Cos(cutAngle), Color.white);
+                    var side =
+                        Vector3.Cross(centresDir, new Vector3(0f, 1f, 0f)).normalized;
+                    traj.DrawTsRay(contactPos, side * remainingForce * -Mathf.Sin(cutAngle), Color.white);
+                    traj.DrawTsRay(ball1pos, contactPos - ball1pos, Color.red);
                 }
                 else
                 {
-                    if (text == "Banda2" || text == "Banda4")
+                    if (hitName == "Banda2" || hitName == "Banda4")
                     {
                         hitCount++;
                         // The hint uses 12.49 and 5.99, just inside the cushions at 12.5 and 6.
-                        if (text == "Banda2")
-                            vector.x = -12.49f;
+                        if (hitName == "Banda2")
+                            hitPos.x = -12.49f;
                         else
-                            vector.x = 12.49f;
+                            hitPos.x = 12.49f;
 
-                        vector.y = ball1pos.y;
+                        hitPos.y = ball1pos.y;
                         if (dir1.x == 0f) dir1.x = 0.00000000001f;
 
-                        num2 = dir1.z / dir1.x;
-                        vector.z = ball1pos.z + (vector.x - ball1pos.x) * num2;
+                        slope = dir1.z / dir1.x;
+                        hitPos.z = ball1pos.z + (hitPos.x - ball1pos.x) * slope;
                         var dir2 = new Vector3(-dir1.x, 0f, dir1.z);
-                        var num7 = force1 - Vector3.Distance(vector, ball1pos);
-                        traj.DrawTsRay(ball1pos, vector - ball1pos, Color.red);
-                        GameTrajectories(vector, dir2, num7);
+                        var force2 = force1 - Vector3.Distance(hitPos, ball1pos);
+                        traj.DrawTsRay(ball1pos, hitPos - ball1pos, Color.red);
+                        GameTrajectories(hitPos, dir2, force2);
                     }
 
-                    if (text == "Banda1" || text == "Banda3")
+                    if (hitName == "Banda1" || hitName == "Banda3")
                     {
                         hitCount = hitCount + 1;
-                        if (text == "Banda1")
-                            vector.z = -5.99f;
+                        if (hitName == "Banda1")
+                            hitPos.z = -5.99f;
                         else
-                            vector.z = 5.99f;
+                            hitPos.z = 5.99f;
 
-                        vector.y = ball1pos.y;
+                        hitPos.y = ball1pos.y;
                         if (dir1.z == 0f) dir1.z = 0.00000000001f;
 
-                        num2 = dir1.x / dir1.z;
-                        vector.x = ball1pos.x + (vector.z - ball1pos.z) * num2;
+                        slope = dir1.x / dir1.z;
+                        hitPos.x = ball1pos.x + (hitPos.z - ball1pos.z) * slope;
                         var dir3 = new Vector3(dir1.x, 0f, -dir1.z);
-                        var num8 = force1 - Vector3.Distance(vector, ball1pos);
-                        traj.DrawTsRay(ball1pos, vector - ball1pos, Color.red);
-                        GameTrajectories(vector, dir3, num8);
+                        var force2 = force1 - Vector3.Distance(hitPos, ball1pos);
+                        traj.DrawTsRay(ball1pos, hitPos - ball1pos, Color.red);
+                        GameTrajectories(hitPos, dir3, force2);
                     }
                 }
             }
