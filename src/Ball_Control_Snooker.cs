@@ -110,19 +110,16 @@ public class Ball_Control_Snooker : MonoBehaviour {
 			float cuedist=v1.magnitude;
 			// Stick pull-back grows with drag length: at the 210 clamp the stick sits 4.2 units
 			// back.
-			float st=cuedist/50.0f;
 			Vector3 sp=stick.transform.localPosition;
-			sp.x=st;
+			sp.x=cuedist/50.0f;
 			stick.transform.localPosition=sp;
 			// At the 210 clamp the aim line is scaled to 21 along x. The end marker is then placed
 			// at minus that length so it sits at the tip.
-			float sl=cuedist/10.0f;
 			Vector3 slc=shootingline.transform.localScale;
-			slc.x=sl;
+			slc.x=cuedist/10.0f;
 			shootingline.transform.localScale=slc;
-			float el = -shootingline.transform.localScale.x;
 			Vector3 slp=shootinglineEnd.transform.localPosition;
-			slp.x=el;
+			slp.x=-shootingline.transform.localScale.x;
 			shootinglineEnd.transform.localPosition=slp;
 			MeshRenderer mr=(MeshRenderer)shootingline.GetComponent("MeshRenderer");
 			// The colour runs from green at no pull to red at full pull: red is length/210 and
@@ -1068,29 +1065,23 @@ public class Ball_Control_Snooker : MonoBehaviour {
 		// Needs a scene object named "Trajectories" that has a TrajectoriesControl.
 		traj=(TrajectoriesControl)traja.GetComponent("TrajectoriesControl");
 		worldposition=new Vector3[22];
-		float sl=UISettings.shootline;
 		Vector3 slc=shootingline.transform.localScale;
-		slc.x=sl;
+		slc.x=UISettings.shootline;
 		shootingline.transform.localScale=slc;
-		sl=UISettings.shootline;
 		slc=shootingline.transform.localScale;
-		slc.y=sl;
+		slc.y=UISettings.shootline;
 		shootingline.transform.localScale=slc;
-		sl=UISettings.shootline;
 		slc=shootingline.transform.localScale;
-		slc.z=sl;
+		slc.z=UISettings.shootline;
 		shootingline.transform.localScale=slc;
-		sl=UISettings.shootline;
 		slc=shootinglineEnd.transform.localScale;
-		slc.x=sl;
+		slc.x=UISettings.shootline;
 		shootinglineEnd.transform.localScale=slc;
-		sl=UISettings.shootline;
 		slc=shootinglineEnd.transform.localScale;
-		slc.y=sl;
+		slc.y=UISettings.shootline;
 		shootinglineEnd.transform.localScale=slc;
-		sl=UISettings.shootline;
 		slc=shootinglineEnd.transform.localScale;
-		slc.z=sl;
+		slc.z=UISettings.shootline;
 		shootinglineEnd.transform.localScale=slc;
 		// A restart reracks every ball, clears scores and puts the white in hand in the D. Any
 		// other state restores the saved layout.
@@ -1349,29 +1340,23 @@ public class Ball_Control_Snooker : MonoBehaviour {
 			// "l" or a two-finger double tap cycles the aim-line width 0.1 → 0.5 → 1.0 → 0.1.
 			if((Input.GetKeyDown("l") && mynumber==0 && !UINavigation.showchat) || (Input.touchCount == 2 && (Input.GetTouch(1).tapCount == 2 && mynumber==0 && stick.GetComponent<Renderer>().enabled))){
 				if(UISettings.shootline==0.1f){
-					float sl=0.5f;
 					Vector3 slc=shootingline.transform.localScale;
-					slc.x=sl;
+					slc.x=0.5f;
 					shootingline.transform.localScale=slc;
-					sl=0.5f;
 					slc=shootingline.transform.localScale;
-					slc.y=sl;
+					slc.y=0.5f;
 					shootingline.transform.localScale=slc;
-					sl=0.5f;
 					slc=shootingline.transform.localScale;
-					slc.z=sl;
+					slc.z=0.5f;
 					shootingline.transform.localScale=slc;
-					sl=0.5f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.x=sl;
+					slc.x=0.5f;
 					shootinglineEnd.transform.localScale=slc;
-					sl=0.5f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.y=sl;
+					slc.y=0.5f;
 					shootinglineEnd.transform.localScale=slc;
-					sl=0.5f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.z=sl;
+					slc.z=0.5f;
 					shootinglineEnd.transform.localScale=slc;
 					templine=0.5f;
 				}
@@ -1379,56 +1364,44 @@ public class Ball_Control_Snooker : MonoBehaviour {
 				// updated after all three blocks. So only the branch matching the starting value
 				// runs.
 				if(UISettings.shootline==0.5f){
-					float sl=1.0f;
 					Vector3 slc=shootingline.transform.localScale;
-					slc.x=sl;
+					slc.x=1.0f;
 					shootingline.transform.localScale=slc;
-					sl=1.0f;
 					slc=shootingline.transform.localScale;
-					slc.y=sl;
+					slc.y=1.0f;
 					shootingline.transform.localScale=slc;
-					sl=1.0f;
 					slc=shootingline.transform.localScale;
-					slc.z=sl;
+					slc.z=1.0f;
 					shootingline.transform.localScale=slc;
-					sl=1.0f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.x=sl;
+					slc.x=1.0f;
 					shootinglineEnd.transform.localScale=slc;
-					sl=1.0f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.y=sl;
+					slc.y=1.0f;
 					shootinglineEnd.transform.localScale=slc;
-					sl=1.0f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.z=sl;
+					slc.z=1.0f;
 					shootinglineEnd.transform.localScale=slc;
 					templine=1.0f;
 				}
 				if(UISettings.shootline==1.0f){
-					float sl=0.1f;
 					Vector3 slc=shootingline.transform.localScale;
-					slc.x=sl;
+					slc.x=0.1f;
 					shootingline.transform.localScale=slc;
-					sl=0.1f;
 					slc=shootingline.transform.localScale;
-					slc.y=sl;
+					slc.y=0.1f;
 					shootingline.transform.localScale=slc;
-					sl=0.1f;
 					slc=shootingline.transform.localScale;
-					slc.z=sl;
+					slc.z=0.1f;
 					shootingline.transform.localScale=slc;
-					sl=0.1f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.x=sl;
+					slc.x=0.1f;
 					shootinglineEnd.transform.localScale=slc;
-					sl=0.1f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.y=sl;
+					slc.y=0.1f;
 					shootinglineEnd.transform.localScale=slc;
-					sl=0.1f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.z=sl;
+					slc.z=0.1f;
 					shootinglineEnd.transform.localScale=slc;
 					templine=0.1f;
 				}
