@@ -806,7 +806,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 		}
 		// Reads pocketed[0] before changeplayer and the network sends, because those can change
 		// the state the white is restored from.
-		bool flag=pocketed[0];
+		bool whitePocketed=pocketed[0];
 		var phrase="";
 		changeplayer(phrase);
 		if(Ball_Spin_Snooker.allredsin){
@@ -822,7 +822,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
             BilliardsSnookerPoseSync.SendRemoteFlags2(Ball_Spin_Snooker.redballs,Spin_Dot_Snooker.changecolor);
             BilliardsSnookerPoseSync.SendChangeRemotePlayerLite(phrase);
         }
-		if(flag){
+		if(whitePocketed){
 				pocketed[0]=true;
 				CameraControl.whitegrabbed=true;
 				StartCoroutine(Respotwhite());
@@ -1569,8 +1569,8 @@ public class Ball_Control_Snooker : MonoBehaviour {
 	public virtual IEnumerator ComputerShot() {
 		int j;
 		int selpos = 0;
-		float a=0;
-		float b=0;
+		float firstDeltax=0;
+		float firstDeltay=0;
 		computingshot=true;
 		Vector3 grabpoint=Vector3.zero;
 		Vector3 grabpoint1=Vector3.zero;
@@ -1609,7 +1609,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 			if((!Ball_Spin_Snooker.allredsin && !pocketed[m]) || (Ball_Spin_Snooker.allredsin && m==lowercolored && !Ball_Spin_Snooker.lastred && !pocketed[m]) || (Ball_Spin_Snooker.allredsin && Ball_Spin_Snooker.lastred && !pocketed[m])){
 				targetball=m;
 				const int scancount=2000;
-				var temp1=new float[scancount];
+				var cushionCounts=new float[scancount];
 				var graphx=new float[scancount];
 				var graphy=new float[scancount];
 				scanmode=true;
@@ -1624,17 +1624,17 @@ public class Ball_Control_Snooker : MonoBehaviour {
 					drawcalls = 0;
 					DrawTrajectories(this.transform.position, new Vector3(deltax,0,deltay),150f,0);
 					if(firstHit == targetball) {
-						temp1[n] = cushionsHit;
+						cushionCounts[n] = cushionsHit;
 					}else {
-						temp1[n]=100;
+						cushionCounts[n]=100;
 					}
 					graphx[n]=deltax;
 					graphy[n]=deltay;
 				}
-				int temp2=200;
+				int fewestCushions=200;
 				for(n=0;n<scancount;n++){
-					if(temp1[n]<temp2) {
-						temp2=(int)(temp1[n]);
+					if(cushionCounts[n]<fewestCushions) {
+						fewestCushions=(int)(cushionCounts[n]);
 					}
 				}
 				var nsh=new int[scancount];
@@ -1642,7 +1642,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 				for(n=0;n<scancount;n++){
 					// Keeps the length of each unbroken run of equally good directions (with under
 					// 20 cushions). The centre of the longest run is the most forgiving aim.
-					if(temp1[n]==temp2 && temp1[n]<20){
+					if(cushionCounts[n]==fewestCushions && cushionCounts[n]<20){
 						if(n==0){
 							nsh[n]=1;
 						}else{
@@ -1670,19 +1670,19 @@ public class Ball_Control_Snooker : MonoBehaviour {
 				}
 				Vector3 centercushion=worldposition[targetball];
 				// With a direct line (no cushions), it aims straight at the target ball's centre.
-				if(temp2==0){
-					a=this.transform.position.x-centercushion.x;
-					b=this.transform.position.z-centercushion.z;
+				if(fewestCushions==0){
+					firstDeltax=this.transform.position.x-centercushion.x;
+					firstDeltay=this.transform.position.z-centercushion.z;
 				}else{
-					a=deltax;
-					b=deltay;
+					firstDeltax=deltax;
+					firstDeltay=deltay;
 				}
 				scanmode=false;
 				// Tries aim fans of growing strength, 25 to 200 in drag units. Each fan is 100
 				// directions spread ±45° around the chosen aim.
 				for(i=25;i<210;i+=25){
-					deltax=a;
-					deltay=b;
+					deltax=firstDeltax;
+					deltay=firstDeltay;
 					grabpoint=new Vector3(deltax, 0.0f, deltay);
 					Vector3 nrml=Vector3.Cross(grabpoint,new Vector3(0f,1f,0f)).normalized;
 					grabpoint1=(grabpoint+nrml).normalized*i;
@@ -2102,7 +2102,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 			detect[3] = GameObject.Find ("Detector4").transform.position;
 			detect[4] = GameObject.Find ("Detector5").transform.position;
 			detect[5] = GameObject.Find ("Detector6").transform.position;
-			float temp4=100f;
+			float nearestDistance=100f;
 			targetball=16;
 			Vector3 taggoal=detect[0];
 			int tope=22;
@@ -2127,8 +2127,8 @@ public class Ball_Control_Snooker : MonoBehaviour {
 							}
 						}
 					}
-					if(Vector3.Distance(worldposition[m],Neargoal)<temp4){
-						temp4=Vector3.Distance(worldposition[m],Neargoal);
+					if(Vector3.Distance(worldposition[m],Neargoal)<nearestDistance){
+						nearestDistance=Vector3.Distance(worldposition[m],Neargoal);
 						targetball=m;
 						taggoal=Neargoal;
 					}
@@ -2136,7 +2136,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 			}
 			// If no target was found closer than 100, it takes the last legal ball and its nearest
 			// clear pocket.
-			if(temp4==100f){
+			if(nearestDistance==100f){
 				for(m=1;m<tope;m++){
 					if(!Ball_Spin_Snooker.redballs && m<16){m=16;}
 					if(!pocketed[m]){
