@@ -174,23 +174,17 @@ public class Ball_Control_Straight : MonoBehaviour
 		// len drives everything here: stick pull-back len/50 (at most 4.2), line length len/10 (at
 		// most 21), colour from green (len 0) to red (len 210), and preview reach len·0.5.
 		len = line.magnitude;
-		float localpositionx;
-		localpositionx = (len / 50);
 		Vector3 localposition;
 		localposition = stick.transform.localPosition;
-		localposition.x = localpositionx;
+		localposition.x = len / 50;
 		stick.transform.localPosition = localposition;
-		float shootscale;
-		shootscale = (len / 10);
 		Vector3 localscale;
 		localscale = shootingline.transform.localScale;
-		localscale.x = shootscale;
+		localscale.x = len / 10;
 		shootingline.transform.localScale = localscale;
-		float lineend;
-		lineend = -shootingline.transform.localScale.x;
 		Vector3 localE;
 		localE = shootinglineEnd.transform.localPosition;
-		localE.x = lineend;
+		localE.x = -shootingline.transform.localScale.x;
 		shootinglineEnd.transform.localPosition = localE;
 		MeshRenderer meshrenderer;
 		meshrenderer = (MeshRenderer)(shootingline.GetComponent("MeshRenderer"));
@@ -217,11 +211,9 @@ public class Ball_Control_Straight : MonoBehaviour
 		// also use.
 		if (base.transform.position.y > 4.460135f)
 		{
-			float yc;
-			yc = 4.46013f;
 			Vector3 temptrans;
 			temptrans = base.transform.position;
-			temptrans.y = yc;
+			temptrans.y = 4.46013f;
 			base.transform.position = temptrans;
 		}
 	}
@@ -830,40 +822,30 @@ public class Ball_Control_Straight : MonoBehaviour
 		{
 			if (transform.position.x > 0.5f)
 			{
-				float newx;
-				newx = transform.position.x - 0.01f;
 				Vector3 newpos;
-				newpos = transform.position; newpos.x = newx; transform.position = newpos;
+				newpos = transform.position; newpos.x = transform.position.x - 0.01f; transform.position = newpos;
 			}
 			if (transform.position.x < -0.5f)
 			{
-				float newx;
-				newx = transform.position.x + 0.01f;
 				Vector3 newpos;
-				newpos = transform.position; newpos.x = newx; transform.position = newpos;
+				newpos = transform.position; newpos.x = transform.position.x + 0.01f; transform.position = newpos;
 			}
 			if (transform.position.x <= 0.5f && transform.position.x >= -0.5f)
             {
 				if (transform.position.z > 0.5f)
 				{
-					float newz;
-					newz = transform.position.z - 0.01f;
 					Vector3 newpos;
-					newpos = transform.position; newpos.z = newz; transform.position = newpos;
+					newpos = transform.position; newpos.z = transform.position.z - 0.01f; transform.position = newpos;
 				}
 				if (transform.position.z < -0.5f)
 				{
-					float newz;
-					newz = transform.position.z + 0.01f;
 					Vector3 newpos;
-					newpos = transform.position; newpos.z = newz; transform.position = newpos;
+					newpos = transform.position; newpos.z = transform.position.z + 0.01f; transform.position = newpos;
 				}
 				if (transform.position.z <= 0.5f && transform.position.z >= -0.5f)
 				{
-					float newx;
-					newx = transform.position.x - 2f;
 					Vector3 newpos;
-					newpos = transform.position; newpos.x = newx; transform.position = newpos;
+					newpos = transform.position; newpos.x = transform.position.x - 2f; transform.position = newpos;
 					placed = true;
 				}
 			}
@@ -976,11 +958,9 @@ public class Ball_Control_Straight : MonoBehaviour
         ((Rigidbody)base.transform.GetComponent("Rigidbody")).maxAngularVelocity = 1000f;
 		if (base.transform.position.y > 4.460135f)
 		{
-			float yc;
-			yc = 4.46013f;
 			Vector3 temptrans;
 			temptrans = base.transform.position;
-			temptrans.y = yc;
+			temptrans.y = 4.46013f;
 			base.transform.position = temptrans;
 		}
 		if (pushstick && Ball_Spin_Straight.allstopped)
@@ -990,19 +970,15 @@ public class Ball_Control_Straight : MonoBehaviour
 			// The stick accelerates by 0.2 per frame. Pulled back 4.2 units at full power, it
 			// reaches the ball after 6 frames (0.2 + 0.4 + … + 1.2 = 4.2).
 			stickvel += 0.2f;
-			float localpositionx;
-			localpositionx = (stick.transform.localPosition.x - stickvel);
 			Vector3 localposition;
 			localposition = stick.transform.localPosition;
-			localposition.x = localpositionx;
+			localposition.x = stick.transform.localPosition.x - stickvel;
 			stick.transform.localPosition = localposition;
 			if (stick.transform.localPosition.x < 0)
 			{
-				float localpositionnx;
-				localpositionnx = 0;
 				Vector3 tlocalposition;
 				tlocalposition = stick.transform.localPosition;
-				tlocalposition.x = localpositionnx;
+				tlocalposition.x = 0;
 				stick.transform.localPosition = tlocalposition;
 				pushstick = false;
 				stickvel = 0;
@@ -1017,10 +993,8 @@ public class Ball_Control_Straight : MonoBehaviour
 					{
 						tempanglez = tempanglez - 360;
 					}
-					float spiny;
-					spiny = tempanglez * angvelmult;
 					Vector3 angvely;
-					angvely = ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity; angvely.y = spiny; ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity = angvely;
+					angvely = ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity; angvely.y = tempanglez * angvelmult; ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity = angvely;
 					if (tempanglez != 0)
 					{
 						Cushion_hit.spinspeed = 0.6f;
@@ -1038,14 +1012,10 @@ public class Ball_Control_Straight : MonoBehaviour
 					// about the horizontal axis across the cue line.
 					tempanglex = -tempanglexy * (Mathf.Cos(Mathf.Atan2(deltax, deltay)));
 					tempangley = (tempanglexy) * Mathf.Sin(Mathf.Atan2(deltax, deltay));
-					float spinx;
-					spinx = tempanglex * angvelmult;
 					Vector3 angvelx;
-					angvelx = ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity; angvelx.x = spinx; ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity = angvelx;
-					float spinz;
-					spinz = tempangley * angvelmult;
+					angvelx = ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity; angvelx.x = tempanglex * angvelmult; ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity = angvelx;
 					Vector3 angvelz;
-					angvelz = ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity; angvelz.z = spinz; ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity = angvelz;
+					angvelz = ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity; angvelz.z = tempangley * angvelmult; ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity = angvelz;
 					// Stronger spin gives less speed. With no spin, velmult is 100/270 ≈ 0.37, so
 					// full power gives speed ≈ 78. Massé divides by 1000 instead, about 3.7 times
 					// weaker.
@@ -1065,24 +1035,16 @@ public class Ball_Control_Straight : MonoBehaviour
 					}
 					tempanglex = -tempanglexy * (Mathf.Cos(Mathf.Atan2(deltax, deltay))) - tempanglez * (Mathf.Cos(Mathf.Atan2(deltay, deltax)));
 					tempangley = tempanglexy * Mathf.Sin(Mathf.Atan2(deltax, deltay)) - tempanglez * Mathf.Sin(Mathf.Atan2(deltay, deltax));
-					float spinx;
-					spinx = tempanglex * angvelmult;
 					Vector3 angvelx;
-					angvelx = ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity; angvelx.x = spinx; ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity = angvelx;
-					float spinz;
-					spinz = tempangley * angvelmult;
+					angvelx = ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity; angvelx.x = tempanglex * angvelmult; ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity = angvelx;
 					Vector3 angvelz;
-					angvelz = ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity; angvelz.z = spinz; ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity = angvelz;
+					angvelz = ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity; angvelz.z = tempangley * angvelmult; ((Rigidbody)base.transform.GetComponent("Rigidbody")).angularVelocity = angvelz;
 					velmult = ((100 - new Vector2(tempanglexy, tempanglez).magnitude) / 1000);
 				}
-				float velx;
-				velx = -deltax * velmult;
 				Vector3 linvelx;
-				linvelx = ((Rigidbody)base.transform.GetComponent("Rigidbody")).linearVelocity; linvelx.x = velx; ((Rigidbody)base.transform.GetComponent("Rigidbody")).linearVelocity = linvelx;
-				float velz;
-				velz = -deltay * velmult;
+				linvelx = ((Rigidbody)base.transform.GetComponent("Rigidbody")).linearVelocity; linvelx.x = -deltax * velmult; ((Rigidbody)base.transform.GetComponent("Rigidbody")).linearVelocity = linvelx;
 				Vector3 linvelz;
-				linvelz = ((Rigidbody)base.transform.GetComponent("Rigidbody")).linearVelocity; linvelz.z = velz; ((Rigidbody)base.transform.GetComponent("Rigidbody")).linearVelocity = linvelz;
+				linvelz = ((Rigidbody)base.transform.GetComponent("Rigidbody")).linearVelocity; linvelz.z = -deltay * velmult; ((Rigidbody)base.transform.GetComponent("Rigidbody")).linearVelocity = linvelz;
 				Stick_Control.hideme = true;
 				// Resets the per-shot state read by collisions and LateUpdate before the ball
 				// starts moving.
@@ -1110,53 +1072,37 @@ public class Ball_Control_Straight : MonoBehaviour
 			CameraControl.cameraRotable = false;
 			ballPos = Camera.main.WorldToViewportPoint(base.transform.position);
 			p = Camera.main.ScreenToWorldPoint(new Vector3(Input.mousePosition.x, Input.mousePosition.y, ballPos.z));
-			float grabx;
-			grabx = p.x;
 			Vector3 grabposx;
-			grabposx = base.transform.position; grabposx.x = grabx; base.transform.position = grabposx;
-			float graby;
-			graby = 4.46013f;
+			grabposx = base.transform.position; grabposx.x = p.x; base.transform.position = grabposx;
 			Vector3 grabposy;
-			grabposy = base.transform.position; grabposy.y = graby; base.transform.position = grabposy;
-			float grabz;
-			grabz = p.z;
+			grabposy = base.transform.position; grabposy.y = 4.46013f; base.transform.position = grabposy;
 			Vector3 grabposz;
-			grabposz = base.transform.position; grabposz.z = grabz; base.transform.position = grabposz;
+			grabposz = base.transform.position; grabposz.z = p.z; base.transform.position = grabposz;
 			// At a break, the in-hand cue ball is held at x ≤ −7.
 			if (CameraControl.whitegrabbed && mynumber == 0 && kitchenstart && base.transform.position.x > -7)
 			{
-				float limit;
-				limit = -7;
 				Vector3 limited;
-				limited = base.transform.position; limited.x = limit; base.transform.position = limited;
+				limited = base.transform.position; limited.x = -7; base.transform.position = limited;
 			}
 			if (base.transform.position.z > 6f)
 			{
-				float limit;
-				limit = 6f;
 				Vector3 limited;
-				limited = base.transform.position; limited.z = limit; base.transform.position = limited;
+				limited = base.transform.position; limited.z = 6f; base.transform.position = limited;
 			}
 			if (base.transform.position.z < -5.98f)
 			{
-				float limit;
-				limit = -5.98f;
 				Vector3 limited;
-				limited = base.transform.position; limited.z = limit; base.transform.position = limited;
+				limited = base.transform.position; limited.z = -5.98f; base.transform.position = limited;
 			}
 			if (base.transform.position.x > 12.5f)
 			{
-				float limit;
-				limit = 12.5f;
 				Vector3 limited;
-				limited = base.transform.position; limited.x = limit; base.transform.position = limited;
+				limited = base.transform.position; limited.x = 12.5f; base.transform.position = limited;
 			}
 			if (base.transform.position.x < -12.5f)
 			{
-				float limit;
-				limit = -12.5f;
 				Vector3 limited;
-				limited = base.transform.position; limited.x = limit; base.transform.position = limited;
+				limited = base.transform.position; limited.x = -12.5f; base.transform.position = limited;
 			}
 			// Near the table ends, the ball is kept within 8 units of (±6, ·, 0), which rounds off
 			// the reachable corners.
@@ -1181,40 +1127,30 @@ public class Ball_Control_Straight : MonoBehaviour
 			{
 				if (base.transform.position.x > 0.5f)
 				{
-					float newx;
-					newx = base.transform.position.x - 0.01f;
 					Vector3 newpos;
-					newpos = base.transform.position; newpos.x = newx; base.transform.position = newpos;
+					newpos = base.transform.position; newpos.x = base.transform.position.x - 0.01f; base.transform.position = newpos;
 				}
 				if (base.transform.position.x < -0.5f)
 				{
-					float newx;
-					newx = base.transform.position.x + 0.01f;
 					Vector3 newpos;
-					newpos = base.transform.position; newpos.x = newx; base.transform.position = newpos;
+					newpos = base.transform.position; newpos.x = base.transform.position.x + 0.01f; base.transform.position = newpos;
 				}
 				if (base.transform.position.x <= 0.5f && base.transform.position.x >= -0.5f)
 				{
 					if (base.transform.position.z > 0.5f)
 					{
-						float newz;
-						newz = base.transform.position.z - 0.01f;
 						Vector3 newpos;
-						newpos = base.transform.position; newpos.z = newz; base.transform.position = newpos;
+						newpos = base.transform.position; newpos.z = base.transform.position.z - 0.01f; base.transform.position = newpos;
 					}
 					if (base.transform.position.z < -0.5f)
 					{
-						float newz;
-						newz = base.transform.position.z + 0.01f;
 						Vector3 newpos;
-						newpos = base.transform.position; newpos.z = newz; base.transform.position = newpos;
+						newpos = base.transform.position; newpos.z = base.transform.position.z + 0.01f; base.transform.position = newpos;
 					}
 					if (base.transform.position.z <= 0.5f && base.transform.position.z >= -0.5f)
 					{
-						float newx;
-						newx = base.transform.position.x - 2f;
 						Vector3 newpos;
-						newpos = base.transform.position; newpos.x = newx; base.transform.position = newpos;
+						newpos = base.transform.position; newpos.x = base.transform.position.x - 2f; base.transform.position = newpos;
 						incenter = true;
 					}
 				}
@@ -2165,31 +2101,23 @@ public class Ball_Control_Straight : MonoBehaviour
 			// Walls
 			if (transform.position.z > 5.9f)
 			{
-				float limit;
-				limit = 5.9f;
 				Vector3 limited;
-				limited = transform.position; limited.z = limit; transform.position = limited;
+				limited = transform.position; limited.z = 5.9f; transform.position = limited;
 			}
 			if (transform.position.z < -5.98f)
 			{
-				float limit;
-				limit = -5.98f;
 				Vector3 limited;
-				limited = transform.position; limited.z = limit; transform.position = limited;
+				limited = transform.position; limited.z = -5.98f; transform.position = limited;
 			}
 			if (transform.position.x > 12.5f)
 			{
-				float limit;
-				limit = 12.5f;
 				Vector3 limited;
-				limited = transform.position; limited.x = limit; transform.position = limited;
+				limited = transform.position; limited.x = 12.5f; transform.position = limited;
 			}
 			if (transform.position.x < -12.5f)
 			{
-				float limit;
-				limit = -12.5f;
 				Vector3 limited;
-				limited = transform.position; limited.x = limit; transform.position = limited;
+				limited = transform.position; limited.x = -12.5f; transform.position = limited;
 			}
 			if (transform.position.x < -11)
 			{
@@ -2213,40 +2141,30 @@ public class Ball_Control_Straight : MonoBehaviour
 			{
 				if (transform.position.x > 0.5f)
 				{
-					float newx;
-					newx = transform.position.x - 0.01f;
 					Vector3 newpos;
-					newpos = transform.position; newpos.x = newx; transform.position = newpos;
+					newpos = transform.position; newpos.x = transform.position.x - 0.01f; transform.position = newpos;
 				}
 				if (transform.position.x < -0.5f)
 				{
-					float newx;
-					newx = transform.position.x + 0.01f;
 					Vector3 newpos;
-					newpos = transform.position; newpos.x = newx; transform.position = newpos;
+					newpos = transform.position; newpos.x = transform.position.x + 0.01f; transform.position = newpos;
 				}
 				if (transform.position.x <= 0.5f && transform.position.x >= -0.5f)
 				{
 					if (transform.position.z > 0.5f)
 					{
-						float newz;
-						newz = transform.position.z - 0.01f;
 						Vector3 newpos;
-						newpos = transform.position; newpos.z = newz; transform.position = newpos;
+						newpos = transform.position; newpos.z = transform.position.z - 0.01f; transform.position = newpos;
 					}
 					if (transform.position.z < -0.5f)
 					{
-						float newz;
-						newz = transform.position.z + 0.01f;
 						Vector3 newpos;
-						newpos = transform.position; newpos.z = newz; transform.position = newpos;
+						newpos = transform.position; newpos.z = transform.position.z + 0.01f; transform.position = newpos;
 					}
 					if (transform.position.z <= 0.5f && transform.position.z >= -0.5f)
 					{
-						float newx;
-						newx = transform.position.x - 2f;
 						Vector3 newpos;
-						newpos = transform.position; newpos.x = newx; transform.position = newpos;
+						newpos = transform.position; newpos.x = transform.position.x - 2f; transform.position = newpos;
 						ninc = true;
 					}
 				}
