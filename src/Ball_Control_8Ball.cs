@@ -1300,9 +1300,9 @@ public class Ball_Control_8Ball : MonoBehaviour
 			// 0.01. When it reaches the central square, it jumps 2 units along -x and stops there
 			// even if it still overlaps.
 			Collider[] colliders = Physics.OverlapSphere(transform.position, 0.5f);
-			bool esperar = false;
+			bool foundPosition = false;
 			// A single hit that is not this ball also counts as overlap.
-			while(!esperar && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name != transform.name))) {
+			while(!foundPosition && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name != transform.name))) {
 				if(transform.position.x > 0.5f){
 					transform.position = new Vector3(transform.position.x - 0.01f, transform.position.y, transform.position.z);
 				}
@@ -1318,7 +1318,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 					}
 					if(transform.position.z <= 0.5f && transform.position.z >= -0.5f){
 						transform.position = new Vector3(transform.position.x - 2.00f, transform.position.y, transform.position.z);
-						esperar = true;
+						foundPosition = true;
 					}
 				}
 	        colliders = Physics.OverlapSphere(transform.position, 0.5f);
@@ -1728,10 +1728,10 @@ public class Ball_Control_8Ball : MonoBehaviour
 		pocketed[0] = false;
 		transform.position = initpos;
 		Collider[] colliders = Physics.OverlapSphere(transform.position, 0.5f);
-		bool esperar = false;
+		bool foundPosition = false;
 		// Uses the same overlap nudge as placing the ball by hand, so the re-spotted ball does not
 		// sit inside another ball.
-		while(!esperar && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name != transform.name))) {
+		while(!foundPosition && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name != transform.name))) {
 			if(transform.position.x > 0.5f){
 				transform.position = new Vector3(transform.position.x - 0.01f, transform.position.y, transform.position.z);
 			}
@@ -1747,7 +1747,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 				}
 				if(transform.position.z <= 0.5f && transform.position.z >= -0.5f){
 					transform.position = new Vector3(transform.position.x - 2.00f, transform.position.y, transform.position.z);
-					esperar = true;
+					foundPosition = true;
 				}
 			}
         colliders = Physics.OverlapSphere(transform.position, 0.5f);
@@ -2224,16 +2224,16 @@ public virtual IEnumerator WaitForAcceptance()
 	        centersd[3] = GameObject.Find("Detector4").transform.position;
 	        centersd[4] = GameObject.Find("Detector5").transform.position;
 	        centersd[5] = GameObject.Find("Detector6").transform.position;
-	        float lapena = 100.0f;
+	        float nearestDistance = 100.0f;
 	        targetball = 16;
 	        Vector3 hitpoint = centersd[0];
 			
-			int randd = 16;
+			int tope = 16;
 			if (Ball_Spin_8Ball.groupballs1 == "Stripe"){ 
-				randd = 9;
+				tope = 9;
 			}
 
-	        for (m = 1; m < randd; m++)
+	        for (m = 1; m < tope; m++)
 	        {
 				if((Ball_Spin_8Ball.groupballs1 == "Solid") && m < 8){ 
 					if(Ball_Spin_8Ball.allin2){ m = 8; }
@@ -2247,10 +2247,10 @@ public virtual IEnumerator WaitForAcceptance()
 
 	            if (m < 16 && pocketed[m] == false)
 	            {
-	                Vector3 centel = centersd[0];
+	                Vector3 nearPocket = centersd[0];
 	                for (n = 0; n < 6; n++)
 	                {
-	                    if (Vector3.Distance(worldposition[m], centersd[n]) <= Vector3.Distance(worldposition[m], centel))
+	                    if (Vector3.Distance(worldposition[m], centersd[n]) <= Vector3.Distance(worldposition[m], nearPocket))
 	                    {
 	                        dir = centersd[n] - worldposition[m];
 	                        // A pocket counts only when a ray from the ball reaches its detector
@@ -2260,31 +2260,31 @@ public virtual IEnumerator WaitForAcceptance()
 	                        {
 	                            if (hit4.transform.name.Contains("Detector"))
 	                            { 
-	                                centel = centersd[n];
+	                                nearPocket = centersd[n];
 	                            }
 	                            else
 	                            {
-	                                if (n == 0){ centel = centersd[1]; }
+	                                if (n == 0){ nearPocket = centersd[1]; }
 	                            }
 	                        }
 	                    }
 	                }
-	                if (Vector3.Distance(worldposition[m], centel) < lapena)
+	                if (Vector3.Distance(worldposition[m], nearPocket) < nearestDistance)
 	                {
-	                    lapena = Vector3.Distance(worldposition[m], centel);
+	                    nearestDistance = Vector3.Distance(worldposition[m], nearPocket);
 	                    targetball = m;
-	                    hitpoint = centel;
+	                    hitpoint = nearPocket;
 	                }
 	            }
 	        }
 	        // If no ball has a clear pocket, the last eligible ball is used as the target.
 	        if (targetball == 16)
 	        {
-				randd = 16;
+				tope = 16;
 				if (Ball_Spin_8Ball.groupballs1 == "Stripe"){ 
-					randd = 9;
+					tope = 9;
 				}
-				for (m = 1; m < randd; m++)
+				for (m = 1; m < tope; m++)
 				{
 					if((Ball_Spin_8Ball.groupballs1 == "Solid") && m < 8){ 
 						if(Ball_Spin_8Ball.allin2){ m = 8; }
@@ -2348,8 +2348,8 @@ public virtual IEnumerator WaitForAcceptance()
 			}
 			
 			Collider[] colliders = Physics.OverlapSphere(transform.position, 0.5f);
-			bool esperar = false;
-			while(!esperar && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name != transform.name))) {
+			bool foundPosition = false;
+			while(!foundPosition && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name != transform.name))) {
 				if(transform.position.x > 0.5f){
 					transform.position = new Vector3(transform.position.x - 0.01f, transform.position.y, transform.position.z);
 				}
@@ -2365,7 +2365,7 @@ public virtual IEnumerator WaitForAcceptance()
 					}
 					if(transform.position.z <= 0.5f && transform.position.z >= -0.5f){
 						transform.position = new Vector3(transform.position.x - 2.00f, transform.position.y, transform.position.z);
-						esperar = true;
+						foundPosition = true;
 					}
 				}
 	        colliders = Physics.OverlapSphere(transform.position, 0.5f);
