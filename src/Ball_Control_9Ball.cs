@@ -1323,29 +1323,29 @@ public class Ball_Control_9Ball:MonoBehaviour {
 			}
 		}
 		
-		// matrix[n] is the length of the run of consecutive directions that share the lowest
+		// cushionRun[n] is the length of the run of consecutive directions that share the lowest
 		// cushion count (under 20) and end at n.
-		int[] matrix=new int[max_deltas];
+		int[] cushionRun=new int[max_deltas];
 		for(n=0;n<max_deltas;n++){
 			if(all_cushionsHits[n]==minValue && all_cushionsHits[n]<20){
 				if(n==0){
-					matrix[n]=1;
+					cushionRun[n]=1;
 				}else{
-					matrix[n]=matrix[n-1]+1;
+					cushionRun[n]=cushionRun[n-1]+1;
 				}
 			}
 		}
 		
 		int max=0;
 		for(n=0;n<max_deltas;n++){
-			if(matrix[n]>max){
-				max=matrix[n];
+			if(cushionRun[n]>max){
+				max=cushionRun[n];
 			}
 		}
 		
 		if(max>0){
 			for(n=0;n<max_deltas;n++){
-				if(matrix[n]==max){
+				if(cushionRun[n]==max){
 					// The middle of the last longest run is chosen. For example, a run of 10
 					// ending at n=500 gives 495. The table is then turned to point back toward the
 					// target.
@@ -1420,28 +1420,28 @@ public class Ball_Control_9Ball:MonoBehaviour {
 			}
 		}
 		
-		int[] matrix2=new int[100];
+		int[] potRun=new int[100];
 		for(n=0;n<scans;n++){
 			if(arrHit[n]==max && arrHit[n]>0){
 				if(n==0){
-					matrix2[n]=1;
+					potRun[n]=1;
 				}else{
-					matrix2[n]=matrix2[n-1]+1;
+					potRun[n]=potRun[n-1]+1;
 				}
 			}
 		}
 		
 		int max2=0;
 		for(n=0;n<scans;n++){
-			if(matrix2[n]>max2){
-				max2=matrix2[n];
+			if(potRun[n]>max2){
+				max2=potRun[n];
 			}
 		}
 		// This random pick is kept only when no direction pocketed anything.
 		selpos=Random.Range(25,75);
 		if(max2>0){
 			for(n=0;n<scans;n++){
-				if(matrix2[n]==max2){
+				if(potRun[n]==max2){
 					selpos=n-(int)Mathf.Round(max2/2);
 				}
 			}
@@ -1459,8 +1459,8 @@ public class Ball_Control_9Ball:MonoBehaviour {
 	}
 	
 	
-		float sanx=deltax;		
-		float sany=deltay;
+		float tempdeltax=deltax;		
+		float tempdeltay=deltay;
 		Stick_Control.showme=true;
 		cuestick.transform.position=this.transform.position;
 		ballx=Screen.width*ballposition[mynumber].x;
@@ -1475,7 +1475,7 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		deltay=this.transform.position.z-lowerpos.z;
 		firsttouch2=new Vector3(deltax,0,deltay);
 		Vector3 stripedir2=firsttouch2;
-		firsttouch0=new Vector3(sanx,0,sany);
+		firsttouch0=new Vector3(tempdeltax,0,tempdeltay);
 		
 		
 		for(n=0;n<50;n++){
