@@ -920,8 +920,8 @@ public class Ball_Control_Snooker : MonoBehaviour {
 	/// keeps each break from being the same.
 	/// </summary>
 	public virtual void rerack() {
-		Vector3 r=new Vector3(Random.Range(-0.02f,0.02f),0.0f,Random.Range(-0.02f,0.02f));
-		transform.position=initpos+r;
+		Vector3 jitter=new Vector3(Random.Range(-0.02f,0.02f),0.0f,Random.Range(-0.02f,0.02f));
+		transform.position=initpos+jitter;
 		transform.rotation=Random.rotation;
 		transform.GetComponent<Rigidbody>().linearVelocity=new Vector3(0.0f,0.0f,0.0f);
 		transform.GetComponent<Rigidbody>().angularVelocity=new Vector3(0.0f,0.0f,0.0f);
