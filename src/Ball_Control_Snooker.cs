@@ -153,9 +153,8 @@ public class Ball_Control_Snooker : MonoBehaviour {
 	/// </summary>
 	public virtual void FixedUpdate(){
 		if(transform.position.y>4.460135f){
-			float nPosy = 4.46013f;
 			Vector3 tpe=transform.position;
-			tpe.y=nPosy;
+			tpe.y=4.46013f;
 			transform.position=tpe;
 		}
 	}
@@ -1135,9 +1134,8 @@ public class Ball_Control_Snooker : MonoBehaviour {
 		// Raises the spin cap so spin from the strike isn't clipped.
 		transform.GetComponent<Rigidbody>().maxAngularVelocity = 1000.0f;
 		if(transform.position.y>4.460135f){
-			float nPosy = 4.46013f;
 			Vector3 tpe=transform.position;
-			tpe.y=nPosy;
+			tpe.y=4.46013f;
 			transform.position=tpe;
 		}
 		if(!faultquestion){
