@@ -618,7 +618,6 @@ public class Ball_Control_3Balls : MonoBehaviour
     public virtual void Start()
     {
         spinScript = (Ball_Spin_3Balls)spinball.GetComponent("Ball_Spin_3Balls");
-        GetComponent<Rigidbody>();
         CameraControl.whitegrabbed = false;
         if (!UISettings.reflective)
             GetComponent<Renderer>().materials = nonreflective;
