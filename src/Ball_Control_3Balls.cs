@@ -1286,7 +1286,7 @@ public class Ball_Control_3Balls : MonoBehaviour
 
         var hitPos = default(Vector3);
         string hitName;
-        if ((hasCentreHit || hasSideHit1) | hasSideHit2)
+        if (hasCentreHit || hasSideHit1 || hasSideHit2)
         {
             hitName = "";
             if (hasCentreHit && !hasSideHit1 && !hasSideHit2)
