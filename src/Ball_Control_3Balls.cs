@@ -68,27 +68,27 @@ public class Ball_Control_3Balls : MonoBehaviour
     public virtual void CueStickControl()
     {
         CameraControl.cameraZoom = false;
-        Vector2 vector = new Vector2(deltax, deltay);
+        Vector2 drag = new Vector2(deltax, deltay);
         // Caps the drag vector at length 210 while keeping its direction. For example, deltax 300
-        // and deltay 0 give num 1.4286, so deltax becomes 210. Every power-based value below, such
+        // and deltay 0 give ratio 1.4286, so deltax becomes 210. Every power-based value below, such
         // as stick pull-back, line length, colour and shot speed, relies on this 210 ceiling.
-        if (vector.magnitude > 210f)
+        if (drag.magnitude > 210f)
         {
-            vector = new Vector2(deltax, deltay);
-            var num = vector.magnitude / 210f;
-            deltax /= num;
-            deltay /= num;
+            drag = new Vector2(deltax, deltay);
+            var ratio = drag.magnitude / 210f;
+            deltax /= ratio;
+            deltay /= ratio;
         }
-        // Atan2 gives the aim angle in radians, and 57.29578 converts it to degrees. The 90 degree
-        // offset lines the stick model up with the drag. For example, deltax 0 and deltay 100 give
-        // 0 degrees minus 90, so the yaw is -90.
+        // Atan2 gives the aim angle in radians, and Mathf.Rad2Deg converts it to degrees. The 90
+        // degree offset lines the stick model up with the drag. For example, deltax 0 and deltay
+        // 100 give 0 degrees minus 90, so the yaw is -90.
         cuestick.transform.eulerAngles = new Vector3(
             cuestick.transform.eulerAngles.x,
-            Mathf.Atan2(deltax, deltay) * 57.29578f - 90f,
+            Mathf.Atan2(deltax, deltay) * Mathf.Rad2Deg - 90f,
             cuestick.transform.eulerAngles.z);
         currentcueangle = cuestick.transform.eulerAngles.y;
-        vector = new Vector2(deltax, deltay);
-        var magnitude = vector.magnitude;
+        drag = new Vector2(deltax, deltay);
+        var magnitude = drag.magnitude;
         // The stick is pulled back by power / 50, so a full 210 drag gives 4.2 units. The
         // expression below cancels the old x and sets x to exactly this value. Update later pushes
         // the stick back to 0 from here.
@@ -129,8 +129,7 @@ public class Ball_Control_3Balls : MonoBehaviour
         // the cloth. Update repeats this clamp every frame.
         if (transform.position.y > 4.460135f)
         {
-            const float num = 4.46013f;
-            transform.position = new Vector3(transform.position.x, num,
+            transform.position = new Vector3(transform.position.x, 4.46013f,
                 transform.position.z);
         }
     }
@@ -185,10 +184,10 @@ public class Ball_Control_3Balls : MonoBehaviour
                         if (UISettings.selectionMode == 1 && UISettings.computer &&
                             UINavigation.currentplayer == 2)
                             return;
-                        var vector = Camera.main.WorldToViewportPoint(shootpointer);
-                        var vector2 = Camera.main.ScreenToWorldPoint(new Vector3(Input.mousePosition.x,
-                            Input.mousePosition.y, vector.z));
-                        shootpointer = new Vector3(vector2.x, 4.46013f, vector2.z);
+                        var viewportPos = Camera.main.WorldToViewportPoint(shootpointer);
+                        var worldPos = Camera.main.ScreenToWorldPoint(new Vector3(Input.mousePosition.x,
+                            Input.mousePosition.y, viewportPos.z));
+                        shootpointer = new Vector3(worldPos.x, 4.46013f, worldPos.z);
                         // One world unit of drag equals 20 power. So the 210 cap is reached 10.5
                         // units from the ball. The sign is reversed later, because the ball moves
                         // away from the drag point.
@@ -507,8 +506,7 @@ public class Ball_Control_3Balls : MonoBehaviour
                     // A carom scores when a later hit touches a ball other than the first one
                     // struck. The validshot check above makes sure it scores at most once per
                     // shot.
-                    var flag = firstball != int.Parse(collision.gameObject.name.Substring(5));
-                    if (flag)
+                    if (firstball != int.Parse(collision.gameObject.name.Substring(5)))
                     {
                         UINavigation.validshot = true;
                         if (UINavigation.currentplayer == 1)
@@ -610,8 +608,8 @@ public class Ball_Control_3Balls : MonoBehaviour
     {
         // Adds up to ±0.03 of jitter on x and z, plus a random rotation, so restarts are not
         // exactly identical.
-        var vector = new Vector3(Random.Range(-0.03f, 0.03f), 0f, Random.Range(-0.03f, 0.03f));
-        transform.position = initpos + vector;
+        var jitter = new Vector3(Random.Range(-0.03f, 0.03f), 0f, Random.Range(-0.03f, 0.03f));
+        transform.position = initpos + jitter;
         transform.rotation = Random.rotation;
         transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(0f, 0f, 0f);
         transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(0f, 0f, 0f);
@@ -620,7 +618,6 @@ public class Ball_Control_3Balls : MonoBehaviour
     public virtual void Start()
     {
         spinScript = (Ball_Spin_3Balls)spinball.GetComponent("Ball_Spin_3Balls");
-        GetComponent<Rigidbody>();
         CameraControl.whitegrabbed = false;
         if (!UISettings.reflective)
             GetComponent<Renderer>().materials = nonreflective;
@@ -631,8 +628,7 @@ public class Ball_Control_3Balls : MonoBehaviour
         ballposition = new Vector3[3];
         computershot = false;
         currentcueangle = 180f;
-        var num = Screen.width / 2;
-        currentxpos = num;
+        currentxpos = Screen.width / 2;
         // 5 matches none of the balls 0 to 2.
         firstball = 5;
         UINavigation.sequence = 0;
@@ -659,27 +655,20 @@ public class Ball_Control_3Balls : MonoBehaviour
         prevmotion = true;
         pushstick = false;
         stickvel = 0f;
-        var gameObject = GameObject.Find("Trajectories");
-        traj = (TrajectoriesControl)gameObject.GetComponent("TrajectoriesControl");
+        traj = (TrajectoriesControl)GameObject.Find("Trajectories").GetComponent("TrajectoriesControl");
         worldposition = new Vector3[3];
-        var shootline = UISettings.shootline;
-        shootingline.transform.localScale = new Vector3(shootline,
+        shootingline.transform.localScale = new Vector3(UISettings.shootline,
             shootingline.transform.localScale.y, shootingline.transform.localScale.z);
-        var shootline2 = UISettings.shootline;
         shootingline.transform.localScale = new Vector3(shootingline.transform.localScale.x,
-            shootline2, shootingline.transform.localScale.z);
-        var shootline3 = UISettings.shootline;
+            UISettings.shootline, shootingline.transform.localScale.z);
         shootingline.transform.localScale = new Vector3(shootingline.transform.localScale.x,
-            shootingline.transform.localScale.y, shootline3);
-        var shootline4 = UISettings.shootline;
-        shootinglineEnd.transform.localScale = new Vector3(shootline4,
+            shootingline.transform.localScale.y, UISettings.shootline);
+        shootinglineEnd.transform.localScale = new Vector3(UISettings.shootline,
             shootinglineEnd.transform.localScale.y, shootinglineEnd.transform.localScale.z);
-        var shootline5 = UISettings.shootline;
         shootinglineEnd.transform.localScale = new Vector3(shootinglineEnd.transform.localScale.x,
-            shootline5, shootinglineEnd.transform.localScale.z);
-        var shootline6 = UISettings.shootline;
+            UISettings.shootline, shootinglineEnd.transform.localScale.z);
         shootinglineEnd.transform.localScale = new Vector3(
-            shootinglineEnd.transform.localScale.x, shootinglineEnd.transform.localScale.y, shootline6);
+            shootinglineEnd.transform.localScale.x, shootinglineEnd.transform.localScale.y, UISettings.shootline);
         // "RESTART" re-racks from the scene positions. Any other state restores the saved
         // positions and rotations with motion cleared.
         if (UINavigation.gamestate == "RESTART")
@@ -716,8 +705,7 @@ public class Ball_Control_3Balls : MonoBehaviour
         GetComponent<Rigidbody>().maxAngularVelocity = 1000f;
         if (transform.position.y > 4.460135f)
         {
-            const float num = 4.46013f;
-            transform.position = new Vector3(transform.position.x, num,
+            transform.position = new Vector3(transform.position.x, 4.46013f,
                 transform.position.z);
         }
 
@@ -732,9 +720,8 @@ public class Ball_Control_3Balls : MonoBehaviour
                 stick.transform.localPosition.y, stick.transform.localPosition.z);
             if (stick.transform.localPosition.x < 0f)
             {
-                var num2 = 0;
                 stick.transform.localPosition = new Vector3(
-                    num2, stick.transform.localPosition.y, stick.transform.localPosition.z);
+                    0f, stick.transform.localPosition.y, stick.transform.localPosition.z);
                 pushstick = false;
                 stickvel = 0f;
                 var vector = new Vector2(deltax, deltay);
@@ -748,9 +735,8 @@ public class Ball_Control_3Balls : MonoBehaviour
                     if (tempanglez > 180f)
                         tempanglez -= 360f;
 
-                    var num3 = tempanglez * angvelmult;
                     transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
-                        transform.GetComponent<Rigidbody>().angularVelocity.x, num3,
+                        transform.GetComponent<Rigidbody>().angularVelocity.x, tempanglez * angvelmult,
                         transform.GetComponent<Rigidbody>().angularVelocity.z);
                     if (tempanglez != 0f)
                         Cushion_hit.spinspeed = 0.6f;
@@ -766,14 +752,12 @@ public class Ball_Control_3Balls : MonoBehaviour
                     tempanglex = -tempanglexy *
                                  Mathf.Cos(Mathf.Atan2(deltax, deltay));
                     tempangley = tempanglexy * Mathf.Sin(Mathf.Atan2(deltax, deltay));
-                    var num4 = tempanglex * angvelmult;
                     transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
-                        num4, transform.GetComponent<Rigidbody>().angularVelocity.y,
+                        tempanglex * angvelmult, transform.GetComponent<Rigidbody>().angularVelocity.y,
                         transform.GetComponent<Rigidbody>().angularVelocity.z);
-                    var num5 = tempangley * angvelmult;
                     transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
                         transform.GetComponent<Rigidbody>().angularVelocity.x,
-                        transform.GetComponent<Rigidbody>().angularVelocity.y, num5);
+                        transform.GetComponent<Rigidbody>().angularVelocity.y, tempangley * angvelmult);
                     vector = new Vector2(tempanglexy, tempanglez);
                     // More spin offset means less speed. With no spin, 100 / 270 is about 0.37,
                     // and a 210 drag gives a speed of about 77.8.
@@ -796,27 +780,23 @@ public class Ball_Control_3Balls : MonoBehaviour
                         Mathf.Atan2(deltay, deltax));
                     tempangley = tempanglexy * Mathf.Sin(Mathf.Atan2(deltax, deltay)) -
                                  tempanglez * Mathf.Sin(Mathf.Atan2(deltay, deltax));
-                    var num6 = tempanglex * angvelmult;
                     transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
-                        num6, transform.GetComponent<Rigidbody>().angularVelocity.y,
+                        tempanglex * angvelmult, transform.GetComponent<Rigidbody>().angularVelocity.y,
                         transform.GetComponent<Rigidbody>().angularVelocity.z);
-                    var num7 = tempangley * angvelmult;
                     transform.GetComponent<Rigidbody>().angularVelocity = new Vector3(
                         transform.GetComponent<Rigidbody>().angularVelocity.x,
-                        transform.GetComponent<Rigidbody>().angularVelocity.y, num7);
+                        transform.GetComponent<Rigidbody>().angularVelocity.y, tempangley * angvelmult);
                     vector = new Vector2(tempanglexy, tempanglez);
                     velmult = (100f - vector.magnitude) / 1000f;
                 }
 
                 // The ball travels opposite the drag, so the drag deltas are negated.
-                var num8 = -1f * deltax * velmult;
-                transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(num8,
+                transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(-1f * deltax * velmult,
                     transform.GetComponent<Rigidbody>().linearVelocity.y,
                     transform.GetComponent<Rigidbody>().linearVelocity.z);
-                var num9 = -1f * deltay * velmult;
                 transform.GetComponent<Rigidbody>().linearVelocity = new Vector3(
                     transform.GetComponent<Rigidbody>().linearVelocity.x,
-                    transform.GetComponent<Rigidbody>().linearVelocity.y, num9);
+                    transform.GetComponent<Rigidbody>().linearVelocity.y, -1f * deltay * velmult);
                 // All per-shot scoring state is reset at the strike. The collision handler then
                 // counts hits for this shot only.
                 Stick_Control.hideme = true;
@@ -844,56 +824,49 @@ public class Ball_Control_3Balls : MonoBehaviour
             if (Input.GetMouseButton(1))
                 if (ballGrabbed)
                 {
-                    var vector2 = Camera.main.WorldToViewportPoint(transform.position);
+                    var viewportPos = Camera.main.WorldToViewportPoint(transform.position);
                     p = Camera.main.ScreenToWorldPoint(new Vector3(Input.mousePosition.x,
-                        Input.mousePosition.y, vector2.z));
-                    Collider[] array;
-                    var flag2 = false;
-                    var x = p.x;
-                    transform.position = new Vector3(x, transform.position.y,
+                        Input.mousePosition.y, viewportPos.z));
+                    Collider[] ballsFound;
+                    var foundPosition = false;
+                    transform.position = new Vector3(p.x, transform.position.y,
                         transform.position.z);
-                    const float y = 4.46013f;
-                    transform.position = new Vector3(transform.position.x, y,
+                    transform.position = new Vector3(transform.position.x, 4.46013f,
                         transform.position.z);
-                    var z = p.z;
                     transform.position = new Vector3(transform.position.x,
-                        transform.position.y, z);
+                        transform.position.y, p.z);
                     if (transform.position.z > 6f)
                     {
-                        const float z2 = 6f;
                         transform.position = new Vector3(transform.position.x,
-                            transform.position.y, z2);
+                            transform.position.y, 6f);
                     }
 
                     if (transform.position.z < -5.98f)
                     {
-                        const float z3 = -5.98f;
                         transform.position = new Vector3(transform.position.x,
-                            transform.position.y, z3);
+                            transform.position.y, -5.98f);
                     }
 
                     if (transform.position.x > 12.5f)
                     {
-                        const float x2 = 12.5f;
-                        transform.position = new Vector3(x2, transform.position.y,
+                        transform.position = new Vector3(12.5f, transform.position.y,
                             transform.position.z);
                     }
 
                     if (transform.position.x < -12.5f)
                     {
-                        const float x3 = -12.5f;
-                        transform.position = new Vector3(x3, transform.position.y,
+                        transform.position = new Vector3(-12.5f, transform.position.y,
                             transform.position.z);
                     }
 
-                    array = Physics.OverlapSphere(transform.position, 0.5f);
+                    ballsFound = Physics.OverlapSphere(transform.position, 0.5f);
                     // Runs while the dragged ball overlaps something beyond the expected
                     // colliders. It steps the ball 0.01 toward the centre, first on x and then on
                     // z. Inside the central 1 by 1 square it jumps 2 units to -x and stops
                     // looping.
-                    while (!flag2 && (
-                               array.Length > 2 || array.Length == 2 && array[0].name.IndexOf(
-                                   "Ball " + mynumber) == -1 && array[1].name != transform.name))
+                    while (!foundPosition && (
+                               ballsFound.Length > 2 || ballsFound.Length == 2 && ballsFound[0].name.IndexOf(
+                                   "Ball " + mynumber) == -1 && ballsFound[1].name != transform.name))
                     {
                         if (transform.position.x > 0.5f)
                             transform.position = new Vector3(transform.position.x - 0.01f,
@@ -917,11 +890,11 @@ public class Ball_Control_3Balls : MonoBehaviour
                             {
                                 transform.position = new Vector3(transform.position.x - 2f,
                                     transform.position.y, transform.position.z);
-                                flag2 = true;
+                                foundPosition = true;
                             }
                         }
 
-                        array = Physics.OverlapSphere(transform.position, 0.5f);
+                        ballsFound = Physics.OverlapSphere(transform.position, 0.5f);
                     }
                 }
 
@@ -1115,10 +1088,10 @@ public class Ball_Control_3Balls : MonoBehaviour
                             || UISettings.selectionMode == 2 &&
                             UISettings.myturn == UINavigation.currentplayer)
                         {
-                            var vector3 = Camera.main.WorldToViewportPoint(shootpointer);
+                            var viewportPos = Camera.main.WorldToViewportPoint(shootpointer);
                             p = Camera.main.ScreenToWorldPoint(new Vector3(
                                 Input.GetTouch(0).position.x, Input.GetTouch(0).position.y,
-                                vector3.z));
+                                viewportPos.z));
                             shootpointer = new Vector3(p.x, 4.46013f, p.z);
                             deltax = (shootpointer.x - transform.position.x) * 20f;
                             deltay = (shootpointer.z - transform.position.z) * 20f;
@@ -1136,57 +1109,57 @@ public class Ball_Control_3Balls : MonoBehaviour
         var plane = new Plane(
             Camera.main.gameObject.transform.position /
             Camera.main.gameObject.transform.position.magnitude, objectPos);
-        var num = 0f;
-        var zero = Vector3.zero;
-        if (plane.Raycast(ray, out num)) zero = ray.GetPoint(num);
+        var distance = 0f;
+        var interPoint = Vector3.zero;
+        if (plane.Raycast(ray, out distance)) interPoint = ray.GetPoint(distance);
 
-        return zero;
+        return interPoint;
     }
 
     public virtual float touchDistance(Vector3 touchPos, Vector3 objectPos)
     {
-        var vector = touchPosition(touchPos, objectPos);
-        return (objectPos - vector).magnitude;
+        var touchPoint = touchPosition(touchPos, objectPos);
+        return (objectPos - touchPoint).magnitude;
     }
 
     public virtual IEnumerator ComputerShot()
     {
-        Vector3 vector;
-        vector = default;
+        Vector3 target;
+        target = default;
         computershot = true;
         yield return null;
         // The computer aims around whichever of ball 0 or ball 2 is nearer to its own ball.
         if (Vector3.Distance(worldposition[1], worldposition[0]) <
             Vector3.Distance(worldposition[1], worldposition[2]))
-            vector = worldposition[0];
+            target = worldposition[0];
         else
-            vector = worldposition[2];
+            target = worldposition[2];
 
         i = 25;
-        var vector2 = Vector3.zero;
-        var vector3 = Vector3.zero;
-        var vector4 = Vector3.zero;
+        var sweep = Vector3.zero;
+        var sweepEnd1 = Vector3.zero;
+        var sweepEnd2 = Vector3.zero;
         // Searches fans of directions, widening the range by 25 each pass up to 210. Setting i to
         // 2000 on success ends the loop after the += 25.
         while (i < 210)
         {
-            deltax = worldposition[mynumber].x - vector.x;
-            deltay = worldposition[mynumber].z - vector.z;
-            vector2 = new Vector3(deltax, 0f, deltay);
-            var normalized =
-                Vector3.Cross(vector2, new Vector3(0f, 1f, 0f)).normalized;
+            deltax = worldposition[mynumber].x - target.x;
+            deltay = worldposition[mynumber].z - target.z;
+            sweep = new Vector3(deltax, 0f, deltay);
+            var side =
+                Vector3.Cross(sweep, new Vector3(0f, 1f, 0f)).normalized;
             // The unit perpendicular added to or subtracted from the aim vector bounds the fan at
             // an angle of about atan(1 / distance) to each side. Both edges are scaled to length
             // i.
-            vector3 = (vector2 + normalized).normalized * i;
-            vector4 = (vector2 - normalized).normalized * i;
-            var array = new float[100];
-            var array2 = new float[100];
-            var array3 = new int[100];
+            sweepEnd1 = (sweep + side).normalized * i;
+            sweepEnd2 = (sweep - side).normalized * i;
+            var candidateDeltax = new float[100];
+            var candidateDeltay = new float[100];
+            var candidateHits = new int[100];
             for (n = 0; n < 100; n++)
             {
-                deltax = vector2.x;
-                deltay = vector2.z;
+                deltax = sweep.x;
+                deltay = sweep.z;
                 hitBall0 = false;
                 hitBall2 = false;
                 hitCount = 0;
@@ -1197,55 +1170,55 @@ public class Ball_Control_3Balls : MonoBehaviour
                     new Vector2(deltax, deltay).magnitude * 0.4f);
                 if (hitBall0 && hitBall2)
                 {
-                    array[n] = deltax;
-                    array2[n] = deltay;
-                    array3[n] = hitCount;
+                    candidateDeltax[n] = deltax;
+                    candidateDeltay[n] = deltay;
+                    candidateHits[n] = hitCount;
                 }
                 else
                 {
                     // A candidate that misses either object ball gets cost 100, so it can never be
                     // chosen.
-                    array3[n] = 100;
+                    candidateHits[n] = 100;
                 }
 
-                vector2 = Vector3.Slerp(vector3, vector4, n * 0.01f);
+                sweep = Vector3.Slerp(sweepEnd1, sweepEnd2, n * 0.01f);
             }
 
-            var num = 100;
+            var fewestHits = 100;
             for (n = 0; n < 100; n++)
-                if (array3[n] < num)
-                    num = array3[n];
+                if (candidateHits[n] < fewestHits)
+                    fewestHits = candidateHits[n];
 
             // Counts runs of consecutive candidates that share the lowest hit count, if that count
             // is under 20. A gap leaves 0, so the count restarts after it.
-            var array4 = new int[100];
+            var runLength = new int[100];
             for (n = 0; n < 100; n++)
-                if (array3[n] == num && array3[n] < 20)
+                if (candidateHits[n] == fewestHits && candidateHits[n] < 20)
                 {
                     if (n == 0)
-                        array4[n] = 1;
+                        runLength[n] = 1;
                     else
-                        array4[n] = array4[n - 1] + 1;
+                        runLength[n] = runLength[n - 1] + 1;
                 }
                 
 
-            var num2 = 0;
+            var longestRun = 0;
             for (n = 0; n < 100; n++)
-                if (array4[n] > num2)
-                    num2 = array4[n];
+                if (runLength[n] > longestRun)
+                    longestRun = runLength[n];
 
-            var num3 = Random.Range(25, 75);
-            if (num2 > 0)
+            var chosen = Random.Range(25, 75);
+            if (longestRun > 0)
             {
                 // Takes the middle of the longest run. Integer division halves the length. For
                 // example, a run of 5 ending at n = 40 gives index 38.
                 for (n = 0; n < 100; n++)
-                    if (array4[n] == num2)
-                        num3 =
-                            (int)(n - Mathf.Round(num2 / 2));
+                    if (runLength[n] == longestRun)
+                        chosen =
+                            (int)(n - Mathf.Round(longestRun / 2));
 
-                deltax = array[num3];
-                deltay = array2[num3];
+                deltax = candidateDeltax[chosen];
+                deltay = candidateDeltay[chosen];
                 i = 2000;
             }
 
@@ -1267,15 +1240,15 @@ public class Ball_Control_3Balls : MonoBehaviour
         // fires through the same power check as a human shot.
         deltax = tempdeltax * 0.01f;
         deltay = tempdeltay * 0.01f;
-        vector4 = new Vector3(deltax, 0f, deltay);
-        vector2 = vector4;
-        vector3 = new Vector3(tempdeltax, 0f, tempdeltay);
+        sweepEnd2 = new Vector3(deltax, 0f, deltay);
+        sweep = sweepEnd2;
+        sweepEnd1 = new Vector3(tempdeltax, 0f, tempdeltay);
         for (n = 0; n < 50; n++)
         {
-            deltax = vector2.x;
-            deltay = vector2.z;
+            deltax = sweep.x;
+            deltay = sweep.z;
             CueStickControl();
-            vector2 = Vector3.Slerp(vector4, vector3, (n + 1) * (1f / 49));
+            sweep = Vector3.Slerp(sweepEnd2, sweepEnd1, (n + 1) * (1f / 49));
             yield return null;
         }
 
@@ -1295,109 +1268,109 @@ public class Ball_Control_3Balls : MonoBehaviour
     /// </summary>
     public virtual void DrawTrajectories(Vector3 ball1pos, Vector3 dir1, float force1)
     {
-        var raycastHit = default(RaycastHit);
-        var raycastHit2 = default(RaycastHit);
-        var raycastHit3 = default(RaycastHit);
+        var centreHit = default(RaycastHit);
+        var sideHit1 = default(RaycastHit);
+        var sideHit2 = default(RaycastHit);
         // Two side rays offset by ±0.5 cover the ball's width, alongside the centre ray. The
         // centre ray reaches 0.5 further.
-        var vector = Vector3.Cross(dir1, new Vector3(0f, 1f, 0f)).normalized * 0.5f;
-        var flag = false;
-        var flag2 = false;
-        var flag3 = false;
+        var side = Vector3.Cross(dir1, new Vector3(0f, 1f, 0f)).normalized * 0.5f;
+        var hasCentreHit = false;
+        var hasSideHit1 = false;
+        var hasSideHit2 = false;
         if (force1 > 0f)
         {
-            flag = Physics.Raycast(ball1pos, dir1, out raycastHit, force1 + 0.5f);
-            flag2 = Physics.Raycast(ball1pos + vector, dir1, out raycastHit2, force1);
-            flag3 = Physics.Raycast(ball1pos - vector, dir1, out raycastHit3, force1);
+            hasCentreHit = Physics.Raycast(ball1pos, dir1, out centreHit, force1 + 0.5f);
+            hasSideHit1 = Physics.Raycast(ball1pos + side, dir1, out sideHit1, force1);
+            hasSideHit2 = Physics.Raycast(ball1pos - side, dir1, out sideHit2, force1);
         }
 
-        var a = default(Vector3);
-        string text;
-        if ((flag || flag2) | flag3)
+        var hitPos = default(Vector3);
+        string hitName;
+        if (hasCentreHit || hasSideHit1 || hasSideHit2)
         {
-            text = "";
-            if (flag && !flag2 && !flag3)
+            hitName = "";
+            if (hasCentreHit && !hasSideHit1 && !hasSideHit2)
             {
-                a = raycastHit.transform.position;
-                text = raycastHit.transform.name;
+                hitPos = centreHit.transform.position;
+                hitName = centreHit.transform.name;
             }
 
             // When both side rays hit, the nearer one decides. A lone side ray takes precedence
             // over the centre ray.
-            if (flag2 && !flag3)
+            if (hasSideHit1 && !hasSideHit2)
             {
-                a = raycastHit2.transform.position;
-                text = raycastHit2.transform.name;
+                hitPos = sideHit1.transform.position;
+                hitName = sideHit1.transform.name;
             }
 
-            if (!flag2 && flag3)
+            if (!hasSideHit1 && hasSideHit2)
             {
-                a = raycastHit3.transform.position;
-                text = raycastHit3.transform.name;
+                hitPos = sideHit2.transform.position;
+                hitName = sideHit2.transform.name;
             }
 
-            if (flag2 && flag3)
+            if (hasSideHit1 && hasSideHit2)
             {
-                if (raycastHit2.distance < raycastHit3.distance)
+                if (sideHit1.distance < sideHit2.distance)
                 {
-                    a = raycastHit2.transform.position;
-                    text = raycastHit2.transform.name;
+                    hitPos = sideHit1.transform.position;
+                    hitName = sideHit1.transform.name;
                 }
                 else
                 {
-                    a = raycastHit3.transform.position;
-                    text = raycastHit3.transform.name;
+                    hitPos = sideHit2.transform.position;
+                    hitName = sideHit2.transform.name;
                 }
             }
 
-            if (text.Contains("Ball") && text != "Ball 1")
+            if (hitName.Contains("Ball") && hitName != "Ball 1")
             {
                 hitCount++;
-                if (text == "Ball 0")
+                if (hitName == "Ball 0")
                 {
                     hitBall0 = true;
                 }
-                if (text == "Ball 2")
+                if (hitName == "Ball 2")
                 {
                     hitBall2 = true;
                 }
-                var num = a.x - ball1pos.x;
-                var num2 = a.z - ball1pos.z;
+                var dx = hitPos.x - ball1pos.x;
+                var dz = hitPos.z - ball1pos.z;
                 // Avoids dividing by zero in the slope when the direction is exactly along z.
                 if (dir1.x == 0f) dir1.x = 0.00000000001f;
 
-                var num3 = dir1.z / dir1.x;
+                var slope = dir1.z / dir1.x;
                 // Solves where the moving centre comes within 1 (two radii of 0.5) of the struck
                 // ball, along the line of the given slope. Both roots are computed. The
                 // discriminant check below keeps only real contacts.
-                var num4 = (2f * num + 2f * num2 * num3 +
-                            Mathf.Sqrt((2f * num + 2f * num2 * num3) * (2f * num + 2f * num2 * num3) -
-                                       4f * (1f + num3 * num3) * (num * num + num2 * num2 - 1f))) /
-                           (2f + 2f * num3 * num3);
-                var num5 = (2f * num + 2f * num2 * num3 -
-                            Mathf.Sqrt((2f * num + 2f * num2 * num3) * (2f * num + 2f * num2 * num3) -
-                                       4f * (1f + num3 * num3) * (num * num + num2 * num2 - 1f))) /
-                           (2f + 2f * num3 * num3);
-                if ((2f * num + 2f * num2 * num3) * (2f * num + 2f * num2 * num3) >
-                    4f * (1f + num3 * num3) * (num * num + num2 * num2 - 1f))
+                var rootX1 = (2f * dx + 2f * dz * slope +
+                              Mathf.Sqrt((2f * dx + 2f * dz * slope) * (2f * dx + 2f * dz * slope) -
+                                         4f * (1f + slope * slope) * (dx * dx + dz * dz - 1f))) /
+                             (2f + 2f * slope * slope);
+                var rootX2 = (2f * dx + 2f * dz * slope -
+                              Mathf.Sqrt((2f * dx + 2f * dz * slope) * (2f * dx + 2f * dz * slope) -
+                                         4f * (1f + slope * slope) * (dx * dx + dz * dz - 1f))) /
+                             (2f + 2f * slope * slope);
+                if ((2f * dx + 2f * dz * slope) * (2f * dx + 2f * dz * slope) >
+                    4f * (1f + slope * slope) * (dx * dx + dz * dz - 1f))
                 {
-                    var num6 = num3 * num4;
-                    var num7 = num3 * num5;
-                    var vector2 = new Vector3(num4, 0f, num6).magnitude <
-                                  new Vector3(num5 + 0.1f, 0f, num7 + 0.1f).magnitude
-                        ? new Vector3(num4, 0f, num6)
-                        : new Vector3(num5 + 0.1f, 0f, num7 + 0.1f);
-                    var vector3 = ball1pos + vector2;
-                    var vector4 = a - vector3;
-                    var num8 = Mathf.Atan2(dir1.x, dir1.z);
-                    var num9 = Mathf.Atan2(vector4.x, vector4.z);
-                    var num10 = num8 - num9;
-                    var num11 = force1 - vector2.magnitude;
+                    var rootZ1 = slope * rootX1;
+                    var rootZ2 = slope * rootX2;
+                    var toContact = new Vector3(rootX1, 0f, rootZ1).magnitude <
+                                    new Vector3(rootX2 + 0.1f, 0f, rootZ2 + 0.1f).magnitude
+                        ? new Vector3(rootX1, 0f, rootZ1)
+                        : new Vector3(rootX2 + 0.1f, 0f, rootZ2 + 0.1f);
+                    var contactPos = ball1pos + toContact;
+                    var centresDir = hitPos - contactPos;
+                    var shotAngle = Mathf.Atan2(dir1.x, dir1.z);
+                    var centresAngle = Mathf.Atan2(centresDir.x, centresDir.z);
+                    var cutAngle = shotAngle - centresAngle;
+                    var remainingForce = force1 - toContact.magnitude;
                     // The struck ball's deflection continues at right angles to the line of
                     // centres. Its force is the remaining force × |sin| of the cut angle.
-                    DrawTrajectories(vector3,
-                        (Vector3.Cross(vector4, new Vector3(0f, 1f, 0f)).normalized *
-                         -Mathf.Sin(num10)).normalized, Mathf.Abs(num11 * Mathf.Sin(num10)));
+                    DrawTrajectories(contactPos,
+                        (Vector3.Cross(centresDir, new Vector3(0f, 1f, 0f)).normalized *
+                         -Mathf.Sin(cutAngle)).normalized, Mathf.Abs(remainingForce * Mathf.Sin(cutAngle)));
                     return;
                 }
                 
@@ -1406,37 +1379,37 @@ public class Ball_Control_3Balls : MonoBehaviour
             {
                 // The x cushions sit at ±12.5, matching the placement clamp. The bounce flips the
                 // x direction and keeps z.
-                if (text == "Banda2" || text == "Banda4")
+                if (hitName == "Banda2" || hitName == "Banda4")
                 {
                     hitCount = hitCount + 1;
-                    if (text == "Banda2")
-                        a.x = -12.5f;
+                    if (hitName == "Banda2")
+                        hitPos.x = -12.5f;
                     else
-                        a.x = 12.5f;
-                    a.y = ball1pos.y;
+                        hitPos.x = 12.5f;
+                    hitPos.y = ball1pos.y;
                     if (dir1.x == 0) dir1.x = 0.00000000001f;
-                    var num12 = dir1.z / dir1.x;
-                    a.z = ball1pos.z + (a.x - ball1pos.x) * num12;
+                    var slope = dir1.z / dir1.x;
+                    hitPos.z = ball1pos.z + (hitPos.x - ball1pos.x) * slope;
                     var dir2 = new Vector3(-dir1.x, 0f, dir1.z);
-                    var num13 = force1 - Vector3.Distance(a, ball1pos);
-                    DrawTrajectories(a, dir2, num13);
+                    var force2 = force1 - Vector3.Distance(hitPos, ball1pos);
+                    DrawTrajectories(hitPos, dir2, force2);
                 }
 
                 // The z cushions sit at ±6. The bounce flips the z direction and keeps x.
-                if (text == "Banda1" || text == "Banda3")
+                if (hitName == "Banda1" || hitName == "Banda3")
                 {
                     hitCount = hitCount + 1;
-                    if (text == "Banda1")
-                        a.z = -6f;
+                    if (hitName == "Banda1")
+                        hitPos.z = -6f;
                     else
-                        a.z = 6f;
-                    a.y = ball1pos.y;
+                        hitPos.z = 6f;
+                    hitPos.y = ball1pos.y;
                     if (dir1.z == 0) dir1.z = 0.00000000001f;
-                    var num14 = dir1.x / dir1.z;
-                    a.x = ball1pos.x + (a.z - ball1pos.z) * num14;
+                    var slope = dir1.x / dir1.z;
+                    hitPos.x = ball1pos.x + (hitPos.z - ball1pos.z) * slope;
                     var dir3 = new Vector3(dir1.x, 0f, -dir1.z);
-                    var num15 = force1 - Vector3.Distance(a, ball1pos);
-                    DrawTrajectories(a, dir3, num15);
+                    var force2 = force1 - Vector3.Distance(hitPos, ball1pos);
+                    DrawTrajectories(hitPos, dir3, force2);
                 }
             }
         }
@@ -1448,92 +1421,92 @@ public class Ball_Control_3Balls : MonoBehaviour
     /// </summary>
     public virtual void GameTrajectories(Vector3 ball1pos, Vector3 dir1, float force1)
     {
-        Vector3 vector;
-        Vector3 vector2;
-        vector = default;
-        vector2 = default;
+        Vector3 hitPos;
+        Vector3 contactPos;
+        hitPos = default;
+        contactPos = default;
         if (force1 > 0f && Ball_Spin_3Balls.allstopped)
         {
-            RaycastHit[] array = null;
+            RaycastHit[] hits = null;
             // A sphere of the ball's radius 0.5 is swept, so contacts are found at the ball's
             // edge. The cue ball and the table slab are ignored.
-            array = Physics.SphereCastAll(ball1pos, 0.5f, dir1, force1 + 0.5f);
-            if (array.Length != 0)
+            hits = Physics.SphereCastAll(ball1pos, 0.5f, dir1, force1 + 0.5f);
+            if (hits.Length != 0)
             {
-                var text = "";
-                var num = 1000f;
-                for (n = 0; n < array.Length; n++)
-                    if (array[n].distance < num && array[n].transform.name != "Ball 0" &&
-                        array[n].transform.name != "Losa")
+                var hitName = "";
+                var nearest = 1000f;
+                for (n = 0; n < hits.Length; n++)
+                    if (hits[n].distance < nearest && hits[n].transform.name != "Ball 0" &&
+                        hits[n].transform.name != "Losa")
                     {
-                        vector = array[n].transform.position;
-                        text = array[n].transform.name;
+                        hitPos = hits[n].transform.position;
+                        hitName = hits[n].transform.name;
                         // Mirrors the centre through the contact point: 2 × point − centre. For
                         // example, a centre at x 2 with contact at 1.5 gives 1, which is where the
                         // cue ball's centre sits at impact.
-                        vector2 = vector - 2f * (vector - array[n].point);
-                        num = array[n].distance;
+                        contactPos = hitPos - 2f * (hitPos - hits[n].point);
+                        nearest = hits[n].distance;
                     }
 
-                float num2;
+                float slope;
                 // 1000 means nothing usable was hit, so a straight green ray is drawn.
-                if (num == 1000f) traj.DrawTsRay(ball1pos, dir1 * force1, Color.green);
+                if (nearest == 1000f) traj.DrawTsRay(ball1pos, dir1 * force1, Color.green);
 
-                if (text.Contains("Ball") && text != "Ball 0")
+                if (hitName.Contains("Ball") && hitName != "Ball 0")
                 {
                     hitCount++;
-                    var vector3 = vector - vector2;
-                    var num3 = Mathf.Atan2(dir1.x, dir1.z);
-                    var num4 = Mathf.Atan2(vector3.x, vector3.z);
-                    var num5 = num3 - num4;
-                    var num6 = force1 - (vector2 - ball1pos).magnitude;
+                    var centresDir = hitPos - contactPos;
+                    var shotAngle = Mathf.Atan2(dir1.x, dir1.z);
+                    var centresAngle = Mathf.Atan2(centresDir.x, centresDir.z);
+                    var cutAngle = shotAngle - centresAngle;
+                    var remainingForce = force1 - (contactPos - ball1pos).magnitude;
                     // The object ball moves along the line of centres with cos of the cut angle,
                     // and the cue ball moves tangentially with sin.
-                    traj.DrawTsRay(vector, vector3 * num6 * Mathf.Cos(num5), Color.white);
-                    var normalized =
-                        Vector3.Cross(vector3, new Vector3(0f, 1f, 0f)).normalized;
-                    traj.DrawTsRay(vector2, normalized * num6 * -Mathf.Sin(num5), Color.white);
-                    traj.DrawTsRay(ball1pos, vector2 - ball1pos, Color.red);
+                    traj.DrawTsRay(hitPos, centresDir * remainingForce * Mathf.Cos(cutAngle), Color.white);
+                    var side =
+                        Vector3.Cross(centresDir, new Vector3(0f, 1f, 0f)).normalized;
+                    traj.DrawTsRay(contactPos, side * remainingForce * -Mathf.Sin(cutAngle), Color.white);
+                    traj.DrawTsRay(ball1pos, contactPos - ball1pos, Color.red);
                 }
                 else
                 {
-                    if (text == "Banda2" || text == "Banda4")
+                    if (hitName == "Banda2" || hitName == "Banda4")
                     {
                         hitCount++;
                         // The hint uses 12.49 and 5.99, just inside the cushions at 12.5 and 6.
-                        if (text == "Banda2")
-                            vector.x = -12.49f;
+                        if (hitName == "Banda2")
+                            hitPos.x = -12.49f;
                         else
-                            vector.x = 12.49f;
+                            hitPos.x = 12.49f;
 
-                        vector.y = ball1pos.y;
+                        hitPos.y = ball1pos.y;
                         if (dir1.x == 0f) dir1.x = 0.00000000001f;
 
-                        num2 = dir1.z / dir1.x;
-                        vector.z = ball1pos.z + (vector.x - ball1pos.x) * num2;
+                        slope = dir1.z / dir1.x;
+                        hitPos.z = ball1pos.z + (hitPos.x - ball1pos.x) * slope;
                         var dir2 = new Vector3(-dir1.x, 0f, dir1.z);
-                        var num7 = force1 - Vector3.Distance(vector, ball1pos);
-                        traj.DrawTsRay(ball1pos, vector - ball1pos, Color.red);
-                        GameTrajectories(vector, dir2, num7);
+                        var force2 = force1 - Vector3.Distance(hitPos, ball1pos);
+                        traj.DrawTsRay(ball1pos, hitPos - ball1pos, Color.red);
+                        GameTrajectories(hitPos, dir2, force2);
                     }
 
-                    if (text == "Banda1" || text == "Banda3")
+                    if (hitName == "Banda1" || hitName == "Banda3")
                     {
                         hitCount = hitCount + 1;
-                        if (text == "Banda1")
-                            vector.z = -5.99f;
+                        if (hitName == "Banda1")
+                            hitPos.z = -5.99f;
                         else
-                            vector.z = 5.99f;
+                            hitPos.z = 5.99f;
 
-                        vector.y = ball1pos.y;
+                        hitPos.y = ball1pos.y;
                         if (dir1.z == 0f) dir1.z = 0.00000000001f;
 
-                        num2 = dir1.x / dir1.z;
-                        vector.x = ball1pos.x + (vector.z - ball1pos.z) * num2;
+                        slope = dir1.x / dir1.z;
+                        hitPos.x = ball1pos.x + (hitPos.z - ball1pos.z) * slope;
                         var dir3 = new Vector3(dir1.x, 0f, -dir1.z);
-                        var num8 = force1 - Vector3.Distance(vector, ball1pos);
-                        traj.DrawTsRay(ball1pos, vector - ball1pos, Color.red);
-                        GameTrajectories(vector, dir3, num8);
+                        var force2 = force1 - Vector3.Distance(hitPos, ball1pos);
+                        traj.DrawTsRay(ball1pos, hitPos - ball1pos, Color.red);
+                        GameTrajectories(hitPos, dir3, force2);
                     }
                 }
             }

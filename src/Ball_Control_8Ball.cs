@@ -816,7 +816,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 
 						// Pocketing the 8 on shot 2 without a scratch wins for the shooter. Shot 1
 						// counts as the break.
-						if(UINavigation.shotcount == 2 && pocketed[8] && !pocketed[0])    // Mal comienzo
+						if(UINavigation.shotcount == 2 && pocketed[8] && !pocketed[0])    // Bad start
 						{
 							if(UINavigation.currentplayer == 1){
 								UINavigation.winner = UISettings.player1;
@@ -840,7 +840,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 
 						// After shot 2, pocketing the 8 loses when the shooter's group is not
 						// cleared, or when the shot was a foul.
-						if(UINavigation.shotcount > 2 && pocketed[8]) //Comienzo - Pierde		
+						if(UINavigation.shotcount > 2 && pocketed[8]) // Start - loses		
                         {
 							if ( 
                                     (!Ball_Spin_8Ball.allin1 && UINavigation.currentplayer == 1) || 
@@ -873,7 +873,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 						// When the 8 is pocketed legally with the group cleared, the shooter wins
 						// only if it went into the pocket they selected. Any other pocket, or no
 						// pocket selected (0), loses.
-						if(UINavigation.validshot == true && pocketed[8]) //Comienzo - Gana o Pierde por confundirse de tronera
+						if(UINavigation.validshot == true && pocketed[8]) // Start - wins, or loses by mistaking the pocket
 				 		{
 							if((Ball_Spin_8Ball.allin1 == true && UINavigation.currentplayer ==1) || (Ball_Spin_8Ball.allin2 == true && UINavigation.currentplayer ==2)){
 								Debug.Log($"[8Ball] Win check selectedpocket={Ball_Spin_8Ball.selectedpocket} pocketedpocket={Ball_Spin_8Ball.pocketedpocket} allin1={Ball_Spin_8Ball.allin1} allin2={Ball_Spin_8Ball.allin2} player={UINavigation.currentplayer}");
@@ -1027,7 +1027,7 @@ public class Ball_Control_8Ball : MonoBehaviour
         {
             // Right-drag moving of balls is allowed only in mode 0. While a ball is held, its
             // collider is a trigger so it passes through other balls.
-            if (Input.GetMouseButtonDown((int)1) && Ball_Spin_8Ball.allstopped && UISettings.selectionMode == 0)
+            if (Input.GetMouseButtonDown(1) && Ball_Spin_8Ball.allstopped && UISettings.selectionMode == 0)
             {
                 ballGrabbed = true;
                 CameraControl.cameraRotable = false;
@@ -1242,7 +1242,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 		}
 		
 		// Grabbing the WHITE BALL
-        if ((Input.GetMouseButton((int)1) && ballGrabbed) || (CameraControl.whitegrabbed == true && mynumber == 0 && (UISettings.selectionMode != 2 || UISettings.myturn == UINavigation.currentplayer)))
+        if ((Input.GetMouseButton(1) && ballGrabbed) || (CameraControl.whitegrabbed == true && mynumber == 0 && (UISettings.selectionMode != 2 || UISettings.myturn == UINavigation.currentplayer)))
         {
             CameraControl.cameraRotable = false;
 			ballPos = Camera.main.WorldToViewportPoint(transform.position);
@@ -1300,9 +1300,9 @@ public class Ball_Control_8Ball : MonoBehaviour
 			// 0.01. When it reaches the central square, it jumps 2 units along -x and stops there
 			// even if it still overlaps.
 			Collider[] colliders = Physics.OverlapSphere(transform.position, 0.5f);
-			bool esperar = false;
+			bool foundPosition = false;
 			// A single hit that is not this ball also counts as overlap.
-			while(!esperar && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name != transform.name))) {
+			while(!foundPosition && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name != transform.name))) {
 				if(transform.position.x > 0.5f){
 					transform.position = new Vector3(transform.position.x - 0.01f, transform.position.y, transform.position.z);
 				}
@@ -1318,7 +1318,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 					}
 					if(transform.position.z <= 0.5f && transform.position.z >= -0.5f){
 						transform.position = new Vector3(transform.position.x - 2.00f, transform.position.y, transform.position.z);
-						esperar = true;
+						foundPosition = true;
 					}
 				}
 	        colliders = Physics.OverlapSphere(transform.position, 0.5f);
@@ -1326,7 +1326,7 @@ public class Ball_Control_8Ball : MonoBehaviour
         }
   
         // Letting go of the right button drops a grabbed ball and makes it solid again.
-        if (!Input.GetMouseButton((int)1) && ballGrabbed)
+        if (!Input.GetMouseButton(1) && ballGrabbed)
         {
             ballGrabbed = false;
             transform.GetComponent<Collider>().isTrigger = false;
@@ -1522,7 +1522,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 		}
 	}
 
-	// Determina el punto donde se toca con el touch
+	// Finds the point that the touch lands on
 	public virtual Vector3 touchPosition(Vector3 touchPos, Vector3 objectPos){
     	// Casts the touch ray onto a plane through the object that faces the camera. It returns
     	// Vector3.zero when the ray misses, which makes the distance large for a distant ball.
@@ -1536,7 +1536,7 @@ public class Ball_Control_8Ball : MonoBehaviour
         return interPoint;
 	}
 	
-	// Determina La distancia del objeto con el Touch
+	// Finds the object's distance from the touch
     public virtual float touchDistance(Vector3 touchPos, Vector3 objectPos){
         Vector3 touchPunto = touchPosition(touchPos, objectPos);
         return (objectPos - touchPunto).magnitude;
@@ -1728,10 +1728,10 @@ public class Ball_Control_8Ball : MonoBehaviour
 		pocketed[0] = false;
 		transform.position = initpos;
 		Collider[] colliders = Physics.OverlapSphere(transform.position, 0.5f);
-		bool esperar = false;
+		bool foundPosition = false;
 		// Uses the same overlap nudge as placing the ball by hand, so the re-spotted ball does not
 		// sit inside another ball.
-		while(!esperar && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name != transform.name))) {
+		while(!foundPosition && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name != transform.name))) {
 			if(transform.position.x > 0.5f){
 				transform.position = new Vector3(transform.position.x - 0.01f, transform.position.y, transform.position.z);
 			}
@@ -1747,7 +1747,7 @@ public class Ball_Control_8Ball : MonoBehaviour
 				}
 				if(transform.position.z <= 0.5f && transform.position.z >= -0.5f){
 					transform.position = new Vector3(transform.position.x - 2.00f, transform.position.y, transform.position.z);
-					esperar = true;
+					foundPosition = true;
 				}
 			}
         colliders = Physics.OverlapSphere(transform.position, 0.5f);
@@ -2224,16 +2224,16 @@ public virtual IEnumerator WaitForAcceptance()
 	        centersd[3] = GameObject.Find("Detector4").transform.position;
 	        centersd[4] = GameObject.Find("Detector5").transform.position;
 	        centersd[5] = GameObject.Find("Detector6").transform.position;
-	        float lapena = 100.0f;
+	        float nearestDistance = 100.0f;
 	        targetball = 16;
 	        Vector3 hitpoint = centersd[0];
 			
-			int randd = 16;
+			int tope = 16;
 			if (Ball_Spin_8Ball.groupballs1 == "Stripe"){ 
-				randd = 9;
+				tope = 9;
 			}
 
-	        for (m = 1; m < randd; m++)
+	        for (m = 1; m < tope; m++)
 	        {
 				if((Ball_Spin_8Ball.groupballs1 == "Solid") && m < 8){ 
 					if(Ball_Spin_8Ball.allin2){ m = 8; }
@@ -2247,10 +2247,10 @@ public virtual IEnumerator WaitForAcceptance()
 
 	            if (m < 16 && pocketed[m] == false)
 	            {
-	                Vector3 centel = centersd[0];
+	                Vector3 nearPocket = centersd[0];
 	                for (n = 0; n < 6; n++)
 	                {
-	                    if (Vector3.Distance(worldposition[m], centersd[n]) <= Vector3.Distance(worldposition[m], centel))
+	                    if (Vector3.Distance(worldposition[m], centersd[n]) <= Vector3.Distance(worldposition[m], nearPocket))
 	                    {
 	                        dir = centersd[n] - worldposition[m];
 	                        // A pocket counts only when a ray from the ball reaches its detector
@@ -2260,31 +2260,31 @@ public virtual IEnumerator WaitForAcceptance()
 	                        {
 	                            if (hit4.transform.name.Contains("Detector"))
 	                            { 
-	                                centel = centersd[n];
+	                                nearPocket = centersd[n];
 	                            }
 	                            else
 	                            {
-	                                if (n == 0){ centel = centersd[1]; }
+	                                if (n == 0){ nearPocket = centersd[1]; }
 	                            }
 	                        }
 	                    }
 	                }
-	                if (Vector3.Distance(worldposition[m], centel) < lapena)
+	                if (Vector3.Distance(worldposition[m], nearPocket) < nearestDistance)
 	                {
-	                    lapena = Vector3.Distance(worldposition[m], centel);
+	                    nearestDistance = Vector3.Distance(worldposition[m], nearPocket);
 	                    targetball = m;
-	                    hitpoint = centel;
+	                    hitpoint = nearPocket;
 	                }
 	            }
 	        }
 	        // If no ball has a clear pocket, the last eligible ball is used as the target.
 	        if (targetball == 16)
 	        {
-				randd = 16;
+				tope = 16;
 				if (Ball_Spin_8Ball.groupballs1 == "Stripe"){ 
-					randd = 9;
+					tope = 9;
 				}
-				for (m = 1; m < randd; m++)
+				for (m = 1; m < tope; m++)
 				{
 					if((Ball_Spin_8Ball.groupballs1 == "Solid") && m < 8){ 
 						if(Ball_Spin_8Ball.allin2){ m = 8; }
@@ -2348,8 +2348,8 @@ public virtual IEnumerator WaitForAcceptance()
 			}
 			
 			Collider[] colliders = Physics.OverlapSphere(transform.position, 0.5f);
-			bool esperar = false;
-			while(!esperar && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name != transform.name))) {
+			bool foundPosition = false;
+			while(!foundPosition && (colliders.Length > 1 || (colliders.Length == 1 && colliders[0].name != transform.name))) {
 				if(transform.position.x > 0.5f){
 					transform.position = new Vector3(transform.position.x - 0.01f, transform.position.y, transform.position.z);
 				}
@@ -2365,7 +2365,7 @@ public virtual IEnumerator WaitForAcceptance()
 					}
 					if(transform.position.z <= 0.5f && transform.position.z >= -0.5f){
 						transform.position = new Vector3(transform.position.x - 2.00f, transform.position.y, transform.position.z);
-						esperar = true;
+						foundPosition = true;
 					}
 				}
 	        colliders = Physics.OverlapSphere(transform.position, 0.5f);

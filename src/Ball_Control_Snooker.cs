@@ -110,19 +110,16 @@ public class Ball_Control_Snooker : MonoBehaviour {
 			float cuedist=v1.magnitude;
 			// Stick pull-back grows with drag length: at the 210 clamp the stick sits 4.2 units
 			// back.
-			float st=cuedist/50.0f;
 			Vector3 sp=stick.transform.localPosition;
-			sp.x=st;
+			sp.x=cuedist/50.0f;
 			stick.transform.localPosition=sp;
 			// At the 210 clamp the aim line is scaled to 21 along x. The end marker is then placed
 			// at minus that length so it sits at the tip.
-			float sl=cuedist/10.0f;
 			Vector3 slc=shootingline.transform.localScale;
-			slc.x=sl;
+			slc.x=cuedist/10.0f;
 			shootingline.transform.localScale=slc;
-			float el = -shootingline.transform.localScale.x;
 			Vector3 slp=shootinglineEnd.transform.localPosition;
-			slp.x=el;
+			slp.x=-shootingline.transform.localScale.x;
 			shootinglineEnd.transform.localPosition=slp;
 			MeshRenderer mr=(MeshRenderer)shootingline.GetComponent("MeshRenderer");
 			// The colour runs from green at no pull to red at full pull: red is length/210 and
@@ -156,9 +153,8 @@ public class Ball_Control_Snooker : MonoBehaviour {
 	/// </summary>
 	public virtual void FixedUpdate(){
 		if(transform.position.y>4.460135f){
-			float nPosy = 4.46013f;
 			Vector3 tpe=transform.position;
-			tpe.y=nPosy;
+			tpe.y=4.46013f;
 			transform.position=tpe;
 		}
 	}
@@ -809,7 +805,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 		}
 		// Reads pocketed[0] before changeplayer and the network sends, because those can change
 		// the state the white is restored from.
-		bool flag=pocketed[0];
+		bool whitePocketed=pocketed[0];
 		var phrase="";
 		changeplayer(phrase);
 		if(Ball_Spin_Snooker.allredsin){
@@ -825,7 +821,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
             BilliardsSnookerPoseSync.SendRemoteFlags2(Ball_Spin_Snooker.redballs,Spin_Dot_Snooker.changecolor);
             BilliardsSnookerPoseSync.SendChangeRemotePlayerLite(phrase);
         }
-		if(flag){
+		if(whitePocketed){
 				pocketed[0]=true;
 				CameraControl.whitegrabbed=true;
 				StartCoroutine(Respotwhite());
@@ -923,8 +919,8 @@ public class Ball_Control_Snooker : MonoBehaviour {
 	/// keeps each break from being the same.
 	/// </summary>
 	public virtual void rerack() {
-		Vector3 r=new Vector3(Random.Range(-0.02f,0.02f),0.0f,Random.Range(-0.02f,0.02f));
-		transform.position=initpos+r;
+		Vector3 jitter=new Vector3(Random.Range(-0.02f,0.02f),0.0f,Random.Range(-0.02f,0.02f));
+		transform.position=initpos+jitter;
 		transform.rotation=Random.rotation;
 		transform.GetComponent<Rigidbody>().linearVelocity=new Vector3(0.0f,0.0f,0.0f);
 		transform.GetComponent<Rigidbody>().angularVelocity=new Vector3(0.0f,0.0f,0.0f);
@@ -1068,29 +1064,23 @@ public class Ball_Control_Snooker : MonoBehaviour {
 		// Needs a scene object named "Trajectories" that has a TrajectoriesControl.
 		traj=(TrajectoriesControl)traja.GetComponent("TrajectoriesControl");
 		worldposition=new Vector3[22];
-		float sl=UISettings.shootline;
 		Vector3 slc=shootingline.transform.localScale;
-		slc.x=sl;
+		slc.x=UISettings.shootline;
 		shootingline.transform.localScale=slc;
-		sl=UISettings.shootline;
 		slc=shootingline.transform.localScale;
-		slc.y=sl;
+		slc.y=UISettings.shootline;
 		shootingline.transform.localScale=slc;
-		sl=UISettings.shootline;
 		slc=shootingline.transform.localScale;
-		slc.z=sl;
+		slc.z=UISettings.shootline;
 		shootingline.transform.localScale=slc;
-		sl=UISettings.shootline;
 		slc=shootinglineEnd.transform.localScale;
-		slc.x=sl;
+		slc.x=UISettings.shootline;
 		shootinglineEnd.transform.localScale=slc;
-		sl=UISettings.shootline;
 		slc=shootinglineEnd.transform.localScale;
-		slc.y=sl;
+		slc.y=UISettings.shootline;
 		shootinglineEnd.transform.localScale=slc;
-		sl=UISettings.shootline;
 		slc=shootinglineEnd.transform.localScale;
-		slc.z=sl;
+		slc.z=UISettings.shootline;
 		shootinglineEnd.transform.localScale=slc;
 		// A restart reracks every ball, clears scores and puts the white in hand in the D. Any
 		// other state restores the saved layout.
@@ -1144,9 +1134,8 @@ public class Ball_Control_Snooker : MonoBehaviour {
 		// Raises the spin cap so spin from the strike isn't clipped.
 		transform.GetComponent<Rigidbody>().maxAngularVelocity = 1000.0f;
 		if(transform.position.y>4.460135f){
-			float nPosy = 4.46013f;
 			Vector3 tpe=transform.position;
-			tpe.y=nPosy;
+			tpe.y=4.46013f;
 			transform.position=tpe;
 		}
 		if(!faultquestion){
@@ -1171,7 +1160,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 						// -180..180 offset of the spin dot.
 						tempanglez=spinball.transform.localEulerAngles.y;
 						if(tempanglez>180){
-							tempanglez=(float) (tempanglez-360);
+							tempanglez=tempanglez-360;
 						}
 						transform.GetComponent<Rigidbody>().angularVelocity=new Vector3(transform.GetComponent<Rigidbody>().angularVelocity.x,tempanglez*angvelmult,transform.GetComponent<Rigidbody>().angularVelocity.z);
 						if(tempanglez!=0){
@@ -1181,7 +1170,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 						}
 						tempanglexy=spinball.transform.localEulerAngles.x;
 						if(tempanglexy>180){
-							tempanglexy=(float) (tempanglexy-360);
+							tempanglexy=tempanglexy-360;
 						}
 						// Rotates the top/back spin into the shot direction, so the roll axis lies
 						// across the line of travel.
@@ -1196,11 +1185,11 @@ public class Ball_Control_Snooker : MonoBehaviour {
 					}else{
 						tempanglez=spinball.transform.localEulerAngles.y;
 						if(tempanglez>180){
-							tempanglez=(float) (tempanglez-360);
+							tempanglez=tempanglez-360;
 						}
 						tempanglexy=spinball.transform.localEulerAngles.x;
 						if(tempanglexy>180){
-							tempanglexy=(float) (tempanglexy-360);
+							tempanglexy=tempanglexy-360;
 						}
 						tempanglex=-tempanglexy*Mathf.Cos(Mathf.Atan2(deltax,deltay))-tempanglez*Mathf.Cos(Mathf.Atan2(deltay,deltax));
 						tempangley=tempanglexy*Mathf.Sin(Mathf.Atan2(deltax,deltay))-tempanglez*Mathf.Sin(Mathf.Atan2(deltay,deltax));
@@ -1349,29 +1338,23 @@ public class Ball_Control_Snooker : MonoBehaviour {
 			// "l" or a two-finger double tap cycles the aim-line width 0.1 → 0.5 → 1.0 → 0.1.
 			if((Input.GetKeyDown("l") && mynumber==0 && !UINavigation.showchat) || (Input.touchCount == 2 && (Input.GetTouch(1).tapCount == 2 && mynumber==0 && stick.GetComponent<Renderer>().enabled))){
 				if(UISettings.shootline==0.1f){
-					float sl=0.5f;
 					Vector3 slc=shootingline.transform.localScale;
-					slc.x=sl;
+					slc.x=0.5f;
 					shootingline.transform.localScale=slc;
-					sl=0.5f;
 					slc=shootingline.transform.localScale;
-					slc.y=sl;
+					slc.y=0.5f;
 					shootingline.transform.localScale=slc;
-					sl=0.5f;
 					slc=shootingline.transform.localScale;
-					slc.z=sl;
+					slc.z=0.5f;
 					shootingline.transform.localScale=slc;
-					sl=0.5f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.x=sl;
+					slc.x=0.5f;
 					shootinglineEnd.transform.localScale=slc;
-					sl=0.5f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.y=sl;
+					slc.y=0.5f;
 					shootinglineEnd.transform.localScale=slc;
-					sl=0.5f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.z=sl;
+					slc.z=0.5f;
 					shootinglineEnd.transform.localScale=slc;
 					templine=0.5f;
 				}
@@ -1379,56 +1362,44 @@ public class Ball_Control_Snooker : MonoBehaviour {
 				// updated after all three blocks. So only the branch matching the starting value
 				// runs.
 				if(UISettings.shootline==0.5f){
-					float sl=1.0f;
 					Vector3 slc=shootingline.transform.localScale;
-					slc.x=sl;
+					slc.x=1.0f;
 					shootingline.transform.localScale=slc;
-					sl=1.0f;
 					slc=shootingline.transform.localScale;
-					slc.y=sl;
+					slc.y=1.0f;
 					shootingline.transform.localScale=slc;
-					sl=1.0f;
 					slc=shootingline.transform.localScale;
-					slc.z=sl;
+					slc.z=1.0f;
 					shootingline.transform.localScale=slc;
-					sl=1.0f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.x=sl;
+					slc.x=1.0f;
 					shootinglineEnd.transform.localScale=slc;
-					sl=1.0f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.y=sl;
+					slc.y=1.0f;
 					shootinglineEnd.transform.localScale=slc;
-					sl=1.0f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.z=sl;
+					slc.z=1.0f;
 					shootinglineEnd.transform.localScale=slc;
 					templine=1.0f;
 				}
 				if(UISettings.shootline==1.0f){
-					float sl=0.1f;
 					Vector3 slc=shootingline.transform.localScale;
-					slc.x=sl;
+					slc.x=0.1f;
 					shootingline.transform.localScale=slc;
-					sl=0.1f;
 					slc=shootingline.transform.localScale;
-					slc.y=sl;
+					slc.y=0.1f;
 					shootingline.transform.localScale=slc;
-					sl=0.1f;
 					slc=shootingline.transform.localScale;
-					slc.z=sl;
+					slc.z=0.1f;
 					shootingline.transform.localScale=slc;
-					sl=0.1f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.x=sl;
+					slc.x=0.1f;
 					shootinglineEnd.transform.localScale=slc;
-					sl=0.1f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.y=sl;
+					slc.y=0.1f;
 					shootinglineEnd.transform.localScale=slc;
-					sl=0.1f;
 					slc=shootinglineEnd.transform.localScale;
-					slc.z=sl;
+					slc.z=0.1f;
 					shootinglineEnd.transform.localScale=slc;
 					templine=0.1f;
 				}
@@ -1596,8 +1567,8 @@ public class Ball_Control_Snooker : MonoBehaviour {
 	public virtual IEnumerator ComputerShot() {
 		int j;
 		int selpos = 0;
-		float a=0;
-		float b=0;
+		float firstDeltax=0;
+		float firstDeltay=0;
 		computingshot=true;
 		Vector3 grabpoint=Vector3.zero;
 		Vector3 grabpoint1=Vector3.zero;
@@ -1636,7 +1607,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 			if((!Ball_Spin_Snooker.allredsin && !pocketed[m]) || (Ball_Spin_Snooker.allredsin && m==lowercolored && !Ball_Spin_Snooker.lastred && !pocketed[m]) || (Ball_Spin_Snooker.allredsin && Ball_Spin_Snooker.lastred && !pocketed[m])){
 				targetball=m;
 				const int scancount=2000;
-				var temp1=new float[scancount];
+				var cushionCounts=new float[scancount];
 				var graphx=new float[scancount];
 				var graphy=new float[scancount];
 				scanmode=true;
@@ -1651,17 +1622,17 @@ public class Ball_Control_Snooker : MonoBehaviour {
 					drawcalls = 0;
 					DrawTrajectories(this.transform.position, new Vector3(deltax,0,deltay),150f,0);
 					if(firstHit == targetball) {
-						temp1[n] = cushionsHit;
+						cushionCounts[n] = cushionsHit;
 					}else {
-						temp1[n]=100;
+						cushionCounts[n]=100;
 					}
 					graphx[n]=deltax;
 					graphy[n]=deltay;
 				}
-				int temp2=200;
+				int fewestCushions=200;
 				for(n=0;n<scancount;n++){
-					if(temp1[n]<temp2) {
-						temp2=(int)(temp1[n]);
+					if(cushionCounts[n]<fewestCushions) {
+						fewestCushions=(int)(cushionCounts[n]);
 					}
 				}
 				var nsh=new int[scancount];
@@ -1669,7 +1640,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 				for(n=0;n<scancount;n++){
 					// Keeps the length of each unbroken run of equally good directions (with under
 					// 20 cushions). The centre of the longest run is the most forgiving aim.
-					if(temp1[n]==temp2 && temp1[n]<20){
+					if(cushionCounts[n]==fewestCushions && cushionCounts[n]<20){
 						if(n==0){
 							nsh[n]=1;
 						}else{
@@ -1697,19 +1668,19 @@ public class Ball_Control_Snooker : MonoBehaviour {
 				}
 				Vector3 centercushion=worldposition[targetball];
 				// With a direct line (no cushions), it aims straight at the target ball's centre.
-				if(temp2==0){
-					a=this.transform.position.x-centercushion.x;
-					b=this.transform.position.z-centercushion.z;
+				if(fewestCushions==0){
+					firstDeltax=this.transform.position.x-centercushion.x;
+					firstDeltay=this.transform.position.z-centercushion.z;
 				}else{
-					a=deltax;
-					b=deltay;
+					firstDeltax=deltax;
+					firstDeltay=deltay;
 				}
 				scanmode=false;
 				// Tries aim fans of growing strength, 25 to 200 in drag units. Each fan is 100
 				// directions spread ±45° around the chosen aim.
 				for(i=25;i<210;i+=25){
-					deltax=a;
-					deltay=b;
+					deltax=firstDeltax;
+					deltay=firstDeltay;
 					grabpoint=new Vector3(deltax, 0.0f, deltay);
 					Vector3 nrml=Vector3.Cross(grabpoint,new Vector3(0f,1f,0f)).normalized;
 					grabpoint1=(grabpoint+nrml).normalized*i;
@@ -2129,7 +2100,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 			detect[3] = GameObject.Find ("Detector4").transform.position;
 			detect[4] = GameObject.Find ("Detector5").transform.position;
 			detect[5] = GameObject.Find ("Detector6").transform.position;
-			float temp4=100f;
+			float nearestDistance=100f;
 			targetball=16;
 			Vector3 taggoal=detect[0];
 			int tope=22;
@@ -2154,8 +2125,8 @@ public class Ball_Control_Snooker : MonoBehaviour {
 							}
 						}
 					}
-					if(Vector3.Distance(worldposition[m],Neargoal)<temp4){
-						temp4=Vector3.Distance(worldposition[m],Neargoal);
+					if(Vector3.Distance(worldposition[m],Neargoal)<nearestDistance){
+						nearestDistance=Vector3.Distance(worldposition[m],Neargoal);
 						targetball=m;
 						taggoal=Neargoal;
 					}
@@ -2163,7 +2134,7 @@ public class Ball_Control_Snooker : MonoBehaviour {
 			}
 			// If no target was found closer than 100, it takes the last legal ball and its nearest
 			// clear pocket.
-			if(temp4==100f){
+			if(nearestDistance==100f){
 				for(m=1;m<tope;m++){
 					if(!Ball_Spin_Snooker.redballs && m<16){m=16;}
 					if(!pocketed[m]){
