@@ -153,7 +153,7 @@ public class Ball_Control_9Ball:MonoBehaviour {
 		return Billiards.Networking.BilliardsOnlineMode.IsDedicatedServer;
 	}
 
-	/// <summary>In nhiều người online, quả trắng có thể trên CameraControl dù chưa đến lượt — không được tính là "cầm bi" cho client không điều khiển.</summary>
+	/// <summary>In online play the cue ball may be on CameraControl before it is this player's turn; that does not count as "holding the ball" for a client that is not in control.</summary>
 	static bool OnlineBlocksCueInput(){
 		if(DedicatedServerBlocksLocalInput()){
 			return true;
